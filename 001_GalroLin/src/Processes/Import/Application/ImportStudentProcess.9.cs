@@ -1,0 +1,92 @@
+#nullable enable
+
+using System.Linq;
+using GalroLin.Helpers.Enums;
+using GalroLin.Models.App;
+using GalroLin.Models.Australia;
+using GalroLin.Models.Australia.Audit;
+using GalroLin.Models.Australia.Student;
+using GalroLin.Models.NZ;
+using GalroLin.Models.Sims;
+using GalroLin.Processes.Analytics;
+using GalroLin.Processes.Common;
+using GalroLin.Processes.Common.Database;
+using GalroLin.Processes.Import.Application.Helpers;
+using GalroLin.Processes.Settings;
+using Common.Analytics;
+using Common.Extensions;
+using Common.Helpers;
+using Common.Helpers.Behaviours;
+using Common.Helpers.SmartCache;
+using Common.Helpers.SyncFieldsHelpers;
+using Common.Models.Errors;
+using Common.Utilities.Serialization;
+using SIMS;
+using SIMS.Data;
+using SIMS.Entities;
+using SIMS.Entities.DinnerMoney;
+using SIMS.Entities.DocumentManagement;
+using SIMS.Entities.GroupManagement;
+using SIMS.Entities.PersonalInformation;
+using SIMS.Entities.SENStudent;
+using SIMS.Entities.StudentRecord;
+using SIMS.Entities.StudentRecord.CensusCollection;
+using SIMS.Processes;
+using SIMS.Processes.DinnerMoney;
+using SIMS.Processes.DocumentManagement;
+using SIMS.Processes.GroupManagement.Membership;
+using SIMS.Processes.PersonalInformation;
+using SIMS.Processes.Queries;
+using SIMS.Processes.SDO;
+using SIMS.Processes.Searching;
+using SIMS.Processes.SENStudent;
+using SIMS.Processes.StudentRecord;
+using SIMS.Processes.StudentRecord.MedicalLog;
+using SIMS.Processes.StudentRecord.StudentTravel;
+using SIMS.Processes.TransportDetails;
+using SIMS.Processes.UDF;
+using SIMS.Security;
+using SIMS.Utilities;
+using SIMS.Utilities.Auditing;
+using SIMS.Utilities.Queries;
+using W4M.Utilities.Data;
+using StudentDemographicCollection = SIMS.Entities.StudentRecord.CensusCollection.StudentDemographicCollection;
+using Student = GalroLin.Models.App.Student;
+
+namespace GalroLin.Processes.Import.Application;
+
+public partial class ImportStudentProcess : BaseImportProcess
+{
+
+    /// <summary>
+    /// Copies the applicant's custom field values onto the pupil's existing custom field entries,
+    /// and adds a warning for any field the records system no longer has.
+    /// </summary>
+    void SyncUdfs(Student student, EditStudentBase studentDetail)
+    {
+        // Does nothing unless the custom fields sync is switched on and the applicant has at least
+        // one custom field.
+        if (SyncFields.All(x => x.Code != Field.Udfs) ||
+            student.Udfs.IsEmpty()) return;
+
+        var currentUdfs = studentDetail.Student.UDFValues.Cast<UDFValue>().ToList();
+
+        // Null applicant values are skipped, so they never overwrite or clear a value already on
+        // the pupil.
+        foreach (var studentUdf in student.Udfs.Where(u => u.Value is not null))
+        {
+            // The numeric field id is compared as text with the applicant's stored id. Every
+            // value's field is cast to UDFSimpleField, so any other field type throws here.
+            var existing = currentUdfs.FirstOrDefault(u => ((UDFSimpleField)u.Field).FieldID.ToString() == studentUdf.SimsUdfId);
+            // If the pupil has no entry for a field the records system still lists, it is skipped
+            // without a warning. Only fields missing from both are reported.
+            if (existing is null && UdfProcess.SimsUdfs.Any(u => u.Id == studentUdf.SimsUdfId)) continue;
+
+            if (existing is null)
+                Warnings.Add(new SyncMessage($"UDF: Cannot find Student UDF '{studentUdf.SimsUdfId}' with description '{studentUdf.Description}', the UDF could not be found or has been deleted in SIMS", AnalyticCategories.Udfs,
+                    AnalyticTypes.ObjectNotFoundOrDeleted));
+            else
+                UpdateUdfValue(existing, studentUdf);
+        }
+    }
+}

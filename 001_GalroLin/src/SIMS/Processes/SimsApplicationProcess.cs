@@ -1,0 +1,178 @@
+namespace SIMS.Processes;
+
+using GalroLin.Helpers;
+using GalroLin.Models.App;
+using Common;
+using Common.Extensions;
+using Common.Shared;
+using SIMS.ProcessArgs.Params.Common;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+public sealed class SimsApplicationProcess : ProcessBase
+{
+    #region Private Members
+
+    /// <summary>
+    /// Records accumulate across calls and are never cleared here, so a second ResetSimsId on the
+    /// same instance resends every earlier record as well.
+    /// </summary>
+    private readonly List<GalroLin.Models.Sims.SimsIds.Record> _simsIds = new();
+
+    #endregion Private Members
+
+    #region SIMS Public Methods
+
+    public bool ResetSimsId(List<Student> students)
+    {
+        try
+        {
+            foreach (var student in students)
+            {
+                if (student.GalroLinId != null)
+                {
+                    // Application
+                    ResetSimsIdRecord(student.GalroLinId, Helpers.Enums.UpdateSimsIdType.Application);
+                    ResetSimsIdRecord(student.GalroLinId, Helpers.Enums.UpdateSimsIdType.ApplicationAddress);
+
+                    // Student
+                    ResetSimsIdRecord(student.GalroLinId, Helpers.Enums.UpdateSimsIdType.Student);
+                }
+
+                // Parents and the other collections are read without a null check, so a null
+                // collection throws and the whole call returns false.
+                if (student.Parents.Count > 0)
+                {
+                    foreach (var parent in student.Parents)
+                    {
+                        if (parent.GalroLinId != null)
+                        {
+                            ResetSimsIdRecord(parent.GalroLinId, Helpers.Enums.UpdateSimsIdType.Parent);
+                            ResetSimsIdRecord(parent.GalroLinId, Helpers.Enums.UpdateSimsIdType.ParentAddress);
+                        }
+                    }
+                }
+
+                // Application Documents
+                if (student.Documents.Count > 0)
+                {
+                    foreach (var document in student.Documents)
+                    {
+                        // Unlike the application, parent and single-document cases, ids in these
+                        // collections are not null-checked, so a record with a null
+                        // GalroLinId is queued as is.
+                        ResetSimsIdRecord(document.GalroLinId, Helpers.Enums.UpdateSimsIdType.Document);
+                    }
+                }
+
+                // Application MultipleDocuments
+                if (student.MultipleDocuments.Count > 0)
+                {
+                    foreach (var document in student.MultipleDocuments)
+                    {
+                        ResetSimsIdRecord(document.GalroLinId, Helpers.Enums.UpdateSimsIdType.MultipleDocument);
+                    }
+                }
+
+                // Application ReferenceDocument
+                if (student.ReferenceDocument?.GalroLinId != null)
+                {
+                    ResetSimsIdRecord(student.ReferenceDocument.GalroLinId, Helpers.Enums.UpdateSimsIdType.ReferenceDocument);
+                }
+
+                // Application BirthCertificate
+                if (student.BirthCertificateDocument?.GalroLinId != null)
+                {
+                    ResetSimsIdRecord(student.BirthCertificateDocument.GalroLinId, Helpers.Enums.UpdateSimsIdType.BirthCertificateDocument);
+                }
+
+                // Application ExamDocuments
+                if (student.ExamDocuments.Count > 0)
+                {
+                    foreach (var examDocument in student.ExamDocuments)
+                    {
+                        ResetSimsIdRecord(examDocument.GalroLinId, Helpers.Enums.UpdateSimsIdType.ExamDocument);
+                    }
+                }
+
+                // Application MedicalEvents
+                if (student.MedicalEvents.Count > 0)
+                {
+                    foreach (var medicalEvent in student.MedicalEvents)
+                    {
+                        ResetSimsIdRecord(medicalEvent.GalroLinId, Helpers.Enums.UpdateSimsIdType.MedicalEvent);
+                    }
+                }
+
+                // Application MealPatterns
+                if (student.MealPatterns.Count > 0)
+                {
+                    foreach (var mealPattern in student.MealPatterns)
+                    {
+                        ResetSimsIdRecord(mealPattern.GalroLinId, Helpers.Enums.UpdateSimsIdType.MealPattern);
+                    }
+                }
+
+                // Application NationalityAndPassports
+                if (student.NationalityAndPassports.Count > 0)
+                {
+                    foreach (var nationalityAndPassport in student.NationalityAndPassports)
+                    {
+                        // Nationality and passport entries are sent under the Visa type.
+                        ResetSimsIdRecord(nationalityAndPassport.GalroLinId, Helpers.Enums.UpdateSimsIdType.Visa);
+                    }
+                }
+            }
+
+            SyncSimsIdsBackToAdmissionPlus();
+        }
+        catch (Exception ex)
+        {
+            Log.Debug("Could not reset SIMS ID for application/student", ex);
+            // Records queued before the failure stay in _simsIds and go out on the next successful
+            // call.
+            return false;
+        }
+
+        return true;
+    }
+
+    #endregion SIMS Public Methods
+
+    #region SIMS Private Methods
+
+    private void ResetSimsIdRecord(string galroLinId, Helpers.Enums.UpdateSimsIdType type)
+    {
+        // A null SimsId is what marks the record as reset; Type carries the enum member name as
+        // text, so renaming a member changes what the service receives.
+        _simsIds.Add(new GalroLin.Models.Sims.SimsIds.Record()
+        {
+            SimsId = null,
+            GalroLinId = galroLinId,
+            Type = type.ToString()
+        });
+    }
+
+    private void SyncSimsIdsBackToAdmissionPlus()
+    {
+        // With no students, or none carrying any id, nothing is posted and ResetSimsId still
+        // returns true.
+        if (_simsIds.Count <= 0) return;
+
+        // The list itself is handed over, not a copy, so anything added to _simsIds while the
+        // background post is serialising the body can change what is sent.
+        var bodyData = new GalroLin.Models.Sims.SimsIds()
+        {
+            Records = _simsIds
+        };
+
+        Log.Debug("Sync SimsIds back to Admissions+: " + Newtonsoft.Json.JsonConvert.SerializeObject(bodyData));
+        // The post is fire-and-forget: the discarded task means its failure never reaches the
+        // catch in ResetSimsId, so a true result only means the records were queued and sent, not
+        // that the service accepted them.
+        _ = Task.Run(() => ApiExtensions.Post<GalroLin.Models.Sims.SimsIds.Response>(Session.SchoolApiUrl, "update_sims_id", bodyData));
+
+        #endregion SIMS Private Methods
+    }
+}
