@@ -23,7 +23,6 @@ using Common.Helpers;
 using Common.Settings;
 
 using Common.Shared;
-using Common.Uploader.Helpers;
 
 using Humanizer;
 using MaterialDesignThemes.Wpf;

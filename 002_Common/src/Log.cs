@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
-using Common.Enums;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Settings;

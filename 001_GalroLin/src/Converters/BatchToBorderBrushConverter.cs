@@ -1,4 +1,4 @@
-using GalroLin.Models.App.MatchingAddress;
+using static GalroLin.Models.App.MatchingAddress;
 using Common.Extensions;
 using Common.Shared;
 using System;

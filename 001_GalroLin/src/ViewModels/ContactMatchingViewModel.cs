@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GalroLin.Views.Contacts;
-using Common.Shared.Interface;
 
 namespace GalroLin.ViewModels
 {

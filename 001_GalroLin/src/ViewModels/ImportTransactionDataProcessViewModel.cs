@@ -2,7 +2,6 @@ using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
-using Common.Enums;
 using Common.Extensions;
 using Newtonsoft.Json;
 using SIMS.Entities;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using GalroLin.Common.Extensions;
-using GalroLin.Common.ViewModels;
 using GalroLin.Processes.Common;
 
 namespace GalroLin.ViewModels;

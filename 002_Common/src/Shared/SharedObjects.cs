@@ -1,4 +1,4 @@
-using Common.Shared.SharedEnums;
+using static Common.Shared.SharedEnums;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;

@@ -1,6 +1,6 @@
 using Common.Extensions;
 using Common.Shared;
-using Common.Shared.SharedEnums;
+using static Common.Shared.SharedEnums;
 using SIMS.Entities;
 using SIMS.Processes;
 using System;

@@ -1,4 +1,4 @@
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using Common.Models;
 
 namespace GalroLin.Models.App

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using Common.Extensions;
 using Newtonsoft.Json;

@@ -1,10 +1,8 @@
-using GalroLin.Actions.Common;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
 using Common.Models;
-using Common.Models.ProgressMessages;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using GalroLin.Helpers.Enums;
-using GalroLin.Models.Sims.SimsIds;
+using static GalroLin.Helpers.Enums;
+using static GalroLin.Models.Sims.SimsIds;
 
 namespace GalroLin.Processes.Common
 {

@@ -5,7 +5,7 @@ using GalroLin.Processes.Common;
 using Common;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using Humanizer;
 using SIMS.Entities;

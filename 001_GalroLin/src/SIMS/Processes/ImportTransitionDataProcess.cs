@@ -1,13 +1,12 @@
 namespace SIMS.Processes
 {
   using GalroLin.Helpers;
-  using GalroLin.Helpers.Enums;
+  using static GalroLin.Helpers.Enums;
   using GalroLin.Models.App;
   using GalroLin.Models.Sims;
   using GalroLin.Processes.Common;
-  using GalroLin.Reports.Output;
   using Common.Extensions;
-  using Common.Shared.SharedEnums;
+  using static Common.Shared.SharedEnums;
   using System;
   using System.Collections.Generic;
   using System.Data;

@@ -1,7 +1,6 @@
 #region using
 
 using GalroLin.Helpers;
-using GalroLin.Models;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using Common.Extensions;

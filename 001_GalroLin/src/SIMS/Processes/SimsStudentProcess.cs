@@ -5,7 +5,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using GalroLin.Models.Admin;
 using GalroLin.Models.Sims;
 using Common;
 using Common.Extensions;

@@ -1,7 +1,7 @@
 using System.Windows;
 using Common.Controls;
 using System.Windows.Media.Imaging;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 
 namespace GalroLin.Views.Controls
 {

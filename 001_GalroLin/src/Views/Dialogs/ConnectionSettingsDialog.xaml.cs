@@ -1,6 +1,6 @@
 using Common.Extensions;
 using Common.Shared;
-using Common.Settings.SimsAppSettings;
+using static Common.Settings.SimsAppSettings;
 using System;
 using System.Windows;
 using Humanizer;

@@ -11,7 +11,6 @@ using Common.Extensions;
 using Common.Shared;
 using Microsoft.Web.WebView2.Core;
 using Common.Helpers;
-using GalroLin.Views.Tasks;
 using Humanizer;
 using GalroLin.Views.Controls;
 

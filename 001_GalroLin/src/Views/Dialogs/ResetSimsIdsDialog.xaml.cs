@@ -10,11 +10,10 @@ using Common.Controls;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Shared;
-using Common.Shared.SharedEnums;
+using static Common.Shared.SharedEnums;
 using MaterialDesignThemes.Wpf;
 using SIMS.Processes;
-using GalroLin.Helpers.Enums;
-using GalroLin.Helpers.Configurations;
+using static GalroLin.Helpers.Enums;
 using System.Windows.Media.Animation;
 
 namespace GalroLin.Views.Dialogs

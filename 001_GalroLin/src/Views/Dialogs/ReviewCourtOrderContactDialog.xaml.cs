@@ -7,7 +7,7 @@ using GalroLin.ViewModels;
 using Common.Controls;
 using Common.Extensions;
 using static Common.Log;
-using Common.Shared.SharedEnums;
+using static Common.Shared.SharedEnums;
 using Humanizer;
 using SYMETRO.Entities.InTouch;
 using System;

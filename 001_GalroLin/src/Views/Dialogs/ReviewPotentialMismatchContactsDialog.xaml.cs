@@ -10,7 +10,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.Sims;
 using GalroLin.ViewModels;
 using GalroLin.Views.Controls;

@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
-using GalroLin.Models.Enums;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Export;
 using Common;

@@ -16,8 +16,6 @@ using BaseInterfaces.Student;
 using System.Windows.Input;
 using System.Windows;
 using Common.Extensions;
-using Common.Enums;
-using Common.Interfaces;
 using SchoolSetting = Common.Settings.SimsAppSettings.SchoolSetting;
 
 namespace GalroLin.Views.Pages

@@ -2,7 +2,7 @@ using Common;
 using Common.Controls;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Settings.SimsAppSettings;
+using static Common.Settings.SimsAppSettings;
 using Common.Shared;
 using Humanizer;
 using SIMS.Entities.InTouch;

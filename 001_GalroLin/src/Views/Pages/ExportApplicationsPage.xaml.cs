@@ -13,7 +13,7 @@ using Common;
 using Common.Controls;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using Humanizer;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ChartView;

@@ -1,10 +1,5 @@
-using GalroLin.Controllers;
-using GalroLin.Controllers.Admin;
-using GalroLin.Controllers.Sims;
-using GalroLin.Controllers.Sims.Common;
-using GalroLin.Controllers.Sims.Student;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.ViewModels;

@@ -12,7 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
-using GalroLin.Models.App.MatchingAddress.SimsAddress;
+using static GalroLin.Models.App.MatchingAddress.SimsAddress;
 using GalroLin.Models.Sims;
 using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;

@@ -10,9 +10,6 @@ using System.Windows.Media;
 using AccessControlProcesses;
 using AdmissionsEntities;
 using AdmissionsEntities.ReadModels;
-using GalroLin.Processes.Helpers;
-using GalroLin.Processes.Processors;
-using GalroLin.Processes.ViewParameters;
 using AssessmentProcesses;
 using AssessmentProcesses.CourseworkAssessments;
 using Common;
@@ -29,7 +26,6 @@ using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using Application = System.Windows.Application;
 using Charting.Models;
-using Common.Controls.Charts;
 
 #endregion
 

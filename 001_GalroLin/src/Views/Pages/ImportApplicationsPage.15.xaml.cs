@@ -4,11 +4,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using GalroLin.Features.Admissions.Views.Parts;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
-using GalroLin.Helpers.Sims;
-using GalroLin.Models;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Views.Dialogs;
@@ -16,7 +13,7 @@ using Common;
 using Common.Controls;
 using Common.Extensions;
 using Common.Shared;
-using Common.Shared.SharedEnums;
+using static Common.Shared.SharedEnums;
 
 namespace GalroLin.Views.Pages {
     public partial class ImportApplicationsPage : BasePage {

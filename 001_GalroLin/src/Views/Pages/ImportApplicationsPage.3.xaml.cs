@@ -4,13 +4,13 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using Common;
 using Common.Controls;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
-using Common.Shared.SharedEnums;
+using static Common.Helpers.SyncFieldsHelpers;
+using static Common.Shared.SharedEnums;
 using Humanizer;
 
 namespace GalroLin.Views.Pages

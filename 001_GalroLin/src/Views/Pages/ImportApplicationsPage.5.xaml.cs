@@ -12,7 +12,7 @@ using Common;
 using Common.Controls;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Shared.SharedEnums;
+using static Common.Shared.SharedEnums;
 using Humanizer;
 using Humanizer.Localisation;
 using static Common.Helpers.SyncFieldsHelpers;

@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using GalroLin.Data;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Processes.Common;

@@ -20,7 +20,7 @@ using Common.Controls;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Models;
-using Common.Settings.SimsAppSettings;
+using static Common.Settings.SimsAppSettings;
 using Common.Shared;
 using Humanizer;
 using MaterialDesignThemes.Wpf;

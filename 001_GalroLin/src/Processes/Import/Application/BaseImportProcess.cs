@@ -9,7 +9,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;

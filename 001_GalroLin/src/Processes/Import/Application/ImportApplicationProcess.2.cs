@@ -1,9 +1,9 @@
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Processes.Common;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes.Admissions;

@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
 using Common.Helpers;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using Common.Extensions;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
-using GalroLin.Models.App.DTOs;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.Sims;
-using GalroLin.Models.Student;
 using GalroLin.Processes.Common;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;

@@ -5,7 +5,7 @@ using System.Linq;
 using Common.Extensions;
 using Common.Helpers;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Processes.Common;
 using SIMS.Entities;

@@ -1,8 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using GalroLin.Helpers.Attachments;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;

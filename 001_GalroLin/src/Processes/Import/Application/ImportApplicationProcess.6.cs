@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes;

@@ -1,14 +1,9 @@
-using GalroLin.Api;
 using GalroLin.Models.App;
-using GalroLin.External.Models;
-using GalroLin.External.Models.Enum;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Processes.Common;
-using Common.Constants;
-using Common.Enums;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using Humanizer;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;

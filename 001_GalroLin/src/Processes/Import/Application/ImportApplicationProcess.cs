@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes;
@@ -21,7 +21,7 @@ namespace GalroLin.Processes.Import.Application
     /// <summary>
     /// Import application data to SIMS
     /// </summary>
-    public class ImportApplicationProcess : BaseImportProcess
+    public partial class ImportApplicationProcess : BaseImportProcess
     {
         /// <summary>
         /// Runs on a background worker so a long import does not block the WPF UI thread.

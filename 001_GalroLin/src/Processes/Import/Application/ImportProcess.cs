@@ -4,7 +4,7 @@ using GalroLin.Helpers;
 using GalroLin.Models.App;
 using Common;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -3,20 +3,18 @@ using System.Collections;
 using System.Linq;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
-using GalroLin.Processes.Analytic.Application;
 using GalroLin.Processes.Common;
-using GalroLin.Processes.Config;
 using GalroLin.Processes.Import.Application;
 using Common;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using Emoji.Wpf;
 using SIMS.Entities;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Application

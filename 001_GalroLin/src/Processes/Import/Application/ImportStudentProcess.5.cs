@@ -4,14 +4,11 @@ using SIMS.Entities;
 using SIMS.Entities.DinnerMoney;
 using SIMS.Processes;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
-using GalroLin.Helpers.Utilities;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
-using GalroLin.Processes.Application;
 using GalroLin.Processes.Common;
-using GalroLin.Processes.Synchronization;
 using Student = GalroLin.Models.App.Student;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -1,16 +1,10 @@
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
-using GalroLin.Models.Address;
-using GalroLin.Models.Admissions;
-using GalroLin.Models.Agency.DTOs;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
-using GalroLin.Models.App.S2S;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
-using GalroLin.Processes.DTOs;
-using Common.Enums.LookupEnums;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS;
 using SIMS.Entities;
 using SIMS.Entities.Address;
@@ -21,7 +15,6 @@ using SIMS.Entities.Student;
 using SIMS.Entities.Student.Enrolment;
 using SIMS.Entities.Student.Medical;
 using SIMS.Processes.DTOs;
-using GalroLin.Processes.Student.Application;
 using System;
 using System.Linq;
 

@@ -1,15 +1,12 @@
 using System;
 using System.Linq;
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
-using GalroLin.Models.Constant;
 using GalroLin.Models.Sims;
-using GalroLin.Models.Sims.Constant;
 using GalroLin.Processes.Common;
-using GalroLin.Service.Interface;
 using Common.Extensions;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
 using SIMS.Entities.GroupEntities;
 using SIMS.Entities.GroupManagement;

@@ -1,26 +1,13 @@
 #nullable enable
 
 using System.Linq;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
-using GalroLin.Models.Australia;
-using GalroLin.Models.Australia.Audit;
-using GalroLin.Models.Australia.Student;
-using GalroLin.Models.NZ;
 using GalroLin.Models.Sims;
-using GalroLin.Processes.Analytics;
 using GalroLin.Processes.Common;
-using GalroLin.Processes.Common.Database;
-using GalroLin.Processes.Import.Application.Helpers;
-using GalroLin.Processes.Settings;
-using Common.Analytics;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Helpers.Behaviours;
-using Common.Helpers.SmartCache;
-using Common.Helpers.SyncFieldsHelpers;
-using Common.Models.Errors;
-using Common.Utilities.Serialization;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS;
 using SIMS.Data;
 using SIMS.Entities;

@@ -1,13 +1,12 @@
 using GalroLin.Helpers;
-using GalroLin.Helpers.Enums;
-using GalroLin.Helpers.Session;
+using static GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Session;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
 using Common.Helpers;
-using Common.Helpers.Enums;
-using Common.Helpers.SyncFieldsHelpers;
+using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
 using SIMS.Entities.DinnerMoney;
 using SIMS.Processes;

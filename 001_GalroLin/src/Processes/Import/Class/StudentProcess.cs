@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
-using GalroLin.Helpers.Enums;
+using static GalroLin.Helpers.Enums;
 using GalroLin.Processes.Import.Application;
 using GalroLin.Processes.Common;
 using Common;

@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
-using GalroLin.Processes;
 using GalroLin.Processes.Common;
 using GalroLin.Processes.Import.Class;
 using GalroLin.ViewModels;
