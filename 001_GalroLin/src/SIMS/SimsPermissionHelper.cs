@@ -9,7 +9,7 @@ using Common;
 using Common.Models;
 
 using SIMSE = SIMS.Entities;
-using SIMSPC = SIMS.Processes.DatabaseCommandCreator;
+using SIMSPC = DatabaseCommandCreator;
 
 namespace GalroLin.Sims
 {
