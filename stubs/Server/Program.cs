@@ -282,16 +282,27 @@ namespace Server
                         missing.Add(id);
                     }
 
+                    // The Student* sync types name a student (its sync time is set) or one of its
+                    // answers (its SIMS id is set); an aspect's SIMS id also goes to the answers to it.
+                    var isStudentSync = type.StartsWith("Student") && type != "Student";
+                    var aspects = type == "SimsAspect" ? targets.Select(t => Str(t["aspect_name"])).Where(n => n != null).ToHashSet() : new HashSet<string>();
+                    targets.AddRange(_store.Objects("students").SelectMany(s => (s["transition_tool_infos"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                        .Where(a => aspects.Contains(Str(a["aspect_name"])) && !targets.Contains(a)).ToList());
+
                     foreach (var target in targets)
                     {
-                        if (type.StartsWith("Student") && type != "Student")
+                        if (isStudentSync && _store.Objects("students").Contains(target))
                         {
-                            target["sims_student_id"] = Number(record["sims_id"]);
-                            target[key] = Now();
+                            if (record["sims_id"] != null)
+                            {
+                                target["sims_student_id"] = Number(record["sims_id"]);
+                            }
+
+                            target[key] = record["sims_id"] == null ? null : Now();
                         }
                         else
                         {
-                            target[key] = Number(record["sims_id"]);
+                            target[isStudentSync ? "sims_id" : key] = Number(record["sims_id"]);
                         }
 
                         if (record["is_main_profile"] != null)
