@@ -419,7 +419,7 @@ namespace Server
             var formId = Str(student["application_form_id"]);
             contact["linked_students"] = new JsonArray(new JsonObject
             {
-                ["id"] = IdOf(student),
+                [IdKey] = IdOf(student),
                 ["forename"] = Str(student["legal_forename"]),
                 ["surname"] = Str(student["legal_surname"]),
                 ["application_form_id"] = formId,
@@ -454,11 +454,11 @@ namespace Server
 
             if (isNew)
             {
-                student = new JsonObject { ["id"] = _store.NextId(), ["application_form_id"] = formId, ["parents"] = new JsonArray() };
+                student = new JsonObject { [IdKey] = _store.NextId(), ["application_form_id"] = formId, ["parents"] = new JsonArray() };
                 _store.Array("students").Add(student);
             }
 
-            foreach (var (key, value) in incoming.Where(p => p.Key is not ("id" or "parents" or "application_form_id")))
+            foreach (var (key, value) in incoming.Where(p => p.Key is not (IdKey or "parents" or "application_form_id")))
             {
                 student[key] = value?.DeepClone();
             }
@@ -471,10 +471,10 @@ namespace Server
 
                 if (parent == null)
                 {
-                    parents.Add(parent = new JsonObject { ["id"] = _store.NextId() });
+                    parents.Add(parent = new JsonObject { [IdKey] = _store.NextId() });
                 }
 
-                foreach (var (key, value) in contact.Where(p => p.Key != "id"))
+                foreach (var (key, value) in contact.Where(p => p.Key != IdKey))
                 {
                     parent[key] = value?.DeepClone();
                 }

@@ -124,10 +124,12 @@ namespace Server
         }
 
         /// <summary>
-        /// The record's id: "id" for the app's models with an id, "pelvania_id" for classes and
-        /// registration groups.
+        /// The JSON name of the id of the app's models (GalroLinId); the stand-in's own records
+        /// (uploads, tickets) and report files use "id".
         /// </summary>
-        public static string IdOf(JsonObject obj) => Str(obj["id"]) ?? Str(obj["pelvania_id"]);
+        public const string IdKey = "pelvania_id";
+
+        public static string IdOf(JsonObject obj) => Str(obj[IdKey]) ?? Str(obj["id"]);
 
         /// <summary>
         /// A scalar as text (a number or a string alike), else null; blank reads as null.
