@@ -12,7 +12,7 @@ CREATE TABLE db_signature (signature INTEGER PRIMARY KEY AUTOINCREMENT, login_na
 CREATE TABLE system_group (group_id INTEGER PRIMARY KEY, code VARCHAR(20) NOT NULL UNIQUE, description VARCHAR(100));
 CREATE TABLE system_group_membership (person_id INT NOT NULL REFERENCES person, group_id INT NOT NULL REFERENCES system_group, start_date DATETIME NOT NULL, end_date DATETIME);
 
-INSERT INTO school VALUES (1, 'Greenfield Primary School', '919', 'Hertfordshire', '2150');
+INSERT INTO school VALUES (1, 'Northfield Primary School', '999', 'Northshire', '1234');
 INSERT INTO system_configuration VALUES ('ENG', 'Live');
 INSERT INTO person VALUES (1, 'a2011979-710b-417c-b7f6-c0e1fc97a9dc', 'Adams', 'Jane');
 INSERT INTO db_user VALUES ('jadams', 1, 'ADAMSJ', 'saBm4H1IYtVCtuh/1q/N/WEW0Uf1hVEO831AaumMkkE=');
