@@ -274,11 +274,11 @@ namespace GalroLin.Helpers
                 }
 
                 // Print parent info
-                if (categorySyncType == CategorySyncType.Student)
+                if (categorySyncType == CategorySyncType.Application)
                 {
                     List<Parent> parents = student.Parents;
                     // Parents are printed only for Export, even when the category is Student.
-                    if (parents != null && parents.Any() && syncType == SyncType.Export)
+                    if (parents != null && parents.Any() && syncType == SyncType.ExportApplications)
                     {
                         foreach (Parent parent in parents)
                         {

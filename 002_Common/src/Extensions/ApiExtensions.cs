@@ -18,6 +18,7 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 using ApiStatus = Common.Shared.SharedEnums.ApiStatus;
 using LogLevel = Common.Shared.SharedEnums.LogLevel;
+using NullValueHandling = Newtonsoft.Json.NullValueHandling;
 
 namespace Common.Extensions
 {
@@ -138,7 +139,11 @@ namespace Common.Extensions
             return proxy;
         }
 
-        public static async Task<(T, ApiStatus, string, Exception)> Get<T>(this string apiUrl,object queryParams=null,params object[] pathSegments)
+        /// <summary>
+        /// GET {apiUrl}/{ApiUrlPath}/{endpoint}/{pathSegments} with the query object's properties
+        /// as the query string.
+        /// </summary>
+        public static async Task<(T data, ApiStatus status, string message, Exception exception)> Get<T>(this string apiUrl, string endpoint, object queryParams = null, params object[] pathSegments)
         {
             // StatusCode is cleared first so a code left by an earlier call is never read as
             // belonging to this one. It stays empty on success and on non-HTTP failures.
@@ -149,7 +154,7 @@ namespace Common.Extensions
                 // Flurl's Url is mutable, so this call changes url in place even though the result
                 // is not reassigned. The shared ApiUrlPath always comes before the caller's
                 // pathSegments.
-                url.AppendPathSegments(SharedObjects.ApiUrlPath);
+                url.AppendPathSegments(SharedObjects.ApiUrlPath, endpoint);
                 if (pathSegments.IsNotEmpty())
                     url = url.AppendPathSegments(pathSegments);
 
@@ -222,7 +227,11 @@ namespace Common.Extensions
             }
         }
 
-        public static async Task<(T, ApiStatus, string, Exception)> Post<T>(this string apiUrl, object queryParams = null, object bodyParams = null, params object[] pathSegments)
+        /// <summary>
+        /// POST to {apiUrl}/{ApiUrlPath}/{endpoint}/{pathSegments}?{queryParams} with bodyData as
+        /// the JSON body.
+        /// </summary>
+        public static async Task<(T data, ApiStatus status, string message, Exception exception)> Post<T>(this string apiUrl, string endpoint, object bodyData = null, object queryParams = null, params object[] pathSegments)
         {
             SharedObjects.StatusCode = string.Empty;
             try
@@ -235,14 +244,14 @@ namespace Common.Extensions
                 // new Uri throws UriFormatException on a malformed apiUrl. That exception lands in
                 // the general catch with Error status and leaves StatusCode empty.
                 var url = new Url(new Uri(apiUrl));
-                url.AppendPathSegments(SharedObjects.ApiUrlPath);
+                url.AppendPathSegments(SharedObjects.ApiUrlPath, endpoint);
                 if (pathSegments.IsNotEmpty())
                     url = url.AppendPathSegments(pathSegments.ToList());
 
                 // The body is serialised with the global serializer set by ConfigureProxy. A null
-                // bodyParams is sent as a JSON null.
+                // bodyData is sent as a JSON null.
                 var responseString = await url.SetQueryParams(queryParams)
-                    .PostJsonAsync(bodyParams)
+                    .PostJsonAsync(bodyData)
                     .ReceiveString();
 
                 var errors = new List<object>();
@@ -282,7 +291,7 @@ namespace Common.Extensions
         /// This uploads a single file as multipart form data. postFile must not be null, and its
         /// Stream is read while the request is sent.
         /// </summary>
-        public static async Task<(T, ApiStatus, string, Exception)> PostFile<T>(this string apiUrl,PostFile postFile, object queryParams = null, object bodyParams = null, params object[] pathSegments)
+        public static async Task<(T data, ApiStatus status, string message, Exception exception)> PostFile<T>(this string apiUrl, PostFile postFile, string endpoint, object bodyData = null, object queryParams = null, params object[] pathSegments)
         {
             SharedObjects.StatusCode = string.Empty;
             try
@@ -290,13 +299,13 @@ namespace Common.Extensions
                 if (SharedObjects.AppMode == SharedEnums.AppMode.Investigate)
                     return (default, ApiStatus.Error, "App is in Investigate Mode, skip post request", null);
                 var url = new Url(new Uri(apiUrl));
-                url.AppendPathSegments(SharedObjects.ApiUrlPath);
+                url.AppendPathSegments(SharedObjects.ApiUrlPath, endpoint);
                 if (pathSegments.IsNotEmpty())
                     url = url.AppendPathSegments(pathSegments.ToList());
 
                 string responseString;
-                // Without bodyParams, the form contains only the file part.
-                if (bodyParams == null)
+                // Without bodyData, the form contains only the file part.
+                if (bodyData == null)
                 {
                     responseString = await url.SetQueryParams(queryParams)
                         .PostMultipartAsync(p => p.AddFile(postFile.Key, postFile.Stream, postFile.Name))
@@ -304,10 +313,10 @@ namespace Common.Extensions
                 }
                 else
                 {
-                    // Each public property of bodyParams becomes a string form part, placed ahead
+                    // Each public property of bodyData becomes a string form part, placed ahead
                     // of the file part.
                     responseString = await url.SetQueryParams(queryParams)
-                      .PostMultipartAsync(p => p.AddStringParts(bodyParams).AddFile(postFile.Key, postFile.Stream, postFile.Name))
+                      .PostMultipartAsync(p => p.AddStringParts(bodyData).AddFile(postFile.Key, postFile.Stream, postFile.Name))
                       .ReceiveString();
                 }
 
@@ -345,7 +354,7 @@ namespace Common.Extensions
         /// Each file becomes its own part under its own Key. An empty list sends a form with no
         /// file parts.
         /// </summary>
-        public static async Task<(T, ApiStatus, string, Exception)> PostFiles<T>(this string apiUrl, List<PostFile> postFiles, object queryParams = null, object bodyParams = null, params object[] pathSegments)
+        public static async Task<(T data, ApiStatus status, string message, Exception exception)> PostFiles<T>(this string apiUrl, List<PostFile> postFiles, string endpoint, object bodyData = null, object queryParams = null, params object[] pathSegments)
         {
             SharedObjects.StatusCode = string.Empty;
             try
@@ -353,12 +362,12 @@ namespace Common.Extensions
                 if (SharedObjects.AppMode == SharedEnums.AppMode.Investigate)
                     return (default, ApiStatus.Error, "App is in Investigate Mode, skip post request", null);
                 var url = new Url(new Uri(apiUrl));
-                url.AppendPathSegments(SharedObjects.ApiUrlPath);
+                url.AppendPathSegments(SharedObjects.ApiUrlPath, endpoint);
                 if (pathSegments.IsNotEmpty())
                     url = url.AppendPathSegments(pathSegments.ToList());
 
                 string responseString;
-                if (bodyParams == null)
+                if (bodyData == null)
                 {
                     responseString = await url.SetQueryParams(queryParams)
                         .PostMultipartAsync(p => { foreach (var file in postFiles) { p.AddFile(file.Key, file.Stream, file.Name); } })
@@ -366,10 +375,10 @@ namespace Common.Extensions
                 }
                 else
                 {
-                    // String parts from bodyParams come first, followed by the files in list
+                    // String parts from bodyData come first, followed by the files in list
                     // order.
                     responseString = await url.SetQueryParams(queryParams)
-                      .PostMultipartAsync(p => { p.AddStringParts(bodyParams); foreach (var file in postFiles) { p.AddFile(file.Key, file.Stream, file.Name); } })
+                      .PostMultipartAsync(p => { p.AddStringParts(bodyData); foreach (var file in postFiles) { p.AddFile(file.Key, file.Stream, file.Name); } })
                       .ReceiveString();
                 }
 

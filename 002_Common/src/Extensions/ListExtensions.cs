@@ -1,4 +1,6 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace Common.Extensions
@@ -31,5 +33,40 @@ namespace Common.Extensions
 
             return firstList.SequenceEqual(secondList);
         }
+
+        /// <summary>
+        /// True for a null or empty sequence.
+        /// </summary>
+        public static bool IsEmpty(this IEnumerable source)
+        {
+            if (source == null)
+            {
+                return true;
+            }
+
+            if (source is ICollection collection)
+            {
+                return collection.Count == 0;
+            }
+
+            IEnumerator enumerator = source.GetEnumerator();
+            try
+            {
+                return !enumerator.MoveNext();
+            }
+            finally
+            {
+                (enumerator as System.IDisposable)?.Dispose();
+            }
+        }
+
+        public static bool IsNotEmpty(this IEnumerable source) => !source.IsEmpty();
+
+        public static ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> source) => new ObservableCollection<T>(source ?? Enumerable.Empty<T>());
+
+        /// <summary>
+        /// The list itself, or a new empty one in place of null.
+        /// </summary>
+        public static List<T> Initialize<T>(this List<T> list) => list ?? new List<T>();
     }
 }

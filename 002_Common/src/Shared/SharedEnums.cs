@@ -9,7 +9,10 @@ namespace Common.Shared
         public enum ApiStatus
         {
             Error,
-            Success
+            Success,
+
+            // Other names callers use, sharing the number of the member they name.
+            Failed = Error
         }
 
         public enum AppMode
@@ -17,7 +20,13 @@ namespace Common.Shared
             Develop,
             Investigate,
             Test,
-            Live
+            Live,
+
+            // Other names callers use, sharing the number of the member they name.
+            Debug = Develop,
+            Dev = Develop,
+            Testing = Test,
+            TestDemo = Test
         }
 
         public enum AuthenticationStatus
@@ -30,7 +39,20 @@ namespace Common.Shared
         public enum FeedbackType
         {
             ReportProblem,
-            RequestFeature
+            RequestFeature,
+
+            // Other names callers use, sharing the number of the member they name.
+            Issue = ReportProblem,
+            ISSUE = ReportProblem,
+            Bug = ReportProblem,
+            BugReport = ReportProblem,
+            Error = ReportProblem,
+            Problem = ReportProblem,
+            ReportAProblem = ReportProblem,
+            ThirdPartyFeedback = ReportProblem,
+            Suggestion = RequestFeature,
+            SuggestAFeature = RequestFeature,
+            Feedback = RequestFeature
         }
 
         public enum LoadingMode
@@ -41,7 +63,29 @@ namespace Common.Shared
 
             Detail,
 
-            Progress
+            Progress,
+
+            None,
+
+            // Other names callers use, sharing the number of the member they name.
+            Loading = Default,
+            Simple = Default,
+            Spinner = Default,
+            Moon = Default,
+            OverlayWithBackground = Default,
+            List = Default,
+            Local = Default,
+            PartialView = Default,
+            Long = Default,
+            IsShow = Default,
+            MAIN = Default,
+            Full = Detail,
+            FULL = Detail,
+            Indeterminate = Information,
+            Percentage = Progress,
+            ProgressBar = Progress,
+            NONE = None,
+            IsHide = None
         }
 
         /// <summary>
@@ -60,7 +104,17 @@ namespace Common.Shared
 
             Error,
 
-            Fatal
+            Fatal,
+
+            // Other names callers use, sharing the number of the member they name.
+            Trace = Verbose,
+            FULL = Verbose,
+            Warn = Warning,
+            WARN = Warning,
+            WARNING = Warning,
+            ERROR = Error,
+            Critical = Fatal,
+            FATAL = Fatal
         }
 
         public enum LogType
@@ -73,7 +127,14 @@ namespace Common.Shared
 
             GeneralEvent,
 
-            Base
+            Base,
+
+            All,
+
+            // Other names callers use, sharing the number of the member they name.
+            Debug = SchoolDebug,
+            Event = SchoolEvent,
+            General = GeneralEvent
         }
 
         public enum MessageMode
@@ -82,7 +143,14 @@ namespace Common.Shared
 
             Light,
 
-            Dark
+            Dark,
+
+            Action,
+            Add,
+
+            // Other names callers use, sharing the number of the member they name.
+            Normal = Default,
+            None = Default
         }
 
         public enum MessageType
@@ -99,7 +167,22 @@ namespace Common.Shared
 
             Critical,
 
-            Fatal
+            Fatal,
+
+            NoColor,
+
+            // Other names callers use, sharing the number of the member they name.
+            Default = None,
+            INFO = Info,
+            Information = Info,
+            Help = Info,
+            Process = Info,
+            SUCCESS = Success,
+            Confirm = Success,
+            Confirmation = Success,
+            ERROR = Error,
+            Exception = Error,
+            Failed = Error
         }
 
         public enum NotificationType
@@ -110,7 +193,11 @@ namespace Common.Shared
 
             Warning,
 
-            Error
+            Error,
+
+            // Other names callers use, sharing the number of the member they name.
+            Info = Information,
+            Critical = Error
         }
 
         /// <summary>
@@ -126,7 +213,13 @@ namespace Common.Shared
 
             Success,
 
-            OtherErrors
+            OtherErrors,
+
+            // Other names callers use, sharing the number of the member they name.
+            Unknown = None,
+            InvalidServerName = ServerError,
+            InvalidLogin = DatabaseOrUsernameOrPasswordError,
+            Error = OtherErrors
         }
 
         public enum StepperPosition
@@ -165,7 +258,22 @@ namespace Common.Shared
             Disabled,
             UnexpectedError,
             UnknownError,
-            Production
+            Production,
+
+            ExecutableMissingWhenDebug,
+            InvalidProxy,
+
+            // Other names callers use, sharing the number of the member they name.
+            HasNewVersion = UpdatesFound,
+            UpdateAvailable = UpdatesFound,
+            AlreadyUpdated = UpToDate,
+            IsDisabled = Disabled,
+            ExecutableMissing = NoDirectory,
+            NoRemoteFile = NoDirectory,
+            UpdaterFilesMissing = NoUpdaterFiles,
+            NoLocalFile = NoUpdaterFiles,
+            ProcessCannotStarted = UnexpectedError,
+            WasNotTested = UnknownError
         }
 
         /// <summary>

@@ -33,6 +33,7 @@ namespace Common.Shared
         public static AppMode AppMode { get; set; }
         public static string AppDataFolder { get; set; }
         public static string AppName { get; set; }
+        public static string AppVersion { get; set; }
         public static bool IsSimsApp { get; set; }
         public static string ApiUrlPath { get; set; }
         public static string ActiveEmail { get; set; }

@@ -833,7 +833,7 @@ namespace GalroLin.Models.App
         /// kinds.
         /// </summary>
         [JsonIgnore]
-        public ImportType ImportType { get; set; } = ImportType.Application;
+        public ImportType ImportType { get; set; } = ImportType.NewApplications;
 
         [JsonProperty("matched_to_sims_by")]
         public string MatchedToSimsBy { get; set; }

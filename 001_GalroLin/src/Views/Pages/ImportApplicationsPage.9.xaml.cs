@@ -389,8 +389,8 @@ namespace GalroLin.Views.Pages
                 if (manualMatchingPerson != null)
                 {
                     manualMatchingPerson.StudentsMatchingOption = selectedStudents.Contains(newApplication)
-                        ? StudentsMatchingOptions.CreateNewApplication
-                        : StudentsMatchingOptions.SkipApplication;
+                        ? StudentsMatchingOptions.NewApplication
+                        : StudentsMatchingOptions.Skip;
                 }
             }
 

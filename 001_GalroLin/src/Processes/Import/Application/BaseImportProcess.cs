@@ -664,7 +664,7 @@ namespace GalroLin.Processes.Import.Application
             var category = AnalyticCategories.Documents;
             if (folderName == "Photos")
             {
-                category = AnalyticCategories.StudentPhoto;
+                category = AnalyticCategories.Photo;
             }
 
             try

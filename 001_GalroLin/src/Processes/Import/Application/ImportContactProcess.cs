@@ -100,7 +100,7 @@ namespace GalroLin.Processes.Import.Application
         }
 
         /// <summary>
-        /// Updates an existing SIMS person by contactId. Under AutomaticallyDetermine it makes that
+        /// Updates an existing SIMS person by contactId. Under ImportNewContact it makes that
         /// person a contact of this applicant. SkipContact returns early, and any other sync type
         /// goes on without an info line.
         /// </summary>
@@ -108,7 +108,7 @@ namespace GalroLin.Processes.Import.Application
         {
             try
             {
-                if (contact.SyncType == ContactSyncType.AutomaticallyDetermine) // "AutomaticallyDetermine" is the default value
+                if (contact.SyncType == ContactSyncType.ImportNewContact) // "ImportNewContact" is the default value
                 {
                     Info.Add($"Create New Contact from Existing SIMS Person '{contact.FullName}': ({contact})");
                 }
