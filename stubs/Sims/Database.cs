@@ -19,7 +19,7 @@ namespace SIMS.Processes
   /// procedure is answered by StoredProcedures. Every connection signs in with the user that
   /// SetCacheUser gave, against the users of the file.
   /// </summary>
-  public abstract class Database
+  public abstract partial class Database
   {
     public enum SupportedDatabaseTypes { SimsSql, SqlServer, SimsHermes, SimsOracle, OleDB }
 
@@ -292,7 +292,7 @@ namespace SIMS.Processes
   /// <summary>
   /// The SimsSql database, the only kind the stand-in serves.
   /// </summary>
-  public sealed class SIMSSqlDatabase : Database
+  public sealed partial class SIMSSqlDatabase : Database
   {
     internal SIMSSqlDatabase( string server, string database ) : base( server, database )
     {
@@ -308,7 +308,7 @@ namespace SIMS.Processes
   /// A transaction on a database's connection. One begun while another is open joins it, and
   /// the outer one commits or rolls back.
   /// </summary>
-  public sealed class DatabaseTransaction : IDisposable
+  public sealed partial class DatabaseTransaction : IDisposable
   {
     private readonly Database database;
     private readonly bool owner;

@@ -9,7 +9,7 @@ namespace DatabaseCommandCreator
   /// reads it from the calling method.
   /// </summary>
   [AttributeUsage( AttributeTargets.Method )]
-  public class DatabaseCommandAttribute : Attribute
+  public partial class DatabaseCommandAttribute : Attribute
   {
     public DatabaseCommandAttribute( string storedProcedureName )
     {
@@ -27,7 +27,7 @@ namespace DatabaseCommandCreator
   /// <summary>
   /// Helpers for building commands.
   /// </summary>
-  public class DatabaseCommandCreator
+  public partial class DatabaseCommandCreator
   {
     /// <summary>
     /// Adds a named input parameter; a null value is sent as DBNull.

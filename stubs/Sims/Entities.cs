@@ -13,7 +13,7 @@ namespace SIMS.Entities
   /// <summary>
   /// What the signed-in session shares: its database, user and school.
   /// </summary>
-  public static class Cache
+  public static partial class Cache
   {
     public enum EnvironmentMode { NORMAL }
 
@@ -35,14 +35,14 @@ namespace SIMS.Entities
   /// <summary>
   /// The region and software expiry state of the system.
   /// </summary>
-  public static class SystemConfigurationCache
+  public static partial class SystemConfigurationCache
   {
     public static string ExtendedRegionCode { get; set; }
     public static ExpiryStatusIndicator ExpiryStatus { get; set; }
     public static int ExpiryCountdownDays { get; set; }
   }
 
-  public class DatabaseMode
+  public partial class DatabaseMode
   {
     public DatabaseMode( bool value )
     {
@@ -55,7 +55,7 @@ namespace SIMS.Entities
   /// <summary>
   /// The school of the database.
   /// </summary>
-  public class School
+  public partial class School
   {
     public School( DataRow row )
     {
@@ -76,7 +76,7 @@ namespace SIMS.Entities
   /// <summary>
   /// A user signed on to the MIS.
   /// </summary>
-  public class SystemUser
+  public partial class SystemUser
   {
     public int Signature { get; set; }
     public string Password { get; set; }
@@ -102,7 +102,7 @@ namespace SIMS.Entities
   /// <summary>
   /// One signature (session) on the database.
   /// </summary>
-  public class Signature
+  public partial class Signature
   {
     public Signature( DataRow row )
     {
@@ -120,14 +120,14 @@ namespace SIMS.Entities
     public DateTime Started { get; }
   }
 
-  public class SignatureCollection : Collection<Signature>
+  public partial class SignatureCollection : Collection<Signature>
   {
   }
 
   /// <summary>
   /// Where a database was moved to.
   /// </summary>
-  public class RedirectInformation
+  public partial class RedirectInformation
   {
     public RedirectInformation()
     {
@@ -151,7 +151,7 @@ namespace SIMS.Entities
   /// Marks a class as published for SIMS .net, for third parties, or both.
   /// </summary>
   [AttributeUsage( AttributeTargets.Class )]
-  public class ThirdPartyPublicationAttribute : Attribute
+  public partial class ThirdPartyPublicationAttribute : Attribute
   {
     [Flags]
     public enum enumType { SimsNet = 1, ThirdParty = 2 }

@@ -11,7 +11,7 @@ namespace SIMS.Processes
   /// <summary>
   /// Base of the processes: builds the command that a method's [DatabaseCommand] names.
   /// </summary>
-  public abstract class AbstractProcess
+  public abstract partial class AbstractProcess
   {
     /// <summary>
     /// The command named by the nearest calling method that has a [DatabaseCommand], on
@@ -41,14 +41,14 @@ namespace SIMS.Processes
   /// <summary>
   /// Base of the processes that third parties derive from.
   /// </summary>
-  public abstract class ProcessBase : AbstractProcess
+  public abstract partial class ProcessBase : AbstractProcess
   {
   }
 
   /// <summary>
   /// Loads the cached entities of a signed-in user: the school and the system configuration.
   /// </summary>
-  public class MaintainCache
+  public partial class MaintainCache
   {
     public MaintainCache( Database database, SystemUser user )
     {
@@ -62,7 +62,7 @@ namespace SIMS.Processes
   /// Communication through a web service, which the stand-in does not have: its databases are
   /// never connected that way (Database.ConnectedViaWebService is false).
   /// </summary>
-  public static class WebServer
+  public static partial class WebServer
   {
     public static string ConnectionString;
     public static string DatabaseServerVersion;

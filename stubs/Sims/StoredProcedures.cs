@@ -11,7 +11,7 @@ namespace SIMS.Processes
   /// The stored procedures that the code names, each answered from the tables of the stand-in's
   /// file (stubs/Sims/sims.sql) with the parameters the caller gave.
   /// </summary>
-  internal static class StoredProcedures
+  internal static partial class StoredProcedures
   {
     private static readonly Dictionary<string, Func<Database, IDbCommand, DataSet>> procedures = new Dictionary<string, Func<Database, IDbCommand, DataSet>>( StringComparer.OrdinalIgnoreCase )
     {

@@ -11,7 +11,7 @@ namespace SIMS.Utilities
   /// <summary>
   /// The form a password is sent and stored in: Base64 of its SHA-256 hash.
   /// </summary>
-  public static class Encrypt64
+  public static partial class Encrypt64
   {
     public static string EncryptPassword( string password )
     {
@@ -22,7 +22,7 @@ namespace SIMS.Utilities
   /// <summary>
   /// An ini file; a missing section or key reads as an empty string.
   /// </summary>
-  public class INIFile
+  public partial class INIFile
   {
     public string path;
 
@@ -64,7 +64,7 @@ namespace SIMS.Utilities
   /// <summary>
   /// The databases that the connection ini file lists; Login builds one and reads nothing from it.
   /// </summary>
-  public class ConnectINIDatabases
+  public partial class ConnectINIDatabases
   {
   }
 }
