@@ -44,12 +44,12 @@ namespace GalroLin.ViewModels {
 				// Task.Run with .Result blocks the constructor until the server answers; any
 				// failure lands in the outer catch.
 				var update = Task.Run(() => "api".ToApiUrl().Get<AppVersions>("sims_app_changelogs", new { name = "A+ SIMS App" })).Result;
-				if (update.Status == SharedEnums.ApiStatus.Failed) {
-					Log.All($"Cannot get the update from server: {update.Message}", update.Exception);
+				if (update.status == SharedEnums.ApiStatus.Failed) {
+					Log.All($"Cannot get the update from server: {update.message}", update.exception);
 					return;
 				}
 
-				var changelogs = update.Item?.Changelogs;
+				var changelogs = update.data?.Changelogs;
 
 				if (changelogs == null || changelogs.IsEmpty()) {
 					Log.All("Cannot get the latest version from the API server");

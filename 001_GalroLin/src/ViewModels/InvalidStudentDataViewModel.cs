@@ -70,7 +70,7 @@ namespace GalroLin.ViewModels
                         student.Gender
                     })).GetAwaiter().GetResult();
 
-                if (result.ApiStatus == SharedEnums.ApiStatus.Success)
+                if (result.status == SharedEnums.ApiStatus.Success)
                 {
                     Log.Event("Update SIMS student essential data successfully");
 

@@ -70,14 +70,14 @@ namespace GalroLin.ViewModels
                     return await ApiExtensions.Post<object>(Session.SchoolApiUrl, "reset_contact_info", bodyData);
                 }).GetAwaiter().GetResult();
 
-                if (task.Status == SharedEnums.ApiStatus.Success)
+                if (task.status == SharedEnums.ApiStatus.Success)
                 {
                     Log.Event("Reset unlinked contacts successfully");
                     return true;
                 }
 
                 // Any status other than Success counts as failure, and the caller only gets false.
-                Log.Event($"Reset unlinked contacts failed: {task.ErrorMessage}", task.Error);
+                Log.Event($"Reset unlinked contacts failed: {task.message}", task.exception);
                 return false;
             }
             catch (Exception e)

@@ -12,14 +12,14 @@ namespace GalroLin.Views.Dialogs
     /// </summary>
     public partial class ImportClassesInstructionDialog
     {
-        private readonly SymetroAppSettings _appSettings;
+        private readonly SimsAppSettings _appSettings;
 
         #region INIT
         public ImportClassesInstructionDialog()
         {
             InitializeComponent();
             Log.Event("Initialized");
-            _appSettings = SymetroAppSettings.Instance;
+            _appSettings = SimsAppSettings.Instance;
         }
         #endregion INIT
 
@@ -31,7 +31,7 @@ namespace GalroLin.Views.Dialogs
         private void ImportClassesConfirmDialog_OnLoaded(object sender, RoutedEventArgs e)
         {
             Log.Event("Loaded");
-            SymetroAppSettings.SchoolSetting currentSchoolOption = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.IsActive);
+            SimsAppSettings.SchoolSetting currentSchoolOption = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.IsActive);
             if (currentSchoolOption == null)
             {
                 ChkConfirmation.IsChecked = false;
@@ -47,7 +47,7 @@ namespace GalroLin.Views.Dialogs
         private void BtnConfirm_OnClick(object sender, RoutedEventArgs e)
         {
             Log.Event("Button Confirm is OnClick");
-            SymetroAppSettings.SchoolSetting currentSchoolOption = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.IsActive);
+            SimsAppSettings.SchoolSetting currentSchoolOption = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.IsActive);
             if (currentSchoolOption == null)
             {
                 Close();return;

@@ -310,17 +310,17 @@ namespace GalroLin.Views.Pages.Processes
                 // freeze the UI. _htmlReportUrl is only set when the server returns a non-blank
                 // Url.
                 var result = Task.Run(() => ApiExtensions.PostFile<PostFileResponse>(Session.SchoolApiUrl, postFile, "upload_sims_log", bodyData)).GetAwaiter().GetResult();
-                if (result.response == null)
+                if (result.data == null)
                 {
                     Log.Event("Something went wrong with the API", LogLevel.Error);
                 }
-                else if (result.response.Url.IsNullOrWhiteSpace())
+                else if (result.data.Url.IsNullOrWhiteSpace())
                 {
                     Log.Event("Something went wrong with the API - The system can not parse the data", LogLevel.Error);
                 }
                 else
                 {
-                    _htmlReportUrl = result.response.Url;
+                    _htmlReportUrl = result.data.Url;
                 }
 
                 var elapsedTime = (htmlTimeNow - startTime).TotalSeconds;
