@@ -16,6 +16,7 @@ using Common;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Shared;
+using Humanizer;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;

@@ -13,6 +13,7 @@ using Common.Helpers;
 using Common.Shared;
 
 using GalroLin.Sims;
+using Humanizer;
 using Path = System.IO.Path;
 
 namespace GalroLin.Views.Windows
