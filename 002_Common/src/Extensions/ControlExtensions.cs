@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.GridView.SearchPanel;
 using Telerik.Windows.Data;
 using Common.Shared;
 

@@ -21,7 +21,6 @@ using Humanizer;
 using MaterialDesignThemes.Wpf;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using unvell.ReoGrid;
 using static Common.Shared.SharedEnums;
 using ExportableStudent = GalroLin.Models.App.ExportableStudent;
 using Student = GalroLin.Models.App.Student;

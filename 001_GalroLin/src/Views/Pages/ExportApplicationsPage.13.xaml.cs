@@ -11,7 +11,6 @@ using Telerik.Windows.Controls;
 using Common.Settings;
 using Common.Helpers;
 using Common;
-using Telerik.Windows.Controls.Navigation;
 using BaseInterfaces.Student;
 using System.Windows.Input;
 using System.Windows;

@@ -15,8 +15,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using unvell.ReoGrid;
-using unvell.ReoGrid.IO.OpenXML.Schema;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;

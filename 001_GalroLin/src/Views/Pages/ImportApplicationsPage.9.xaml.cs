@@ -18,7 +18,6 @@ using Common.Helpers;
 using Common.Shared;
 using Humanizer;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Chart;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
 using Extensions = GalroLin.Helpers.Extensions;

@@ -23,7 +23,6 @@ using Common.Models;
 using Common.Shared;
 using Humanizer;
 using Humanizer.Localisation;
-using unvell.ReoGrid;
 using static Common.Shared.SharedEnums;
 
 namespace GalroLin.Views.Pages.Processes

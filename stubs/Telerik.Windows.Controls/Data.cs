@@ -1,0 +1,148 @@
+// Stand-in for Telerik UI for WPF (not served by the package registry here): the data types of
+// Telerik.Windows.Data that this project uses (filter descriptors and a collection that can hold
+// back its change notifications).
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using Telerik.Windows.Controls;
+
+namespace Telerik.Windows.Data
+{
+    /// <summary>
+    /// An ObservableCollection whose change notifications can be held back while it is edited;
+    /// resuming raises one Reset when anything changed meanwhile.
+    /// </summary>
+    public class RadObservableCollection<T> : ObservableCollection<T>
+    {
+        private int _suspendCount;
+
+        private bool _isChangedWhileSuspended;
+
+        public void SuspendNotifications()
+        {
+            _suspendCount++;
+        }
+
+        public void ResumeNotifications()
+        {
+            if (_suspendCount == 0) return;
+
+            _suspendCount--;
+            if (_suspendCount > 0 || !_isChangedWhileSuspended) return;
+
+            _isChangedWhileSuspended = false;
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+        }
+
+        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+        {
+            if (_suspendCount > 0)
+            {
+                _isChangedWhileSuspended = true;
+                return;
+            }
+
+            base.OnCollectionChanged(e);
+        }
+    }
+
+    /// <summary>Comparisons a filter can make.</summary>
+    public enum FilterOperator
+    {
+        IsEqualTo,
+        IsGreaterThanOrEqualTo,
+        IsLessThanOrEqualTo,
+        Contains
+    }
+
+    /// <summary>A filter on a grid's items.</summary>
+    public interface IFilterDescriptor
+    {
+    }
+
+    /// <summary>Keeps the items whose member compares to Value by Operator.</summary>
+    public class FilterDescriptor : IFilterDescriptor
+    {
+        public FilterDescriptor(string member, FilterOperator filterOperator, object value)
+        {
+            Member = member;
+            Operator = filterOperator;
+            Value = value;
+        }
+
+        public string Member { get; set; }
+
+        public FilterOperator Operator { get; set; }
+
+        public object Value { get; set; }
+    }
+
+    /// <summary>The filters of a grid.</summary>
+    public class FilterDescriptorCollection : RadObservableCollection<IFilterDescriptor>
+    {
+    }
+
+    /// <summary>The values of a column's distinct-values filter list that are ticked.</summary>
+    public class DistinctValuesFilterDescriptor
+    {
+        private readonly List<object> _distinctValues = new List<object>();
+
+        public IList DistinctValues => _distinctValues.AsReadOnly();
+
+        public void AddDistinctValue(object value)
+        {
+            if (!_distinctValues.Contains(value)) _distinctValues.Add(value);
+        }
+
+        public void Clear()
+        {
+            _distinctValues.Clear();
+        }
+    }
+
+    /// <summary>The filter of one grid column.</summary>
+    public interface IColumnFilterDescriptor : IFilterDescriptor
+    {
+        DistinctValuesFilterDescriptor DistinctFilter { get; }
+
+        void SuspendNotifications();
+
+        void ResumeNotifications();
+    }
+
+    /// <summary>
+    /// The filter of a column bound to a member of the items.
+    /// </summary>
+    public class MemberColumnFilterDescriptor : IColumnFilterDescriptor
+    {
+        private readonly GridViewColumn _column;
+
+        public MemberColumnFilterDescriptor(GridViewColumn column)
+        {
+            _column = column;
+        }
+
+        /// <summary>The bound member's path, or the column's unique name when it has no binding.</summary>
+        public string Member => (_column as GridViewBoundColumnBase)?.DataMemberBinding?.Path?.Path ?? _column.UniqueName;
+
+        public DistinctValuesFilterDescriptor DistinctFilter { get; } = new DistinctValuesFilterDescriptor();
+
+        /// <summary>The stand-in raises no filter notifications, so there is nothing to hold back.</summary>
+        public void SuspendNotifications()
+        {
+        }
+
+        public void ResumeNotifications()
+        {
+        }
+    }
+
+    /// <summary>A group of items sharing a key.</summary>
+    public interface IGroup
+    {
+        object Key { get; }
+
+        IEnumerable Items { get; }
+    }
+}
