@@ -18,7 +18,7 @@ namespace MaterialDesignThemes.Wpf
             DependencyProperty.Register(nameof(MessageQueue), typeof(SnackbarMessageQueue), typeof(Snackbar), new PropertyMetadata(null));
 
         public static readonly DependencyProperty IsActiveProperty =
-            DependencyProperty.Register(nameof(IsActive), typeof(bool), typeof(Snackbar), new PropertyMetadata(false));
+            DependencyProperty.Register(nameof(IsActive), typeof(bool), typeof(Snackbar), new PropertyMetadata(false, OnIsActiveChanged));
 
         public static readonly DependencyProperty DeactivateStoryboardDurationProperty =
             DependencyProperty.Register(nameof(DeactivateStoryboardDuration), typeof(TimeSpan), typeof(Snackbar), new PropertyMetadata(TimeSpan.FromMilliseconds(300)));
@@ -35,11 +35,20 @@ namespace MaterialDesignThemes.Wpf
             set => SetValue(IsActiveProperty, value);
         }
 
+        /// <summary>Raised when IsActive changes.</summary>
+        public event RoutedPropertyChangedEventHandler<bool> IsActiveChanged;
+
         /// <summary>How long the bar takes to close.</summary>
         public TimeSpan DeactivateStoryboardDuration
         {
             get => (TimeSpan)GetValue(DeactivateStoryboardDurationProperty);
             set => SetValue(DeactivateStoryboardDurationProperty, value);
+        }
+
+        private static void OnIsActiveChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var snackbar = (Snackbar)d;
+            snackbar.IsActiveChanged?.Invoke(snackbar, new RoutedPropertyChangedEventArgs<bool>((bool)e.OldValue, (bool)e.NewValue));
         }
     }
 

@@ -15,11 +15,6 @@ namespace Telerik.Windows.Controls
     public class RadChartBase : Control
     {
         public ObservableCollection<ChartSeries> Series { get; } = new ObservableCollection<ChartSeries>();
-
-        /// <summary>Plays the series' entry animation; the stand-in draws no series.</summary>
-        public void PlaySeriesAnimation()
-        {
-        }
     }
 
     public class RadPieChart : RadChartBase
@@ -75,6 +70,11 @@ namespace Telerik.Windows.Controls.ChartView
         {
             get => (IEnumerable)GetValue(ItemsSourceProperty);
             set => SetValue(ItemsSourceProperty, value);
+        }
+
+        /// <summary>Plays the series' entry animation; the stand-in draws no series.</summary>
+        public void PlaySeriesAnimation()
+        {
         }
     }
 

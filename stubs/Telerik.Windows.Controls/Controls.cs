@@ -3,6 +3,7 @@
 // events the project sets or handles; none adds behaviour of its own.
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -109,6 +110,15 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty TodayButtonContentProperty =
             DependencyProperty.Register(nameof(TodayButtonContent), typeof(object), typeof(RadDateTimePicker), new PropertyMetadata(null));
 
+        public static readonly DependencyProperty SelectableDateStartProperty =
+            DependencyProperty.Register(nameof(SelectableDateStart), typeof(DateTime?), typeof(RadDateTimePicker), new PropertyMetadata(null));
+
+        public static readonly DependencyProperty SelectableDateEndProperty =
+            DependencyProperty.Register(nameof(SelectableDateEnd), typeof(DateTime?), typeof(RadDateTimePicker), new PropertyMetadata(null));
+
+        public static readonly DependencyProperty CultureProperty =
+            DependencyProperty.Register(nameof(Culture), typeof(CultureInfo), typeof(RadDateTimePicker), new PropertyMetadata(null));
+
         public static readonly DependencyProperty TodayButtonVisibilityProperty =
             DependencyProperty.Register(nameof(TodayButtonVisibility), typeof(Visibility), typeof(RadDateTimePicker), new PropertyMetadata(Visibility.Collapsed));
 
@@ -164,6 +174,27 @@ namespace Telerik.Windows.Controls
         {
             get => (Visibility)GetValue(TodayButtonVisibilityProperty);
             set => SetValue(TodayButtonVisibilityProperty, value);
+        }
+
+        /// <summary>First date that can be chosen.</summary>
+        public DateTime? SelectableDateStart
+        {
+            get => (DateTime?)GetValue(SelectableDateStartProperty);
+            set => SetValue(SelectableDateStartProperty, value);
+        }
+
+        /// <summary>Last date that can be chosen.</summary>
+        public DateTime? SelectableDateEnd
+        {
+            get => (DateTime?)GetValue(SelectableDateEndProperty);
+            set => SetValue(SelectableDateEndProperty, value);
+        }
+
+        /// <summary>Culture the value is shown and parsed in.</summary>
+        public CultureInfo Culture
+        {
+            get => (CultureInfo)GetValue(CultureProperty);
+            set => SetValue(CultureProperty, value);
         }
 
         /// <summary>Raised after typed text was parsed.</summary>
@@ -266,6 +297,12 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty PaneFooterProperty =
             DependencyProperty.Register(nameof(PaneFooter), typeof(object), typeof(RadNavigationView), new PropertyMetadata(null));
 
+        public static readonly DependencyProperty ContentProperty =
+            DependencyProperty.Register(nameof(Content), typeof(object), typeof(RadNavigationView), new PropertyMetadata(null));
+
+        public static readonly DependencyProperty IsPaneOpenProperty =
+            DependencyProperty.Register(nameof(IsPaneOpen), typeof(bool), typeof(RadNavigationView), new PropertyMetadata(false));
+
         public NavigationViewDisplayMode DisplayMode
         {
             get => (NavigationViewDisplayMode)GetValue(DisplayModeProperty);
@@ -284,6 +321,19 @@ namespace Telerik.Windows.Controls
             set => SetValue(PaneFooterProperty, value);
         }
 
+        /// <summary>The content shown beside the pane.</summary>
+        public object Content
+        {
+            get => GetValue(ContentProperty);
+            set => SetValue(ContentProperty, value);
+        }
+
+        public bool IsPaneOpen
+        {
+            get => (bool)GetValue(IsPaneOpenProperty);
+            set => SetValue(IsPaneOpenProperty, value);
+        }
+
         public event RoutedEventHandler ItemExpanded;
 
         public event RoutedEventHandler ItemCollapsed;
@@ -297,8 +347,19 @@ namespace Telerik.Windows.Controls
         protected override bool IsItemItsOwnContainerOverride(object item) => item is RadNavigationViewItem;
     }
 
+    /// <summary>An entry of the pane, with its sub-entries.</summary>
     public class RadNavigationViewItem : ListBoxItem
     {
+        public static readonly DependencyProperty IsExpandedProperty =
+            DependencyProperty.Register(nameof(IsExpanded), typeof(bool), typeof(RadNavigationViewItem), new PropertyMetadata(false));
+
+        public bool IsExpanded
+        {
+            get => (bool)GetValue(IsExpandedProperty);
+            set => SetValue(IsExpandedProperty, value);
+        }
+
+        public ObservableCollection<object> Items { get; } = new ObservableCollection<object>();
     }
 
     #endregion
@@ -516,7 +577,21 @@ namespace Telerik.Windows.Controls
         /// <summary>The selected items.</summary>
         public ObservableCollection<object> SelectedItems { get; } = new RadObservableCollection<object>();
 
+        /// <summary>Shows the drop-down part; the stand-in has none, so it is null.</summary>
+        public DropDownContentManager DropDownContentManager => null;
+
         public event EventHandler<SelectionChangeEventArgs> SelectionChanged;
+
+        /// <summary>Opens the drop-down; the stand-in has none.</summary>
+        public void OpenDropDown()
+        {
+        }
+    }
+
+    /// <summary>Holds the element shown in a drop-down.</summary>
+    public class DropDownContentManager
+    {
+        public FrameworkElement DropDownElement { get; set; }
     }
 
     /// <summary>

@@ -1,11 +1,11 @@
-// Stand-in for Telerik UI for WPF (not served by the package registry here): the data types of
-// Telerik.Windows.Data that this project uses (filter descriptors and a collection that can hold
-// back its change notifications).
+// Stand-in for Telerik UI for WPF (not served by the package registry here): the filter
+// descriptors this project uses, and a collection that can hold back its change notifications.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using Telerik.Windows.Controls;
+using Telerik.Windows.Data;
 
 namespace Telerik.Windows.Data
 {
@@ -83,6 +83,17 @@ namespace Telerik.Windows.Data
     {
     }
 
+    /// <summary>A group of items sharing a key.</summary>
+    public interface IGroup
+    {
+        object Key { get; }
+
+        IEnumerable Items { get; }
+    }
+}
+
+namespace Telerik.Windows.Controls.GridView
+{
     /// <summary>The values of a column's distinct-values filter list that are ticked.</summary>
     public class DistinctValuesFilterDescriptor
     {
@@ -136,13 +147,5 @@ namespace Telerik.Windows.Data
         public void ResumeNotifications()
         {
         }
-    }
-
-    /// <summary>A group of items sharing a key.</summary>
-    public interface IGroup
-    {
-        object Key { get; }
-
-        IEnumerable Items { get; }
     }
 }

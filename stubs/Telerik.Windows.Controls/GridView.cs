@@ -192,6 +192,13 @@ namespace Telerik.Windows.Controls
 
         public event EventHandler<GridViewSearchedEventArgs> Searched;
 
+        /// <summary>Selects every item.</summary>
+        public void SelectAll()
+        {
+            SelectedItems.Clear();
+            foreach (var item in Items) SelectedItems.Add(item);
+        }
+
         /// <summary>Brings the row at the index into view; the stand-in shows no rows.</summary>
         public void ScrollIndexIntoView(int index)
         {
@@ -199,9 +206,9 @@ namespace Telerik.Windows.Controls
 
         /// <summary>
         /// The distinct values of a bound column over the items, in the order first met. An
-        /// unbound column has none.
+        /// unbound column has none. The stand-in filters no items, so filter changes nothing.
         /// </summary>
-        public IEnumerable GetDistinctValues(GridViewColumn column, bool filter)
+        public IEnumerable GetDistinctValues(GridViewColumn column, bool filter = true)
         {
             var path = (column as GridViewBoundColumnBase)?.DataMemberBinding?.Path?.Path;
             if (string.IsNullOrEmpty(path)) return Enumerable.Empty<object>();
@@ -281,6 +288,13 @@ namespace Telerik.Windows.Controls
         {
             get => (bool)GetValue(IsVisibleProperty);
             set => SetValue(IsVisibleProperty, value);
+        }
+
+        /// <summary>The template of a cell being edited: WPF's CellEditingTemplate.</summary>
+        public DataTemplate CellEditTemplate
+        {
+            get => CellEditingTemplate;
+            set => CellEditingTemplate = value;
         }
 
         /// <summary>The grid that holds the column.</summary>
@@ -381,10 +395,15 @@ namespace Telerik.Windows.Controls.GridView
             get => (Brush)GetValue(SelectedBackgroundProperty);
             set => SetValue(SelectedBackgroundProperty, value);
         }
+
+        /// <summary>The row's cells, one a column.</summary>
+        public IList<GridViewCell> Cells { get; } = new List<GridViewCell>();
     }
 
+    /// <summary>The header row of a group of rows.</summary>
     public class GroupHeaderRow : Control
     {
+        public IGroup Group { get; set; }
     }
 
     public class GridViewCell : ContentControl
@@ -392,13 +411,32 @@ namespace Telerik.Windows.Controls.GridView
         public static readonly DependencyProperty IsHighlightedProperty =
             DependencyProperty.Register(nameof(IsHighlighted), typeof(bool), typeof(GridViewCell), new PropertyMetadata(false));
 
+        public static readonly DependencyProperty IsInEditModeProperty =
+            DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(GridViewCell), new PropertyMetadata(false));
+
         public bool IsHighlighted
         {
             get => (bool)GetValue(IsHighlightedProperty);
             set => SetValue(IsHighlightedProperty, value);
         }
 
+        public bool IsInEditMode
+        {
+            get => (bool)GetValue(IsInEditModeProperty);
+            set => SetValue(IsInEditModeProperty, value);
+        }
+
         public GridViewColumn Column { get; set; }
+
+        /// <summary>Puts the cell in edit mode; true when it is.</summary>
+        public bool BeginEdit()
+        {
+            IsInEditMode = true;
+            return IsInEditMode;
+        }
+
+        /// <summary>The element the cell edits with (its content while in edit mode), or null.</summary>
+        public UIElement GetEditingElement() => IsInEditMode ? Content as UIElement : null;
     }
 
     public class GridViewHeaderCell : ContentControl
@@ -526,7 +564,7 @@ namespace Telerik.Windows.Controls.GridView
         public GridViewCell NewCell { get; }
     }
 
-    public class GroupRowCancelEventArgs : EventArgs
+    public class GroupRowCancelEventArgs : RadRoutedEventArgs
     {
         public GroupRowCancelEventArgs(GroupHeaderRow row)
         {

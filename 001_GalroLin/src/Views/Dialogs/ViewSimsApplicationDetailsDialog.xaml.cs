@@ -16,6 +16,7 @@ using Common.Extensions;
 using Common.Helpers;
 using Common.Shared;
 using Humanizer;
+using Telerik.Windows.Controls;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes.Admissions;

@@ -17,6 +17,7 @@ using Common.Controls;
 using Common.Extensions;
 using Common.Helpers;
 using Humanizer;
+using Telerik.Windows.Controls;
 using SIMS.Entities;
 using SIMS.Processes;
 using Student = SIMS.Entities.Student;

@@ -20,7 +20,6 @@ using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using static Common.Shared.SharedEnums;
-using ChildrenOfTypeExtensions = Common.Extensions.ChildrenOfTypeExtensions;
 using ContactsMatchingOptions = GalroLin.Helpers.Enums.ContactsMatchingOptions;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
