@@ -66,16 +66,10 @@ namespace Telerik.Windows.Controls
     /// <summary>Result of parsing the text typed into a picker.</summary>
     public class ParseDateTimeEventArgs : EventArgs
     {
-        public ParseDateTimeEventArgs(string textToParse, DateTime? result, bool isParsingSuccessful)
+        public ParseDateTimeEventArgs(bool isParsingSuccessful)
         {
-            TextToParse = textToParse;
-            Result = result;
             IsParsingSuccessful = isParsingSuccessful;
         }
-
-        public string TextToParse { get; }
-
-        public DateTime? Result { get; set; }
 
         public bool IsParsingSuccessful { get; set; }
     }
@@ -341,10 +335,6 @@ namespace Telerik.Windows.Controls
         public event RoutedEventHandler PaneOpened;
 
         public event RoutedEventHandler PaneClosed;
-
-        protected override DependencyObject GetContainerForItemOverride() => new RadNavigationViewItem();
-
-        protected override bool IsItemItsOwnContainerOverride(object item) => item is RadNavigationViewItem;
     }
 
     /// <summary>An entry of the pane, with its sub-entries.</summary>

@@ -379,10 +379,9 @@ namespace Telerik.Windows.Controls
 
 namespace Telerik.Windows.Controls.GridView
 {
-    /// <summary>The grid search's state.</summary>
+    /// <summary>The state of a grid's search.</summary>
     public class SearchStateManager
     {
-        public string SearchText { get; set; }
     }
 
     public class GridViewRow : Control
@@ -498,81 +497,45 @@ namespace Telerik.Windows.Controls.GridView
         public IEnumerable ItemsSource { get; set; }
     }
 
+    /// <summary>The filters a change adds and removes.</summary>
     public class GridViewFilteringEventArgs : EventArgs
     {
-        public GridViewFilteringEventArgs(GridViewColumn column, IEnumerable<IFilterDescriptor> added, IEnumerable<IFilterDescriptor> removed)
+        public GridViewFilteringEventArgs(IEnumerable<IFilterDescriptor> added, IEnumerable<IFilterDescriptor> removed)
         {
-            Column = column;
             Added = added;
             Removed = removed;
         }
 
-        public GridViewColumn Column { get; }
-
         public IEnumerable<IFilterDescriptor> Added { get; }
 
         public IEnumerable<IFilterDescriptor> Removed { get; }
-
-        public bool Cancel { get; set; }
     }
 
     public class GridViewFilteredEventArgs : EventArgs
     {
-        public GridViewFilteredEventArgs(IEnumerable<IFilterDescriptor> added, IEnumerable<IFilterDescriptor> removed)
-        {
-            Added = added;
-            Removed = removed;
-        }
-
-        public IEnumerable<IFilterDescriptor> Added { get; }
-
-        public IEnumerable<IFilterDescriptor> Removed { get; }
     }
 
     public class GridViewSearchingEventArgs : EventArgs
     {
-        public GridViewSearchingEventArgs(string searchText)
-        {
-            SearchText = searchText;
-        }
-
-        public string SearchText { get; }
-
-        public bool Cancel { get; set; }
     }
 
     public class GridViewSearchedEventArgs : EventArgs
     {
-        public GridViewSearchedEventArgs(string searchText)
-        {
-            SearchText = searchText;
-        }
-
-        public string SearchText { get; }
     }
 
     public class GridViewCurrentCellChangedEventArgs : EventArgs
     {
-        public GridViewCurrentCellChangedEventArgs(GridViewCell oldCell, GridViewCell newCell)
+        public GridViewCurrentCellChangedEventArgs(GridViewCell newCell)
         {
-            OldCell = oldCell;
             NewCell = newCell;
         }
-
-        public GridViewCell OldCell { get; }
 
         public GridViewCell NewCell { get; }
     }
 
+    /// <summary>A group row about to expand or collapse; Cancel stops it.</summary>
     public class GroupRowCancelEventArgs : RadRoutedEventArgs
     {
-        public GroupRowCancelEventArgs(GroupHeaderRow row)
-        {
-            Row = row;
-        }
-
-        public GroupHeaderRow Row { get; }
-
         public bool Cancel { get; set; }
     }
 
