@@ -1,6 +1,8 @@
 // Stand-in for Telerik UI for WPF (not served by the package registry here): the input, menu and
 // navigation controls this project uses. Each is its nearest WPF control with the properties and
-// events the project sets or handles; none adds behaviour of its own.
+// events the project sets or handles. None adds behaviour of its own, beyond raising the base
+// control's own events in the form the project handles (a menu item's Click, a context menu's
+// Opening); the desktop alert manager shows each alert in a plain window.
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;

@@ -1,7 +1,7 @@
 // Stand-in for Telerik UI for WPF (not served by the package registry here): the data grid, its
 // columns, rows and cells, and the arguments of its events. The grid is a plain Control that holds
-// its items, selection, columns and filter and sort descriptors; it draws no rows and raises its
-// grid events only where a caller does.
+// its items, selection, columns and filter and sort descriptors as data; it draws no rows, so it
+// never raises its filtering, searching or selection events itself.
 using System;
 using System.Collections;
 using System.Collections.Generic;
