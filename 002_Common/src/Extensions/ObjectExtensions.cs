@@ -81,6 +81,11 @@ namespace Common.Extensions
         public static int ToInt(this int? value) => value ?? 0;
 
         /// <summary>
+        /// False for no value.
+        /// </summary>
+        public static bool ToBoolean(this bool? value) => value ?? false;
+
+        /// <summary>
         /// A byte count in readable units, as "7.82 GB".
         /// </summary>
         public static string ToHumanizedMemory(this ulong bytes) => ((long)bytes).Bytes().Humanize("0.##");
