@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using GalroLin.Sims;
 using SIMS.Entities;
 using SIMS.Processes;
 using Xunit;
@@ -46,6 +48,19 @@ namespace GalroLin.Tests
             Assert.StartsWith("Login failed for user", error.Message);
             Assert.Null(login.ConnectedUser);
             Assert.Equal(0L, Run("SELECT COUNT(*) FROM db_signature"));
+        }
+
+        [Fact]
+        public void PermissionCheckReadsTheUsersGroups()
+        {
+            Assert.True(SimsLoginHelper.Login(_server, SimsDatabase.Name, "jadams", "Admissions1"));
+            Run("UPDATE system_group_membership SET end_date = '2021-07-31' WHERE group_id = 3");
+
+            var groups = SimsPermissionHelper.GetRequiredPermissionGroups();
+            SimsLoginHelper.Logout();
+
+            Assert.True(groups.Single(g => g.Code == "RA:Officer").IsActive);
+            Assert.False(groups.Single(g => g.Code == "CurrMan").IsActive);
         }
     }
 }
