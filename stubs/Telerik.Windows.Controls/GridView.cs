@@ -192,6 +192,10 @@ namespace Telerik.Windows.Controls
 
         public event EventHandler<GridViewSearchedEventArgs> Searched;
 
+        public event EventHandler<GridViewCurrentCellChangedEventArgs> CurrentCellChanged;
+
+        public event EventHandler<GroupRowCancelEventArgs> GroupRowIsExpandedChanging;
+
         /// <summary>Selects every item.</summary>
         public void SelectAll()
         {
