@@ -9,7 +9,6 @@ using Common.Extensions;
 using static Common.Log;
 using static Common.Shared.SharedEnums;
 using Humanizer;
-using SYMETRO.Entities.InTouch;
 using System;
 using GalroLin.Models.App;
 

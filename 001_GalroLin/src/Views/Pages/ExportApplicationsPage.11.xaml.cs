@@ -19,11 +19,9 @@ using IOPath = System.IO.Path;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using static GalroLin.Helpers.Session;
-using SchoolProcesses;
 using Telerik.Windows.Controls.GridView;
 using GalroLin.Controls;
 using System.Windows.Markup;
-using CommonPage = Common.Page.Page;
 using Common.Controls;
 
 namespace GalroLin.Views.Pages

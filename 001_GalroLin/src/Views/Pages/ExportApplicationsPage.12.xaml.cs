@@ -228,7 +228,7 @@ namespace GalroLin.Views.Pages
 
             Log.Event("Border CanReceiveParentalEmail is OnPreviewMouseLeftButtonDown");
 
-            UpdateCriteriaContactValues(criteriaContact);
+            OnShowReviewContacts(criteriaContact, true);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace GalroLin.Views.Pages
 
             // This passes false where the email handler relies on the default, so the same method
             // updates the other criterion.
-            UpdateCriteriaContactValues(criteriaContact, false);
+            OnShowReviewContacts(criteriaContact, false);
         }
 
         #region Context menu student events

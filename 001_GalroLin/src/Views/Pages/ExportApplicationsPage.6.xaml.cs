@@ -326,7 +326,7 @@ public partial class ExportApplicationsPage : BasePage
             this.UpdateCriteriaSelectedContent(totalStudentsWithValidReceiveParentalEmail, true);
             this.SpnReceiveParentalEmailLearnMore.Show();
 
-            var schoolSetting = App.AppSettings.SchoolSettings.FirstOrDefault(d => d.SimsSchoolId == App.Context.SimsSchoolId);
+            var schoolSetting = App.AppSettings.SchoolSettings.FirstOrDefault(d => d.IsActive);
 
             // The warning appears at most once for each page instance. It is skipped only when the
             // school's setting explicitly hides it. A missing school setting still shows it.

@@ -7,7 +7,6 @@ using Common.Settings;
 using Common.Shared;
 using Humanizer;
 using Ookii.Dialogs.Wpf;
-using PastoralExt;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -23,13 +22,11 @@ using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
 using GalroLin.Views.Windows;
 using Telerik.Windows.Controls.GridView;
-using SISWidgetsEvents;
 using MaterialDesignThemes.Wpf;
 using Telerik.Windows.Controls;
 using System.Windows.Controls;
 using static Common.Log;
 using static Common.Shared.SharedEnums;
-using static Common.Settings.EveryoneSettings;
 
 #endregion
 
@@ -441,7 +438,7 @@ namespace GalroLin.Views.Pages
 
             // Settings are found by school name. When none match, the null-conditional makes the
             // check below treat the warning as not hidden.
-            var currentSettings = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.SchoolName == App.APIService.School.Name);
+            var currentSettings = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.IsActive);
             // Should display warning dialog
             if (!_isShownHasParentalLoginWarning)
             {
@@ -453,6 +450,10 @@ namespace GalroLin.Views.Pages
             }
         }
 
+        // Another class's version of this method, written against a contacts API that exists
+        // nowhere here (App.APIService, ExportStudentsPage, Global): left out of the build. The
+        // page toggles a contact's flags through OnShowReviewContacts instead.
+#if OTHER_CONTACTS_API
         /// <summary>
         ///     Update criteria contact value
         /// </summary>
@@ -479,6 +480,7 @@ namespace GalroLin.Views.Pages
             // The changes are sent back in one call after every returned contact has been edited.
             Global.ModifyContacts(contacts);
         }
+#endif
 
         #endregion
 

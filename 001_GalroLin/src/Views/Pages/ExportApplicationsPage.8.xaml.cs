@@ -239,20 +239,20 @@ namespace GalroLin.Views.Pages
 			if (criteriaContact.CourtOrder) return;
 
 			e.NewCell.IsInEditMode = true;
-			UpdateCriteriaContactValues(criteriaContact, true);
+			OnShowReviewContacts(criteriaContact, true);
 		}
 
 		private void GrdvHasParentalLogins_OnCurrentCellChanged(object sender, GridViewCurrentCellChangedEventArgs e)
 		{
 			// Same rule as the email grid, for the parental-login column. The false flag tells
-			// UpdateCriteriaContactValues this is the login criteria.
+			// OnShowReviewContacts this is the login criteria.
 			if (e.NewCell?.Column is not GridViewBoundColumnBase column) return;
 			if (column.UniqueName != "HasParentalLogin") return;
 			if (((FrameworkElement) e.NewCell).DataContext is not Models.App.CriteriaContact criteriaContact) return;
 			if (criteriaContact.CourtOrder) return;
 
 			e.NewCell.IsInEditMode = true;
-			UpdateCriteriaContactValues(criteriaContact, false);
+			OnShowReviewContacts(criteriaContact, false);
 		}
 
 		private void BtnBack_OnClick(object sender, RoutedEventArgs e)

@@ -20,6 +20,7 @@ using Telerik.Windows.Controls.ChartView;
 using Telerik.Windows.Controls.GridView;
 using static Common.Shared.SharedEnums;
 using static GalroLin.Helpers.Enums;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 
 namespace GalroLin.Views.Pages
 {

@@ -1,11 +1,9 @@
-using AdmissionsEntities;
 using Emoji.Wpf;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.ViewModels;
-using AdmissionsProcesses;
 using Common;
 using Common.Controls;
 using Common.Extensions;

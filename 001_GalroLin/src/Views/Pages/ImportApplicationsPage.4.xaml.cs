@@ -16,8 +16,6 @@ using Common.Helpers;
 using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using Telerik.Windows.Controls;
-using Database = Common.Shared.Database;
-using MessageBox = Common.Controls.MessageBox;
 
 #endregion
 

@@ -49,7 +49,6 @@ using StudentsMatchingOptions = GalroLin.Helpers.Enums.StudentsMatchingOptions;
 using TabControl = System.Windows.Controls.TabControl;
 using TextBlock = System.Windows.Controls.TextBlock;
 using TreeView = System.Windows.Controls.TreeView;
-using User = GalroLin.Models.App.User;
 
 namespace GalroLin.Views.Pages
 {

@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.Models.App;
 using GalroLin.Processes.Common;
 using GalroLin.Processes.Export;
