@@ -219,7 +219,8 @@ namespace SIMS.Processes
     {
       switch( declared?.ToUpperInvariant() )
       {
-        case "INT": case "INTEGER": case "SMALLINT": case "TINYINT": return typeof( int );
+        case "INT": case "INTEGER": case "SMALLINT": return typeof( int );
+        case "TINYINT": return typeof( byte );
         case "BIGINT": return typeof( long );
         case "BIT": return typeof( bool );
         case "DATE": case "DATETIME": return typeof( DateTime );
