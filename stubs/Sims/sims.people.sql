@@ -15,8 +15,9 @@ ALTER TABLE person ADD COLUMN salutation VARCHAR(100);
 ALTER TABLE person ADD COLUMN addressee VARCHAR(100);
 ALTER TABLE person ADD COLUMN photo BLOB;
 
--- Every lookup list of the MIS (LookupCache, GroupCache, StudentCache ...), by type: 'Gender', 'Title', 'RelationType', ...
-CREATE TABLE lookup (lookup_id INTEGER PRIMARY KEY, lookup_type VARCHAR(50) NOT NULL, code VARCHAR(20), description VARCHAR(100), active BIT NOT NULL DEFAULT 1, display_order INT);
+-- Every lookup list of the MIS (LookupCache, GroupCache, StudentCache ...), by type (the entity's class name:
+-- 'Gender', 'Title', 'RelationType', ...); IDs are numbered within each type.
+CREATE TABLE lookup (lookup_type VARCHAR(50) NOT NULL, lookup_id INT NOT NULL, code VARCHAR(20), description VARCHAR(100), active BIT NOT NULL DEFAULT 1, display_order INT, PRIMARY KEY (lookup_type, lookup_id));
 -- Groups a person belongs to over time: 'RegGroup', 'YearGroup', 'House', 'NCYear'.
 CREATE TABLE base_group (base_group_id INTEGER PRIMARY KEY, group_type VARCHAR(20) NOT NULL, code VARCHAR(20), description VARCHAR(100), start_date DATETIME, end_date DATETIME, active BIT NOT NULL DEFAULT 1);
 CREATE TABLE group_membership (membership_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, base_group_id INT NOT NULL REFERENCES base_group, start_date DATETIME NOT NULL, end_date DATETIME);
@@ -37,6 +38,14 @@ CREATE TABLE address (address_id INTEGER PRIMARY KEY, apartment VARCHAR(50), hou
 CREATE TABLE person_address (person_address_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, address_id INT NOT NULL REFERENCES address, address_type VARCHAR(20) NOT NULL DEFAULT 'Home', start_date DATETIME NOT NULL, end_date DATETIME);
 CREATE TABLE telephone (telephone_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, location VARCHAR(50), device VARCHAR(50), number VARCHAR(50) NOT NULL, main BIT NOT NULL DEFAULT 0, is_primary BIT NOT NULL DEFAULT 0, notes VARCHAR(200));
 CREATE TABLE email (email_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, location VARCHAR(50), email_address VARCHAR(200) NOT NULL, main BIT NOT NULL DEFAULT 0, is_primary BIT NOT NULL DEFAULT 0, notes VARCHAR(200));
+
+-- Agencies (medical practices ...), their telephones and their links to students and applicants.
+CREATE TABLE agency (agency_id INTEGER PRIMARY KEY, name VARCHAR(100) NOT NULL, agency_type VARCHAR(50), job_title VARCHAR(50), status VARCHAR(20), address_id INT REFERENCES address);
+CREATE TABLE agency_telephone (agency_telephone_id INTEGER PRIMARY KEY, agency_id INT NOT NULL REFERENCES agency, number VARCHAR(50) NOT NULL, location VARCHAR(50), device VARCHAR(50), main BIT NOT NULL DEFAULT 0);
+CREATE TABLE agency_link (agency_link_id INTEGER PRIMARY KEY, agency_id INT NOT NULL REFERENCES agency, person_id INT NOT NULL REFERENCES person, link_type VARCHAR(50), status VARCHAR(20), sen_link BIT NOT NULL DEFAULT 0, start_date DATETIME NOT NULL);
+
+-- Documents attached to a person, by owner ('Person', 'MedicalNotes', ...), with the file's bytes.
+CREATE TABLE document (document_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, owner VARCHAR(50) NOT NULL, document_type VARCHAR(100), document_status VARCHAR(20), summary VARCHAR(255), note VARCHAR(4000), attachment_name VARCHAR(255), content BLOB);
 
 -- Views (the MIS's reporting views, with the columns the app reads).
 CREATE VIEW current_group AS
@@ -124,15 +133,15 @@ CREATE VIEW rpt_vix_adm_Siblings AS
 
 -- Seed: lookups, groups, intake; an applicant (Oliver Brown) and an enrolled student (Amelia Clarke)
 -- with two contacts and an address.
-INSERT INTO lookup (lookup_type, code, description, display_order) VALUES
-  ('Gender', 'M', 'Male', 1), ('Gender', 'F', 'Female', 2), ('Gender', 'U', 'Unknown', 3),
-  ('Title', 'Mr', 'Mr', 1), ('Title', 'Mrs', 'Mrs', 2), ('Title', 'Ms', 'Ms', 3), ('Title', 'Miss', 'Miss', 4), ('Title', 'Dr', 'Dr', 5),
-  ('RelationType', 'PAM', 'Mother', 1), ('RelationType', 'PAF', 'Father', 2), ('RelationType', 'CAR', 'Carer', 3), ('RelationType', 'OTH', 'Other Contact', 4),
-  ('TelephoneLocation', 'H', 'Home', 1), ('TelephoneLocation', 'W', 'Work', 2), ('TelephoneLocation', 'M', 'Mobile', 3),
-  ('TelephoneDevice', 'T', 'Telephone', 1), ('TelephoneDevice', 'F', 'Fax', 2),
-  ('EmailLocation', 'H', 'Home', 1), ('EmailLocation', 'W', 'Work', 2), ('EmailLocation', 'O', 'Other', 3),
-  ('AddressType', 'H', 'Home', 1), ('AddressType', 'B', 'Billing', 2),
-  ('Country', 'GBR', 'United Kingdom', 1), ('Country', 'IRL', 'Ireland', 2), ('Country', 'FRA', 'France', 3);
+INSERT INTO lookup (lookup_type, lookup_id, code, description, display_order) VALUES
+  ('Gender', 1, 'M', 'Male', 1), ('Gender', 2, 'F', 'Female', 2), ('Gender', 3, 'U', 'Unknown', 3),
+  ('Title', 1, 'Mr', 'Mr', 1), ('Title', 2, 'Mrs', 'Mrs', 2), ('Title', 3, 'Ms', 'Ms', 3), ('Title', 4, 'Miss', 'Miss', 4), ('Title', 5, 'Dr', 'Dr', 5),
+  ('RelationType', 1, 'PAM', 'Mother', 1), ('RelationType', 2, 'PAF', 'Father', 2), ('RelationType', 3, 'CAR', 'Carer', 3), ('RelationType', 4, 'OTH', 'Other Contact', 4),
+  ('TelephoneLocation', 1, 'H', 'Home', 1), ('TelephoneLocation', 2, 'W', 'Work', 2), ('TelephoneLocation', 3, 'M', 'Mobile', 3),
+  ('TelephoneDevice', 1, 'T', 'Telephone', 1), ('TelephoneDevice', 2, 'F', 'Fax', 2),
+  ('EMailLocation', 1, 'H', 'Home', 1), ('EMailLocation', 2, 'W', 'Work', 2), ('EMailLocation', 3, 'O', 'Other', 3),
+  ('AddressType', 1, 'H', 'Home', 1), ('AddressType', 2, 'W', 'Work', 2), ('AddressType', 3, 'B', 'Billing', 3),
+  ('Country', 1, 'GBR', 'United Kingdom', 1), ('Country', 2, 'IRL', 'Ireland', 2), ('Country', 3, 'FRA', 'France', 3);
 INSERT INTO base_group (base_group_id, group_type, code, description, start_date) VALUES
   (1, 'YearGroup', 'Year 7', 'Year 7', '2020-09-01'), (2, 'YearGroup', 'Year 8', 'Year 8', '2020-09-01'),
   (3, 'NCYear', '7', 'Year 7', '2020-09-01'), (4, 'NCYear', '8', 'Year 8', '2020-09-01'),

@@ -28,6 +28,9 @@ using System.Windows.Media.Imaging;
 using static Common.Shared.SharedEnums;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
+using Person = GalroLin.Models.App.Person;
+using Student = GalroLin.Models.App.Student;
+using MedicalCondition = GalroLin.Models.App.MedicalCondition;
 
 
 namespace GalroLin.Helpers

@@ -12,7 +12,6 @@ using System.Reflection;
 
 using GalroLin.Models.App;
 
-using static GalroLin.Models.Other.GeneralEnums;
 
 
 namespace GalroLin.Helpers

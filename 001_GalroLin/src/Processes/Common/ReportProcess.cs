@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using Common.Extensions;
-using Enums = GalroLin.Helpers.Enums.Enums;
 using GalroLin.Sims;
 using GalroLin.Models.App;
 using static GalroLin.Models.App.SyncReport;

@@ -9,7 +9,6 @@ using GalroLin.Models.Sims;
 using Common;
 using Common.Extensions;
 using DatabaseCommandCreator;
-using PEX;
 using SIMS.Entities;
 
 // ReSharper disable once CheckNamespace

@@ -9,6 +9,7 @@ using SIMS.Entities.Admissions;
 using SIMS.Processes.Admissions;
 using System;
 using System.Linq;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -9,15 +9,7 @@ using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
-using SIMS.Entities.Agency;
 using SIMS.Processes.Admissions;
-using SIMS.Processes.Agency;
-using SIMS.Processes.CASP;
-using SIMS.Processes.Dashboard;
-using SIMS.Processes.DocMan;
-using SIMS.Processes.SchoolAdmin;
-using SIMS.Processes.SENStudent;
-using SIMS.Processes.StudentSchoolAdmin;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -6,12 +6,12 @@ using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
-using DocManagement.Entities;
 using Emoji.Wpf;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -9,22 +9,11 @@ using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
 using static Common.Helpers.SyncFieldsHelpers;
-using SIMS.Admissions.Process;
-using SIMS.DataAccess;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
-using SIMS.Entities.BaseTypes;
-using SIMS.EntityCore;
-using SIMS.EntityCore.Conditions;
-using SIMS.EntityCore.Extensions.Updates;
-using SIMS.EntityCore.Extensions.Values;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
-using SIMS.Processes.Visas;
-using SIMS.Processes.Workflows;
-using StudentFields = SIMS.Entities.Application;
-using MappingStatics = GalroLin.Models.App.Mapping.ApplicationMapping.MapFields;
-using UdfUpdateProcess = SIMS.Entities.Common.DisplayProcesses.UdfUpdateProcess;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Application
 {

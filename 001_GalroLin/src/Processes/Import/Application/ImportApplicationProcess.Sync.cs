@@ -17,7 +17,6 @@ using Country = SIMS.Entities.Country;
 using DietaryNeed = SIMS.Entities.DietaryNeed;
 using EMail = SIMS.Entities.EMail;
 using Ethnicity = SIMS.Entities.Ethnicity;
-using IDataEntity = SIMS.Entities.IDataEntity;
 using Meal = SIMS.Entities.Meal;
 using ParamedicalSupport = SIMS.Entities.ParamedicalSupport;
 

@@ -15,6 +15,7 @@ using SIMS.Entities.Admissions;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
 using Application = SIMS.Entities.Admissions.Application;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Application
 {
@@ -26,7 +27,7 @@ namespace GalroLin.Processes.Import.Application
         /// <summary>
         /// Runs on a background worker so a long import does not block the WPF UI thread.
         /// </summary>
-        public ImportApplicationProcess() : base(isUseBackgroundWorker: true) { }
+        public ImportApplicationProcess() : base(needListenSimsValidation: true) { }
 
         #region CREATE APPLICATION DATA
 

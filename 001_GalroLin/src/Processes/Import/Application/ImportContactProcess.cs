@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UDFValue = SIMS.Entities.UDFValue;
 using Address = SIMS.Entities.Address;
+using static Common.Helpers.SyncFieldsHelpers;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -6,35 +6,14 @@ using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
-using AssessmentTp.Models.Results.Export;
-using AssessmentTp.Models.Results.Sims;
 using Humanizer;
 using Newtonsoft.Json;
 using SIMS.Entities.DinnerMoney;
-using SIMS.Entities.SENStudent;
-using SIMS.Entities.User;
-using SIMS.Extensions;
-using SIMS.Helpers.NCYearAP;
-using SIMS.Helpers.Staff;
-using SIMS.Lookups.LookupSets;
-using SIMS.WinBase.App.ViewModels.Student.Dates.Extension;
 using SIMS.Processes;
-using SIMS.Processes.EnrolmentCheck;
-using SIMS.Processes.Lookups;
-using SIMS.Processes.SetFields;
-using SIMS.Processes.Staff;
-using SIMS.Processes.StudentEntry.EditStudentDates;
-using SIMS.Resources.DataTransfer;
 using System;
 using System.Data;
 using System.Linq;
-using ApplicationMimeType = GalroLin.Models.App.ApplicationMimeType;
-using Attribute = SIMS.Entities.Attribute;
-using EYInformation = SIMS.Entities.EYInformation;
-using Nationality = GalroLin.Models.App.Nationality;
-using Qualification = GalroLin.Models.App.Qualification;
 using String = System.String;
-using Term = SIMS.Entities.Term;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -5,16 +5,8 @@ using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
 using static Common.Helpers.SyncFieldsHelpers;
-using SIMS;
 using SIMS.Entities;
-using SIMS.Entities.Address;
 using SIMS.Entities.DinnerMoney;
-using SIMS.Entities.DocManagement;
-using SIMS.Entities.DocManagement.DTOs;
-using SIMS.Entities.Student;
-using SIMS.Entities.Student.Enrolment;
-using SIMS.Entities.Student.Medical;
-using SIMS.Processes.DTOs;
 using System;
 using System.Linq;
 

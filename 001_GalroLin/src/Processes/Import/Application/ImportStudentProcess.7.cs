@@ -8,16 +8,11 @@ using GalroLin.Processes.Common;
 using Common.Extensions;
 using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
-using SIMS.Entities.GroupEntities;
-using SIMS.Entities.GroupManagement;
-using SIMS.Process;
 using SIMS.Processes;
-using SIMS.Processes.AdmissionsProcesses;
-using AdmAdditionalInformation = SIMS.Entities.AdmAdditionalInformation;
 using BrowseLEA = SIMS.Processes.BrowseLEA;
 using LocalAuthority = SIMS.Entities.LocalAuthority;
-using Recommendation = GalroLin.Models.Enum.Recommendation;
 using SchoolsBrowse = SIMS.Processes.SchoolsBrowse;
+using Student = GalroLin.Models.App.Student;
 namespace GalroLin.Processes.Import.Application
 {
     public partial class ImportStudentProcess : BaseImportProcess

@@ -13,14 +13,13 @@ using SIMS.Processes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EventType = GalroLin.Helpers.Enums.EventType;
 using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Application
 {
     public partial class ImportStudentProcess : BaseImportProcess
     {
-        public ImportStudentProcess() : base(isCreateApplication : true)
+        public ImportStudentProcess() : base(needListenSimsValidation: true)
         {
         }
 

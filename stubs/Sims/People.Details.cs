@@ -1,0 +1,74 @@
+// Stand-in for the school MIS client library (SIMS .net); see README.md, "Stand-ins".
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SIMS.Processes;
+
+namespace SIMS.Entities
+{
+  // The lookups of a person's details (the lookup table, by class name).
+  public partial class Nation : AbstractDataLookup { }
+  public partial class Ethnicity : AbstractDataLookup { }
+  public partial class EthnicDataSource : AbstractDataLookup { }
+  public partial class Religion : AbstractDataLookup { }
+  public partial class Language : AbstractDataLookup { }
+  public partial class LanguageSource : AbstractDataLookup { }
+  public partial class DFESEal : AbstractDataLookup { }
+  public partial class Meal : AbstractDataLookup { }
+  public partial class DietaryNeed : AbstractDataLookup { }
+  public partial class ParamedicalSupport : AbstractDataLookup { }
+  public partial class MedicalCondition : AbstractDataLookup { }
+  public partial class MedicalEvent : AbstractDataLookup { }
+  public partial class MedicalEventType : AbstractDataLookup { }
+  public partial class ParentalConsent : AbstractDataLookup { }
+  public partial class Boarder : AbstractDataLookup { }
+  public partial class Travel : AbstractDataLookup { }
+  public partial class Route : AbstractDataLookup { }
+  public partial class LeavingReason : AbstractDataLookup { }
+  public partial class EnglishProficiency : AbstractDataLookup { }
+  public partial class NationalIdentity : AbstractDataLookup { }
+  public partial class SpeakWelsh : AbstractDataLookup { }
+  public partial class WalesWelshDataSource : AbstractDataLookup { }
+  public partial class WalesTaughtWelsh : AbstractDataLookup { }
+  public partial class WalesSiblingsWelsh : AbstractDataLookup { }
+  public partial class WalesParentsWelsh : AbstractDataLookup { }
+  public partial class WalesHomeWelsh : AbstractDataLookup { }
+  public partial class JobTitle : AbstractDataLookup { }
+  public partial class LEACareAuthority : AbstractDataLookup { }
+  public partial class SENStatus : AbstractDataLookup { }
+  public partial class SENNeedType : AbstractDataLookup { }
+  public partial class LocalAuthority : AbstractDataLookup { }
+
+  public partial class DietaryNeeds : EntityCollection<DietaryNeed> { }
+  public partial class ParamedicalSupports : EntityCollection<ParamedicalSupport> { }
+  public partial class ParentalConsents : EntityCollection<ParentalConsent> { }
+  public partial class Travels : EntityCollection<Travel> { }
+
+  /// <summary>
+  /// A nation given as its ID, code and description, as a country of birth or issuing nation.
+  /// </summary>
+  public partial class Nationality
+  {
+    public int NationID { get; set; }
+    public string NationCode { get; set; }
+    public string NationDesc { get; set; }
+
+    public override string ToString()
+    {
+      return NationDesc;
+    }
+  }
+
+  /// <summary>
+  /// New entities' temporary IDs: negative, until saved.
+  /// </summary>
+  public static partial class IDFactory
+  {
+    private static int next;
+
+    public static int GetID()
+    {
+      return System.Threading.Interlocked.Decrement( ref next );
+    }
+  }
+}
