@@ -246,6 +246,13 @@ namespace SIMS.Processes.Admissions
     }
 
     /// <summary>
+    /// Loads the documents of the condition.
+    /// </summary>
+    public void LoadMedicalConditionDocuments( ApplicationMedicalCondition condition )
+    {
+    }
+
+    /// <summary>
     /// True when the application and its applicant are valid.
     /// </summary>
     public bool Valid()
@@ -348,6 +355,27 @@ namespace SIMS.Processes.Admissions
   /// </summary>
   public partial class ApplicationBrowser
   {
+    /// <summary>
+    /// The applications found by the last Search.
+    /// </summary>
+    public List<Application> Applications { get; } = new List<Application>();
+
+    /// <summary>
+    /// Finds the applications whose applicant has the forename and surname (LIKE patterns); the
+    /// intake, admission group and status filters are IDs, -1 for any.
+    /// </summary>
+    public void Search( string forename, string surname, int intakeGroupId, int admissionGroupId, int statusId )
+    {
+      Applications.Clear();
+      foreach( DataRow row in PeopleStore.Table( "SELECT a.application_id, a.person_id FROM sims.application a JOIN sims.person p ON p.person_id = a.person_id WHERE coalesce(p.forename, '') LIKE @forename AND coalesce(p.surname, '') LIKE @surname AND (@intake < 0 OR a.intake_group_id = @intake) AND (@admission < 0 OR a.admission_group_id = @admission) ORDER BY a.application_id",
+        ( "@forename", forename ?? "%" ), ( "@surname", surname ?? "%" ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ) ).Rows )
+      {
+        Application application = new Application { ID = (int)row["application_id"] };
+        PeopleStore.LoadPerson( (int)row["person_id"], application.Applicant );
+        Applications.Add( application );
+      }
+    }
+
     public EntityCollection<IntakeGroup> IntakeGroups
     {
       get

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace SIMS.Entities
 {
-  public enum InformationDomainEnum { None }
+  public enum InformationDomainEnum { None, StudentYoungCarer }
 
   /// <summary>
   /// One value of an entity, which can be null; a required one that is null is a validation error.
@@ -247,7 +247,7 @@ namespace SIMS.Entities
   /// <summary>
   /// An attribute holding a collection of entities.
   /// </summary>
-  public partial class ListAttribute : ValueAttribute<EntityCollection>
+  public partial class ListAttribute : ValueAttribute<EntityCollection>, IEnumerable
   {
     public ListAttribute()
     {
@@ -256,6 +256,51 @@ namespace SIMS.Entities
     public ListAttribute( EntityCollection collection )
     {
       Value = collection;
+    }
+
+    /// <summary>
+    /// Adds to the collection.
+    /// </summary>
+    public void Add( object item )
+    {
+      Value.Add( item );
+    }
+
+    public int Count
+    {
+      get { return Value?.Count ?? 0; }
+    }
+
+    public void Remove( object item )
+    {
+      Value.Remove( item );
+    }
+
+    /// <summary>
+    /// The faults of the entities in the collection.
+    /// </summary>
+    public ValidationErrors Validate()
+    {
+      ValidationErrors errors = Value.ValidationErrors;
+      foreach( SchoolHistory history in Value.OfType<SchoolHistory>() )
+        foreach( ValidationError error in history.Faults() )
+          errors.Add( error );
+      return errors;
+    }
+
+    public ValidationErrors ValidationErrors
+    {
+      get { return Validate(); }
+    }
+
+    public bool Valid()
+    {
+      return Validate().Count == 0;
+    }
+
+    public IEnumerator GetEnumerator()
+    {
+      return ( Value ?? new EntityCollection() ).GetEnumerator();
     }
   }
 
@@ -298,6 +343,7 @@ namespace SIMS.Entities
       get { return this; }
     }
 
+    [System.Runtime.CompilerServices.IndexerName( "Entry" )]
     public object this[ int index ]
     {
       get { return items[index]; }
@@ -400,6 +446,7 @@ namespace SIMS.Entities
         Add( item );
     }
 
+    [System.Runtime.CompilerServices.IndexerName( "Entry" )]
     public new T this[ int index ]
     {
       get { return (T)items[index]; }
@@ -413,6 +460,14 @@ namespace SIMS.Entities
     public new T ItemByCode( string code )
     {
       return (T)base.ItemByCode( code );
+    }
+
+    /// <summary>
+    /// The entity with the given code, or null.
+    /// </summary>
+    public T Item( string code )
+    {
+      return ItemByCode( code );
     }
 
     public new IEnumerator<T> GetEnumerator()

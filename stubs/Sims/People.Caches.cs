@@ -1,5 +1,6 @@
 // Stand-in for the school MIS client library (SIMS .net); see README.md, "Stand-ins".
 using System;
+using System.Linq;
 using SIMS.Entities;
 
 namespace SIMS.Entities
@@ -30,14 +31,37 @@ namespace SIMS.Entities
     /// </summary>
     public static event UserMessageHandler ShowUserMessage;
 
+    /// <summary>
+    /// The latest date the database holds; an open-ended period runs to it.
+    /// </summary>
+    public static DateTime DBMaxDate
+    {
+      get { return new DateTime( 9999, 12, 31 ); }
+    }
+
     internal static void RaiseUserMessage( UserMessageEventEnum type, string message )
     {
       ShowUserMessage?.Invoke( null, new UserMessageEventArgs( type, message ) );
     }
   }
 
+  public static partial class SystemConfigurationCache
+  {
+    /// <summary>
+    /// The part of the United Kingdom the school is in ("ENG", "WAL", "NI", ...): the region.
+    /// </summary>
+    public static string LocaleCode
+    {
+      get { return ExtendedRegionCode; }
+    }
+  }
+
+  public enum ParentalAddresseeFormatType { Default, Initials }
+  public enum ContactAddresseeFormat { TitleInitialAndSurname, TitleAndSurname }
+
   /// <summary>
-  /// The MIS's lookup lists, read from the lookup table when first used after Populate.
+  /// The generic lookups: genders, titles, countries, nations, relation types, ... (the lookup
+  /// table), read when first used after Populate.
   /// </summary>
   public partial class LookupCache
   {
@@ -46,6 +70,25 @@ namespace SIMS.Entities
     public static EntityCollection<Gender> Genders { get { return LookupStore.Get<Gender>(); } }
     public static EntityCollection<Title> Titles { get { return LookupStore.Get<Title>(); } }
     public static EntityCollection<Country> Countries { get { return LookupStore.Get<Country>(); } }
+    public static EntityCollection<Nation> Nations { get { return LookupStore.Get<Nation>(); } }
+    public static EntityCollection<MedicalEvent> MedicalEvents { get { return LookupStore.Get<MedicalEvent>(); } }
+    public static EntityCollection<MedicalEventType> MedicalEventTypes { get { return LookupStore.Get<MedicalEventType>(); } }
+    public static EntityCollection<ParentalConsent> ParentalConsents { get { return LookupStore.Get<ParentalConsent>(); } }
+    public static EntityCollection<DFESEnrolmentStatus> DFESEnrolmentStatuses { get { return LookupStore.Get<DFESEnrolmentStatus>(); } }
+
+    public static EntityCollection<MedicalCondition> GetMedicalConditions() { return LookupStore.Get<MedicalCondition>(); }
+    public static EntityCollection<RelationType> GetRelationTypes() { return LookupStore.Get<RelationType>(); }
+    public static EntityCollection<ContactPrioritySource> GetContactPrioritySources() { return LookupStore.Get<ContactPrioritySource>(); }
+    public static EntityCollection<JobTitle> GetJobTitles() { return LookupStore.Get<JobTitle>(); }
+    public static EntityCollection<LeavingReason> GetLeavingReasons() { return LookupStore.Get<LeavingReason>(); }
+
+    /// <summary>
+    /// The enrolment statuses that are active.
+    /// </summary>
+    public static EntityCollection<DFESEnrolmentStatus> GetCurrentEnrolmentStatuses()
+    {
+      return new EntityCollection<DFESEnrolmentStatus>( DFESEnrolmentStatuses.Where( s => s.Active == "A" ) );
+    }
   }
 
   /// <summary>
@@ -57,24 +100,190 @@ namespace SIMS.Entities
     public static EntityCollection<TelephoneLocation> TelephoneLocations { get { return LookupStore.Get<TelephoneLocation>(); } }
     public static EntityCollection<TelephoneDevice> TelephoneDevices { get { return LookupStore.Get<TelephoneDevice>(); } }
   }
+
+  /// <summary>
+  /// A type of group, such as free meal eligibility.
+  /// </summary>
+  public partial class BaseGroupType : AbstractDataLookup { }
+
+  /// <summary>
+  /// The group lists and the lookups kept with them.
+  /// </summary>
+  public partial class GroupCache
+  {
+    public static bool Initialised { get; protected set; }
+
+    public static EntityCollection<NationalCurriculumYear> NationalCurriculumYears { get { return GroupStore.Get<NationalCurriculumYear>(); } }
+    public static EntityCollection<AttendanceMode> AttendanceModes { get { return LookupStore.Get<AttendanceMode>(); } }
+    public static EntityCollection<BaseGroupType> BaseGroupTypes { get { return LookupStore.Get<BaseGroupType>(); } }
+    public static EntityCollection<Boarder> Boarders { get { return LookupStore.Get<Boarder>(); } }
+    public static EntityCollection<Language> DFESMotherTongues { get { return LookupStore.Get<Language>(); } }
+    public static EntityCollection<Language> Languages { get { return LookupStore.Get<Language>(); } }
+    public static EntityCollection<DietaryNeed> DietaryNeeds { get { return LookupStore.Get<DietaryNeed>(); } }
+    public static EntityCollection<EthnicDataSource> EthnicDataSources { get { return LookupStore.Get<EthnicDataSource>(); } }
+    public static EntityCollection<Ethnicity> Ethnicities { get { return LookupStore.Get<Ethnicity>(); } }
+    public static EntityCollection<LEACareAuthority> LEACareAuthoritys { get { return LookupStore.Get<LEACareAuthority>(); } }
+    public static EntityCollection<Meal> Meals { get { return LookupStore.Get<Meal>(); } }
+    public static EntityCollection<ParamedicalSupport> ParamedicalSupports { get { return LookupStore.Get<ParamedicalSupport>(); } }
+    public static EntityCollection<Religion> Religions { get { return LookupStore.Get<Religion>(); } }
+    public static EntityCollection<Route> Routes { get { return LookupStore.Get<Route>(); } }
+    public static EntityCollection<SENStatus> SENStatuses { get { return LookupStore.Get<SENStatus>(); } }
+    public static EntityCollection<Travel> Travels { get { return LookupStore.Get<Travel>(); } }
+
+    public static EntityCollection<DFESEal> GetDFESEals() { return LookupStore.Get<DFESEal>(); }
+    public static EntityCollection<LanguageSource> GetLanguageSources() { return LookupStore.Get<LanguageSource>(); }
+  }
+
+  /// <summary>
+  /// The student lookups and the school's student settings.
+  /// </summary>
+  public partial class StudentCache
+  {
+    public static bool Initialised { get; protected set; }
+
+    public static EntityCollection<EnglishProficiency> ProficiencyEnglishCollection { get { return LookupStore.Get<EnglishProficiency>(); } }
+    public static EntityCollection<SpeakWelsh> SpeakWelshs { get { return LookupStore.Get<SpeakWelsh>(); } }
+    public static EntityCollection<WalesHomeWelsh> WalesHomeWelshs { get { return LookupStore.Get<WalesHomeWelsh>(); } }
+    public static EntityCollection<WalesParentsWelsh> WalesParentsWelshs { get { return LookupStore.Get<WalesParentsWelsh>(); } }
+    public static EntityCollection<WalesSiblingsWelsh> WalesSiblingsWelshs { get { return LookupStore.Get<WalesSiblingsWelsh>(); } }
+    public static EntityCollection<WalesTaughtWelsh> WalesTaughtWelshs { get { return LookupStore.Get<WalesTaughtWelsh>(); } }
+    public static EntityCollection<WalesWelshDataSource> WalesWelshDataSources { get { return LookupStore.Get<WalesWelshDataSource>(); } }
+
+    public static EntityCollection<NationalIdentity> GetNationalIdentitys() { return LookupStore.Get<NationalIdentity>(); }
+    public static EntityCollection<ServiceChildrenEducationIndicator> GetServiceChildrenEducationIndicators() { return LookupStore.Get<ServiceChildrenEducationIndicator>(); }
+    public static EntityCollection<LookUpType> GetStudentDisabilities() { return LookupStore.Get<LookUpType>( "StudentDisability" ); }
+    public static EntityCollection<Country> GetCountryUks() { return LookupStore.Get<Country>(); }
+
+    /// <summary>
+    /// The school's country: the first of the countries.
+    /// </summary>
+    public static Country GetDefaultCountry()
+    {
+      return LookupStore.Get<Country>().FirstOrDefault();
+    }
+
+    /// <summary>
+    /// The free meal eligibility group.
+    /// </summary>
+    public static int FreeMealsBaseGroupID
+    {
+      get { return BaseGroupTypes.ItemByCode( "FreeMeal" )?.ID ?? 0; }
+    }
+
+    private static EntityCollection<BaseGroupType> BaseGroupTypes
+    {
+      get { return LookupStore.Get<BaseGroupType>(); }
+    }
+
+    public static ParentalAddresseeFormatType ParentalAddresseeFormat { get; set; }
+    public static ContactAddresseeFormat ContactAddresseeFormat { get; set; }
+  }
+
+  public partial class ServiceChildrenEducationIndicator : AbstractDataLookup { }
+
+  /// <summary>
+  /// A value of a user lookup list, such as a disability.
+  /// </summary>
+  public partial class LookUpType : AbstractDataLookup { }
+
+  /// <summary>
+  /// The contact lookups.
+  /// </summary>
+  public partial class ContactCache
+  {
+    public static bool Initialised { get; protected set; }
+
+    public static EntityCollection<ContactHomeLanguage> ContactHomeLanguages { get { return LookupStore.Get<ContactHomeLanguage>(); } }
+    public static EntityCollection<Occupation> Occupations { get { return LookupStore.Get<Occupation>(); } }
+  }
+
+  /// <summary>
+  /// The special educational needs lookups.
+  /// </summary>
+  public partial class SENCache
+  {
+    public static bool Initialised { get; protected set; }
+
+    public static EntityCollection<SENNeedType> SENNeedTypes { get { return LookupStore.Get<SENNeedType>(); } }
+  }
+
+  public partial class UDFCache
+  {
+    public static bool Initialised { get; protected set; }
+  }
+
+  public partial class PerformanceCache
+  {
+    public static bool Initialised { get; protected set; }
+  }
+
+  public partial class DocManagementCache
+  {
+  }
 }
 
 namespace SIMS.Processes
 {
-  /// <summary>
-  /// Loads the lookup lists: Populate and Repopulate make the next use read them again.
-  /// </summary>
+  // Each cache's Populate (Repopulate, Refresh) makes the next use of its lists read them again.
+
   public partial class LookupCache : SIMS.Entities.LookupCache
   {
-    public static void Populate()
-    {
-      LookupStore.Clear();
-      Initialised = true;
-    }
+    public static void Populate() { LookupStore.Clear(); Initialised = true; }
+    public static void Repopulate() { Populate(); }
+  }
 
-    public static void Repopulate()
-    {
-      Populate();
-    }
+  public partial class GroupCache : SIMS.Entities.GroupCache
+  {
+    public static void Populate() { LookupStore.Clear(); Initialised = true; }
+    public static void Repopulate() { Populate(); }
+  }
+
+  public partial class StudentCache : SIMS.Entities.StudentCache
+  {
+    public static void Populate() { LookupStore.Clear(); Initialised = true; }
+    public static void Repopulate() { Populate(); }
+  }
+
+  public partial class ContactCache : SIMS.Entities.ContactCache
+  {
+    public static void Populate() { LookupStore.Clear(); Initialised = true; }
+    public static void Repopulate() { Populate(); }
+  }
+
+  public partial class SENCache : SIMS.Entities.SENCache
+  {
+    public static void Populate() { LookupStore.Clear(); Initialised = true; }
+    public static void Repopulate() { Populate(); }
+  }
+
+  public partial class UDFCache : SIMS.Entities.UDFCache
+  {
+    public static void Populate() { Initialised = true; }
+    public static void Repopulate() { Populate(); }
+  }
+
+  public partial class DocManagementCache : SIMS.Entities.DocManagementCache
+  {
+    public static void Populate() { LookupStore.Clear(); Initialised = true; }
+    public static void Refresh() { Populate(); }
+  }
+
+  public partial class PerformanceCache : SIMS.Entities.PerformanceCache
+  {
+    public static void Populate() { Initialised = true; }
+    public static void RePopulate() { Populate(); }
+  }
+
+  /// <summary>
+  /// The curriculum and census caches; the stand-in reads their lists when used.
+  /// </summary>
+  public static partial class CurrCache
+  {
+    public static void Populate() { }
+  }
+
+  public static partial class CensusCache
+  {
+    public static void Populate() { }
   }
 }

@@ -17,8 +17,33 @@ namespace SIMS.Entities
   public partial class Meal : AbstractDataLookup { }
   public partial class DietaryNeed : AbstractDataLookup { }
   public partial class ParamedicalSupport : AbstractDataLookup { }
-  public partial class MedicalCondition : AbstractDataLookup { }
-  public partial class MedicalEvent : AbstractDataLookup { }
+  /// <summary>
+  /// A medical condition; SimsId is its ID.
+  /// </summary>
+  public partial class MedicalCondition : AbstractDataLookup
+  {
+    public int SimsId
+    {
+      get { return ID; }
+    }
+  }
+
+  /// <summary>
+  /// A medical event; its type is the medical event type whose code is the event's code before
+  /// the first "/" (or the first type).
+  /// </summary>
+  public partial class MedicalEvent : AbstractDataLookup
+  {
+    public int MedicalEventTypeId
+    {
+      get
+      {
+        string type = Code?.Split( '/' )[0];
+        MedicalEventType eventType = LookupStore.Get<MedicalEventType>().ItemByCode( type ) ?? LookupStore.Get<MedicalEventType>().FirstOrDefault();
+        return eventType?.ID ?? 0;
+      }
+    }
+  }
   public partial class MedicalEventType : AbstractDataLookup { }
   public partial class ParentalConsent : AbstractDataLookup { }
   public partial class Boarder : AbstractDataLookup { }

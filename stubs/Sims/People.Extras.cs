@@ -63,23 +63,96 @@ namespace SIMS.Entities.DinnerMoney
 namespace SIMS.Processes
 {
   /// <summary>
-  /// A student's special educational needs: status history and needs.
+  /// A student's special educational needs: status history and needs. The stand-in keeps
+  /// them with the process while it lives.
   /// </summary>
   public partial class EditSENStudent
   {
-  }
+    public SENStudent Student { get; private set; }
 
-  /// <summary>
-  /// Finds local authorities.
-  /// </summary>
-  public partial class BrowseLEA
-  {
-  }
+    public void Load( IIDEntity person, DateTime effectiveDate )
+    {
+      Student = new SENStudent { PersonID = person.ID };
+    }
 
-  /// <summary>
-  /// Finds schools.
-  /// </summary>
-  public partial class SchoolsBrowse
-  {
+    public SENNeed GetNewNeed()
+    {
+      return new SENNeed();
+    }
+
+    public bool Save( DateTime effectiveDate )
+    {
+      return Student != null && Student.Valid();
+    }
   }
 }
+
+namespace SIMS.Entities
+{
+  public enum SENNeedStatus { Current, Ended }
+
+  /// <summary>
+  /// A status a student held from a date.
+  /// </summary>
+  public partial class SENStatusHistory
+  {
+    public SENStatus SENStatus { get; set; }
+    public DateTime StartDate { get; set; }
+  }
+
+  /// <summary>
+  /// A special educational need of a student.
+  /// </summary>
+  public partial class SENNeed
+  {
+    public SENNeedType NeedType { get; set; }
+    public DateTime NeedStartDate { get; set; }
+    public string Description { get; set; }
+    public SENNeedStatus Status { get; set; }
+  }
+
+  public partial class SENNeeds : EntityCollection<SENNeed>
+  {
+    public IEnumerable<SENNeed> CurrentNeeds
+    {
+      get { return this.Where( n => n.Status == SENNeedStatus.Current ); }
+    }
+  }
+
+  /// <summary>
+  /// A student's special educational needs record.
+  /// </summary>
+  public partial class SENStudent
+  {
+    public int PersonID { get; set; }
+    public ListAttribute SENStatusHistorys { get; } = new ListAttribute( new EntityCollection<SENStatusHistory>() );
+    public SENNeeds SENNeeds { get; } = new SENNeeds();
+    public SENStatus SENStatus { get; set; }
+    public DateTime SENStatusStartDate { get; set; }
+
+    /// <summary>
+    /// Records the new status in the history.
+    /// </summary>
+    public void SENStatusChanged()
+    {
+      SENStatusHistorys.Add( new SENStatusHistory { SENStatus = SENStatus, StartDate = SENStatusStartDate } );
+    }
+
+    public ValidationErrors ValidationErrors
+    {
+      get
+      {
+        ValidationErrors errors = new ValidationErrors();
+        if( SENNeeds.Any( n => n.NeedType == null ) )
+          errors.Add( new ValidationError( "SEN Need Type is required." ) );
+        return errors;
+      }
+    }
+
+    public bool Valid()
+    {
+      return ValidationErrors.Count == 0;
+    }
+  }
+}
+

@@ -247,3 +247,17 @@ namespace SIMS.Processes
     }
   }
 }
+
+namespace SIMS.Processes
+{
+  public abstract partial class AbstractProcess
+  {
+    /// <summary>
+    /// A command of the given SQL text on Cache.CurrentDatabase.
+    /// </summary>
+    protected System.Data.IDbCommand createDatabaseCommandDynamicSQL( string sql )
+    {
+      return Cache.CurrentDatabase.CreateCommand( sql );
+    }
+  }
+}

@@ -27,10 +27,10 @@ namespace SIMS.Entities
     }
   }
 
-  public enum AddressState { Default, Existing, NewLow, Edited, Created, Matched, Deleted }
-  public enum TelephoneState { Default, New, Created, Edited, Deleted }
+  public enum AddressState { Default, Existing, NewLow, Edited, Created, Matched, Deleted, Confirmed, New, Removed }
+  public enum TelephoneState { Default, New, Created, Edited, Deleted, NewLow }
   public enum EMailState { Default, New, Created, Edited, Deleted }
-  public enum ResidencyStatus { Current, New, NoLongerResiding, WentTo, HomeResidency, LivesAtHome }
+  public enum ResidencyStatus { Current, New, NoLongerResiding, WentTo, HomeResidency, LivesAtHome, Left, Removed, Confirmed }
 
   /// <summary>
   /// The names, gender and date of birth of a person (the person table).
@@ -417,12 +417,55 @@ namespace SIMS.Entities
       set { NumberAttribute.Value = value; }
     }
 
-    public TelephoneLocation Location { get; set; }
-    public TelephoneDevice Device { get; set; }
+    public EntityAttribute<TelephoneLocation> LocationAttribute { get; } = new EntityAttribute<TelephoneLocation>();
+    public EntityAttribute<TelephoneDevice> DeviceAttribute { get; } = new EntityAttribute<TelephoneDevice>();
+
+    public TelephoneLocation Location
+    {
+      get { return LocationAttribute.Value; }
+      set { LocationAttribute.Value = value; }
+    }
+
+    public TelephoneDevice Device
+    {
+      get { return DeviceAttribute.Value; }
+      set { DeviceAttribute.Value = value; }
+    }
+
     public IIDCodeDescriptionEntity Main { get; set; } = YesNo.Of( false );
     public IIDCodeDescriptionEntity Primary { get; set; } = YesNo.Of( false );
     public string Notes { get; set; }
     public TelephoneState State { get; set; }
+
+    public void SetMain()
+    {
+      Main = YesNo.Of( true );
+      edited();
+    }
+
+    public void SetSecondary()
+    {
+      Main = YesNo.Of( false );
+      edited();
+    }
+
+    public void SetPrimary()
+    {
+      Primary = YesNo.Of( true );
+      edited();
+    }
+
+    public void SetNonPrimary()
+    {
+      Primary = YesNo.Of( false );
+      edited();
+    }
+
+    private void edited()
+    {
+      if( State == TelephoneState.Default )
+        State = TelephoneState.Edited;
+    }
   }
 
   /// <summary>

@@ -6,6 +6,7 @@ using System.Data;
 using System.Linq;
 using SIMS.Entities;
 
+
 namespace SIMS.Entities
 {
   public partial class DFESEnrolmentStatus : AbstractDataLookup { }
@@ -64,6 +65,14 @@ namespace SIMS.Entities
     public void SetRegGroup()
     {
       student.Changed.Add( typeof( RegistrationGroup ) );
+    }
+
+    /// <summary>
+    /// Records the boarder status from the start date.
+    /// </summary>
+    public void SetBoarderGroup( Boarder boarder, DateTimeAttribute start, DateTimeAttribute end )
+    {
+      student.Boarder = boarder;
     }
   }
 
@@ -133,13 +142,17 @@ namespace SIMS.Entities
     }
 
     public DFESEnrolmentStatus DFESEnrolmentStatus { get; set; }
+    public Boarder Boarder { get; set; }
     public AttendanceMode AttendanceMode { get; set; }
     public YearGroup YearGroup { get; set; }
     public NationalCurriculumYear NationalCurriculumYear { get; set; }
     public RegistrationGroup RegGroup { get; set; }
     public House House { get; set; }
 
-    public void SetHouseGroup()
+    /// <summary>
+    /// Makes House the student's house from the start date.
+    /// </summary>
+    public void SetHouseGroup( DateTimeAttribute start, DateTimeAttribute end )
     {
       Changed.Add( typeof( House ) );
     }
@@ -148,7 +161,7 @@ namespace SIMS.Entities
 
 namespace SIMS.Processes
 {
-  public enum StudentEditResult { Successful, SAVE_OK, NotFound, Failed }
+  public enum StudentEditResult { Successful, SAVE_OK, NotFound, Failed, Success = Successful }
 
   /// <summary>
   /// Base of the student edit processes: the student being edited.
@@ -160,6 +173,26 @@ namespace SIMS.Processes
     public int PersonID
     {
       get { return Student?.PersonID ?? -1; }
+    }
+
+    /// <summary>
+    /// A new meal pattern, starting today.
+    /// </summary>
+    public Entities.DinnerMoney.StudentMealPattern CreateNewStudentMealPattern()
+    {
+      return new Entities.DinnerMoney.StudentMealPattern { StartDate = DateTime.Today };
+    }
+
+    public void AddStudentMealPattern( Entities.DinnerMoney.StudentMealPattern pattern )
+    {
+      Student.MealPatterns.Add( pattern );
+    }
+
+    /// <summary>
+    /// Loads the documents of the condition.
+    /// </summary>
+    public void LoadMedicalConditionDocuments( StudentMedicalCondition condition )
+    {
     }
   }
 
@@ -215,6 +248,7 @@ namespace SIMS.Processes
     public void SetAttModeGroup()
     {
     }
+
 
     /// <summary>
     /// Saves the person, the student row, residences, telephones, e-mails and the groups set, in

@@ -47,6 +47,11 @@ CREATE TABLE agency_link (agency_link_id INTEGER PRIMARY KEY, agency_id INT NOT 
 -- Documents attached to a person, by owner ('Person', 'MedicalNotes', ...), with the file's bytes.
 CREATE TABLE document (document_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, owner VARCHAR(50) NOT NULL, document_type VARCHAR(100), document_status VARCHAR(20), summary VARCHAR(255), note VARCHAR(4000), attachment_name VARCHAR(255), content BLOB);
 
+-- Schools pupils came from.
+CREATE TABLE home_school (school_id INTEGER PRIMARY KEY, school_name VARCHAR(100) NOT NULL, lea_number VARCHAR(3), lea_name VARCHAR(100), school_number VARCHAR(4), school_type VARCHAR(20), address_id INT REFERENCES address);
+-- Assessments of proficiency in English of a student or applicant.
+CREATE TABLE english_proficiency (english_proficiency_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, date_of_assessment DATETIME NOT NULL, level VARCHAR(20) NOT NULL);
+
 -- Views (the MIS's reporting views, with the columns the app reads).
 CREATE VIEW current_group AS
   SELECT m.person_id, g.group_type, g.base_group_id, g.code, g.description FROM group_membership m JOIN base_group g ON g.base_group_id = m.base_group_id

@@ -19,6 +19,10 @@ using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
+using DocManagementCache = SIMS.Entities.DocManagementCache;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 // ReSharper disable All
 
 namespace GalroLin.Processes.Import.Application

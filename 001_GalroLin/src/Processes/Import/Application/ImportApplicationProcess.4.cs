@@ -16,6 +16,7 @@ using Field = Common.Helpers.SyncFieldsHelpers.Field;
 using Student = GalroLin.Models.App.Student;
 using MedicalCondition = SIMS.Entities.MedicalCondition;
 using Nation = SIMS.Entities.Nation;
+using Document = SIMS.Entities.Document;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -12,6 +12,10 @@ using SIMS.Entities.Admissions;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
 using Student = GalroLin.Models.App.Student;
+using Document = SIMS.Entities.Document;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -10,6 +10,8 @@ using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

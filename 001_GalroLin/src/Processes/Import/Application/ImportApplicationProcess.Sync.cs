@@ -19,6 +19,8 @@ using EMail = SIMS.Entities.EMail;
 using Ethnicity = SIMS.Entities.Ethnicity;
 using Meal = SIMS.Entities.Meal;
 using ParamedicalSupport = SIMS.Entities.ParamedicalSupport;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
 
 namespace GalroLin.Processes.Import.Application
 {

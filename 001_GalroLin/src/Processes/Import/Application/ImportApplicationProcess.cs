@@ -16,6 +16,8 @@ using SIMS.Processes;
 using SIMS.Processes.Admissions;
 using Application = SIMS.Entities.Admissions.Application;
 using Student = GalroLin.Models.App.Student;
+using LookupCache = SIMS.Entities.LookupCache;
+using Person = SIMS.Entities.Person;
 
 namespace GalroLin.Processes.Import.Application
 {

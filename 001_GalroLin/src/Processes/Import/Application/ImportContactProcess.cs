@@ -13,6 +13,10 @@ using System.Linq;
 using UDFValue = SIMS.Entities.UDFValue;
 using Address = SIMS.Entities.Address;
 using static Common.Helpers.SyncFieldsHelpers;
+using ContactCache = SIMS.Entities.ContactCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using Person = SIMS.Entities.Person;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

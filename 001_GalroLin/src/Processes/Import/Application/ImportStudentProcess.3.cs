@@ -16,6 +16,9 @@ using SIMS.Processes;
 using SIMS.Processes.Admissions;
 using static GalroLin.Helpers.Enums;
 using Student = GalroLin.Models.App.Student;
+using GroupCache = SIMS.Entities.GroupCache;
+using Person = SIMS.Entities.Person;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -20,6 +20,7 @@ using Error = GalroLin.Processes.Common.Error;
 using Person = SIMS.Entities.Person;
 using LocalAuthority = SIMS.Entities.LocalAuthority;
 using Student = GalroLin.Models.App.Student;
+using GroupCache = SIMS.Entities.GroupCache;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -9,6 +9,9 @@ using GalroLin.Models.App;
 using GalroLin.Processes.Common;
 using Student = GalroLin.Models.App.Student;
 using static Common.Helpers.SyncFieldsHelpers;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

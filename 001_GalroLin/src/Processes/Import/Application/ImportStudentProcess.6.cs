@@ -9,6 +9,7 @@ using SIMS.Entities;
 using SIMS.Entities.DinnerMoney;
 using System;
 using System.Linq;
+using Document = SIMS.Entities.Document;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -13,6 +13,10 @@ using BrowseLEA = SIMS.Processes.BrowseLEA;
 using LocalAuthority = SIMS.Entities.LocalAuthority;
 using SchoolsBrowse = SIMS.Processes.SchoolsBrowse;
 using Student = GalroLin.Models.App.Student;
+using Document = SIMS.Entities.Document;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 namespace GalroLin.Processes.Import.Application
 {
     public partial class ImportStudentProcess : BaseImportProcess

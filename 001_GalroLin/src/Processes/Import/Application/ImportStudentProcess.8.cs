@@ -13,6 +13,7 @@ using SIMS.Processes;
 using AppDocument = GalroLin.Models.App.Document;
 using SimsEntityDocument = SIMS.Entities.Document;
 using Student = GalroLin.Models.App.Student;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

@@ -14,6 +14,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Student = GalroLin.Models.App.Student;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {
