@@ -148,6 +148,8 @@ namespace SIMS.Entities
     public static EntityCollection<WalesSiblingsWelsh> WalesSiblingsWelshs { get { return LookupStore.Get<WalesSiblingsWelsh>(); } }
     public static EntityCollection<WalesTaughtWelsh> WalesTaughtWelshs { get { return LookupStore.Get<WalesTaughtWelsh>(); } }
     public static EntityCollection<WalesWelshDataSource> WalesWelshDataSources { get { return LookupStore.Get<WalesWelshDataSource>(); } }
+    public static EntityCollection<TravellerType> TravellerTypes { get { return LookupStore.Get<TravellerType>(); } }
+    public static EntityCollection<TravellerDataSource> TravellerDataSources { get { return LookupStore.Get<TravellerDataSource>(); } }
 
     public static EntityCollection<NationalIdentity> GetNationalIdentitys() { return LookupStore.Get<NationalIdentity>(); }
     public static EntityCollection<ServiceChildrenEducationIndicator> GetServiceChildrenEducationIndicators() { return LookupStore.Get<ServiceChildrenEducationIndicator>(); }
@@ -207,9 +209,15 @@ namespace SIMS.Entities
     public static EntityCollection<SENNeedType> SENNeedTypes { get { return LookupStore.Get<SENNeedType>(); } }
   }
 
+  /// <summary>
+  /// The entity types user defined fields are held on.
+  /// </summary>
   public partial class UDFCache
   {
     public static bool Initialised { get; protected set; }
+
+    public static EntityCollection<RootEntityType> GetRootEntityTypes() { return LookupStore.Get<RootEntityType>(); }
+    public static EntityCollection<SubEntityType> GetSubEntityTypes() { return LookupStore.Get<SubEntityType>(); }
   }
 
   public partial class PerformanceCache

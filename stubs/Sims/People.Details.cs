@@ -63,6 +63,8 @@ namespace SIMS.Entities
   public partial class SENStatus : AbstractDataLookup { }
   public partial class SENNeedType : AbstractDataLookup { }
   public partial class LocalAuthority : AbstractDataLookup { }
+  public partial class TravellerType : AbstractDataLookup { }
+  public partial class TravellerDataSource : AbstractDataLookup { }
 
   public partial class DietaryNeeds : EntityCollection<DietaryNeed> { }
   public partial class ParamedicalSupports : EntityCollection<ParamedicalSupport> { }

@@ -311,6 +311,8 @@ namespace SIMS.Entities
     public EntityAttribute LanguageSourceAttribute { get; } = new EntityAttribute();
     public EntityAttribute DFESEalAttribute { get; } = new EntityAttribute();
     public EntityAttribute MealsAttribute { get; } = new EntityAttribute();
+    public EntityAttribute TravellerStatusAttribute { get; } = new EntityAttribute();
+    public EntityAttribute TravellerStatusSourceAttribute { get; } = new EntityAttribute();
 
     private DocumentFolder medicalNotes;
 
@@ -489,6 +491,8 @@ namespace SIMS.Entities.Admissions
     public EntityAttribute DFESMotherTongueAttribute { get; } = new EntityAttribute();
     public EntityAttribute ServiceChildrenEducationIndicatorAttribute { get; } = new EntityAttribute();
     public StringAttribute CountryOfBirthNameAttribute { get; } = new StringAttribute();
+    public EntityAttribute TravellerStatusAttribute { get; } = new EntityAttribute();
+    public EntityAttribute TravellerStatusSourceAttribute { get; } = new EntityAttribute();
     public Nationality CountryOfBirth { get; set; }
     public Boarder BoarderStatus { get; set; }
     public DFESEal EnglishAdditionalLanguage { get; set; }

@@ -19,14 +19,26 @@ namespace SIMS.Entities
     public const string ASPECT_CODE = "ASPECT";
   }
 
-  public partial class RootEntityType
+  /// <summary>
+  /// The kind of entity a user defined field is held on, such as a person.
+  /// </summary>
+  public partial class RootEntityType : AbstractDataLookup
   {
-    public int RootEntityTypeID { get; set; }
+    public int RootEntityTypeID
+    {
+      get { return ID; }
+    }
   }
 
-  public partial class SubEntityType
+  /// <summary>
+  /// The part of an entity a user defined field is for, such as a person's contact record.
+  /// </summary>
+  public partial class SubEntityType : AbstractDataLookup
   {
-    public int SubEntityTypeID { get; set; }
+    public int SubEntityTypeID
+    {
+      get { return ID; }
+    }
   }
 
   public partial class UDFFieldSubEntityType

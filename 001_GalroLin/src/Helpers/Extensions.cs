@@ -293,6 +293,32 @@ namespace GalroLin.Helpers
         }
 
         /// <summary>
+        /// Blank entries are dropped. For entries that differ only in case or surrounding spaces,
+        /// only the first is kept.
+        /// </summary>
+        public static List<string> RemoveEmptyAndDuplicateInList(this List<string> values)
+        {
+            List<string> result = new List<string>();
+            List<string> names = new List<string>();
+
+            if (values.IsEmpty())
+            {
+                return result;
+            }
+
+            foreach (var value in values)
+            {
+                if (!value.IsNullOrWhiteSpace() && !names.Contains(value.ToLowerTrim()))
+                {
+                    names.Add(value.ToLowerTrim());
+                    result.Add(value);
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
         /// Entries without a date are dropped. For entries that share a date, only the first is
         /// kept, whatever its other fields hold.
         /// </summary>
@@ -611,6 +637,29 @@ namespace GalroLin.Helpers
                 case 22: strAlpha = 'Z'; break;
             }
             return strAlpha.ToString();
+        }
+
+        /// <summary>
+        /// The image the bytes hold, or null when there are none.
+        /// </summary>
+        public static BitmapImage ToImage(this byte[] bytes)
+        {
+            if (bytes == null || bytes.Length == 0)
+            {
+                return null;
+            }
+
+            var image = new BitmapImage();
+            using (var stream = new MemoryStream(bytes))
+            {
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = stream;
+                image.EndInit();
+            }
+
+            image.Freeze();
+            return image;
         }
 
         public static BitmapImage ToImage(this SimsPersonPhoto simsPersonPhoto)

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 
 using GalroLin.Models.App;
+using Common.Settings;
 
 
 
@@ -111,10 +112,10 @@ namespace GalroLin.Helpers
 
             // Uses the first active school first, then the first listed school. A null or empty
             // SchoolSettings gives an empty URL instead of throwing.
-            SchoolApiUrl = App.AppSettings.SchoolSettings?.FirstOrDefault(s => s.IsActive)?.Url ?? App.AppSettings.SchoolSettings?.FirstOrDefault()?.Url ?? string.Empty;
+            SchoolApiUrl = SimsAppSettings.Instance.SchoolSettings?.FirstOrDefault(s => s.IsActive)?.Url ?? SimsAppSettings.Instance.SchoolSettings?.FirstOrDefault()?.Url ?? string.Empty;
             // The staging flag only changes the host suffix. The prefix and the school URL stay
             // the same.
-            ApiUrlSuffix = (App.AppSettings?.IsStaging).ToBoolean() ? ".stagingapi.example/" : ".api.example/";
+            ApiUrlSuffix = (SimsAppSettings.Instance?.IsStaging).ToBoolean() ? ".stagingapi.example/" : ".api.example/";
         }
         #endregion
     }

@@ -33,6 +33,11 @@ namespace Common.Extensions
         public static string SetDefaultWhenNull(this string value, string defaultValue) => value ?? defaultValue;
 
         /// <summary>
+        /// The text with every occurrence of part taken out.
+        /// </summary>
+        public static string Remove(this string value, string part) => part.IsNullOrEmpty() ? value : value?.Replace(part, string.Empty);
+
+        /// <summary>
         /// A blank value becomes a single space, so a bound text block keeps its line height.
         /// </summary>
         public static string EscapeBlank(this string value) => value.IsNullOrWhiteSpace() ? " " : value;

@@ -108,6 +108,7 @@ namespace Common.Helpers
             public const string Route = "Route";
             public const string BoarderStatus = "BoarderStatus";
             public const string BoardingStatus = BoarderStatus;
+            public const string TravellerStatus = "TravellerStatus";
             public const string HouseGroup = "HouseGroup";
             public const string Housegroup = "Housegroup";
             public const string ResidencyHouseName = "ResidencyHouseName";

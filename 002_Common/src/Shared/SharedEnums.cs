@@ -114,7 +114,8 @@ namespace Common.Shared
             WARNING = Warning,
             ERROR = Error,
             Critical = Fatal,
-            FATAL = Fatal
+            FATAL = Fatal,
+            Severe = Error
         }
 
         public enum LogType
@@ -182,7 +183,8 @@ namespace Common.Shared
             Confirmation = Success,
             ERROR = Error,
             Exception = Error,
-            Failed = Error
+            Failed = Error,
+            ConnectingToSims = Info
         }
 
         public enum NotificationType

@@ -8,6 +8,7 @@ using Common.Shared;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Helpers = GalroLin.Helpers;
 
 public sealed class SimsApplicationProcess : ProcessBase
 {
@@ -141,7 +142,7 @@ public sealed class SimsApplicationProcess : ProcessBase
 
     #region SIMS Private Methods
 
-    private void ResetSimsIdRecord(string galroLinId, GalroLin.Helpers.Enums.UpdateSimsIdType type)
+    private void ResetSimsIdRecord(string galroLinId, Helpers.Enums.UpdateSimsIdType type)
     {
         // A null SimsId is what marks the record as reset; Type carries the enum member name as
         // text, so renaming a member changes what the service receives.

@@ -1148,8 +1148,8 @@ namespace SIMS.Processes
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandTimeout = 360;
 
-                DatabaseCommandCreator.addCommandParameter(cmd, "@effective_date", string.Format("{0:yyyy-MM-dd hh:mm:ss}", effectiveDate));
-                DatabaseCommandCreator.addCommandParameter(cmd, "@base_group_type_id", baseGroupId);
+                DatabaseCommandCreator.DatabaseCommandCreator.addCommandParameter(cmd, "@effective_date", string.Format("{0:yyyy-MM-dd hh:mm:ss}", effectiveDate));
+                DatabaseCommandCreator.DatabaseCommandCreator.addCommandParameter(cmd, "@base_group_type_id", baseGroupId);
 
                 var ds = Cache.CurrentDatabase.RetrieveDataSet(cmd);
                 if (ds?.Tables == null)

@@ -284,6 +284,33 @@ namespace GalroLin.Processes.Import.Application
             mainApplication.DetailedApplication.BoarderStatus = boarderSIMS;
         }
 
+        private void SyncTravellerStatus(Student student, MaintainApplication mainApplication)
+        {
+            if (SyncFields.All(x => x.Code != Field.TravellerStatus) || student.TravellerStatus.IsNullOrWhiteSpace())
+                return;
+
+            // The source is optional; an unmatched source only warns and the status is still set.
+            var travellerSIMS = StudentCache.TravellerTypes.Cast<AbstractDataLookup>().FirstOrDefault(x => x.Description.ToLowerTrim() == student.TravellerStatus.ToLowerTrim());
+
+            if (travellerSIMS == null)
+            {
+                Warnings.Add(new SyncMessage($"Application Traveller Status: '{student.TravellerStatus}' not found in SIMS. This lookup option might have been in SIMS but is now removed or inactive. Please confirm with your Data Manager before contacting Pelvania.", AnalyticCategories.TravellerStatus, AnalyticTypes.LookupError));
+                return;
+            }
+            mainApplication.DetailedApplication.TravellerStatusAttribute.Value = travellerSIMS;
+
+            if (student.TravellerStatusSource.IsNullOrWhiteSpace())
+                return;
+
+            var sourceSIMS = StudentCache.TravellerDataSources.Cast<AbstractDataLookup>().FirstOrDefault(x => x.Description.ToLowerTrim() == student.TravellerStatusSource.ToLowerTrim());
+            if (sourceSIMS == null)
+            {
+                Warnings.Add(new SyncMessage($"Application Traveller Status Source: '{student.TravellerStatusSource}' not found in SIMS. This lookup option might have been in SIMS but is now removed or inactive. Please confirm with your Data Manager before contacting Pelvania.", AnalyticCategories.TravellerStatus, AnalyticTypes.LookupError));
+                return;
+            }
+            mainApplication.DetailedApplication.TravellerStatusSourceAttribute.Value = sourceSIMS;
+        }
+
         private void SyncEnglishAdditionalLanguage(Student student, MaintainApplication mainApplication)
         {
             if (SyncFields.All(x => x.Code != Field.EnglishAdditionalLanguage) || student.EnglishAdditionalLanguage.IsNullOrWhiteSpace())

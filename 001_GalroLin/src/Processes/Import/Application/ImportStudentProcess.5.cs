@@ -335,6 +335,43 @@ namespace GalroLin.Processes.Import.Application
             studentDetail.Student.RegDetails.SetBoarderGroup(boarderStatus, DefaultStartDate, DefaultEndDate);
         }
 
+        private void SyncTravellerStatus(Student student, EditStudentBase studentDetail)
+        {
+            if (SyncFields.All(x => x.Code != Field.TravellerStatus) || student.TravellerStatus.IsNullOrWhiteSpace())
+            {
+                return;
+            }
+
+            // The source is optional; an unmatched source only warns and the status is still set.
+            var travellerStatus = StudentCache.TravellerTypes.Cast<AbstractDataLookup>().FirstOrDefault(x => x.Description.ToLowerTrim() == student.TravellerStatus.ToLowerTrim());
+
+            if (travellerStatus == null)
+            {
+                Warnings.Add(new SyncMessage($"Student Traveller Status: '{student.TravellerStatus}' not found in SIMS. This lookup option might have been in SIMS but is now removed or inactive. Please confirm with your Data Manager before contacting Pelvania."
+                    , AnalyticCategories.TravellerStatus, AnalyticTypes.LookupError));
+
+                return;
+            }
+
+            studentDetail.Student.TravellerStatusAttribute.Value = travellerStatus;
+
+            if (student.TravellerStatusSource.IsNullOrWhiteSpace())
+            {
+                return;
+            }
+
+            var travellerSource = StudentCache.TravellerDataSources.Cast<AbstractDataLookup>().FirstOrDefault(x => x.Description.ToLowerTrim() == student.TravellerStatusSource.ToLowerTrim());
+            if (travellerSource == null)
+            {
+                Warnings.Add(new SyncMessage($"Student Traveller Status Source: '{student.TravellerStatusSource}' not found in SIMS. This lookup option might have been in SIMS but is now removed or inactive. Please confirm with your Data Manager before contacting Pelvania."
+                    , AnalyticCategories.TravellerStatus, AnalyticTypes.LookupError));
+
+                return;
+            }
+
+            studentDetail.Student.TravellerStatusSourceAttribute.Value = travellerSource;
+        }
+
         private void SyncRoute(Student student, EditStudentBase studentDetail)
         {
             if (SyncFields.All(x => x.Code != Field.Route) || student.Route.IsNullOrWhiteSpace())

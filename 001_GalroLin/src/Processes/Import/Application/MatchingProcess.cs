@@ -104,7 +104,7 @@ namespace GalroLin.Processes.Import.Application
             // The not-matched list is created a second time here, replacing the one made above.
             this._notMatchedStudents = new List<Student>();
 
-            LoadingHelpers.UpdateMessage("Loading application data from SIMS database", Common.Shared.SharedEnums.MessageType.ConnectingToSims);
+            LoadingHelpers.UpdateMessage("Loading application data from SIMS database", global::Common.Shared.SharedEnums.MessageType.ConnectingToSims);
             this._simsApplications = this._simsPersonProcess.GetAllSimsApplications();
             Log.Event($"Total SIMS Applications: {this._simsApplications.Count}");
             // Live applications are those whose status, lower-cased and trimmed, is anything but
@@ -112,7 +112,7 @@ namespace GalroLin.Processes.Import.Application
             this._simsLiveApplications = this._simsApplications.Where(s => s.ApplicationStatus.ToLowerTrim() != "admitted").ToList();
             Log.Event($"Total SIMS live Applications: {this._simsLiveApplications.Count}");
 
-            LoadingHelpers.UpdateMessage("Loading student data from SIMS database", Common.Shared.SharedEnums.MessageType.ConnectingToSims);
+            LoadingHelpers.UpdateMessage("Loading student data from SIMS database", global::Common.Shared.SharedEnums.MessageType.ConnectingToSims);
             this._simsStudents = this._simsPersonProcess.GetAllSimsStudents();
             Log.Event($"Total SIMS Students: {this._simsStudents.Count}");
             // Leavers are kept as a subset of the same SIMS student list. Later Contains checks
@@ -373,7 +373,7 @@ namespace GalroLin.Processes.Import.Application
             }
             catch (Exception ex)
             {
-                Log.All("Exception occurs while trying to categorize applications and students", ex, Common.Shared.SharedEnums.LogLevel.Severe);
+                Log.All("Exception occurs while trying to categorize applications and students", ex, global::Common.Shared.SharedEnums.LogLevel.Severe);
                 return false;
             }
 
