@@ -98,10 +98,11 @@ namespace GalroLin.Tests
     }
 
     /// <summary>
-    /// Tests in [Collection("Server")] share one running stand-in.
+    /// Tests in [Collection("Server")] share one running stand-in, and the logs and settings that
+    /// CommonFixture starts, so they run apart from the other tests.
     /// </summary>
-    [CollectionDefinition("Server")]
-    public class ServerCollection : ICollectionFixture<ServerFixture>
+    [CollectionDefinition("Server", DisableParallelization = true)]
+    public class ServerCollection : ICollectionFixture<ServerFixture>, ICollectionFixture<CommonFixture>
     {
     }
 }
