@@ -17,9 +17,10 @@ using Country = SIMS.Entities.Country;
 using DietaryNeed = SIMS.Entities.DietaryNeed;
 using EMail = SIMS.Entities.EMail;
 using Ethnicity = SIMS.Entities.Ethnicity;
-using IDataEntity = SIMS.Entities.IDataEntity;
 using Meal = SIMS.Entities.Meal;
 using ParamedicalSupport = SIMS.Entities.ParamedicalSupport;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
 
 namespace GalroLin.Processes.Import.Application
 {
