@@ -20,6 +20,7 @@ using Telerik.Windows.Controls;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes.Admissions;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Views.Dialogs
 {

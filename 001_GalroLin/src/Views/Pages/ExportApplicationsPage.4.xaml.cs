@@ -13,8 +13,6 @@ using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using static Common.Shared.SharedEnums;
 using Humanizer;
-using SIMS.Entities.InTouch;
-using SIMS.Entities.Personal;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -18,7 +18,6 @@ using Common.Models;
 using Common.Shared;
 using MaterialDesignThemes.Wpf;
 using SIMS.Entities.Admissions;
-using SIMS.Processes.Address;
 using SIMS.Processes.Admissions;
 using Telerik.Windows;
 using Telerik.Windows.Controls;

@@ -5,7 +5,6 @@ using Common.Helpers;
 using static Common.Settings.SimsAppSettings;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
-using SIMS.Helper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
