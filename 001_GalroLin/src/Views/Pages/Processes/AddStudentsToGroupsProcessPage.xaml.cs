@@ -23,6 +23,7 @@ using Common.Models;
 using Common.Shared;
 using Humanizer;
 using Humanizer.Localisation;
+using Analytic = GalroLin.Models.App.Analytic;
 
 namespace GalroLin.Views.Pages.Processes
 {
@@ -489,7 +490,7 @@ namespace GalroLin.Views.Pages.Processes
             Log.Event("Uploading Analytic data to Admissions+");
 
             var results = _syncStudents.Where(s => s.SyncResult is not null).Select(s => s.SyncResult).ToList();
-            var messages = results.Where(r => r.Errors is not null).SelectMany(r => r.Errors)
+            var messages = results.Where(r => r.Errors is not null).SelectMany(r => r.Errors.Cast<SyncMessage>())
                 .Concat(results.Where(r => r.Warnings is not null).SelectMany(r => r.Warnings)).ToList();
             int Count(Enums.AnalyticTypes type) => messages.Count(m => m.Type == type.ToString());
 
