@@ -81,7 +81,7 @@ namespace GalroLin.ViewModels
                 // staff. Both are logged as errors.
                 ErrorMessage = $"Cannot update student data to A+ server.{Environment.NewLine}Please try again.";
 
-                Log.Event($"Cannot update student data to A+ server: {result.Message}", result.Exception, SharedEnums.LogLevel.Error);
+                Log.Event($"Cannot update student data to A+ server: {result.message}", result.exception, SharedEnums.LogLevel.Error);
 
                 return false;
             }
