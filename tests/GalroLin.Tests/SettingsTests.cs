@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Settings;
@@ -32,6 +33,8 @@ namespace GalroLin.Tests
   ]
 }");
 
+            // The settings load once per run; forget an earlier test's copy so this file is the one read.
+            typeof(SimsAppSettings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
             SimsAppSettings settings = SimsAppSettings.Instance;
             settings.Proxy = new SimsAppSettings.ProxySetting { Host = "127.0.0.1", Port = "3128", Username = "proxy-user", Password = "proxy secret of the north school".Encrypt() };
             Assert.True(settings.Save());
