@@ -131,7 +131,7 @@ namespace GalroLin
             // This uses the active school's URL, or else the first school's URL, or an empty
             // string when no schools are configured.
             Session.SchoolApiUrl = AppSettings?.SchoolSettings?.FirstOrDefault(s => s.IsActive)?.Url ?? AppSettings?.SchoolSettings?.FirstOrDefault()?.Url ?? string.Empty;
-            Session.ApiUrlSuffix = AppSettings?.IsStaging.ToBoolean() == true ? ".pelvaniastaging.co/" : ".pelvania.com/";
+            Session.ApiUrlSuffix = (AppSettings?.IsStaging).ToBoolean() ? ".pelvaniastaging.co/" : ".pelvania.com/";
             CleanDumpFiles();
             InitTimers();
         }

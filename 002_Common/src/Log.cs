@@ -291,7 +291,7 @@ namespace Common
 			Event(message, logLevel, ex, GetClassName(sourceFilePath));
 		}
 
-		public static void Debug(string message, [CallerFilePath] string sourceFilePath = "") { Debug(message, SharedEnums.LogLevel.Information, GetClassName(sourceFilePath)); }
+		public static void Debug(string message = "", [CallerFilePath] string sourceFilePath = "") { Debug(message, SharedEnums.LogLevel.Information, GetClassName(sourceFilePath)); }
 		public static void Debug(string message, SharedEnums.LogLevel logLevel, [CallerFilePath] string sourceFilePath = "") { Debug(message, logLevel, null, GetClassName(sourceFilePath)); }
 		public static void Debug(string message, Exception ex, SharedEnums.LogLevel logLevel = SharedEnums.LogLevel.Error, [CallerFilePath] string sourceFilePath = "") { Debug(message, logLevel, ex, GetClassName(sourceFilePath)); }
 		public static void Debug(string message, SharedEnums.LogLevel logLevel, Exception ex, [CallerFilePath] string sourceFilePath = "")

@@ -1,6 +1,7 @@
 // Stand-in for Telerik UI for WPF (not served by the package registry here): the event arguments
 // that this project's handlers take.
 using System.Collections;
+using System.Collections.Generic;
 using System.Windows;
 
 namespace Telerik.Windows
@@ -23,21 +24,21 @@ namespace Telerik.Windows.Controls
     /// <summary>Items that a selection change added and removed.</summary>
     public class SelectionChangeEventArgs : RadRoutedEventArgs
     {
-        public SelectionChangeEventArgs(IList removedItems, IList addedItems)
+        public SelectionChangeEventArgs(IList<object> removedItems, IList<object> addedItems)
         {
             RemovedItems = removedItems;
             AddedItems = addedItems;
         }
 
-        public IList AddedItems { get; }
+        public IList<object> AddedItems { get; }
 
-        public IList RemovedItems { get; }
+        public IList<object> RemovedItems { get; }
     }
 
     /// <summary>A selection change about to happen; Cancel stops it.</summary>
     public class SelectionChangingEventArgs : SelectionChangeEventArgs
     {
-        public SelectionChangingEventArgs(IList removedItems, IList addedItems) : base(removedItems, addedItems)
+        public SelectionChangingEventArgs(IList<object> removedItems, IList<object> addedItems) : base(removedItems, addedItems)
         {
         }
 

@@ -665,6 +665,17 @@ namespace Common.Extensions
             return GridViewPersistSelectionBehavior.GetSelectedItems(gridView);
         }
 
+        /// <summary>
+        /// Clear GridView selected items that are persisted
+        /// </summary>
+        /// <param name="gridView">GridView to clear persisted selected items</param>
+        /// <returns>Return the emptied HashSet of objects</returns>
+        public static HashSet<object> ClearSelectedItems(this RadGridView gridView)
+        {
+            GridViewPersistSelectionBehavior.ClearSelectedItems(gridView);
+            return GridViewPersistSelectionBehavior.GetSelectedItems(gridView);
+        }
+
         #endregion GetSelectedItems
     }
 }

@@ -101,6 +101,11 @@ namespace Common.Extensions
         public static bool ToBoolean(this bool? value) => value ?? false;
 
         /// <summary>
+        /// "Yes" or "No".
+        /// </summary>
+        public static string ToYesNo(this bool value) => value ? "Yes" : "No";
+
+        /// <summary>
         /// A byte count in readable units, as "7.82 GB".
         /// </summary>
         public static string ToHumanizedMemory(this ulong bytes) => ((long)bytes).Bytes().Humanize("0.##");

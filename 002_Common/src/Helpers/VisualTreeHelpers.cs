@@ -13,7 +13,7 @@ namespace Common.Helpers
         /// <summary>
         /// The first descendant of type T, depth first, whose Tag equals the given tag.
         /// </summary>
-        public static T FindChildByTag<T>(DependencyObject parent, string tag) where T : FrameworkElement
+        public static T FindChildByTag<T>(this DependencyObject parent, string tag) where T : FrameworkElement
         {
             if (parent == null)
             {
@@ -38,7 +38,35 @@ namespace Common.Helpers
             return null;
         }
 
-        public static T FindParentByName<T>(DependencyObject child, string name) where T : FrameworkElement
+        /// <summary>
+        /// The first descendant of type T, depth first, with the given name.
+        /// </summary>
+        public static T FindChildByName<T>(this DependencyObject parent, string name) where T : FrameworkElement
+        {
+            if (parent == null)
+            {
+                return null;
+            }
+
+            for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T element && element.Name == name)
+                {
+                    return element;
+                }
+
+                var found = FindChildByName<T>(child, name);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+
+        public static T FindParentByName<T>(this DependencyObject child, string name) where T : FrameworkElement
         {
             for (var parent = GetParent(child); parent != null; parent = GetParent(parent))
             {
@@ -51,7 +79,7 @@ namespace Common.Helpers
             return null;
         }
 
-        public static T FindParentByType<T>(DependencyObject child) where T : DependencyObject
+        public static T FindParentByType<T>(this DependencyObject child) where T : DependencyObject
         {
             for (var parent = GetParent(child); parent != null; parent = GetParent(parent))
             {

@@ -64,7 +64,7 @@ namespace GalroLin.Views.Controls
             ResetLoadingData(SharedEnums.LoadingMode.Default);
         }
 
-        public void SwitchMode(SharedEnums.LoadingMode loadingMode, bool needResetLoadingData = true)
+        public void SwitchMode(SharedEnums.LoadingMode loadingMode = SharedEnums.LoadingMode.Default, bool needResetLoadingData = true)
         {
             if (needResetLoadingData)
             {

@@ -8,6 +8,7 @@ using GalroLin.ViewModels;
 using Common;
 using Common.Controls;
 using Common.Extensions;
+using Common.Helpers;
 using Common.Settings;
 using Humanizer;
 

@@ -48,7 +48,7 @@ namespace GalroLin.Views.Dialogs
             TxblCurrentVersion.Text = appVersion.ToShortForm();
             TxblLatestVersion.Text = _latestVersion.ToShortForm();
 
-            if (StringExtensions.IsNotNullOrWhiteSpace(_minimumSupportedVersionDescription))
+            if (Common.Extensions.StringExtensions.IsNotNullOrWhiteSpace(_minimumSupportedVersionDescription))
             {
                 try
                 {
@@ -60,7 +60,7 @@ namespace GalroLin.Views.Dialogs
 
                     // An empty or unreadable template is treated like a missing description, and
                     // the default text is shown.
-                    if (StringExtensions.IsNullOrWhiteSpace(_htmlTemplate))
+                    if (Common.Extensions.StringExtensions.IsNullOrWhiteSpace(_htmlTemplate))
                     {
                         LoadDefaultMessage();
                     }

@@ -115,7 +115,7 @@ namespace GalroLin.Views.Dialogs
 
             new RaiseTicketDialog(
                 FeedbackType.Issue,
-                isReset: true
+                isTransparent: true
             ).ShowModal();
         }
 

@@ -10,6 +10,7 @@ using static Common.Log;
 using static Common.Shared.SharedEnums;
 using Humanizer;
 using System;
+using SIMS.Entities.InTouch;
 using GalroLin.Models.App;
 
 namespace GalroLin.Views.Dialogs

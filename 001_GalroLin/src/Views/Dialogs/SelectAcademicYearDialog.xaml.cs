@@ -90,7 +90,7 @@ namespace GalroLin.Views.Dialogs
 
       _isDataLoaded = true;
 
-      BdrMainOverlay.Hide( keepSpace: false );
+      BdrMainOverlay.Hide( isHoldPosition: false );
 
       OvcLoading.HideLoading();
 
@@ -155,8 +155,8 @@ namespace GalroLin.Views.Dialogs
       Log.Event( $"Show step '{_currentStepIndex}' content" );
 
       // Reads _currentStepIndex, so AnimateSteppers must update the index before this runs.
-      GrdAcademicYears.Visibility = ( _currentStepIndex == 0 ).ToVisibility( keepSpace: false );
-      GrdYearGroups.Visibility = ( _currentStepIndex == 1 ).ToVisibility( keepSpace: false );
+      GrdAcademicYears.Visibility = ( _currentStepIndex == 0 ).ToVisibility( isHidden: false );
+      GrdYearGroups.Visibility = ( _currentStepIndex == 1 ).ToVisibility( isHidden: false );
 
       BtnBack.IsEnabled = _currentStepIndex != 0;
       var nextButtonLabel = _currentStepIndex == 1 ? "CONFIRM" : "NEXT";

@@ -171,7 +171,7 @@ public partial class SelectSimsApplicantDialog
         }
         catch (Exception ex)
         {
-            Log.Event("Cannot view student " + _linkedStudent.FullName + " on Admissions+", ex, level: SharedEnums.LogLevel.Critical);
+            Log.Event("Cannot view student " + _linkedStudent.FullName + " on Admissions+", ex, logLevel: SharedEnums.LogLevel.Critical);
         }
     }
     /// <summary>
@@ -217,11 +217,11 @@ public partial class SelectSimsApplicantDialog
                         if (studentResult.GalroLinId is not null)
                         {
                             _linkedStudent = studentResult; //This is used to view student profile on A+
-                            SnbSelectSimsApplicant.ShowMessage(studentResult.Error, background: MessageType.Critical, buttonContent: "View this applicant profile on Admissions+", call: ViewGalroLinStudent);
+                            SnbSelectSimsApplicant.ShowMessage(studentResult.Error, messageType: MessageType.Critical, actionContent: "View this applicant profile on Admissions+", action: ViewGalroLinStudent);
                         }
                         else
                         {
-                            SnbSelectSimsApplicant.ShowMessage(studentResult.Error, background: MessageType.Critical);
+                            SnbSelectSimsApplicant.ShowMessage(studentResult.Error, messageType: MessageType.Critical);
                         }
 
                         hasError = true;
@@ -234,7 +234,7 @@ public partial class SelectSimsApplicantDialog
         catch (Exception ex)
         {
             SnbSelectSimsApplicant.ShowMessage($"Cannot validate selected {(simsPerson.IsInternalStudent ? "student" : "application")}");
-            Log.Event($"Cannot validate selected {(simsPerson.IsInternalStudent ? "student" : "application")}", ex, level: SharedEnums.LogLevel.Critical);
+            Log.Event($"Cannot validate selected {(simsPerson.IsInternalStudent ? "student" : "application")}", ex, logLevel: SharedEnums.LogLevel.Critical);
             return true;
         }
     }
@@ -547,7 +547,7 @@ public partial class SelectSimsApplicantDialog
         }
         catch (Exception ex)
         {
-            Log.Event("Loading timer crashed. Try to initialize again", ex, level: SharedEnums.LogLevel.Critical);
+            Log.Event("Loading timer crashed. Try to initialize again", ex, logLevel: SharedEnums.LogLevel.Critical);
             InitTimers();
         }
 

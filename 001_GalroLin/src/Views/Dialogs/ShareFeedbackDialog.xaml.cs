@@ -199,7 +199,7 @@ namespace GalroLin.Views.Dialogs
                 }
                 catch (Exception ex)
                 {
-                    Log.Event($"Cannot open school url :{Session.SchoolApiUrl}", ex, level: SharedEnums.LogLevel.Error);
+                    Log.Event($"Cannot open school url :{Session.SchoolApiUrl}", ex, logLevel: SharedEnums.LogLevel.Error);
                 }
                 finally
                 {
@@ -225,7 +225,7 @@ namespace GalroLin.Views.Dialogs
             {
                 // No score selected
                 SnbShareFeedback.ShowMessage("Please rate your experience!", SharedEnums.MessageType.Failed);
-                Log.Event("User had not select a correct rating value", level: SharedEnums.LogLevel.Warning);
+                Log.Event("User had not select a correct rating value", logLevel: SharedEnums.LogLevel.Warning);
                 return;
             }
 
@@ -239,14 +239,14 @@ namespace GalroLin.Views.Dialogs
                     break;
                 default:
                     SnbShareFeedback.ShowMessage("Unexpected error. Please try again!", SharedEnums.MessageType.Error);
-                    Log.Event("The rating score is not correct value", level: SharedEnums.LogLevel.Error);
+                    Log.Event("The rating score is not correct value", logLevel: SharedEnums.LogLevel.Error);
                     return;
             }
 
             // Validate message is not empty
-            if (!TxtMessage.Validate(SnbShareFeedback, content: "The message cannot be empty!", emptyCondition: true))
+            if (!TxtMessage.Validate(SnbShareFeedback, "The message cannot be empty!"))
             {
-                Log.Event("The message is empty!", level: SharedEnums.LogLevel.Warning);
+                Log.Event("The message is empty!", logLevel: SharedEnums.LogLevel.Warning);
                 return;
             }
             var message = TxtMessage.Text.Trim();
@@ -379,7 +379,7 @@ namespace GalroLin.Views.Dialogs
             }
             catch (Exception ex)
             {
-                Log.Event("Loading timer crashed. Try to initialize again", ex, level: SharedEnums.LogLevel.Error);
+                Log.Event("Loading timer crashed. Try to initialize again", ex, logLevel: SharedEnums.LogLevel.Error);
                 InitTimers();
             }
 

@@ -21,6 +21,7 @@ using Telerik.Windows.Controls;
 using SIMS.Entities;
 using SIMS.Processes;
 using Student = SIMS.Entities.Student;
+using Shared = Common.Shared;
 
 namespace GalroLin.Views.Dialogs
 {

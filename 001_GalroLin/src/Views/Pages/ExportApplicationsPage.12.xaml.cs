@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
 using Common;

@@ -5,6 +5,7 @@ using Common.Helpers;
 using static Common.Settings.SimsAppSettings;
 using Common.Shared;
 using Humanizer;
+using SIMS.Entities.InTouch;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,7 @@
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.Models.Sims;
 using GalroLin.Properties;
 using GalroLin.Views.Controls;
@@ -13,6 +14,7 @@ using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using static Common.Shared.SharedEnums;
 using Humanizer;
+using SIMS.Entities.InTouch;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -7,6 +7,7 @@ using System.Linq;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.Views.Dialogs;
 using Common;
 using Common.Controls;
@@ -49,7 +50,7 @@ public partial class ExportApplicationsPage : BasePage
 
         var tempCriteria = new List<CriteriaContact>();
 
-        if (this._exportType == ExportType.Students)
+        if (this._exportType == ExportType.Student)
         {
             foreach (var student in this.ExportApplicationsViewModel.SelectedStudents)
             {
@@ -201,11 +202,11 @@ public partial class ExportApplicationsPage : BasePage
             // Rows are numbered into batches, one per pupil. This relies on each pupil's rows
             // sitting next to each other, which holds because they were added pupil by pupil. For
             // example, pupil A with two contacts and pupil B with one get batches 0, 0, 1.
-            var viewValue = this._exportType == ExportType.Students ? tempCriteria.First().SimsStudentId : tempCriteria.First().SimsApplicationId;
+            var viewValue = this._exportType == ExportType.Student ? tempCriteria.First().SimsStudentId : tempCriteria.First().SimsApplicationId;
                 
             foreach (var criteria in tempCriteria)
             {
-                var checkValue = this._exportType == ExportType.Students ? criteria.SimsStudentId : criteria.SimsApplicationId;
+                var checkValue = this._exportType == ExportType.Student ? criteria.SimsStudentId : criteria.SimsApplicationId;
 
                 if (viewValue != checkValue)
                 {
@@ -247,7 +248,7 @@ public partial class ExportApplicationsPage : BasePage
             {
                 foreach (var criteriaReceiveParentalEmail in this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails)
                 {
-                    if (this._exportType == ExportType.Students)
+                    if (this._exportType == ExportType.Student)
                     {
                         var selectedCriteria = this._selectedCriteriaReceiveParentalEmails.FirstOrDefault(r => r.SimsStudentId == criteriaReceiveParentalEmail.SimsStudentId && r.SimsContactId == criteriaReceiveParentalEmail.SimsContactId);
 
@@ -274,7 +275,7 @@ public partial class ExportApplicationsPage : BasePage
 
                     // After a restore, every row for the same pupil is marked valid if any of that
                     // pupil's contacts can now receive emails.
-                    var validCriterias = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(r => this._exportType == ExportType.Students ? r.SimsStudentId == criteriaReceiveParentalEmail.SimsStudentId : r.SimsApplicationId == criteriaReceiveParentalEmail.SimsApplicationId).ToList();
+                    var validCriterias = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(r => this._exportType == ExportType.Student ? r.SimsStudentId == criteriaReceiveParentalEmail.SimsStudentId : r.SimsApplicationId == criteriaReceiveParentalEmail.SimsApplicationId).ToList();
 
                     foreach (var validCriteria in validCriterias)
                     {
@@ -306,7 +307,7 @@ public partial class ExportApplicationsPage : BasePage
             int totalStudents;
             int totalStudentsWithValidReceiveParentalEmail;
                 
-            if (this._exportType == ExportType.Students)
+            if (this._exportType == ExportType.Student)
             {
                 totalStudents = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(d => d.IsEnrolledStudent).Select(d => d.SimsStudentId).Distinct().Count();
                 // A pupil counts only if some contact has all four flags set and a priority in the

@@ -17,6 +17,7 @@ using System.Windows;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.Models.Sims;
 using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
@@ -73,7 +74,7 @@ namespace GalroLin.Views.Pages
 
             switch (_exportType)
             {
-                case ExportType.Students:
+                case ExportType.Student:
                     // Criteria for each student contact
                     foreach (var student in ExportApplicationsViewModel.SelectedStudents)
                     {
@@ -256,7 +257,7 @@ namespace GalroLin.Views.Pages
                 var iteration = 0;
 
                 // The latest batch
-                int? lastBatch = _exportType == ExportType.Students
+                int? lastBatch = _exportType == ExportType.Student
                     ? criteriaParentalLogins.First().SimsStudentId
                     : criteriaParentalLogins.First().SimsApplicationId;
 
@@ -267,7 +268,7 @@ namespace GalroLin.Views.Pages
                 foreach (var criteriaParentalLogin in criteriaParentalLogins)
                 {
                     // Batch
-                    int? batch = _exportType == ExportType.Students
+                    int? batch = _exportType == ExportType.Student
                         ? criteriaParentalLogin.SimsStudentId
                         : criteriaParentalLogin.SimsApplicationId;
 
@@ -315,7 +316,7 @@ namespace GalroLin.Views.Pages
                 {
                     foreach (var criteriaHasParentalLogin in criteriaParentalLogins)
                     {
-                        if (_exportType == ExportType.Students)
+                        if (_exportType == ExportType.Student)
                         {
                             // The key is the pair of pupil id and contact id, because the same
                             // contact can appear under several pupils.
@@ -398,7 +399,7 @@ namespace GalroLin.Views.Pages
             int totalSelectedContacts;
             switch (_exportType)
             {
-                case ExportType.Students:
+                case ExportType.Student:
                     // Both totals count distinct pupils, not contact rows. A pupil with three
                     // contacts counts once, and counts as selected if any one of them is ticked.
                     totalContacts = ExportApplicationsViewModel.CriteriaHasParentalLogins

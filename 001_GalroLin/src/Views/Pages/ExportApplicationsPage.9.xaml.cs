@@ -398,7 +398,7 @@ namespace GalroLin.Views.Pages
                             ExportApplicationsViewModel.ResetHasParentalLogin();
                         }
 
-                        var receiveParentalEmailChoice = ExportApplicationsViewModel.ReceiveParentalEmailChoices.FirstOrDefault(c => c.IsSelected);
+                        receiveParentalEmailChoice = ExportApplicationsViewModel.ReceiveParentalEmailChoices.FirstOrDefault(c => c.IsSelected);
                         // When neither step changes any contact, there is nothing to review, so
                         // the review stepper is disabled and the export step is checked directly.
                         if (receiveParentalEmailChoice is null || receiveParentalEmailChoice.UserChoice == Shared.UserChoice.No)

@@ -104,7 +104,7 @@ namespace GalroLin.Views.Pages
                 return;
             }
 
-            await LoadExtraUI(grdvContactsMatching, filterWatermark: "Search contacts");
+            await LoadExtraUI(grdvContactsMatching, watermarkContent: "Search contacts");
         }
 
         private void GrdvGalroLinAddresses_OnLoaded(object sender, RoutedEventArgs e)

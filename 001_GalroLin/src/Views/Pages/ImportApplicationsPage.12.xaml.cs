@@ -416,7 +416,7 @@ namespace GalroLin.Views.Pages
 
             // Steps are checked again without looking for new values, because only field choices
             // changed and the row selection did not.
-            CheckReloadSteps(false, checkForNewValues: false);
+            CheckReloadSteps(false, false);
 
             // allSelected now holds the state after the toggle, so the message shows the direction
             // that was just applied.

@@ -28,12 +28,11 @@ namespace GalroLin.Views.Pages {
 
             var result = false;
             // Fetching or creating main-profile data runs off the UI thread. When some already
-            // exist they are read back; otherwise new records are created through the query
-            // builder. Both calls fill in BridgingContactOperations by ref.
+            // exist they are read back; otherwise new records are created.
             await Task.Run(() => {
                 result = ImportApplicationsViewModel.MainProfileContacts.IsNotEmpty()
-                    ? ImportApplicationsViewModel.GetMainProfileContacts(ref BridgingContactOperations)
-                    : ImportApplicationsViewModel.CreateNewMainProfileContacts(ref BridgingContactOperations, ref QueryBuilder);
+                    ? ImportApplicationsViewModel.GetMainProfileContacts()
+                    : ImportApplicationsViewModel.CreateNewMainProfileContacts();
             });
 
             if (!result) {

@@ -25,6 +25,7 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using TextBox = System.Windows.Controls.TextBox;
 using static Common.Shared.SharedEnums;
 using static GalroLin.Helpers.Enums;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Views.Pages
 {
@@ -358,7 +359,7 @@ namespace GalroLin.Views.Pages
                     _currentMatchingStudentIndex = 0;
                     Dispatcher.Invoke(() =>
                     {
-                        CheckReloadSteps(unnecessarySteps: true);
+                        CheckReloadSteps(true);
 
                         // Matching steps
                         RbtnSmAutoMatch.IsEnabled = ImportApplicationsViewModel.AutoMatchingStudents.Any();

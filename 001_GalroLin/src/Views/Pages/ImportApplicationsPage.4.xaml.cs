@@ -201,7 +201,7 @@ namespace GalroLin.Views.Pages
 
                     // Only when every matching contact is confirmed does validation go on to the
                     // contact data check.
-                    return await CheckContactData();
+                    return await ProcessMatchedContactsStep();
 
             }
 

@@ -483,7 +483,7 @@ public partial class ImportApplicationsPage : BasePage
                 // further, marking the contact step as skipped and not completed.
                 if (ImportApplicationsViewModel.MatchingContacts.IsEmpty())
                 {
-                    if (!await CheckContactData())
+                    if (!await ProcessMatchedContactsStep())
                     {
                         return false;
                     }

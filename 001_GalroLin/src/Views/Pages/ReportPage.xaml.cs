@@ -20,6 +20,7 @@ using Common.Extensions;
 using Common.Helpers;
 using Common.Settings;
 using Common.Shared;
+using static Common.Shared.SharedEnums;
 using Humanizer;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
@@ -352,7 +353,7 @@ namespace GalroLin.Views.Pages
                 _downloadPath = Path.Combine(localPath, fileName);
                 Log.Event("Downloading report file to path: '" + localPath + "'");
 
-                SnbReport.ShowMessage("Downloading report file", MessageType.Loading, delay: 2.Seconds());
+                SnbReport.ShowMessage("Downloading report file", MessageType.Loading, duration: 2.Seconds());
 
                 var client = new WebClient { Proxy = _appSettings.GetProxy() };
                 client.DownloadFileCompleted += DownloadClient_OnDownloadFileCompleted;
@@ -367,7 +368,7 @@ namespace GalroLin.Views.Pages
 
                 Log.Event(exceptionMessage, e, LogLevel.Error);
 
-                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, delay: 2.Seconds());
+                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, duration: 2.Seconds());
             }
         }
 
@@ -1052,7 +1053,7 @@ namespace GalroLin.Views.Pages
             {
                 exceptionMessage = "File download cancelled";
                 Log.Event(exceptionMessage, e.Error, LogLevel.Error);
-                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, delay: 2.Seconds());
+                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, duration: 2.Seconds());
                 App.MainWindow.OvcLoading.HideLoading();
                 return;
             }
@@ -1061,7 +1062,7 @@ namespace GalroLin.Views.Pages
             {
                 exceptionMessage = "Cannot download HTML report from Admissions+. Please try again!";
                 Log.Event(exceptionMessage, e.Error, LogLevel.Error);
-                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, delay: 2.Seconds());
+                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, duration: 2.Seconds());
                 App.MainWindow.OvcLoading.HideLoading();
                 return;
             }
@@ -1111,7 +1112,7 @@ namespace GalroLin.Views.Pages
             {
                 exceptionMessage = "Cannot export HTML report. Please try again!";
                 Log.Event(exceptionMessage, ex, LogLevel.Error);
-                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, delay: 2.Seconds());
+                SnbReport.ShowMessage(exceptionMessage, MessageType.Error, duration: 2.Seconds());
             }
 
             App.MainWindow.OvcLoading.HideLoading();

@@ -54,7 +54,7 @@ namespace GalroLin.Views.Pages
 
             // A null ActivityTimer makes the condition true, so TrackActivity still runs even
             // though Start is skipped; an already running timer is left alone.
-            if (!App.MainWindow.ActivityTimer?.IsEnabled.ToBoolean() ?? true)
+            if (!(App.MainWindow.ActivityTimer?.IsEnabled).ToBoolean())
             {
                 App.MainWindow.ActivityTimer?.Start();
                 App.MainWindow.TrackActivity();

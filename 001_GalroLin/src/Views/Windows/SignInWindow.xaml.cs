@@ -67,7 +67,7 @@ namespace GalroLin.Views.Windows
                     // continues past this block until the dispatcher actually stops.
                     Dispatcher.Invoke(() =>
                     {
-                        new ErrorDialog(message, "SIMS .net is outdated", "CLOSE A+ SIMS APP", showCancel: true).ShowModal();
+                        new ErrorDialog(message, "SIMS .net is outdated", "CLOSE A+ SIMS APP").ShowModal();
                         Application.Current.Shutdown();
                     });
                 }
@@ -139,7 +139,7 @@ namespace GalroLin.Views.Windows
                     Log.Event($"SIMS database name: {SimsDllHelper.SimsDatabaseName}");
                     Log.Event($"SIMS username: {(SimsDllHelper.IsTrusted ? Environment.UserDomainName + "\\" + Environment.UserName : null)}");
 
-                    new ErrorDialog("The app is unable to connect to the SIMS server. Please reach out to SIMS support and try again.", "SIMS Connection Error", "CLOSE A+ SIMS APP", showCancel: true).ShowModal();
+                    new ErrorDialog("The app is unable to connect to the SIMS server. Please reach out to SIMS support and try again.", "SIMS Connection Error", "CLOSE A+ SIMS APP").ShowModal();
                     Application.Current.Shutdown();
                 }
 
@@ -459,7 +459,7 @@ namespace GalroLin.Views.Windows
                 }
                 else
                 {
-                    SnbSignIn.ShowMessage("Please enable all necessary permission groups for the current SIMS user in order to continue", Shared.SharedEnums.MessageType.Warning, messageDuration: 5.Seconds());
+                    SnbSignIn.ShowMessage("Please enable all necessary permission groups for the current SIMS user in order to continue", Shared.SharedEnums.MessageType.Warning, duration: 5.Seconds());
                     UpdateSchoolSettingsButton(false);
                     OvcLoading.HideLoading();
                     await ThreadHelpers.Sleep();

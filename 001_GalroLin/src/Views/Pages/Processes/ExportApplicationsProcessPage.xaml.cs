@@ -14,6 +14,7 @@ using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.Models.App;
+using Analytic = GalroLin.Models.App.Analytic;
 using GalroLin.Processes.Common;
 using GalroLin.Processes.Export;
 using GalroLin.ViewModels;
@@ -1062,7 +1063,7 @@ namespace GalroLin.Views.Pages.Processes
 
                 Log.Event($"Saved report file");
 
-                SnbExportProcess.ShowMessage("Saved report file", MessageType.Confirm, buttonText: "Open", buttonCommand: OpenDownloadFile);
+                SnbExportProcess.ShowMessage("Saved report file", MessageType.Confirm, actionContent: "Open", action: OpenDownloadFile);
             }
             catch (Exception exception)
             {

@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
+using Analytic = GalroLin.Models.App.Analytic;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using GalroLin.Processes.Import.Class;

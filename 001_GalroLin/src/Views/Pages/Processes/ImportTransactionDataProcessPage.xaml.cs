@@ -15,6 +15,7 @@ using System.Windows.Threading;
 using Telerik.Windows.Controls;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
+using Analytic = GalroLin.Models.App.Analytic;
 using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
 using GalroLin.Views.Windows;
