@@ -109,6 +109,15 @@ namespace Telerik.Windows.Controls.ChartView
 
     public class CategoricalAxis : Axis
     {
+        public static readonly DependencyProperty GapLengthProperty =
+            DependencyProperty.Register(nameof(GapLength), typeof(double), typeof(CategoricalAxis), new PropertyMetadata(0.3));
+
+        /// <summary>The share of each category's width left empty between bars.</summary>
+        public double GapLength
+        {
+            get => (double)GetValue(GapLengthProperty);
+            set => SetValue(GapLengthProperty, value);
+        }
     }
 
     public class LinearAxis : Axis

@@ -184,7 +184,9 @@ namespace Common.Shared
             ERROR = Error,
             Exception = Error,
             Failed = Error,
-            ConnectingToSims = Info
+            ConnectingToSims = Info,
+            HIGHLIGHT = Info,
+            Loading = Info
         }
 
         public enum NotificationType

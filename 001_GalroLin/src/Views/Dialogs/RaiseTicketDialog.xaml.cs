@@ -72,7 +72,7 @@ namespace GalroLin.Views.Dialogs
             }
         }
 
-        public RaiseTicketDialog(SharedEnums.FeedbackType feedbackType)
+        public RaiseTicketDialog(SharedEnums.FeedbackType feedbackType = SharedEnums.FeedbackType.ReportProblem)
         {
             InitializeComponent();
 

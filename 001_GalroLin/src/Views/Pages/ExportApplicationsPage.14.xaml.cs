@@ -78,7 +78,7 @@ public partial class ExportApplicationsPage : BasePage
 			{
 				// Group headers are matched by student full name. If two students share a name,
 				// the first header found is used.
-				var item2 = grdvReceiveParentalEmails.FirstOrDefault( header => header.Group.Key?.ToString() == selectedCriteriaContact.StudentFullname )?
+				var item2 = grdvReceiveParentalEmails.FirstOrDefault( header => header.Group.Key?.ToString() == selectedCriteriaContact.StudentFullName )?
 					.ChildrenOfType<Border>()?
 					.FirstOrDefault( b => b.Tag?.ToString() == "CriteriaWarning" );
 
@@ -134,7 +134,7 @@ public partial class ExportApplicationsPage : BasePage
 
 			if (grdvHasParentalLogins.IsNotEmpty())
 			{
-				var item2 = grdvHasParentalLogins.FirstOrDefault( header => header.Group.Key?.ToString() == selectedCriteriaContact.StudentFullname )?
+				var item2 = grdvHasParentalLogins.FirstOrDefault( header => header.Group.Key?.ToString() == selectedCriteriaContact.StudentFullName )?
 					.ChildrenOfType<Border>()?
 					.FirstOrDefault( b => b.Tag?.ToString() == "CriteriaWarning" );
 

@@ -144,7 +144,7 @@ namespace GalroLin.Views.Pages {
                     }
 
                     if (student != null) {
-                        student.StudentsMatchingOption = matchingStudent.IsManualMatch ? StudentsMatchingOptions.ManualMatch : StudentsMatchingOptions.AutoMatch;
+                        student.StudentsMatchingOption = matchingStudent.IsManualMatch ? StudentsMatchingOptions.ManualMatch : StudentsMatchingOptions.BestMatch;
                     }
                 }
 
@@ -164,39 +164,39 @@ namespace GalroLin.Views.Pages {
                             case ContactsMatchingOptions.BestMatch:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = matchingContact.BestMatchSimsPerson.SimsPersonId;
                                 galroLinParent.IsMainProfile = matchingContact.GalroLinParent.IsMainProfile;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Update;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.UpdateExistingContact;
                                 break;
                             case ContactsMatchingOptions.SecondPotentialMatch:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = matchingContact.SecondPotentialSimsPerson.SimsPersonId;
                                 galroLinParent.IsMainProfile = stundentParent.IsMainProfile = matchingContact.GalroLinParent.IsMainProfile;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Update;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.UpdateExistingContact;
                                 break;
                             case ContactsMatchingOptions.ThirdPotentialMatch:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = matchingContact.ThirdPotentialSimsPerson.SimsPersonId;
                                 galroLinParent.IsMainProfile = stundentParent.IsMainProfile = matchingContact.GalroLinParent.IsMainProfile;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Update;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.UpdateExistingContact;
                                 break;
                             case ContactsMatchingOptions.ManualMatch:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = matchingContact.ManualMatchSimsPerson.SimsPersonId;
                                 galroLinParent.IsMainProfile = stundentParent.IsMainProfile = matchingContact.GalroLinParent.IsMainProfile;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Update;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.UpdateExistingContact;
                                 break;
                             // A new contact has no existing person id and is inserted. A skipped
                             // contact is cleared in the same way but is left out of syncing.
                             case ContactsMatchingOptions.NewContact:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = null;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Insert;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.ImportNewContact;
                                 break;
                             case ContactsMatchingOptions.SkipContact:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = null;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Skip;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.SkipContact;
                                 break;
                             // None and Unlink are not valid at this point. They are treated as a
                             // skip and logged, so the import carries on.
                             case ContactsMatchingOptions.None:
                             case ContactsMatchingOptions.Unlink:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = null;
-                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.Skip;
+                                galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.SkipContact;
                                 Log.Event("Unknown issue while checking contact data");
                                 break;
                         }
