@@ -243,6 +243,8 @@ namespace SIMS.Processes.Admissions
         DetailedApplication.Emails.Value.Add( email );
       foreach( ContactRelation relation in ContactStore.LoadRelations( personId ) )
         DetailedApplication.Contacts.Value.Add( relation );
+      foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( personId ) )
+        DetailedApplication.ProficiencyInEnglishDetailsCollection.Add( assessment );
     }
 
     /// <summary>
@@ -292,6 +294,7 @@ namespace SIMS.Processes.Admissions
           PeopleStore.SaveResidences( personId, application.AddressCollection );
           PeopleStore.SaveTelephones( personId, application.Phones.Value.Cast<Telephone>() );
           PeopleStore.SaveEmails( personId, application.Emails.Value.Cast<EMail>() );
+          PeopleStore.SaveProficiencies( personId, application.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
           transaction.Commit();
           return true;
         }

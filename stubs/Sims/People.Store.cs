@@ -190,6 +190,31 @@ namespace SIMS.Processes
       return table.Rows.Cast<DataRow>().Select( r => new Address( r ) ).ToList();
     }
 
+    /// <summary>
+    /// The person's assessments of proficiency in English, by date.
+    /// </summary>
+    internal static List<StudentProficiencyInEnglish> LoadProficiencies( int personId )
+    {
+      return Table( "SELECT * FROM sims.english_proficiency WHERE person_id = @id ORDER BY date_of_assessment", ( "@id", personId ) ).Rows.Cast<DataRow>().Select( r =>
+      {
+        StudentProficiencyInEnglish assessment = new StudentProficiencyInEnglish { ID = (int)r["english_proficiency_id"], DateOfAssessment = (DateTime)r["date_of_assessment"] };
+        assessment.ProficiencyAttribute.Value = LookupStore.Get<EnglishProficiency>().ItemByCode( r["level"] as string );
+        return assessment;
+      } ).ToList();
+    }
+
+    internal static void SaveProficiencies( int personId, IEnumerable<StudentProficiencyInEnglish> assessments )
+    {
+      foreach( StudentProficiencyInEnglish assessment in assessments.ToList() )
+      {
+        (string, object)[] values = { ( "@person", personId ), ( "@date", assessment.DateOfAssessment ), ( "@level", assessment.ProficiencyAttribute.Value?.Code ), ( "@id", assessment.ID ) };
+        if( assessment.ID > 0 )
+          Execute( "UPDATE sims.english_proficiency SET date_of_assessment = @date, level = @level WHERE english_proficiency_id = @id", values );
+        else
+          assessment.ID = Insert( "INSERT INTO sims.english_proficiency (person_id, date_of_assessment, level) VALUES (@person, @date, @level)", values );
+      }
+    }
+
     internal static List<Telephone> LoadTelephones( int personId )
     {
       DataTable table = Table( "SELECT * FROM sims.telephone WHERE person_id = @id ORDER BY telephone_id", ( "@id", personId ) );

@@ -231,6 +231,8 @@ namespace SIMS.Processes
         student.Communication.Emails.Value.Add( email );
       foreach( ContactRelation relation in ContactStore.LoadRelations( person.ID ) )
         student.Contacts.Value.Add( relation );
+      foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( person.ID ) )
+        student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Add( assessment );
       Student = student;
       return StudentEditResult.Successful;
     }
@@ -267,6 +269,7 @@ namespace SIMS.Processes
           PeopleStore.SaveResidences( student.ID, student.StudAddresses.Cast<PersonAddress>() );
           PeopleStore.SaveTelephones( student.ID, student.Communication.Phones.Value.Cast<Telephone>() );
           PeopleStore.SaveEmails( student.ID, student.Communication.Emails.Value.Cast<EMail>() );
+          PeopleStore.SaveProficiencies( student.ID, student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
           if( student.Changed.Contains( typeof( YearGroup ) ) )
             GroupStore.SetCurrent( student.ID, student.YearGroup );
           if( student.Changed.Contains( typeof( NationalCurriculumYear ) ) )

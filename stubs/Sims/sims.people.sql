@@ -55,7 +55,7 @@ CREATE TABLE english_proficiency (english_proficiency_id INTEGER PRIMARY KEY, pe
 -- Views (the MIS's reporting views, with the columns the app reads).
 CREATE VIEW current_group AS
   SELECT m.person_id, g.group_type, g.base_group_id, g.code, g.description FROM group_membership m JOIN base_group g ON g.base_group_id = m.base_group_id
-  WHERE m.start_date <= datetime('now', 'localtime') AND (m.end_date IS NULL OR m.end_date >= date('now', 'localtime'));
+  WHERE date(m.start_date) <= date('now', 'localtime') AND (m.end_date IS NULL OR m.end_date >= date('now', 'localtime'));
 
 CREATE VIEW stud_via_student_browse AS
   SELECT p.person_id, p.surname, p.forename, p.legal_surname, p.chosen_forename, s.admission_number, s.upn AS unique_pupil_no, p.dob, p.gender,
@@ -94,7 +94,7 @@ CREATE VIEW rpt_vix_Telephone_710 AS
 CREATE VIEW rpt_vix_AddressCurrent_710 AS
   SELECT pa.person_id, a.apartment, a.house_name, a.house_number, a.street AS street_description, a.district, a.town, a.county, a.postcode, a.country, pa.address_type
   FROM person_address pa JOIN address a ON a.address_id = pa.address_id
-  WHERE pa.start_date <= datetime('now', 'localtime') AND (pa.end_date IS NULL OR pa.end_date >= date('now', 'localtime'));
+  WHERE date(pa.start_date) <= date('now', 'localtime') AND (pa.end_date IS NULL OR pa.end_date >= date('now', 'localtime'));
 
 -- Students who share a contact with parental responsibility.
 CREATE VIEW rpt_vix_StudentSibling_710 AS
@@ -115,7 +115,7 @@ CREATE VIEW rpt_vix_adm_Application AS
 CREATE VIEW rpt_vix_adm_ApplicationAddress AS
   SELECT ap.application_id, a.apartment, a.house_name, a.house_number, a.street, a.district, a.town, a.county, a.postcode, a.country, pa.address_type
   FROM application ap JOIN person_address pa ON pa.person_id = ap.person_id JOIN address a ON a.address_id = pa.address_id
-  WHERE pa.start_date <= datetime('now', 'localtime') AND (pa.end_date IS NULL OR pa.end_date >= date('now', 'localtime'));
+  WHERE date(pa.start_date) <= date('now', 'localtime') AND (pa.end_date IS NULL OR pa.end_date >= date('now', 'localtime'));
 
 CREATE VIEW rpt_vix_adm_Contact AS
   SELECT ap.application_id, r.contact_id AS person_id, p.forename, p.surname, p.title, p.gender, r.priority,
@@ -146,7 +146,24 @@ INSERT INTO lookup (lookup_type, lookup_id, code, description, display_order) VA
   ('TelephoneDevice', 1, 'T', 'Telephone', 1), ('TelephoneDevice', 2, 'F', 'Fax', 2),
   ('EMailLocation', 1, 'H', 'Home', 1), ('EMailLocation', 2, 'W', 'Work', 2), ('EMailLocation', 3, 'O', 'Other', 3),
   ('AddressType', 1, 'H', 'Home', 1), ('AddressType', 2, 'W', 'Work', 2), ('AddressType', 3, 'B', 'Billing', 3),
-  ('Country', 1, 'GBR', 'United Kingdom', 1), ('Country', 2, 'IRL', 'Ireland', 2), ('Country', 3, 'FRA', 'France', 3);
+  ('Country', 1, 'GBR', 'United Kingdom', 1), ('Country', 2, 'IRL', 'Ireland', 2), ('Country', 3, 'FRA', 'France', 3),
+  ('Nation', 1, 'GBR', 'United Kingdom', 1), ('Nation', 2, 'IRL', 'Ireland', 2), ('Nation', 3, 'FRA', 'France', 3),
+  ('ApplicationStatus', 1, 'APP', 'Applied', 1), ('ApplicationStatus', 2, 'OFF', 'Offered', 2), ('ApplicationStatus', 3, 'ACC', 'Accepted', 3),
+  ('ApplicationStatus', 4, 'ADM', 'Admitted', 4), ('ApplicationStatus', 5, 'WDN', 'Withdrawn', 5),
+  ('DFESEnrolmentStatus', 1, 'C', 'Single Registration', 1), ('DFESEnrolmentStatus', 2, 'M', 'Main - Dual Registration', 2), ('DFESEnrolmentStatus', 3, 'S', 'Subsidiary - Dual Registration', 3),
+  ('ContactPrioritySource', 1, 'P', 'Provided by the parent', 1), ('ContactPrioritySource', 2, 'S', 'Provided by the school', 2),
+  ('EthnicDataSource', 1, 'C', 'Provided by the child (ie:pupil)', 1), ('EthnicDataSource', 2, 'P', 'Provided by the parent', 2),
+  ('Ethnicity', 1, 'WBRI', 'White - British', 1), ('Ethnicity', 2, 'WIRI', 'White - Irish', 2),
+  ('Religion', 1, 'CHR', 'Christian', 1), ('Religion', 2, 'NON', 'No religion', 2),
+  ('Language', 1, 'ENG', 'English', 1), ('Language', 2, 'FRN', 'French', 2), ('LanguageSource', 1, 'C', 'Provided by the child (ie:pupil)', 1),
+  ('EnglishProficiency', 1, 'A', 'A - New to English', 1), ('EnglishProficiency', 2, 'B', 'B - Early acquisition', 2), ('EnglishProficiency', 3, 'E', 'E - Fluent', 3),
+  ('LeavingReason', 1, 'EPT', 'End of phase transfer - Maintained school', 1),
+  ('MedicalCondition', 1, 'ASTH', 'Asthma', 1), ('MedicalEventType', 1, 'VAC', 'Vaccination', 1), ('MedicalEvent', 1, 'VAC/MMR', 'MMR', 1),
+  ('DietaryNeed', 1, 'VEG', 'Vegetarian', 1), ('Meal', 1, 'SCH', 'School Meal', 1), ('StudentMealType', 1, 'SCH', 'School Meal', 1),
+  ('Occupation', 1, 'TCH', 'Teacher', 1), ('ContactHomeLanguage', 1, 'ENG', 'English', 1), ('JobTitle', 1, 'DR', 'Doctor', 1),
+  ('AgencyType', 1, 'MED', 'Medical', 1), ('AgencyLinkType', 1, 'MED', 'Medical Centre', 1), ('BaseGroupType', 1, 'FreeMeal', 'Free Meal Eligibility', 1),
+  ('DocumentType', 1, 'GENERAL', 'General', 1), ('DocumentStatus', 1, 'PUBLIC', 'Public', 1),
+  ('RootEntityType', 1, 'PER', 'Person', 1), ('SubEntityType', 1, 'STU', 'Pupil', 1), ('SubEntityType', 2, 'CON', 'Contact', 2);
 INSERT INTO base_group (base_group_id, group_type, code, description, start_date) VALUES
   (1, 'YearGroup', 'Year 7', 'Year 7', '2020-09-01'), (2, 'YearGroup', 'Year 8', 'Year 8', '2020-09-01'),
   (3, 'NCYear', '7', 'Year 7', '2020-09-01'), (4, 'NCYear', '8', 'Year 8', '2020-09-01'),
