@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using Common.Settings;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Processes.Import.Application;
@@ -31,8 +29,6 @@ namespace GalroLin.Tests
         {
             SimsLoginHelper.Logout();
             _database.Dispose();
-            // The import read the settings singleton; later tests load their own.
-            typeof(SimsAppSettings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         private static Student Oliver() => new Student
