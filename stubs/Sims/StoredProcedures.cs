@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Reflection;
+using DatabaseCommandCreator;
 using Microsoft.Data.Sqlite;
 
 namespace SIMS.Processes
@@ -33,7 +35,14 @@ namespace SIMS.Processes
     internal static DataSet Run( Database database, IDbCommand command )
     {
       if( !procedures.TryGetValue( command.CommandText, out Func<Database, IDbCommand, DataSet> procedure ) )
-        throw new SqliteException( $"Could not find stored procedure '{command.CommandText}'.", 1 );
+      {
+        // Or a method of a partial part of this class that a [DatabaseCommand] names it for.
+        MethodInfo method = typeof( StoredProcedures ).GetMethods( BindingFlags.Static | BindingFlags.NonPublic )
+          .FirstOrDefault( m => string.Equals( m.GetCustomAttribute<DatabaseCommandAttribute>()?.StoredProcedureName, command.CommandText, StringComparison.OrdinalIgnoreCase ) );
+        if( method == null )
+          throw new SqliteException( $"Could not find stored procedure '{command.CommandText}'.", 1 );
+        procedure = method.CreateDelegate<Func<Database, IDbCommand, DataSet>>();
+      }
       return procedure( database, command );
     }
 
