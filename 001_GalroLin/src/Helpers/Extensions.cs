@@ -28,6 +28,9 @@ using System.Windows.Media.Imaging;
 using static Common.Shared.SharedEnums;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
+using Person = GalroLin.Models.App.Person;
+using Student = GalroLin.Models.App.Student;
+using MedicalCondition = GalroLin.Models.App.MedicalCondition;
 
 
 namespace GalroLin.Helpers
@@ -284,6 +287,32 @@ namespace GalroLin.Helpers
             if (result.EndsWith(", "))
             {
                 result = result.Substring(0, result.Length - 2);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Blank entries are dropped. For entries that differ only in case or surrounding spaces,
+        /// only the first is kept.
+        /// </summary>
+        public static List<string> RemoveEmptyAndDuplicateInList(this List<string> values)
+        {
+            List<string> result = new List<string>();
+            List<string> names = new List<string>();
+
+            if (values.IsEmpty())
+            {
+                return result;
+            }
+
+            foreach (var value in values)
+            {
+                if (!value.IsNullOrWhiteSpace() && !names.Contains(value.ToLowerTrim()))
+                {
+                    names.Add(value.ToLowerTrim());
+                    result.Add(value);
+                }
             }
 
             return result;
@@ -608,6 +637,29 @@ namespace GalroLin.Helpers
                 case 22: strAlpha = 'Z'; break;
             }
             return strAlpha.ToString();
+        }
+
+        /// <summary>
+        /// The image the bytes hold, or null when there are none.
+        /// </summary>
+        public static BitmapImage ToImage(this byte[] bytes)
+        {
+            if (bytes == null || bytes.Length == 0)
+            {
+                return null;
+            }
+
+            var image = new BitmapImage();
+            using (var stream = new MemoryStream(bytes))
+            {
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = stream;
+                image.EndInit();
+            }
+
+            image.Freeze();
+            return image;
         }
 
         public static BitmapImage ToImage(this SimsPersonPhoto simsPersonPhoto)
