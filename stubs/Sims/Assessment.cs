@@ -11,94 +11,22 @@ using SIMS.Processes;
 
 namespace SIMS.Entities
 {
-  /// <summary>
-  /// Where an attribute's value comes from.
-  /// </summary>
-  public enum InformationDomainEnum { RETRIEVAL_RESPONSE }
-
-  /// <summary>
-  /// An entity with a database id.
-  /// </summary>
-  public partial interface IIDEntity
-  {
-    int ID { get; }
-  }
-
-  /// <summary>
-  /// A value of an entity that may be null.
-  /// </summary>
   public abstract partial class AbstractAttribute
   {
-    public bool IsNull { get; set; } = true;
-
     /// <summary>
-    /// The value as a command parameter takes it: DBNull when null.
+    /// The value as a command parameter takes it: null when there is none.
     /// </summary>
-    internal abstract object ParameterValue { get; }
+    internal virtual object ParameterValue
+    {
+      get { return null; }
+    }
   }
 
-  public partial class DateAttribute : AbstractAttribute
+  public abstract partial class ValueAttribute<T>
   {
-    private DateTime value;
-
-    public DateAttribute( InformationDomainEnum domain )
-    {
-    }
-
-    public DateTime Value
-    {
-      get { return value; }
-      set { this.value = value; IsNull = false; }
-    }
-
     internal override object ParameterValue
     {
-      get { return IsNull ? DBNull.Value : value; }
-    }
-  }
-
-  public partial class IntegerAttribute : AbstractAttribute
-  {
-    private int value;
-
-    public int Value
-    {
-      get { return value; }
-      set { this.value = value; IsNull = false; }
-    }
-
-    internal override object ParameterValue
-    {
-      get { return IsNull ? DBNull.Value : value; }
-    }
-  }
-
-  /// <summary>
-  /// One broken rule found by an entity's validation.
-  /// </summary>
-  public partial class ValidationError
-  {
-    public ValidationError( string message )
-    {
-      Message = message;
-    }
-
-    public string Message { get; }
-  }
-
-  /// <summary>
-  /// An entry of a lookup list (a module, a category, ...).
-  /// </summary>
-  public partial class AbstractDataLookup : IIDEntity
-  {
-    public IntegerAttribute IDAttribute { get; } = new IntegerAttribute();
-    public string Code { get; set; }
-    public string Description { get; set; }
-
-    public int ID
-    {
-      get { return IDAttribute.Value; }
-      set { IDAttribute.Value = value; }
+      get { return IsNull ? null : (object)Value; }
     }
   }
 
@@ -149,7 +77,7 @@ namespace SIMS.Entities
     /// <summary>
     /// The rules that MaintainAspect.Valid found broken.
     /// </summary>
-    public List<ValidationError> validationErrors { get; } = new List<ValidationError>();
+    public ValidationErrors validationErrors { get; } = new ValidationErrors();
 
     /// <summary>
     /// Whether results have been recorded against the aspect.
@@ -175,17 +103,20 @@ namespace SIMS.Entities
     }
   }
 
-  /// <summary>
-  /// The assessment lookups of the signed-in session.
-  /// </summary>
-  public static partial class PerformanceCache
+  public partial class PerformanceCache
   {
-    public static bool Initialised { get; internal set; }
-
     /// <summary>
-    /// The Assessment Manager module, that imported results are recorded under.
+    /// The Assessment Manager module, that imported results are recorded under; read from
+    /// Cache.CurrentDatabase when used.
     /// </summary>
-    public static AbstractDataLookup AMModule { get; internal set; }
+    public static AbstractDataLookup AMModule
+    {
+      get
+      {
+        DataTable module = Cache.CurrentDatabase.Query( "SELECT module_id, code, description FROM sims.asm_module WHERE code = 'AM'", Array.Empty<IDataParameter>() ).Tables[0];
+        return module.Rows.Count == 0 ? null : new AbstractDataLookup { ID = (int)module.Rows[0]["module_id"], Code = (string)module.Rows[0]["code"], Description = module.Rows[0]["description"] as string };
+      }
+    }
   }
 
   /// <summary>
@@ -238,16 +169,6 @@ namespace SIMS.Processes
 {
   using SIMS.Entities;
 
-  /// <summary>
-  /// An error of the library's processes.
-  /// </summary>
-  public partial class Exception : System.Exception
-  {
-    public Exception( string message ) : base( message )
-    {
-    }
-  }
-
   public abstract partial class AbstractProcess : DatabaseCommandCreator.DatabaseCommandCreator
   {
     /// <summary>
@@ -257,16 +178,6 @@ namespace SIMS.Processes
     protected IDbCommand createDatabaseCommandFromAttribute( Type process )
     {
       return createDatabaseCommandFromAttribute( Cache.CurrentDatabase );
-    }
-
-    /// <summary>
-    /// A command of the given SQL text on Cache.CurrentDatabase.
-    /// </summary>
-    protected IDbCommand createDatabaseCommandDynamicSQL( string sql )
-    {
-      IDbCommand command = Cache.CurrentDatabase.CreateCommand( sql );
-      command.CommandType = CommandType.Text;
-      return command;
     }
   }
 
@@ -292,7 +203,7 @@ namespace SIMS.Processes
     /// </summary>
     public bool Valid()
     {
-      List<ValidationError> errors = AspectEntity.validationErrors;
+      ValidationErrors errors = AspectEntity.validationErrors;
       errors.Clear();
       if( string.IsNullOrWhiteSpace( AspectEntity.DefaultName ) )
         errors.Add( new ValidationError( "Name must be entered." ) );
@@ -349,24 +260,6 @@ namespace SIMS.Processes
   /// </summary>
   public partial class OfficeMLResultImport : ProcessBase
   {
-  }
-
-  /// <summary>
-  /// Loads SIMS.Entities.PerformanceCache from Cache.CurrentDatabase.
-  /// </summary>
-  public static partial class PerformanceCache
-  {
-    public static void Populate()
-    {
-      DataTable module = Cache.CurrentDatabase.Query( "SELECT module_id, code, description FROM sims.asm_module WHERE code = 'AM'", Array.Empty<IDataParameter>() ).Tables[0];
-      Entities.PerformanceCache.AMModule = module.Rows.Count == 0 ? null : new AbstractDataLookup { ID = (int)module.Rows[0]["module_id"], Code = (string)module.Rows[0]["code"], Description = module.Rows[0]["description"] as string };
-      Entities.PerformanceCache.Initialised = true;
-    }
-
-    public static void RePopulate()
-    {
-      Populate();
-    }
   }
 
   internal static partial class StoredProcedures

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace SIMS.Entities
 {
-  public enum InformationDomainEnum { None, StudentYoungCarer }
+  public enum InformationDomainEnum { None, StudentYoungCarer, RETRIEVAL_RESPONSE }
 
   /// <summary>
   /// One value of an entity, which can be null; a required one that is null is a validation error.

@@ -43,7 +43,7 @@ namespace GalroLin.Tests
         {
             var login = new Login(_server, "SIMS");
 
-            var error = Assert.ThrowsAny<System.Exception>(() => login.GetDatabaseSignature("jadams", "Admissions2", "TPA1", true));
+            var error = Assert.ThrowsAny<Exception>(() => login.GetDatabaseSignature("jadams", "Admissions2", "TPA1", true));
 
             Assert.StartsWith("Login failed for user", error.Message);
             Assert.Null(login.ConnectedUser);
