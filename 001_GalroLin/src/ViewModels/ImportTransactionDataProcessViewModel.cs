@@ -4,7 +4,6 @@ using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
 using Newtonsoft.Json;
-using SIMS.Entities;
 using SIMS.Processes;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,7 @@ using System.Threading.Tasks;
 using ApplicationBrowserMode = GalroLin.Helpers.Enums.ApplicationBrowserMode;
 using AnalyticCategories = GalroLin.Helpers.Enums.AnalyticCategories;
 using AnalyticTypes = GalroLin.Helpers.Enums.AnalyticTypes;
-using Exception = SIMS.Processes.Exception;
+using Exception = System.Exception;
 
 namespace GalroLin.ViewModels
 {

@@ -93,7 +93,7 @@ namespace GalroLin.ViewModels
                     };
                 }
             }
-            catch (SIMS.Processes.Exception e)
+            catch (Exception e)
             {
                 Log.Event("Cannot get transition data from Admissions+ server", e);
             }

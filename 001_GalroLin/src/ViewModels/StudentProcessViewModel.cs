@@ -59,7 +59,7 @@ namespace GalroLin.ViewModels
                 syncStudent = student.OverrideStudentData(syncStudent, category);
                 syncStudent.SyncResult.Debugs.Add("Get student data from A+ successfully");
             }
-            catch (SIMS.Processes.Exception ex)
+            catch (Exception ex)
             {
                 Log.Event("Cannot get student detail data from A+ server", ex);
                 syncStudent.SyncResult.Errors.Add(new Error("Unexpected error while getting student data from A+ server.", Enums.AnalyticCategories.None, Enums.AnalyticTypes.ValidationError));
