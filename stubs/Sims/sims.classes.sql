@@ -1,7 +1,9 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
--- Curriculum and academic years: the schemes (a year's classes over a date range), the classes, bands
--- and groups taught in them, who is in a scheme and in which class, the course (subject) memberships
--- that come from the classes, and the academic years. Persons are the person table's (sims.sql).
+-- Curriculum, pastoral structure and academic years: the schemes (a year's classes over a date
+-- range), the classes, bands and groups taught in them, who is in a scheme and in which class, the
+-- course (subject) memberships that come from the classes; the tiers of the pastoral structure, the
+-- year group of each registration group and the NC year of each year group (the groups themselves
+-- are sims.people.sql's base groups); and the academic years. Persons are the person table's.
 -- Seed dates follow the academic year of today (1 September to 31 August).
 
 CREATE TABLE curr_academic_year (event_instance_id INTEGER PRIMARY KEY, description VARCHAR(20) NOT NULL, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
@@ -13,6 +15,9 @@ CREATE TABLE curr_supervisor (group_id INT NOT NULL REFERENCES curr_group, perso
 CREATE TABLE curr_scheme_student (scheme_id INT NOT NULL REFERENCES curr_scheme, person_id INT NOT NULL REFERENCES person, PRIMARY KEY (scheme_id, person_id));
 CREATE TABLE curr_group_membership (membership_id INTEGER PRIMARY KEY, group_id INT NOT NULL REFERENCES curr_group, person_id INT NOT NULL REFERENCES person, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
 CREATE TABLE curr_course_membership (person_id INT NOT NULL REFERENCES person, subject_id INT NOT NULL REFERENCES census_star_subject, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
+CREATE TABLE pastoral_tier (tier_id INTEGER PRIMARY KEY, description VARCHAR(50) NOT NULL);
+CREATE TABLE pastoral_year (year_group_id INTEGER PRIMARY KEY, tier_id INT NOT NULL REFERENCES pastoral_tier, nc_year_id INT, supervisor_id INT REFERENCES person);
+CREATE TABLE pastoral_reg_group (reg_group_id INTEGER PRIMARY KEY, year_group_id INT NOT NULL REFERENCES pastoral_year, room VARCHAR(20), supervisor_id INT REFERENCES person);
 
 -- The academic year that has today, and the next one.
 INSERT INTO curr_academic_year (event_instance_id, description, start_date, end_date)
@@ -23,3 +28,7 @@ INSERT INTO census_star_subject VALUES (1, 'MA', 'Mathematics'), (2, 'EN', 'Engl
 INSERT INTO curr_scheme SELECT 1, 'Year 7', 'NC Year', start_date, end_date FROM curr_academic_year WHERE event_instance_id = 1;
 INSERT INTO curr_group VALUES (1, 1, 'Class', '7A/Ma1', 1), (2, 1, 'Class', '7A/En1', 2), (3, 1, 'Band', '7X', NULL), (4, NULL, 'Class', 'Old/Ma', 1);
 INSERT INTO curr_supervisor VALUES (1, 1, 1), (2, 1, 1);
+-- Years 7 and 8 with their registration groups 7A and 8A (sims.people.sql's base groups 1-6).
+INSERT INTO pastoral_tier VALUES (1, 'Key Stage 3');
+INSERT INTO pastoral_year VALUES (1, 1, 3, 1), (2, 1, 4, 1);
+INSERT INTO pastoral_reg_group VALUES (5, 1, 'R7A', 1), (6, 2, 'R8A', 1);

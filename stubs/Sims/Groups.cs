@@ -1,0 +1,195 @@
+// Stand-in for the school MIS client library (SIMS .net); see README.md, "Stand-ins".
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using SIMS.Entities;
+using SIMS.Processes;
+
+namespace SIMS.Entities
+{
+  /// <summary>
+  /// A base group (sims.base_group) with its main supervisor. Active is "A" for an active group
+  /// and "I" for an inactive one.
+  /// </summary>
+  public partial class SupervisedGroup
+  {
+    public int BaseGroupID { get; set; }
+    public string Code { get; set; }
+    public string ShortName { get; set; }
+    public string Description { get; set; }
+    public string Active { get; set; }
+    public Employee MainSupervisor { get; set; }
+
+    /// <summary>
+    /// The groups of one type (sims.base_group's group_type) that are active on the date, or all
+    /// of them when no date is given; with the supervisor, room and year group that the pastoral
+    /// structure gives them.
+    /// </summary>
+    internal static List<T> Read<T>( string groupType, DateTime? date, Func<DataRow, T> make ) where T : SupervisedGroup
+    {
+      DataTable table = Cache.CurrentDatabase.Query( "SELECT g.base_group_id, g.code, g.description, g.active, y.supervisor_id AS year_supervisor_id, r.supervisor_id AS reg_supervisor_id, " +
+        "p.forename || ' ' || coalesce(p.legal_surname, p.surname) AS legal_full_name, coalesce(p.chosen_forename, p.forename) || ' ' || p.surname AS chosen_full_name, r.room, r.year_group_id " +
+        "FROM sims.base_group g LEFT JOIN sims.pastoral_year y ON y.year_group_id = g.base_group_id LEFT JOIN sims.pastoral_reg_group r ON r.reg_group_id = g.base_group_id " +
+        "LEFT JOIN sims.person p ON p.person_id = coalesce(y.supervisor_id, r.supervisor_id) " +
+        "WHERE g.group_type = @type AND (@date IS NULL OR ((g.start_date IS NULL OR g.start_date <= @date) AND (g.end_date IS NULL OR g.end_date >= @date))) ORDER BY g.code",
+        Array.Empty<IDataParameter>(), ( "@type", groupType ), ( "@date", date ) ).Tables[0];
+      List<T> groups = new List<T>();
+      foreach( DataRow row in table.Rows )
+      {
+        T group = make( row );
+        group.BaseGroupID = (int)row["base_group_id"];
+        group.Code = row["code"] as string;
+        group.ShortName = group.Code;
+        group.Description = row["description"] as string;
+        group.Active = (bool)row["active"] ? "A" : "I";
+        if( ( row["year_supervisor_id"] as int? ?? row["reg_supervisor_id"] as int? ) is int supervisor )
+          group.MainSupervisor = new Employee { PersonID = supervisor, LegalFullName = row["legal_full_name"] as string, ChosenFullName = row["chosen_full_name"] as string };
+        groups.Add( group );
+      }
+      return groups;
+    }
+  }
+
+  public partial class YearGroup : SupervisedGroup
+  {
+  }
+
+  /// <summary>
+  /// A registration group, in a year group of the pastoral structure.
+  /// </summary>
+  public partial class RegistrationGroup : SupervisedGroup
+  {
+    public Room CurrentRoom { get; set; }
+
+    /// <summary>
+    /// The year group's base group id, or 0 when the pastoral structure does not place it.
+    /// </summary>
+    internal int YearGroupID { get; set; }
+
+    internal static RegistrationGroupCollection Read( DateTime? date )
+    {
+      return new RegistrationGroupCollection( SupervisedGroup.Read( "RegGroup", date, row => new RegistrationGroup
+      {
+        CurrentRoom = row["room"] is string room ? new Room { Name = room } : null,
+        YearGroupID = row["year_group_id"] as int? ?? 0
+      } ) );
+    }
+  }
+
+  public partial class RegistrationGroupCollection : List<RegistrationGroup>
+  {
+    public RegistrationGroupCollection( IEnumerable<RegistrationGroup> groups ) : base( groups )
+    {
+    }
+  }
+
+  public partial class Room
+  {
+    public string Name { get; set; }
+  }
+
+  public partial class Employee
+  {
+    public string LegalFullName { get; set; }
+  }
+
+  /// <summary>
+  /// A tier of the pastoral structure (such as a key stage) and its years.
+  /// </summary>
+  public partial class PastoralTier
+  {
+    public string Description { get; set; }
+    public List<PastoralYear> PastoralYears { get; } = new List<PastoralYear>();
+  }
+
+  /// <summary>
+  /// A year of the pastoral structure: its year group and registration groups.
+  /// </summary>
+  public partial class PastoralYear
+  {
+    public YearGroup ActiveYearGroup { get; set; }
+    public RegistrationGroupCollection RegistrationGroups { get; set; }
+  }
+
+  /// <summary>
+  /// The pastoral groups, read from the database when asked for.
+  /// </summary>
+  public partial class GroupCache
+  {
+    public static RegistrationGroupCollection RegistrationGroups
+    {
+      get { return RegistrationGroup.Read( null ); }
+    }
+
+    public static List<YearGroup> YearGroups
+    {
+      get { return SupervisedGroup.Read( "YearGroup", null, row => new YearGroup() ); }
+    }
+  }
+
+  /// <summary>
+  /// The NC year of each year group that the pastoral structure gives.
+  /// </summary>
+  public partial class NCYearMappings
+  {
+    /// <summary>
+    /// The NC year's base group id, or 0 when the year group has none.
+    /// </summary>
+    public int GetNCYear( int yearGroupId )
+    {
+      return Cache.CurrentDatabase.Query( "SELECT nc_year_id FROM sims.pastoral_year WHERE year_group_id = @id", Array.Empty<IDataParameter>(), ( "@id", yearGroupId ) ).Tables[0].Rows.Cast<DataRow>()
+        .Select( r => r["nc_year_id"] as int? ?? 0 ).FirstOrDefault();
+    }
+  }
+
+  public partial class StudentCache
+  {
+    public static NCYearMappings GetNCYearMappings
+    {
+      get { return new NCYearMappings(); }
+    }
+  }
+}
+
+namespace SIMS.Processes.Pastoral
+{
+  /// <summary>
+  /// The pastoral structure as at a date: tiers, their year groups and each year group's
+  /// registration groups, the groups active then.
+  /// </summary>
+  public partial class YearGroupsSetup : IDisposable
+  {
+    public List<PastoralTier> Tiers { get; } = new List<PastoralTier>();
+
+    /// <summary>
+    /// The academic year that has the date, or the date itself when no year does.
+    /// </summary>
+    public string Description { get; private set; }
+
+    public void Load( DateTime date )
+    {
+      Database database = Cache.CurrentDatabase;
+      Description = database.Query( "SELECT description FROM sims.curr_academic_year WHERE start_date <= @date AND end_date >= @date", Array.Empty<IDataParameter>(), ( "@date", date ) ).Tables[0].Rows.Cast<DataRow>()
+        .Select( r => r["description"] as string ).FirstOrDefault() ?? date.ToString( "d" );
+
+      Dictionary<int, PastoralTier> tiers = new Dictionary<int, PastoralTier>();
+      foreach( DataRow row in database.Query( "SELECT tier_id, description FROM sims.pastoral_tier ORDER BY tier_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
+        tiers.Add( (int)row["tier_id"], new PastoralTier { Description = row["description"] as string } );
+      Dictionary<int, int> tierOfYear = database.Query( "SELECT year_group_id, tier_id FROM sims.pastoral_year", Array.Empty<IDataParameter>() ).Tables[0].Rows.Cast<DataRow>()
+        .ToDictionary( r => (int)r["year_group_id"], r => (int)r["tier_id"] );
+
+      RegistrationGroupCollection registrationGroups = RegistrationGroup.Read( date );
+      foreach( YearGroup yearGroup in SupervisedGroup.Read( "YearGroup", date, row => new YearGroup() ) )
+        if( tierOfYear.TryGetValue( yearGroup.BaseGroupID, out int tier ) )
+          tiers[tier].PastoralYears.Add( new PastoralYear { ActiveYearGroup = yearGroup, RegistrationGroups = new RegistrationGroupCollection( registrationGroups.Where( g => g.YearGroupID == yearGroup.BaseGroupID ) ) } );
+
+      Tiers.Clear();
+      Tiers.AddRange( tiers.Values.Where( t => t.PastoralYears.Count > 0 ) );
+    }
+
+    public void Dispose()
+    {
+    }
+  }
+}
