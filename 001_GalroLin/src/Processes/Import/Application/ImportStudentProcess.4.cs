@@ -12,10 +12,7 @@ using static Common.Helpers.SyncFieldsHelpers;
 using SIMS.Entities;
 using SIMS.Processes;
 using Address = SIMS.Entities.Address;
-using Citizenship = SIMS.Entities.Citizenship;
-using Campus = GalroLin.Admin.Campus;
 using LookupCache = SIMS.Entities.LookupCache;
-using Node = SIMS.Entities.Node;
 using StringExtensions = Common.Extensions.StringExtensions;
 using ValidationError = SIMS.Entities.ValidationError;
 using GalroLin.Processes.Common;
@@ -23,6 +20,7 @@ using Error = GalroLin.Processes.Common.Error;
 using Person = SIMS.Entities.Person;
 using LocalAuthority = SIMS.Entities.LocalAuthority;
 using Student = GalroLin.Models.App.Student;
+using GroupCache = SIMS.Entities.GroupCache;
 
 namespace GalroLin.Processes.Import.Application
 {

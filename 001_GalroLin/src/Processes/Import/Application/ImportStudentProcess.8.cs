@@ -1,37 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Admissions.Processes.Common;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using SIMS.Entities.DinnerMoney;
-using ASMProcesses;
-using AssessmentTPEntities;
-using AssessmentTPProcesses;
-using AssessPointsEntities;
-using AssessPointsProcesses;
 using Common.Extensions;
 using static Common.Helpers.SyncFieldsHelpers;
-using DinnerMoneyEntities;
-using DinnerMoneyProcesses;
-using DocManagementEntities;
-using DocManagementProcesses;
-using Valrivo.Core;
-using PersonEntities;
-using PersonProcesses;
-using SchoolEntities;
-using SchoolOrganiserEntities;
-using SchoolOrganiserProcesses;
-using SchoolProcesses;
-using SENStudentEntities;
-using SENStudentProcesses;
 using SIMS.Entities;
 using SIMS.Processes;
 using AppDocument = GalroLin.Models.App.Document;
 using SimsEntityDocument = SIMS.Entities.Document;
 using Student = GalroLin.Models.App.Student;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {

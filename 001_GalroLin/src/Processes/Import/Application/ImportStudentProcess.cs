@@ -13,14 +13,16 @@ using SIMS.Processes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EventType = GalroLin.Helpers.Enums.EventType;
 using Student = GalroLin.Models.App.Student;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {
     public partial class ImportStudentProcess : BaseImportProcess
     {
-        public ImportStudentProcess() : base(isCreateApplication : true)
+        public ImportStudentProcess() : base(needListenSimsValidation: true)
         {
         }
 
