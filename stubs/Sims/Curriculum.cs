@@ -275,7 +275,7 @@ namespace SIMS.Processes
         groups.Add( group.GroupID, group );
       }
 
-      foreach( DataRow row in database.Query( "SELECT s.group_id, s.main, p.person_id, p.forename || ' ' || p.surname AS name FROM sims.curr_supervisor s JOIN sims.person p ON p.person_id = s.person_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
+      foreach( DataRow row in database.Query( "SELECT s.group_id, s.main, p.person_id, coalesce(p.chosen_forename, p.forename) || ' ' || p.surname AS name FROM sims.curr_supervisor s JOIN sims.person p ON p.person_id = s.person_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
         groups[(int)row["group_id"]].Supervisors.Add( new CurrSupervisor { Main = (bool)row["main"], Employee = new Employee { PersonID = (int)row["person_id"], ChosenFullName = row["name"] as string } } );
 
       Curriculum = new Curriculum( schemes.Values.ToList(), groups.Values.ToList() );

@@ -8,39 +8,39 @@ using SIMS.Processes;
 
 namespace SIMS.Entities
 {
-  /// <summary>
-  /// A base group (sims.base_group) with its main supervisor. Active is "A" for an active group
-  /// and "I" for an inactive one.
-  /// </summary>
-  public partial class SupervisedGroup
+  public abstract partial class AbstractGroup
   {
-    public int BaseGroupID { get; set; }
-    public string Code { get; set; }
-    public string ShortName { get; set; }
-    public string Description { get; set; }
-    public string Active { get; set; }
+    public int BaseGroupID
+    {
+      get { return ID; }
+    }
+  }
+
+  /// <summary>
+  /// A base group with a main supervisor: a year group or a registration group.
+  /// </summary>
+  public abstract partial class SupervisedGroup : AbstractGroup
+  {
     public Employee MainSupervisor { get; set; }
 
     /// <summary>
-    /// The groups of one type (sims.base_group's group_type) that are active on the date, or all
-    /// of them when no date is given; with the supervisor, room and year group that the pastoral
-    /// structure gives them.
+    /// The groups of one type (sims.base_group's group_type) that are active on the date, with
+    /// the supervisor, room and year group that the pastoral structure gives them.
     /// </summary>
-    internal static List<T> Read<T>( string groupType, DateTime? date, Func<DataRow, T> make ) where T : SupervisedGroup
+    internal static List<T> Read<T>( DateTime date, Func<DataRow, T> make ) where T : SupervisedGroup, new()
     {
-      DataTable table = Cache.CurrentDatabase.Query( "SELECT g.base_group_id, g.code, g.description, g.active, y.supervisor_id AS year_supervisor_id, r.supervisor_id AS reg_supervisor_id, " +
+      DataTable table = PeopleStore.Table( "SELECT g.base_group_id, g.code, g.description, g.active, y.supervisor_id AS year_supervisor_id, r.supervisor_id AS reg_supervisor_id, " +
         "p.forename || ' ' || coalesce(p.legal_surname, p.surname) AS legal_full_name, coalesce(p.chosen_forename, p.forename) || ' ' || p.surname AS chosen_full_name, r.room, r.year_group_id " +
         "FROM sims.base_group g LEFT JOIN sims.pastoral_year y ON y.year_group_id = g.base_group_id LEFT JOIN sims.pastoral_reg_group r ON r.reg_group_id = g.base_group_id " +
         "LEFT JOIN sims.person p ON p.person_id = coalesce(y.supervisor_id, r.supervisor_id) " +
-        "WHERE g.group_type = @type AND (@date IS NULL OR ((g.start_date IS NULL OR g.start_date <= @date) AND (g.end_date IS NULL OR g.end_date >= @date))) ORDER BY g.code",
-        Array.Empty<IDataParameter>(), ( "@type", groupType ), ( "@date", date ) ).Tables[0];
+        "WHERE g.group_type = @type AND (g.start_date IS NULL OR g.start_date <= @date) AND (g.end_date IS NULL OR g.end_date >= @date) ORDER BY g.code",
+        ( "@type", GroupStore.TypeCode<T>() ), ( "@date", date ) );
       List<T> groups = new List<T>();
       foreach( DataRow row in table.Rows )
       {
         T group = make( row );
-        group.BaseGroupID = (int)row["base_group_id"];
+        group.ID = (int)row["base_group_id"];
         group.Code = row["code"] as string;
-        group.ShortName = group.Code;
         group.Description = row["description"] as string;
         group.Active = (bool)row["active"] ? "A" : "I";
         if( ( row["year_supervisor_id"] as int? ?? row["reg_supervisor_id"] as int? ) is int supervisor )
@@ -51,14 +51,10 @@ namespace SIMS.Entities
     }
   }
 
-  public partial class YearGroup : SupervisedGroup
-  {
-  }
-
   /// <summary>
   /// A registration group, in a year group of the pastoral structure.
   /// </summary>
-  public partial class RegistrationGroup : SupervisedGroup
+  public partial class RegistrationGroup
   {
     public Room CurrentRoom { get; set; }
 
@@ -67,20 +63,13 @@ namespace SIMS.Entities
     /// </summary>
     internal int YearGroupID { get; set; }
 
-    internal static RegistrationGroupCollection Read( DateTime? date )
+    internal static List<RegistrationGroup> Read( DateTime date )
     {
-      return new RegistrationGroupCollection( SupervisedGroup.Read( "RegGroup", date, row => new RegistrationGroup
+      return SupervisedGroup.Read( date, row => new RegistrationGroup
       {
         CurrentRoom = row["room"] is string room ? new Room { Name = room } : null,
         YearGroupID = row["year_group_id"] as int? ?? 0
-      } ) );
-    }
-  }
-
-  public partial class RegistrationGroupCollection : List<RegistrationGroup>
-  {
-    public RegistrationGroupCollection( IEnumerable<RegistrationGroup> groups ) : base( groups )
-    {
+      } );
     }
   }
 
@@ -112,19 +101,16 @@ namespace SIMS.Entities
     public RegistrationGroupCollection RegistrationGroups { get; set; }
   }
 
-  /// <summary>
-  /// The pastoral groups, read from the database when asked for.
-  /// </summary>
   public partial class GroupCache
   {
-    public static RegistrationGroupCollection RegistrationGroups
+    public static EntityCollection<RegistrationGroup> RegistrationGroups
     {
-      get { return RegistrationGroup.Read( null ); }
+      get { return GroupStore.Get<RegistrationGroup>(); }
     }
 
-    public static List<YearGroup> YearGroups
+    public static EntityCollection<YearGroup> YearGroups
     {
-      get { return SupervisedGroup.Read( "YearGroup", null, row => new YearGroup() ); }
+      get { return GroupStore.Get<YearGroup>(); }
     }
   }
 
@@ -179,10 +165,15 @@ namespace SIMS.Processes.Pastoral
       Dictionary<int, int> tierOfYear = database.Query( "SELECT year_group_id, tier_id FROM sims.pastoral_year", Array.Empty<IDataParameter>() ).Tables[0].Rows.Cast<DataRow>()
         .ToDictionary( r => (int)r["year_group_id"], r => (int)r["tier_id"] );
 
-      RegistrationGroupCollection registrationGroups = RegistrationGroup.Read( date );
-      foreach( YearGroup yearGroup in SupervisedGroup.Read( "YearGroup", date, row => new YearGroup() ) )
-        if( tierOfYear.TryGetValue( yearGroup.BaseGroupID, out int tier ) )
-          tiers[tier].PastoralYears.Add( new PastoralYear { ActiveYearGroup = yearGroup, RegistrationGroups = new RegistrationGroupCollection( registrationGroups.Where( g => g.YearGroupID == yearGroup.BaseGroupID ) ) } );
+      List<RegistrationGroup> registrationGroups = RegistrationGroup.Read( date );
+      foreach( YearGroup yearGroup in SupervisedGroup.Read( date, row => new YearGroup() ) )
+        if( tierOfYear.TryGetValue( yearGroup.ID, out int tier ) )
+        {
+          RegistrationGroupCollection groups = new RegistrationGroupCollection();
+          foreach( RegistrationGroup group in registrationGroups.Where( g => g.YearGroupID == yearGroup.ID ) )
+            groups.Add( group );
+          tiers[tier].PastoralYears.Add( new PastoralYear { ActiveYearGroup = yearGroup, RegistrationGroups = groups } );
+        }
 
       Tiers.Clear();
       Tiers.AddRange( tiers.Values.Where( t => t.PastoralYears.Count > 0 ) );

@@ -281,17 +281,4 @@ namespace SIMS.Processes
     public static void Populate() { Initialised = true; }
     public static void RePopulate() { Populate(); }
   }
-
-  /// <summary>
-  /// The curriculum and census caches; the stand-in reads their lists when used.
-  /// </summary>
-  public static partial class CurrCache
-  {
-    public static void Populate() { }
-  }
-
-  public static partial class CensusCache
-  {
-    public static void Populate() { }
-  }
 }

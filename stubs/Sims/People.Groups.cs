@@ -39,9 +39,9 @@ namespace SIMS.Entities
     }
   }
 
-  public partial class YearGroup : AbstractGroup { }
+  public partial class YearGroup : SupervisedGroup { }
   public partial class NationalCurriculumYear : AbstractGroup { }
-  public partial class RegistrationGroup : AbstractGroup { }
+  public partial class RegistrationGroup : SupervisedGroup { }
   public partial class House : AbstractGroup { }
 
   public partial class RegistrationGroupCollection : EntityCollection<RegistrationGroup>
