@@ -129,11 +129,95 @@ namespace SIMS.Entities
     }
   }
 
+  /// <summary>
+  /// The groups set over dates (an academic year's, say), saved with the student.
+  /// </summary>
+  public partial class RegistrationDetails
+  {
+    private readonly List<Action> dated = new List<Action>();
+
+    public void SetNCYearGroup( NationalCurriculumYear group, DateTimeAttribute start, DateTimeAttribute end )
+    {
+      setDuring( group, start, end );
+    }
+
+    public void SetYearGroup( YearGroup group, DateTimeAttribute start, DateTimeAttribute end )
+    {
+      setDuring( group, start, end );
+    }
+
+    public void SetRegGroup( RegistrationGroup group, DateTimeAttribute start, DateTimeAttribute end )
+    {
+      setDuring( group, start, end );
+    }
+
+    /// <summary>
+    /// A null group sets nothing; a null start is today and a null end open.
+    /// </summary>
+    private void setDuring<T>( T group, DateTimeAttribute start, DateTimeAttribute end ) where T : AbstractGroup, new()
+    {
+      if( group != null )
+        dated.Add( () => GroupStore.SetDuring( student.ID, group, start.IsNull ? DateTime.Today : start.Value, end.IsNull ? (DateTime?)null : end.Value ) );
+    }
+
+    /// <summary>
+    /// Saves the groups set over dates; EditStudentInformation.Save calls it in its transaction.
+    /// </summary>
+    internal void SaveDated()
+    {
+      foreach( Action save in dated )
+        save();
+      dated.Clear();
+    }
+  }
+
+  public partial class Student
+  {
+    /// <summary>
+    /// The registration details are made with the student, so there is nothing to initialise.
+    /// </summary>
+    public void initialiseRegistrationDetails()
+    {
+    }
+  }
+
+  internal static partial class GroupStore
+  {
+    /// <summary>
+    /// Puts the person in the group over the dates (an open end when none). Nothing changes when
+    /// they are in it then already; their other groups of its type then end the day before, or
+    /// are removed when they begin within the dates.
+    /// </summary>
+    internal static void SetDuring<T>( int personId, T group, DateTime start, DateTime? end ) where T : AbstractGroup, new()
+    {
+      (string, object)[] values = { ( "@person", personId ), ( "@group", group.ID ), ( "@type", TypeCode<T>() ), ( "@start", start.Date ), ( "@end", end?.Date ) };
+      const string during = "person_id = @person AND base_group_id IN (SELECT base_group_id FROM sims.base_group WHERE group_type = @type) AND (@end IS NULL OR start_date <= date(@end)) AND (end_date IS NULL OR end_date >= date(@start))";
+      if( PeopleStore.Table( $"SELECT 1 FROM sims.group_membership WHERE {during} AND base_group_id = @group", values ).Rows.Count > 0 )
+        return;
+      PeopleStore.Execute( $"DELETE FROM sims.group_membership WHERE {during} AND start_date >= date(@start)", values );
+      PeopleStore.Execute( $"UPDATE sims.group_membership SET end_date = date(@start, '-1 day') WHERE {during}", values );
+      PeopleStore.Execute( "INSERT INTO sims.group_membership (person_id, base_group_id, start_date, end_date) VALUES (@person, @group, date(@start), date(@end))", values );
+    }
+  }
+
   public partial class StudentCache
   {
     public static NCYearMappings GetNCYearMappings
     {
       get { return new NCYearMappings(); }
+    }
+  }
+}
+
+namespace SIMS.Processes
+{
+  /// <summary>
+  /// A process holds nothing to release.
+  /// </summary>
+  public abstract partial class ProcessBase : IDisposable
+  {
+    public void Dispose()
+    {
     }
   }
 }

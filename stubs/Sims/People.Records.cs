@@ -115,7 +115,7 @@ namespace SIMS.Entities
     public EntityAttribute StudentDisabilityTypeAttribute { get; } = new EntityAttribute();
     public StringAttribute CommentAttribute { get; } = new StringAttribute { Name = "Comment" };
 
-    public object StudentDisabilityType
+    public IIDCodeDescriptionEntity StudentDisabilityType
     {
       get { return StudentDisabilityTypeAttribute.Value; }
     }

@@ -161,7 +161,10 @@ namespace SIMS.Entities
 
 namespace SIMS.Processes
 {
-  public enum StudentEditResult { Successful, SAVE_OK, NotFound, Failed, Success = Successful }
+  /// <summary>
+  /// What Load and Save give; Successful, SAVE_OK, Success and OK all mean success.
+  /// </summary>
+  public enum StudentEditResult { Successful, SAVE_OK = Successful, NotFound, Failed, Success = Successful, OK = Successful }
 
   /// <summary>
   /// Base of the student edit processes: the student being edited.
@@ -275,6 +278,7 @@ namespace SIMS.Processes
             GroupStore.SetCurrent( student.ID, student.RegGroup );
           if( student.Changed.Contains( typeof( House ) ) )
             GroupStore.SetCurrent( student.ID, student.House );
+          student.RegDetails.SaveDated();
           transaction.Commit();
           return StudentEditResult.SAVE_OK;
         }

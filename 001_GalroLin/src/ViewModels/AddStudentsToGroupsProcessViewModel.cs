@@ -6,7 +6,6 @@ using GalroLin.Processes.Common;
 using Common;
 using Common.Extensions;
 using Common.Shared;
-using SIMS.Models;
 using SIMS.Processes;
 using System;
 using System.Linq;

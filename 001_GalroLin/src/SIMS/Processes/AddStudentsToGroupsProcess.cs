@@ -12,12 +12,10 @@ using Common.Extensions;
 using static Common.Shared.SharedEnums;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
-using SIMS.Entities.Extensions;
-using SIMS.Entities.Person;
 using SIMS.Processes.Admissions;
 using SIMS.Processes.Pastoral;
-using SIMS.Processes.Pastoral.Student;
-using SIMS.Processes.StudentProcess.Students;
+using Person = SIMS.Entities.Person;
+using Student = GalroLin.Models.App.Student;
 
 namespace SIMS.Processes
 {

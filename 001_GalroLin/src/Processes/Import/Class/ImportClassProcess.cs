@@ -12,6 +12,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
+using Log = Common.Log;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Processes.Import.Class
 {
