@@ -362,15 +362,19 @@ namespace SIMS.Processes.Admissions
 
     /// <summary>
     /// Finds the applications whose applicant has the forename and surname (LIKE patterns); the
-    /// intake, admission group and status filters are IDs, -1 for any.
+    /// intake and admission group filters are IDs, -1 for any. The status filter is a status ID,
+    /// or -1 for any status, -2 for current applications (neither admitted nor withdrawn) and -3
+    /// for any but admitted.
     /// </summary>
     public void Search( string forename, string surname, int intakeGroupId, int admissionGroupId, int statusId )
     {
       Applications.Clear();
-      foreach( DataRow row in PeopleStore.Table( "SELECT a.application_id, a.person_id FROM sims.application a JOIN sims.person p ON p.person_id = a.person_id WHERE coalesce(p.forename, '') LIKE @forename AND coalesce(p.surname, '') LIKE @surname AND (@intake < 0 OR a.intake_group_id = @intake) AND (@admission < 0 OR a.admission_group_id = @admission) ORDER BY a.application_id",
-        ( "@forename", forename ?? "%" ), ( "@surname", surname ?? "%" ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ) ).Rows )
+      EntityCollection<ApplicationStatus> statuses = ApplicationStatusCollection;
+      foreach( DataRow row in PeopleStore.Table( "SELECT a.application_id, a.person_id, a.status FROM sims.application a JOIN sims.person p ON p.person_id = a.person_id WHERE coalesce(p.forename, '') LIKE @forename AND coalesce(p.surname, '') LIKE @surname AND (@intake < 0 OR a.intake_group_id = @intake) AND (@admission < 0 OR a.admission_group_id = @admission) " +
+        "AND CASE @status WHEN -1 THEN 1 WHEN -2 THEN a.status NOT IN ('Admitted', 'Withdrawn') WHEN -3 THEN a.status <> 'Admitted' ELSE a.status = (SELECT description FROM sims.lookup WHERE lookup_type = 'ApplicationStatus' AND lookup_id = @status) END ORDER BY a.application_id",
+        ( "@forename", forename ?? "%" ), ( "@surname", surname ?? "%" ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ), ( "@status", statusId ) ).Rows )
       {
-        Application application = new Application { ID = (int)row["application_id"] };
+        Application application = new Application { ID = (int)row["application_id"], Status = statuses.FirstOrDefault( s => s.Description == row["status"] as string ) };
         PeopleStore.LoadPerson( (int)row["person_id"], application.Applicant );
         Applications.Add( application );
       }

@@ -3,7 +3,8 @@
 -- range), the classes, bands and groups taught in them, who is in a scheme and in which class, the
 -- course (subject) memberships that come from the classes; the tiers of the pastoral structure, the
 -- year group of each registration group and the NC year of each year group (the groups themselves
--- are sims.people.sql's base groups); and the academic years. Persons are the person table's.
+-- are sims.people.sql's base groups); the academic years; and the application statuses. Runs after
+-- sims.people.sql.
 -- Seed dates follow the academic year of today (1 September to 31 August).
 
 CREATE TABLE curr_academic_year (event_instance_id INTEGER PRIMARY KEY, description VARCHAR(20) NOT NULL, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
@@ -16,8 +17,8 @@ CREATE TABLE curr_scheme_student (scheme_id INT NOT NULL REFERENCES curr_scheme,
 CREATE TABLE curr_group_membership (membership_id INTEGER PRIMARY KEY, group_id INT NOT NULL REFERENCES curr_group, person_id INT NOT NULL REFERENCES person, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
 CREATE TABLE curr_course_membership (person_id INT NOT NULL REFERENCES person, subject_id INT NOT NULL REFERENCES census_star_subject, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
 CREATE TABLE pastoral_tier (tier_id INTEGER PRIMARY KEY, description VARCHAR(50) NOT NULL);
-CREATE TABLE pastoral_year (year_group_id INTEGER PRIMARY KEY, tier_id INT NOT NULL REFERENCES pastoral_tier, nc_year_id INT, supervisor_id INT REFERENCES person);
-CREATE TABLE pastoral_reg_group (reg_group_id INTEGER PRIMARY KEY, year_group_id INT NOT NULL REFERENCES pastoral_year, room VARCHAR(20), supervisor_id INT REFERENCES person);
+CREATE TABLE pastoral_year (year_group_id INTEGER PRIMARY KEY REFERENCES base_group, tier_id INT NOT NULL REFERENCES pastoral_tier, nc_year_id INT REFERENCES base_group, supervisor_id INT REFERENCES person);
+CREATE TABLE pastoral_reg_group (reg_group_id INTEGER PRIMARY KEY REFERENCES base_group, year_group_id INT NOT NULL REFERENCES pastoral_year, room VARCHAR(20), supervisor_id INT REFERENCES person);
 
 -- The academic year that has today, and the next one.
 INSERT INTO curr_academic_year (event_instance_id, description, start_date, end_date)
@@ -32,3 +33,6 @@ INSERT INTO curr_supervisor VALUES (1, 1, 1), (2, 1, 1);
 INSERT INTO pastoral_tier VALUES (1, 'Key Stage 3');
 INSERT INTO pastoral_year VALUES (1, 1, 3, 1), (2, 1, 4, 1);
 INSERT INTO pastoral_reg_group VALUES (5, 1, 'R7A', 1), (6, 2, 'R8A', 1);
+INSERT OR IGNORE INTO lookup (lookup_type, lookup_id, code, description, display_order) VALUES
+  ('ApplicationStatus', 1, 'APP', 'Applied', 1), ('ApplicationStatus', 2, 'OFF', 'Offered', 2), ('ApplicationStatus', 3, 'ACC', 'Accepted', 3),
+  ('ApplicationStatus', 4, 'ADM', 'Admitted', 4), ('ApplicationStatus', 5, 'WDN', 'Withdrawn', 5);
