@@ -29,10 +29,14 @@ INSERT INTO census_star_subject VALUES (1, 'MA', 'Mathematics'), (2, 'EN', 'Engl
 INSERT INTO curr_scheme SELECT 1, 'Year 7', 'NC Year', start_date, end_date FROM curr_academic_year WHERE event_instance_id = 1;
 INSERT INTO curr_group VALUES (1, 1, 'Class', '7A/Ma1', 1), (2, 1, 'Class', '7A/En1', 2), (3, 1, 'Band', '7X', NULL), (4, NULL, 'Class', 'Old/Ma', 1);
 INSERT INTO curr_supervisor VALUES (1, 1, 1), (2, 1, 1);
--- Years 7 and 8 with their registration groups 7A and 8A (sims.people.sql's base groups 1-6).
-INSERT INTO pastoral_tier VALUES (1, 'Key Stage 3');
-INSERT INTO pastoral_year VALUES (1, 1, 3, 1), (2, 1, 4, 1);
-INSERT INTO pastoral_reg_group VALUES (5, 1, 'R7A', 1), (6, 2, 'R8A', 1);
+-- Reception with its registration groups RA and RB (the server's next-year groups); years 7 and 8
+-- with 7A and 8A (sims.people.sql's base groups 1-6).
+INSERT INTO base_group (base_group_id, group_type, code, description, start_date) VALUES
+  (11, 'YearGroup', 'Reception', 'Reception', '2020-09-01'), (12, 'NCYear', 'R', 'Reception', '2020-09-01'),
+  (13, 'RegGroup', 'RA', 'RA', '2020-09-01'), (14, 'RegGroup', 'RB', 'RB', '2020-09-01');
+INSERT INTO pastoral_tier VALUES (1, 'Foundation Stage'), (2, 'Key Stage 3');
+INSERT INTO pastoral_year VALUES (11, 1, 12, 1), (1, 2, 3, 1), (2, 2, 4, 1);
+INSERT INTO pastoral_reg_group VALUES (13, 11, 'Room 1', 1), (14, 11, 'Room 2', 1), (5, 1, 'R7A', 1), (6, 2, 'R8A', 1);
 INSERT OR IGNORE INTO lookup (lookup_type, lookup_id, code, description, display_order) VALUES
   ('ApplicationStatus', 1, 'APP', 'Applied', 1), ('ApplicationStatus', 2, 'OFF', 'Offered', 2), ('ApplicationStatus', 3, 'ACC', 'Accepted', 3),
   ('ApplicationStatus', 4, 'ADM', 'Admitted', 4), ('ApplicationStatus', 5, 'WDN', 'Withdrawn', 5);

@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GalroLin.Models.App;
+using SIMS.Processes;
+using Xunit;
+
+namespace GalroLin.Tests
+{
+    /// <summary>
+    /// Job 14, adding students to groups: AddStudentsToGroupsProcess as the view models run it (they
+    /// report progress through WPF brushes, so the test enters at the process). The form's group RA
+    /// (151) was matched to the MIS registration group RA (13) by an earlier run; each pupil is put
+    /// in it for the current academic year. A MIS stand-in database is made for each test (signed
+    /// in as jadams).
+    /// </summary>
+    [Collection("Common")]
+    public class GroupsTests : IDisposable
+    {
+        private readonly SimsDatabase _database = new SimsDatabase();
+        private readonly AddStudentsToGroupsProcess _process;
+
+        public GroupsTests()
+        {
+            var login = new Login(_database.Server, SimsDatabase.Name);
+            login.Init(login.GetDatabaseSignature("jadams", "Admissions1", "TPA1", true), "jadams", "Admissions1");
+            // Isla Green, admitted at the start of this academic year; a leaver; and the seeded
+            // application of Oliver Brown (1) for admission then.
+            _database.Run("INSERT INTO person (person_id, surname, forename, legal_surname) VALUES (120, 'Green', 'Isla', 'Green'), (121, 'Lee', 'Sam', 'Lee');" +
+                          "INSERT INTO student (person_id, admission_number, date_of_admission, leaving_date) SELECT 120, '003001', start_date, NULL FROM curr_academic_year WHERE event_instance_id = 1;" +
+                          "INSERT INTO student (person_id, admission_number, date_of_admission, leaving_date) VALUES (121, '001001', '2019-09-02', '2024-07-19');" +
+                          "UPDATE application SET date_of_admission = (SELECT start_date FROM curr_academic_year WHERE event_instance_id = 1) WHERE application_id = 1;");
+
+            _process = new AddStudentsToGroupsProcess();
+            _process.LoadGalroLinGroups(new List<GalroLinRegistrationGroup>
+            {
+                new GalroLinRegistrationGroup { GalroLinId = "151", Name = "RA", YearGroup = "Reception", SimsRegistrationGroupId = 13 },
+                new GalroLinRegistrationGroup { GalroLinId = "152", Name = "RB", YearGroup = "Reception" }
+            });
+            Assert.True(_process.LoadSimsYearGroupData(_process.CurrentAcademicYear), _process.ErrorMessage);
+        }
+
+        public void Dispose() => _database.Dispose();
+
+        private static Student Pupil(string id, int? studentId, int? applicationId) => new Student
+        {
+            GalroLinId = id,
+            SimsStudentId = studentId,
+            SimsApplicationId = applicationId,
+            LegalForename = "Pupil",
+            LegalSurname = id,
+            RegistrationGroupId = "151",
+            RegistrationGroupName = "RA"
+        };
+
+        private void AddToGroup(Student student)
+        {
+            student.SyncResult = student.InitSyncResult();
+            if (student.SimsStudentId.HasValue)
+                _process.UpdateStudentGroup(student, "Any", _process.CurrentAcademicYear);
+            else
+                _process.UpdateApplicationGroup(student, _process.CurrentAcademicYear);
+            Assert.Empty(student.SyncResult.Errors.Select(e => e.Message));
+        }
+
+        [Fact]
+        public void AnEnrolledStudentAndAnApplicantArePutInTheMatchedRegistrationGroup()
+        {
+            Assert.Equal("RA", _process.SimsRegistrationGroups.Single(g => g.IsMatched).ShortName);
+
+            AddToGroup(Pupil("1001", 120, null));
+            AddToGroup(Pupil("1002", null, 1));
+
+            Assert.Equal("RA|Reception|R", _database.Run("SELECT reg_group || '|' || year_group || '|' || nc_year FROM stud_via_student_browse WHERE person_id = 120"));
+            Assert.Equal("RA", _database.Run("SELECT registration_group FROM rpt_vix_adm_Application WHERE application_id = 1"));
+        }
+
+        [Fact]
+        public void AStudentAlreadyInTheGroupIsNotAddedTwice()
+        {
+            AddToGroup(Pupil("1001", 120, null));
+            AddToGroup(Pupil("1001", 120, null));
+
+            Assert.Equal(3L, _database.Run("SELECT COUNT(*) FROM group_membership WHERE person_id = 120"));
+            Assert.Equal(1L, _database.Run("SELECT COUNT(*) FROM group_membership WHERE person_id = 120 AND base_group_id = 13"));
+        }
+    }
+}
