@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace SIMS.Entities
 {
-  public enum InformationDomainEnum { None, StudentYoungCarer }
+  public enum InformationDomainEnum { None, StudentYoungCarer, RETRIEVAL_RESPONSE }
 
   /// <summary>
   /// One value of an entity, which can be null; a required one that is null is a validation error.
@@ -219,9 +219,10 @@ namespace SIMS.Entities
   }
 
   /// <summary>
-  /// A reference to another entity, such as a lookup value.
+  /// A reference to another entity, such as a lookup value; its members (Description, ...) are
+  /// read as those of the entity it holds.
   /// </summary>
-  public partial class EntityAttribute : ValueAttribute<object>
+  public partial class EntityAttribute : ValueAttribute<dynamic>
   {
     public EntityAttribute()
     {
