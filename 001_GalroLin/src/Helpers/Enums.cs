@@ -605,6 +605,16 @@ namespace GalroLin.Helpers
             AddStudentsToGroups,
         }
         /// <summary>
+        /// Kind of run report uploaded to A+
+        /// </summary>
+        public enum ReportType
+        {
+            /// <summary>
+            /// Import Transition Data
+            /// </summary>
+            Import_Transition_Data,
+        }
+        /// <summary>
         /// A+ - SIMS API Update Mode
         /// </summary>
         public enum UpdateMode
