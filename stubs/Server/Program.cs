@@ -176,7 +176,15 @@ namespace Server
                         continue;
                     }
 
-                    existing["lookups"] = property["lookups"]?.DeepClone();
+                    // The app sends only the options that changed: each one replaces the option of
+                    // the same value, or is added.
+                    var options = existing["lookups"] as JsonArray ?? (JsonArray)(existing["lookups"] = new JsonArray());
+                    foreach (var option in (property["lookups"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    {
+                        var same = options.OfType<JsonObject>().FirstOrDefault(o => Str(o["value"]) == Str(option["value"]));
+                        if (same == null) options.Add(option.DeepClone());
+                        else options[options.IndexOf(same)] = option.DeepClone();
+                    }
                 }
 
                 if (_store.User(null) is { } user)
