@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Windows.Threading;
 using Humanizer;
 
 namespace Common.Extensions
@@ -29,7 +28,7 @@ namespace Common.Extensions
             }
 
             Type type = source.GetType();
-            if (type.IsPrimitive || type.IsEnum || source is string || source is decimal || source is DateTime || source is Type || source is DispatcherObject || source is Pointer)
+            if (type.IsPrimitive || type.IsEnum || source is string || source is decimal || source is DateTime || source is Type || IsDispatcherObject(type) || source is Pointer)
             {
                 return source;
             }
@@ -73,6 +72,22 @@ namespace Common.Extensions
             }
 
             return copy;
+        }
+
+        /// <summary>
+        /// WPF objects are known by their base type's name, so that copying loads no WPF assembly.
+        /// </summary>
+        private static bool IsDispatcherObject(Type type)
+        {
+            for (; type != null; type = type.BaseType)
+            {
+                if (type.FullName == "System.Windows.Threading.DispatcherObject")
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         /// <summary>
