@@ -5,10 +5,10 @@ using GalroLin.Models.App;
 using Common;
 using Common.Extensions;
 using Common.Shared;
-using SIMS.ProcessArgs.Params.Common;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Helpers = GalroLin.Helpers;
 
 public sealed class SimsApplicationProcess : ProcessBase
 {

@@ -6,12 +6,16 @@ using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Common;
 using Common.Extensions;
-using DocManagement.Entities;
 using Emoji.Wpf;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
+using Student = GalroLin.Models.App.Student;
+using Document = SIMS.Entities.Document;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Import.Application
 {
