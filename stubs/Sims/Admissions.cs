@@ -341,11 +341,11 @@ namespace SIMS.Processes.Admissions
     }
 
     /// <summary>
-    /// The admission years of the intakes.
+    /// The admission years (the lookup table's AdmissionYear values).
     /// </summary>
-    public List<string> AdmissionYears
+    public EntityCollection<AdmissionYear> AdmissionYears
     {
-      get { return IntakeGroups.Select( i => i.AdmissionYear ).Where( y => y != null ).Distinct().ToList(); }
+      get { return LookupStore.Get<AdmissionYear>(); }
     }
   }
 

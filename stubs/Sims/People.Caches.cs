@@ -87,7 +87,7 @@ namespace SIMS.Entities
     /// </summary>
     public static EntityCollection<DFESEnrolmentStatus> GetCurrentEnrolmentStatuses()
     {
-      return new EntityCollection<DFESEnrolmentStatus>( DFESEnrolmentStatuses.Where( s => s.Active == "A" ) );
+      return new EntityCollection<DFESEnrolmentStatus>( DFESEnrolmentStatuses.Where( s => s.Active ) );
     }
   }
 
@@ -116,22 +116,22 @@ namespace SIMS.Entities
     public static EntityCollection<NationalCurriculumYear> NationalCurriculumYears { get { return GroupStore.Get<NationalCurriculumYear>(); } }
     public static EntityCollection<AttendanceMode> AttendanceModes { get { return LookupStore.Get<AttendanceMode>(); } }
     public static EntityCollection<BaseGroupType> BaseGroupTypes { get { return LookupStore.Get<BaseGroupType>(); } }
-    public static EntityCollection<Boarder> Boarders { get { return LookupStore.Get<Boarder>(); } }
-    public static EntityCollection<Language> DFESMotherTongues { get { return LookupStore.Get<Language>(); } }
-    public static EntityCollection<Language> Languages { get { return LookupStore.Get<Language>(); } }
-    public static EntityCollection<DietaryNeed> DietaryNeeds { get { return LookupStore.Get<DietaryNeed>(); } }
-    public static EntityCollection<EthnicDataSource> EthnicDataSources { get { return LookupStore.Get<EthnicDataSource>(); } }
-    public static EntityCollection<Ethnicity> Ethnicities { get { return LookupStore.Get<Ethnicity>(); } }
+    public static EntityCollection<Boarder> Boarders { get { return LookupStore.GetGroups<Boarder>(); } }
+    public static EntityCollection<Language> DFESMotherTongues { get { return LookupStore.GetGroups<Language>(); } }
+    public static EntityCollection<Language> Languages { get { return LookupStore.GetGroups<Language>(); } }
+    public static EntityCollection<DietaryNeed> DietaryNeeds { get { return LookupStore.GetGroups<DietaryNeed>(); } }
+    public static EntityCollection<EthnicDataSource> EthnicDataSources { get { return LookupStore.GetGroups<EthnicDataSource>(); } }
+    public static EntityCollection<Ethnicity> Ethnicities { get { return LookupStore.GetGroups<Ethnicity>(); } }
     public static EntityCollection<LEACareAuthority> LEACareAuthoritys { get { return LookupStore.Get<LEACareAuthority>(); } }
-    public static EntityCollection<Meal> Meals { get { return LookupStore.Get<Meal>(); } }
-    public static EntityCollection<ParamedicalSupport> ParamedicalSupports { get { return LookupStore.Get<ParamedicalSupport>(); } }
-    public static EntityCollection<Religion> Religions { get { return LookupStore.Get<Religion>(); } }
-    public static EntityCollection<Route> Routes { get { return LookupStore.Get<Route>(); } }
-    public static EntityCollection<SENStatus> SENStatuses { get { return LookupStore.Get<SENStatus>(); } }
-    public static EntityCollection<Travel> Travels { get { return LookupStore.Get<Travel>(); } }
+    public static EntityCollection<Meal> Meals { get { return LookupStore.GetGroups<Meal>(); } }
+    public static EntityCollection<ParamedicalSupport> ParamedicalSupports { get { return LookupStore.GetGroups<ParamedicalSupport>(); } }
+    public static EntityCollection<Religion> Religions { get { return LookupStore.GetGroups<Religion>(); } }
+    public static EntityCollection<Route> Routes { get { return LookupStore.GetGroups<Route>(); } }
+    public static EntityCollection<SENStatus> SENStatuses { get { return LookupStore.GetGroups<SENStatus>(); } }
+    public static EntityCollection<Travel> Travels { get { return LookupStore.GetGroups<Travel>(); } }
 
-    public static EntityCollection<DFESEal> GetDFESEals() { return LookupStore.Get<DFESEal>(); }
-    public static EntityCollection<LanguageSource> GetLanguageSources() { return LookupStore.Get<LanguageSource>(); }
+    public static EntityCollection<DFESEal> GetDFESEals() { return LookupStore.GetGroups<DFESEal>(); }
+    public static EntityCollection<LanguageSource> GetLanguageSources() { return LookupStore.GetGroups<LanguageSource>(); }
   }
 
   /// <summary>

@@ -8,15 +8,15 @@ namespace SIMS.Entities
 {
   // The lookups of a person's details (the lookup table, by class name).
   public partial class Nation : AbstractDataLookup { }
-  public partial class Ethnicity : AbstractDataLookup { }
-  public partial class EthnicDataSource : AbstractDataLookup { }
-  public partial class Religion : AbstractDataLookup { }
-  public partial class Language : AbstractDataLookup { }
-  public partial class LanguageSource : AbstractDataLookup { }
-  public partial class DFESEal : AbstractDataLookup { }
-  public partial class Meal : AbstractDataLookup { }
-  public partial class DietaryNeed : AbstractDataLookup { }
-  public partial class ParamedicalSupport : AbstractDataLookup { }
+  public partial class Ethnicity : AbstractGroup { }
+  public partial class EthnicDataSource : AbstractGroup { }
+  public partial class Religion : AbstractGroup { }
+  public partial class Language : AbstractGroup { }
+  public partial class LanguageSource : AbstractGroup { }
+  public partial class DFESEal : AbstractGroup { }
+  public partial class Meal : AbstractGroup { }
+  public partial class DietaryNeed : AbstractGroup { }
+  public partial class ParamedicalSupport : AbstractGroup { }
   /// <summary>
   /// A medical condition; SimsId is its ID.
   /// </summary>
@@ -46,9 +46,9 @@ namespace SIMS.Entities
   }
   public partial class MedicalEventType : AbstractDataLookup { }
   public partial class ParentalConsent : AbstractDataLookup { }
-  public partial class Boarder : AbstractDataLookup { }
-  public partial class Travel : AbstractDataLookup { }
-  public partial class Route : AbstractDataLookup { }
+  public partial class Boarder : AbstractGroup { }
+  public partial class Travel : AbstractGroup { }
+  public partial class Route : AbstractGroup { }
   public partial class LeavingReason : AbstractDataLookup { }
   public partial class EnglishProficiency : AbstractDataLookup { }
   public partial class NationalIdentity : AbstractDataLookup { }
@@ -60,7 +60,7 @@ namespace SIMS.Entities
   public partial class WalesHomeWelsh : AbstractDataLookup { }
   public partial class JobTitle : AbstractDataLookup { }
   public partial class LEACareAuthority : AbstractDataLookup { }
-  public partial class SENStatus : AbstractDataLookup { }
+  public partial class SENStatus : AbstractGroup { }
   public partial class SENNeedType : AbstractDataLookup { }
   public partial class LocalAuthority : AbstractDataLookup { }
   public partial class TravellerType : AbstractDataLookup { }

@@ -39,7 +39,7 @@ namespace SIMS.Entities.Admissions
 
 namespace SIMS.Entities.DinnerMoney
 {
-  public partial class StudentMealType : AbstractDataLookup { }
+  public partial class StudentMealType : AbstractUserLookup { }
 
   /// <summary>
   /// A student's meal types, day by day, for a period.

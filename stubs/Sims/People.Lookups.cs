@@ -24,10 +24,10 @@ namespace SIMS.Entities
   }
 
   /// <summary>
-  /// A value of one of the MIS's lookup lists (the stand-in's lookup table, by type name).
-  /// Active is "A" for an active value and "I" for an inactive one.
+  /// A value of one of the MIS's lookup lists (the stand-in's lookup table, by type name),
+  /// which can be made inactive.
   /// </summary>
-  public partial class AbstractDataLookup : IIDCodeDescriptionEntity, IComparable
+  public partial class AbstractLookup : IIDCodeDescriptionInactiveEntity, IComparable
   {
     public IntegerAttribute IDAttribute { get; } = new IntegerAttribute();
     public StringAttribute CodeAttribute { get; } = new StringAttribute();
@@ -51,7 +51,7 @@ namespace SIMS.Entities
       set { DescriptionAttribute.Value = value; }
     }
 
-    public string Active { get; set; } = "A";
+    public bool Active { get; set; } = true;
 
     public override string ToString()
     {
@@ -60,7 +60,7 @@ namespace SIMS.Entities
 
     public override bool Equals( object obj )
     {
-      return obj is AbstractDataLookup other && other.GetType() == GetType() && other.ID == ID;
+      return obj is AbstractLookup other && other.GetType() == GetType() && other.ID == ID;
     }
 
     public override int GetHashCode()
@@ -73,7 +73,7 @@ namespace SIMS.Entities
     /// </summary>
     public int CompareTo( object obj )
     {
-      return string.Compare( Description, ( obj as AbstractDataLookup )?.Description, StringComparison.OrdinalIgnoreCase );
+      return string.Compare( Description, ( obj as AbstractLookup )?.Description, StringComparison.OrdinalIgnoreCase );
     }
   }
 
@@ -90,12 +90,12 @@ namespace SIMS.Entities
     /// The active values of lookup type T (the lookup table's rows whose type is T's name), in
     /// display order.
     /// </summary>
-    internal static EntityCollection<T> Get<T>() where T : AbstractDataLookup, new()
+    internal static EntityCollection<T> Get<T>() where T : AbstractLookup, new()
     {
       return Get<T>( typeof( T ).Name );
     }
 
-    internal static EntityCollection<T> Get<T>( string lookupType ) where T : AbstractDataLookup, new()
+    internal static EntityCollection<T> Get<T>( string lookupType ) where T : AbstractLookup, new()
     {
       lock( lists )
       {
@@ -111,7 +111,7 @@ namespace SIMS.Entities
         EntityCollection<T> values = new EntityCollection<T>();
         DataTable table = Cache.CurrentDatabase.Query( "SELECT lookup_id, code, description, active FROM sims.lookup WHERE lookup_type = @type ORDER BY display_order, description", Array.Empty<IDataParameter>(), ( "@type", lookupType ) ).Tables[0];
         foreach( DataRow row in table.Rows )
-          values.Add( new T { ID = (int)row["lookup_id"], Code = row["code"] as string, Description = row["description"] as string, Active = (bool)row["active"] ? "A" : "I" } );
+          values.Add( new T { ID = (int)row["lookup_id"], Code = row["code"] as string, Description = row["description"] as string, Active = (bool)row["active"] } );
         lists[key] = values;
         return values;
       }
@@ -120,7 +120,7 @@ namespace SIMS.Entities
     /// <summary>
     /// The value of type T with the given description, or null.
     /// </summary>
-    internal static T Find<T>( string description ) where T : AbstractDataLookup, new()
+    internal static T Find<T>( string description ) where T : AbstractLookup, new()
     {
       if( description == null )
         return null;
