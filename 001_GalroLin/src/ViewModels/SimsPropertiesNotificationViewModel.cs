@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using GalroLin.Processes.Common;
+using Common.Extensions;
+using Common.ViewModels;
 
 namespace GalroLin.ViewModels;
 

@@ -17,6 +17,12 @@ using SIMS.Entities.Admissions;
 using SIMS.Entities.DinnerMoney;
 using SIMS.Processes;
 using SIMS.Processes.Admissions;
+using ContactCache = SIMS.Entities.ContactCache;
+using DocManagementCache = SIMS.Entities.DocManagementCache;
+using GroupCache = SIMS.Entities.GroupCache;
+using LookupCache = SIMS.Entities.LookupCache;
+using SENCache = SIMS.Entities.SENCache;
+using StudentCache = SIMS.Entities.StudentCache;
 
 namespace GalroLin.Processes.Common
 {
