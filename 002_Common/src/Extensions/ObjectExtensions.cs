@@ -75,13 +75,13 @@ namespace Common.Extensions
         }
 
         /// <summary>
-        /// WPF objects are known by their base type's name, so that copying loads no WPF assembly.
+        /// Found by name, so that a process without WPF (the tests) never loads WindowsBase.
         /// </summary>
         private static bool IsDispatcherObject(Type type)
         {
-            for (; type != null; type = type.BaseType)
+            for (Type t = type; t != null; t = t.BaseType)
             {
-                if (type.FullName == "System.Windows.Threading.DispatcherObject")
+                if (t.FullName == "System.Windows.Threading.DispatcherObject")
                 {
                     return true;
                 }
