@@ -384,7 +384,7 @@ namespace GalroLin.ViewModels
                 {
                     Log.Event("Update app tracking data to A+ successfully");
                     // Server time is taken only on success, from the response body.
-                    App.ServerTime = task.Result.Item1.Time;
+                    Session.ServerTime = task.Result.Item1.Time;
                 }
                 else
                 {
