@@ -1,8 +1,8 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
 -- The school's properties that the app compares with the server's: more lookup lists in
 -- sims.people.sql's lookup table (IDs from 101, clear of the people's), a medical practice and a
--- social services agency, and the user defined fields. Runs after sims.people.sql, whose tables
--- it fills.
+-- social services agency, the user defined fields, and the academic year each user works in. Runs
+-- after sims.people.sql, whose tables it fills.
 
 -- A user defined field is held on a root entity type and is for sub entity types (the lookup
 -- table's RootEntityType and SubEntityType); its bounds are text, read as its type takes them.
@@ -10,6 +10,8 @@ CREATE TABLE udf_field (field_id INTEGER PRIMARY KEY, description VARCHAR(100) N
   active BIT NOT NULL DEFAULT 1, min_value VARCHAR(20), max_value VARCHAR(20));
 CREATE TABLE udf_field_sub_entity_type (field_id INT NOT NULL REFERENCES udf_field, sub_entity_type_id INT NOT NULL, PRIMARY KEY (field_id, sub_entity_type_id));
 CREATE TABLE udf_lookup_value (lookup_value_id INTEGER PRIMARY KEY, field_id INT NOT NULL REFERENCES udf_field, code VARCHAR(20), description VARCHAR(100) NOT NULL, active BIT NOT NULL DEFAULT 1);
+-- The academic year (curr_academic_year's event_instance_id) a user chose to work in.
+CREATE TABLE user_option (person_id INTEGER PRIMARY KEY REFERENCES person, academic_year_id INT);
 
 INSERT INTO lookup (lookup_type, lookup_id, code, description, active, display_order) VALUES
   ('Nation', 101, 'GBR', 'British', 1, 1), ('Nation', 102, 'IRL', 'Irish', 1, 2),
