@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Settings;
@@ -32,6 +33,9 @@ namespace GalroLin.Tests
   ]
 }");
 
+            // Tests of other collections may have loaded the settings from their own folder
+            // already; this one loads them from the file it wrote.
+            typeof(SimsAppSettings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
             SimsAppSettings settings = SimsAppSettings.Instance;
             settings.Proxy = new SimsAppSettings.ProxySetting { Host = "127.0.0.1", Port = "3128", Username = "proxy-user", Password = "proxy secret of the north school".Encrypt() };
             Assert.True(settings.Save());
