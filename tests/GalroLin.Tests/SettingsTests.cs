@@ -33,8 +33,7 @@ namespace GalroLin.Tests
   ]
 }");
 
-            // Tests of other collections may have loaded the settings from their own folder
-            // already; this one loads them from the file it wrote.
+            // The settings load once per run; forget an earlier test's copy so this file is the one read.
             typeof(SimsAppSettings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
             SimsAppSettings settings = SimsAppSettings.Instance;
             settings.Proxy = new SimsAppSettings.ProxySetting { Host = "127.0.0.1", Port = "3128", Username = "proxy-user", Password = "proxy secret of the north school".Encrypt() };
