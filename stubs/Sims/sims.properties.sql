@@ -1,8 +1,8 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
--- The school's properties that the app compares with the server's: more lookup lists in
--- sims.people.sql's lookup table (IDs from 101, clear of the people's), a medical practice and a
--- social services agency, the user defined fields, and the academic year each user works in. Runs
--- after sims.people.sql, whose tables it fills.
+-- The school's properties that the app compares with the server's: more lookup values in
+-- sims.people.sql's lookup table (IDs from 101, clear of the people's; an inactive religion among
+-- them), a medical practice and a social services agency, the user defined fields, and the academic
+-- year each user works in. Runs after sims.people.sql, whose tables it fills.
 
 -- A user defined field is held on a root entity type and is for sub entity types (the lookup
 -- table's RootEntityType and SubEntityType); its bounds are text, read as its type takes them.
@@ -14,24 +14,11 @@ CREATE TABLE udf_lookup_value (lookup_value_id INTEGER PRIMARY KEY, field_id INT
 CREATE TABLE user_option (person_id INTEGER PRIMARY KEY REFERENCES person, academic_year_id INT);
 
 INSERT INTO lookup (lookup_type, lookup_id, code, description, active, display_order) VALUES
-  ('Nation', 101, 'GBR', 'British', 1, 1), ('Nation', 102, 'IRL', 'Irish', 1, 2),
-  ('Ethnicity', 101, 'WBRI', 'White - British', 1, 1), ('Ethnicity', 102, 'WIRI', 'White - Irish', 1, 2), ('Ethnicity', 103, 'OOTH', 'Any other ethnic group', 1, 3),
-  ('EthnicDataSource', 101, 'C', 'Provided by the child (ie:pupil)', 1, 1), ('EthnicDataSource', 102, 'P', 'Provided by the parent', 1, 2),
-  ('Religion', 101, 'NR', 'No religion', 1, 1), ('Religion', 102, 'HUM', 'Humanist', 0, 2),
-  ('Language', 101, 'ENG', 'English', 1, 1), ('Language', 102, 'FRN', 'French', 1, 2),
-  ('Meal', 101, 'SCH', 'School meal', 1, 1), ('Meal', 102, 'PAC', 'Packed lunch', 1, 2),
-  ('LeavingReason', 101, 'MOV', 'Moved away', 1, 1),
-  ('MedicalCondition', 101, 'AST', 'Asthma', 1, 1), ('MedicalCondition', 102, 'DIA', 'Diabetes', 1, 2),
-  ('ParentalConsent', 101, 'TRP', 'School trips', 1, 1), ('ParentalConsent', 102, 'PHO', 'Photographs', 1, 2),
-  ('DFESEnrolmentStatus', 101, 'C', 'Single Registration', 1, 1), ('DFESEnrolmentStatus', 102, 'M', 'Dual (Main)', 1, 2),
-  ('EnglishProficiency', 101, 'A', 'New to English', 1, 1), ('EnglishProficiency', 102, 'E', 'Fluent', 1, 2),
+  ('Religion', 101, 'HUM', 'Humanist', 0, 3),
   ('AdmissionYear', 101, '2026/2027', '2026/2027', 1, 1),
-  ('ApplicationStatus', 101, 'APP', 'Applied', 1, 1), ('ApplicationStatus', 102, 'OFF', 'Offered', 1, 2), ('ApplicationStatus', 103, 'ADM', 'Admitted', 1, 3),
   ('ApplicationSubject', 101, 'FR', 'French', 1, 1), ('ApplicationSubject', 102, 'MU', 'Music', 1, 2),
-  ('AgencyType', 101, 'MED', 'Medical', 1, 1), ('AgencyType', 102, 'SOC', 'Social Services', 1, 2),
-  ('AgencyLinkType', 101, 'MC', 'Medical Centre', 1, 1),
-  ('RootEntityType', 101, 'PER', 'Person', 1, 1), ('RootEntityType', 102, 'APP', 'Application', 1, 2),
-  ('SubEntityType', 101, 'PUP', 'Pupil', 1, 1), ('SubEntityType', 102, 'CON', 'Contact', 1, 2), ('SubEntityType', 103, 'APL', 'Applicant', 1, 3);
+  ('AgencyType', 101, 'SOC', 'Social Services', 1, 2),
+  ('RootEntityType', 101, 'APP', 'Application', 1, 2), ('SubEntityType', 101, 'APL', 'Applicant', 1, 3);
 
 INSERT INTO address (address_id, house_number, street, town, post_town, county, postcode, country) VALUES
   (101, '3', 'Station Road', 'Northfield', 'Northfield', 'Northshire', 'NF3 6EF', 'United Kingdom');
@@ -39,7 +26,7 @@ INSERT INTO agency (agency_id, name, agency_type, status, address_id) VALUES
   (101, 'Northfield Medical Centre', 'Medical', 'Current', 101), (102, 'Northshire Family Services', 'Social Services', 'Current', NULL);
 INSERT INTO agency_telephone (agency_id, number, location, device, main) VALUES (101, '01632 960100', 'Work', 'Telephone', 1);
 
-INSERT INTO udf_field VALUES (1, 'Allergy notes', 'STRINGM', 101, 1, '0', '500'), (2, 'Bus pass', 'BOOLEAN', 101, 1, NULL, NULL),
-  (3, 'Sibling at school', 'LOOKUP1', 102, 1, NULL, NULL), (4, 'Emergency contact order', 'INTEGER', 101, 1, '1', '9');
-INSERT INTO udf_field_sub_entity_type VALUES (1, 101), (1, 103), (2, 101), (3, 103), (4, 102);
+INSERT INTO udf_field VALUES (1, 'Allergy notes', 'STRINGM', 1, 1, '0', '500'), (2, 'Bus pass', 'BOOLEAN', 1, 1, NULL, NULL),
+  (3, 'Sibling at school', 'LOOKUP1', 101, 1, NULL, NULL), (4, 'Emergency contact order', 'INTEGER', 1, 1, '1', '9');
+INSERT INTO udf_field_sub_entity_type VALUES (1, 1), (1, 101), (2, 1), (3, 101), (4, 2);
 INSERT INTO udf_lookup_value (field_id, code, description, active) VALUES (3, 'Y', 'Yes', 1), (3, 'N', 'No', 1);

@@ -54,68 +54,80 @@ namespace GalroLin.Tests
             var rows = new LookupProcess().GetContent().Split(Environment.NewLine);
 
             Assert.Equal("User Description,MIS Description,MIS Code,Property,Active,Reference", rows[0]);
-            Assert.Equal(new[] { "No religion,No religion,NR,religion,True,NR", "Humanist,Humanist,HUM,religion,False,HUM" }, rows.Where(r => r.Contains(",religion,")));
+            Assert.Equal(new[] { "Christian,Christian,CHR,religion,True,CHR", "No religion,No religion,NON,religion,True,NON", "Humanist,Humanist,HUM,religion,False,HUM" },
+                rows.Where(r => r.Contains(",religion,")));
             Assert.Contains("United Kingdom,United Kingdom,GBR,default_country,True,GBR", rows);
             Assert.Contains("Yes,Yes,True,emergency_consent,True,True", rows);
             Assert.Contains("Fax,Fax,F,telephone_devices,True,F", rows);
-            Assert.Equal(new[] { "No religion", "Humanist" }, LookupProcess.SimsLookups.Single(l => l.Name == "religion").Options.Select(o => o.Value));
+            Assert.Equal(new bool?[] { true, true, false }, LookupProcess.SimsLookups.Single(l => l.Name == "religion").Options.Select(o => o.Active));
+        }
+
+        /// <summary>
+        /// The MIS read afresh and compared with the server, as MainViewModel.CheckSimsProperties
+        /// does.
+        /// </summary>
+        private static (LookupProcess Lookups, UdfProcess Udfs, AgencyProcess Agencies) Compare()
+        {
+            var lookups = new LookupProcess();
+            var udfs = new UdfProcess();
+            var agencies = new AgencyProcess();
+            lookups.GetDifferences(ServerProperties());
+            udfs.GetDifferences();
+            agencies.GetDifferences();
+            return (lookups, udfs, agencies);
+        }
+
+        private static (string, bool?)[] Options(LookupProcess process, string status, string lookup)
+        {
+            return process.RecentlyLookupChangeGroups.Single(g => g.Status == status).Lookups.Single(l => l.Name == lookup).Options.Select(o => (o.Value, o.Active)).ToArray();
         }
 
         [Fact]
-        public void FirstRunUploadsWhatTheServerLacksAndThenFindsNoDifferences()
+        public void FirstRunUploadsWhatTheServerLacksSilentlyAndLeavesDeletionsToTheUser()
         {
             using var server = new ServerFixture();
             Session.SchoolApiUrl = server.Url;
             Session.IsLookupImported = false;
 
-            var lookupProcess = new LookupProcess();
-            var udfProcess = new UdfProcess();
-            var agencyProcess = new AgencyProcess();
-            lookupProcess.GetDifferences(ServerProperties());
-            udfProcess.GetDifferences();
-            agencyProcess.GetDifferences();
-
-            var added = lookupProcess.RecentlyLookupChangeGroups.Single(g => g.Status == "Added").Lookups;
-            Assert.Equal(new[] { "White - Irish" }, added.Single(l => l.Name == "ethnicity").Options.Select(o => o.Value));
-            Assert.Equal(new bool?[] { false }, added.Single(l => l.Name == "religion").Options.Select(o => o.Active));
-            Assert.Equal(new[] { "1", "2", "3", "4" }, udfProcess.UdfChanges.Single(g => g.Status == "Added").PropertyChanges.Select(c => c.SimsId));
-            Assert.Equal(new[] { "Northfield Medical Centre" }, agencyProcess.AgencyChanges.Single().PropertyChanges.Select(c => c.Name));
+            var (lookups, udfs, agencies) = Compare();
+            Assert.Equal(new[] { ("White - Irish", (bool?)true) }, Options(lookups, "Added", "ethnicity"));
+            Assert.Equal(new[] { ("Christian", (bool?)true), ("Humanist", (bool?)false) }, Options(lookups, "Added", "religion"));
+            Assert.Equal(new[] { ("Any other ethnic group", (bool?)false) }, Options(lookups, "Deleted from SIMS", "ethnicity"));
+            Assert.Equal(new[] { "1", "2", "3", "4" }, udfs.UdfChanges.Single(g => g.Status == "Added").PropertyChanges.Select(c => c.SimsId));
+            Assert.Equal(new[] { "Northfield Medical Centre" }, agencies.AgencyChanges.Single(g => g.Status == "Added").PropertyChanges.Select(c => c.Name));
 
             // Lookups were never imported, so building the view model uploads silently.
-            var viewModel = new SimsPropertiesNotificationViewModel(lookupProcess, udfProcess, agencyProcess);
-            Assert.True(viewModel.IsUploadedSuccessfully);
+            Assert.True(new SimsPropertiesNotificationViewModel(lookups, udfs, agencies).IsUploadedSuccessfully);
             Assert.True(Session.IsLookupImported);
+            (lookups, udfs, agencies) = Compare();
+            Assert.Equal(new[] { "Deleted from SIMS" }, lookups.RecentlyLookupChangeGroups.Select(g => g.Status));
+            Assert.False(udfs.AnyChanges());
+            Assert.False(agencies.AnyChanges());
 
-            lookupProcess = new LookupProcess();
-            udfProcess = new UdfProcess();
-            agencyProcess = new AgencyProcess();
-            lookupProcess.GetDifferences(ServerProperties());
-            udfProcess.GetDifferences();
-            agencyProcess.GetDifferences();
-            Assert.False(lookupProcess.AnyChanges());
-            Assert.False(udfProcess.AnyChanges());
-            Assert.False(agencyProcess.AnyChanges());
+            // The user's Update sends every change, as the dialog's button does.
+            var viewModel = new SimsPropertiesNotificationViewModel(lookups, udfs, agencies);
+            viewModel.UploadSimsProperties(lookups.AllLookupChangeGroups, udfs.UdfChanges, agencies.AgencyChanges);
+            Assert.True(viewModel.IsUploadedSuccessfully);
+            Assert.False(Compare().Lookups.AnyChanges());
         }
 
         [Fact]
-        public void ValueDeletedFromSimsIsReportedButLeftOnTheServerBySilentUpload()
+        public void ChangesMadeInSimsAfterAnUpdateAreReportedByKind()
         {
             using var server = new ServerFixture();
             Session.SchoolApiUrl = server.Url;
-            var lookupProcess = new LookupProcess();
-            lookupProcess.GetDifferences(ServerProperties());
-            Assert.True(lookupProcess.UpdateGalroLinLookups(false));
+            Session.IsLookupImported = true;
+            var (lookups, udfs, agencies) = Compare();
+            new SimsPropertiesNotificationViewModel(lookups, udfs, agencies).UploadSimsProperties(lookups.AllLookupChangeGroups, udfs.UdfChanges, agencies.AgencyChanges);
 
-            _database.Run("DELETE FROM lookup WHERE lookup_type = 'Ethnicity' AND code = 'WIRI'; UPDATE lookup SET active = 0 WHERE lookup_type = 'Ethnicity' AND code = 'WBRI'");
-            lookupProcess = new LookupProcess();
-            lookupProcess.GetDifferences(ServerProperties());
+            _database.Run("UPDATE lookup SET active = 1 - active WHERE lookup_type = 'Religion' AND code IN ('CHR', 'HUM'); UPDATE udf_field SET description = 'Allergies' WHERE field_id = 1;" +
+                          "UPDATE agency SET name = 'Northfield Health Centre' WHERE agency_id = 101");
+            (lookups, udfs, agencies) = Compare();
 
-            Assert.Equal(new[] { "White - Irish" }, lookupProcess.RecentlyLookupChangeGroups.Single(g => g.Status == "Deleted from SIMS").Lookups.Single().Options.Select(o => o.Value));
-            Assert.Equal(new[] { "White - British" }, lookupProcess.RecentlyLookupChangeGroups.Single(g => g.Status == "Deactivated").Lookups.Single().Options.Select(o => o.Value));
-            Assert.True(lookupProcess.UpdateGalroLinLookups(true));
-            var ethnicity = ServerProperties().Single(p => p.Name == "ethnicity").Options;
-            Assert.True(ethnicity.Single(o => o.Value == "White - Irish").Active);
-            Assert.True(ethnicity.Single(o => o.Value == "White - British").Active);
+            Assert.Equal(new[] { ("Humanist", (bool?)true) }, Options(lookups, "Activated", "religion"));
+            Assert.Equal(new[] { ("Christian", (bool?)false) }, Options(lookups, "Deactivated", "religion"));
+            Assert.Equal(("1", "Allergies"), udfs.UdfChanges.Single(g => g.Status == "Updated").PropertyChanges.Select(c => (c.SimsId, c.Name)).Single());
+            Assert.Equal("Northfield Health Centre", agencies.AgencyChanges.Single(g => g.Status == "Updated").PropertyChanges.Single().Name);
         }
     }
 }
