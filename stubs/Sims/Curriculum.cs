@@ -40,7 +40,7 @@ namespace SIMS.Entities
     public DateTime End { get; set; }
 
     /// <summary>
-    /// True for the year that has today.
+    /// True for the year the signed-in user works in (UserOptionsCache).
     /// </summary>
     public bool Current { get; set; }
   }
@@ -303,11 +303,10 @@ namespace SIMS.Processes
   {
     public SelectCurrAcademicYear()
     {
-      DateTime today = DateTime.Today;
       foreach( DataRow row in Cache.CurrentDatabase.Query( "SELECT event_instance_id, description, start_date, end_date FROM sims.curr_academic_year ORDER BY start_date", Array.Empty<IDataParameter>() ).Tables[0].Rows )
       {
         CurrAcademicYear year = new CurrAcademicYear { EventInstanceID = (int)row["event_instance_id"], Description = row["description"] as string, Start = (DateTime)row["start_date"], End = (DateTime)row["end_date"] };
-        year.Current = year.Start <= today && today <= year.End;
+        year.Current = year.EventInstanceID == UserOptionsCache.UserOptions.AcademicYearEventInstanceID;
         AcademicYears.Add( year );
       }
     }

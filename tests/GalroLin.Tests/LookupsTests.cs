@@ -14,7 +14,8 @@ namespace GalroLin.Tests
 {
     /// <summary>
     /// Jobs 16 and 17: the MIS lookups, UDFs and medical practices read from the stand-in's seed,
-    /// exported as CSV and compared with (and pushed to) the server stand-in.
+    /// exported as CSV and compared with (and pushed to) the server stand-in; job 7: the user's
+    /// academic year.
     /// </summary>
     [Collection("Common")]
     public class LookupsTests : IDisposable
@@ -128,6 +129,19 @@ namespace GalroLin.Tests
             Assert.Equal(new[] { ("Christian", (bool?)false) }, Options(lookups, "Deactivated", "religion"));
             Assert.Equal(("1", "Allergies"), udfs.UdfChanges.Single(g => g.Status == "Updated").PropertyChanges.Select(c => (c.SimsId, c.Name)).Single());
             Assert.Equal("Northfield Health Centre", agencies.AgencyChanges.Single(g => g.Status == "Updated").PropertyChanges.Single().Name);
+        }
+
+        [Fact]
+        public void ChangedAcademicYearIsTheSelectedOneAtTheNextSignIn()
+        {
+            var years = new AcademicYearProcess().GetAcademicYears();
+            Assert.True(years[0].IsSelectedAcademicYear);
+
+            Assert.True(new AcademicYearProcess().ChangeCurrentAcademicYear(years[1].SimsId));
+            SimsLoginHelper.Logout();
+            Assert.True(SimsLoginHelper.Login(_database.Server, SimsDatabase.Name, "jadams", "Admissions1"));
+
+            Assert.Equal(new[] { years[1].SimsId }, new AcademicYearProcess().GetAcademicYears().Where(y => y.IsSelectedAcademicYear).Select(y => y.SimsId));
         }
     }
 }

@@ -5,6 +5,7 @@ using SIMS.Processes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GroupCache = SIMS.Entities.GroupCache;
 
 namespace GalroLin.Processes.Common
 {
