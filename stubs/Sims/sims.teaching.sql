@@ -3,8 +3,7 @@
 -- range), the classes, bands and groups taught in them, who is in a scheme and in which class, the
 -- course (subject) memberships that come from the classes; the tiers of the pastoral structure, the
 -- year group of each registration group and the NC year of each year group (the groups themselves
--- are sims.people.sql's base groups); the academic years; and the application statuses. Runs after
--- sims.people.sql.
+-- are sims.people.sql's base groups); and the academic years. Runs after sims.people.sql.
 -- Seed dates follow the academic year of today (1 September to 31 August).
 
 CREATE TABLE curr_academic_year (event_instance_id INTEGER PRIMARY KEY, description VARCHAR(20) NOT NULL, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
@@ -37,6 +36,3 @@ INSERT INTO base_group (base_group_id, group_type, code, description, start_date
 INSERT INTO pastoral_tier VALUES (1, 'Foundation Stage'), (2, 'Key Stage 3');
 INSERT INTO pastoral_year VALUES (11, 1, 12, 1), (1, 2, 3, 1), (2, 2, 4, 1);
 INSERT INTO pastoral_reg_group VALUES (13, 11, 'Room 1', 1), (14, 11, 'Room 2', 1), (5, 1, 'R7A', 1), (6, 2, 'R8A', 1);
-INSERT OR IGNORE INTO lookup (lookup_type, lookup_id, code, description, display_order) VALUES
-  ('ApplicationStatus', 1, 'APP', 'Applied', 1), ('ApplicationStatus', 2, 'OFF', 'Offered', 2), ('ApplicationStatus', 3, 'ACC', 'Accepted', 3),
-  ('ApplicationStatus', 4, 'ADM', 'Admitted', 4), ('ApplicationStatus', 5, 'WDN', 'Withdrawn', 5);
