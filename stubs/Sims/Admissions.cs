@@ -364,10 +364,10 @@ namespace SIMS.Processes.Admissions
     public List<Application> Applications { get; } = new List<Application>();
 
     /// <summary>
-    /// Finds the applications whose applicant has the forename and surname (LIKE patterns); the
-    /// intake and admission group filters are IDs, -1 for any. The status filter is a status ID,
-    /// or -1 for any status, -2 for current applications (neither admitted nor withdrawn) and -3
-    /// for any but admitted.
+    /// Finds the applications whose applicant has the forename and surname (LIKE patterns, empty for
+    /// any); the intake and admission group filters are IDs, -1 for any. The status filter is a
+    /// status ID, or -1 for any status, -2 for current applications (neither admitted nor
+    /// withdrawn) and -3 for any but admitted.
     /// </summary>
     public void Search( string forename, string surname, int intakeGroupId, int admissionGroupId, int statusId )
     {
@@ -375,7 +375,7 @@ namespace SIMS.Processes.Admissions
       EntityCollection<ApplicationStatus> statuses = ApplicationStatusCollection;
       foreach( DataRow row in PeopleStore.Table( "SELECT a.application_id, a.person_id, a.status FROM sims.application a JOIN sims.person p ON p.person_id = a.person_id WHERE coalesce(p.forename, '') LIKE @forename AND coalesce(p.surname, '') LIKE @surname AND (@intake < 0 OR a.intake_group_id = @intake) AND (@admission < 0 OR a.admission_group_id = @admission) " +
         "AND CASE @status WHEN -1 THEN 1 WHEN -2 THEN a.status NOT IN ('Admitted', 'Withdrawn') WHEN -3 THEN a.status <> 'Admitted' ELSE a.status = (SELECT description FROM sims.lookup WHERE lookup_type = 'ApplicationStatus' AND lookup_id = @status) END ORDER BY a.application_id",
-        ( "@forename", forename ?? "%" ), ( "@surname", surname ?? "%" ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ), ( "@status", statusId ) ).Rows )
+        ( "@forename", string.IsNullOrEmpty( forename ) ? "%" : forename ), ( "@surname", string.IsNullOrEmpty( surname ) ? "%" : surname ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ), ( "@status", statusId ) ).Rows )
       {
         Application application = new Application { ID = (int)row["application_id"], Status = statuses.FirstOrDefault( s => s.Description == row["status"] as string ) };
         PeopleStore.LoadPerson( (int)row["person_id"], application.Applicant );

@@ -1,27 +1,36 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using GalroLin.Helpers;
 using GalroLin.Models.App;
+using GalroLin.ViewModels;
+using Newtonsoft.Json.Linq;
 using SIMS.Processes;
 using Xunit;
 
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 14, adding students to groups: AddStudentsToGroupsProcess as the view models run it (they
-    /// report progress through WPF brushes, so the test enters at the process). The form's group RA
-    /// (151) was matched to the MIS registration group RA (13) by an earlier run; each pupil is put
-    /// in it for the current academic year. A MIS stand-in database is made for each test (signed
-    /// in as jadams).
+    /// Job 14, adding students to groups: each pupil run through AddStudentsToGroupsProcessViewModel
+    /// on the AddStudentsToGroupsProcess that the page's view model loads (that view model reports
+    /// its progress through WPF brushes, so the test builds the process itself). The server form's
+    /// group RA (151) was matched to the MIS registration group RA (13) by an earlier run. A MIS
+    /// stand-in database is made for each test (signed in as jadams).
     /// </summary>
-    [Collection("Common")]
+    [Collection("Server")]
     public class GroupsTests : IDisposable
     {
         private readonly SimsDatabase _database = new SimsDatabase();
+        private readonly ServerFixture _server;
         private readonly AddStudentsToGroupsProcess _process;
+        private readonly AddStudentsToGroupsProcessViewModel _viewModel;
 
-        public GroupsTests()
+        public GroupsTests(ServerFixture server)
         {
+            _server = server;
+            Session.SchoolApiUrl = server.Url;
             var login = new Login(_database.Server, SimsDatabase.Name);
             login.Init(login.GetDatabaseSignature("jadams", "Admissions1", "TPA1", true), "jadams", "Admissions1");
             // Isla Green, admitted at the start of this academic year; a leaver; and the seeded
@@ -38,6 +47,7 @@ namespace GalroLin.Tests
                 new GalroLinRegistrationGroup { GalroLinId = "152", Name = "RB", YearGroup = "Reception" }
             });
             Assert.True(_process.LoadSimsYearGroupData(_process.CurrentAcademicYear), _process.ErrorMessage);
+            _viewModel = new AddStudentsToGroupsProcessViewModel(_process);
         }
 
         public void Dispose() => _database.Dispose();
@@ -55,12 +65,23 @@ namespace GalroLin.Tests
 
         private void AddToGroup(Student student)
         {
-            student.SyncResult = student.InitSyncResult();
-            if (student.SimsStudentId.HasValue)
-                _process.UpdateStudentGroup(student, "Any", _process.CurrentAcademicYear);
-            else
-                _process.UpdateApplicationGroup(student, _process.CurrentAcademicYear);
+            _viewModel.Run(student, _process.CurrentAcademicYear);
             Assert.Empty(student.SyncResult.Errors.Select(e => e.Message));
+            Assert.True(student.SyncResult.IsSuccess);
+        }
+
+        /// <summary>
+        /// The server's state once the condition holds (the app posts without waiting).
+        /// </summary>
+        private JObject StateWhen(Func<JObject, bool> condition)
+        {
+            using var client = new HttpClient();
+            for (var waited = 0; ; waited += 100)
+            {
+                var state = JObject.Parse(client.GetStringAsync(_server.Url + "state").GetAwaiter().GetResult());
+                if (condition(state) || waited > 10_000) return state;
+                Thread.Sleep(100);
+            }
         }
 
         [Fact]
@@ -70,9 +91,14 @@ namespace GalroLin.Tests
 
             AddToGroup(Pupil("1001", 120, null));
             AddToGroup(Pupil("1002", null, 1));
+            Assert.True(_viewModel.SyncSimsGroupIdBackToGalroLin());
 
             Assert.Equal("RA|Reception|R", _database.Run("SELECT reg_group || '|' || year_group || '|' || nc_year FROM stud_via_student_browse WHERE person_id = 120"));
             Assert.Equal("RA", _database.Run("SELECT registration_group FROM rpt_vix_adm_Application WHERE application_id = 1"));
+            static JToken Group(JObject state) => state["application_forms"]!.SelectMany(f => f["sims_next_year_groups"]!).Single(g => (string)g["pelvania_id"] == "151");
+            var synced = StateWhen(s => (int?)Group(s)["sims_id"] == 13 && s["students"]!.Count(x => (string)x["last_sims_synced_next_year_group_at"] != null) == 2);
+            Assert.Equal(13, (int?)Group(synced)["sims_id"]);
+            Assert.All(synced["students"]!.Where(x => (string)x["pelvania_id"] is "1001" or "1002"), x => Assert.NotNull((string)x["last_sims_synced_next_year_group_at"]));
         }
 
         [Fact]
