@@ -16,8 +16,6 @@ using Common.Helpers;
 using static Common.Helpers.SyncFieldsHelpers;
 using Common.Shared;
 using Telerik.Windows.Controls;
-using Database = Common.Shared.Database;
-using MessageBox = Common.Controls.MessageBox;
 
 #endregion
 
@@ -203,7 +201,7 @@ namespace GalroLin.Views.Pages
 
                     // Only when every matching contact is confirmed does validation go on to the
                     // contact data check.
-                    return await CheckContactData();
+                    return await ProcessMatchedContactsStep();
 
             }
 
