@@ -9,8 +9,8 @@ using Common.Extensions;
 using static Common.Log;
 using static Common.Shared.SharedEnums;
 using Humanizer;
-using SYMETRO.Entities.InTouch;
 using System;
+using SIMS.Entities.InTouch;
 using GalroLin.Models.App;
 
 namespace GalroLin.Views.Dialogs

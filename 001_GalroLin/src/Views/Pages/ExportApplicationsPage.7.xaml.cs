@@ -7,7 +7,6 @@ using Common.Settings;
 using Common.Shared;
 using Humanizer;
 using Ookii.Dialogs.Wpf;
-using PastoralExt;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,18 +17,17 @@ using System.Windows;
 using GalroLin.Helpers;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.Models.Sims;
 using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
 using GalroLin.Views.Windows;
 using Telerik.Windows.Controls.GridView;
-using SISWidgetsEvents;
 using MaterialDesignThemes.Wpf;
 using Telerik.Windows.Controls;
 using System.Windows.Controls;
 using static Common.Log;
 using static Common.Shared.SharedEnums;
-using static Common.Settings.EveryoneSettings;
 
 #endregion
 
@@ -76,7 +74,7 @@ namespace GalroLin.Views.Pages
 
             switch (_exportType)
             {
-                case ExportType.Students:
+                case ExportType.Student:
                     // Criteria for each student contact
                     foreach (var student in ExportApplicationsViewModel.SelectedStudents)
                     {
@@ -259,7 +257,7 @@ namespace GalroLin.Views.Pages
                 var iteration = 0;
 
                 // The latest batch
-                int? lastBatch = _exportType == ExportType.Students
+                int? lastBatch = _exportType == ExportType.Student
                     ? criteriaParentalLogins.First().SimsStudentId
                     : criteriaParentalLogins.First().SimsApplicationId;
 
@@ -270,7 +268,7 @@ namespace GalroLin.Views.Pages
                 foreach (var criteriaParentalLogin in criteriaParentalLogins)
                 {
                     // Batch
-                    int? batch = _exportType == ExportType.Students
+                    int? batch = _exportType == ExportType.Student
                         ? criteriaParentalLogin.SimsStudentId
                         : criteriaParentalLogin.SimsApplicationId;
 
@@ -318,7 +316,7 @@ namespace GalroLin.Views.Pages
                 {
                     foreach (var criteriaHasParentalLogin in criteriaParentalLogins)
                     {
-                        if (_exportType == ExportType.Students)
+                        if (_exportType == ExportType.Student)
                         {
                             // The key is the pair of pupil id and contact id, because the same
                             // contact can appear under several pupils.
@@ -401,7 +399,7 @@ namespace GalroLin.Views.Pages
             int totalSelectedContacts;
             switch (_exportType)
             {
-                case ExportType.Students:
+                case ExportType.Student:
                     // Both totals count distinct pupils, not contact rows. A pupil with three
                     // contacts counts once, and counts as selected if any one of them is ticked.
                     totalContacts = ExportApplicationsViewModel.CriteriaHasParentalLogins
@@ -441,7 +439,7 @@ namespace GalroLin.Views.Pages
 
             // Settings are found by school name. When none match, the null-conditional makes the
             // check below treat the warning as not hidden.
-            var currentSettings = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.SchoolName == App.APIService.School.Name);
+            var currentSettings = App.AppSettings.SchoolSettings.FirstOrDefault(s => s.IsActive);
             // Should display warning dialog
             if (!_isShownHasParentalLoginWarning)
             {
@@ -453,6 +451,10 @@ namespace GalroLin.Views.Pages
             }
         }
 
+        // Another class's version of this method, written against a contacts API that exists
+        // nowhere here (App.APIService, ExportStudentsPage, Global): left out of the build. The
+        // page toggles a contact's flags through OnShowReviewContacts instead.
+#if OTHER_CONTACTS_API
         /// <summary>
         ///     Update criteria contact value
         /// </summary>
@@ -479,6 +481,7 @@ namespace GalroLin.Views.Pages
             // The changes are sent back in one call after every returned contact has been edited.
             Global.ModifyContacts(contacts);
         }
+#endif
 
         #endregion
 
