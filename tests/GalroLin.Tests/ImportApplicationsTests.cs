@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Common.Extensions;
+using GalroLin.Helpers;
+using GalroLin.Models.App;
+using GalroLin.Processes.Import.Application;
+using GalroLin.Sims;
+using GalroLin.ViewModels;
+using Xunit;
+using static Common.Helpers.SyncFieldsHelpers;
+
+namespace GalroLin.Tests
+{
+    /// <summary>
+    /// Job 8, importing applications into the MIS: students from the server stand-in run through
+    /// ImportProcess.Run as the process page runs them, on a MIS database made from the stand-in's
+    /// scripts.
+    /// </summary>
+    [Collection("Common")]
+    public class ImportApplicationsTests : IClassFixture<ServerFixture>, IDisposable
+    {
+        private readonly SimsDatabase _database = new SimsDatabase();
+
+        public ImportApplicationsTests(ServerFixture server)
+        {
+            // Session.Initialize also makes WPF lists, which cannot load here; the import reads these.
+            Session.SchoolApiUrl = server.Url;
+            Session.ResetStudents = new List<Student>();
+            Assert.True(SimsLoginHelper.Login(_database.Server, SimsDatabase.Name, "jadams", "Admissions1"));
+        }
+
+        public void Dispose()
+        {
+            SimsLoginHelper.Logout();
+            _database.Dispose();
+        }
+
+        /// <summary>
+        /// Every field the processes know, as the wizard's selection.
+        /// </summary>
+        private static List<SyncField> AllFields(params string[] except) => typeof(Field)
+            .GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => (string)f.GetValue(null)).Distinct()
+            .Where(code => !except.Contains(code)).Select(code => new SyncField { Code = code, IsActive = true }).ToList();
+
+        /// <summary>
+        /// The student as the page has it: the list's student with the wizard's choices, refreshed
+        /// from the server by the page's view model.
+        /// </summary>
+        private static Student FromServer(string id, Enums.ImportType importType, Action<Student> change = null)
+        {
+            var listed = Session.SchoolApiUrl.Get<Student>("student", new { id }).GetAwaiter().GetResult().data;
+            listed.ImportType = importType;
+            listed.AssignedIntakeGroup = "Year 7 Intake 2026/2027";
+            listed.AssignedAdmissionGroup = "Normal Round 2026";
+            listed.AssignedYearTaughtIn = "Year 7";
+            var student = new StudentProcessViewModel().GetStudentDetail(listed, "101", "Import_Applications");
+            Assert.Empty(student.SyncResult.Errors);
+            change?.Invoke(student);
+            return student;
+        }
+
+        /// <summary>
+        /// What ImportProcess.Run does for an application: the process its import type picks, then
+        /// the contact ids and the SIMS ids sent back to the server. Run itself takes the matching
+        /// step's List&lt;SimsMatchingPerson&gt;, whose WPF GridLength fields cannot load here, so
+        /// its two later steps are called as Run calls them.
+        /// </summary>
+        private static void Run(ImportProcess importProcess, Student student, List<SyncField> fields)
+        {
+            var process = new ImportApplicationProcess();
+            student.SyncResult = student.ImportType == Enums.ImportType.NewApplications
+                ? process.Create(student, fields)
+                : process.Update(student, fields, student.SimsApplicationId);
+            process.UnSubscribeEvent();
+            foreach (var step in new[] { "GetCreatedContactIds", "SyncSimsDataBackToAdmissionPlus" })
+            {
+                typeof(ImportProcess).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(importProcess, new object[] { student });
+            }
+        }
+
+        private long Count(string sql) => (long)_database.Run(sql);
+
+        [Fact]
+        public void NewApplicantIsCreatedWithContactsAndAddressAndUpdatedOnTheNextRun()
+        {
+            var student = FromServer("1001", Enums.ImportType.NewApplications);
+            Run(new ImportProcess(AllFields(), AllFields(), AllFields()), student, AllFields());
+
+            Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
+            Assert.Equal("Hart|Amelia|Millie|Year 7 Intake 2026/2027|Normal Round 2026|2021-03-14", _database.Run("SELECT legal_surname || '|' || legal_forename || '|' || preferred_forename || '|' || " +
+                $"intake_group_description || '|' || admission_group_description || '|' || substr(date_of_birth, 1, 10) FROM rpt_vix_adm_Application WHERE application_id = {student.SimsApplicationId}"));
+            Assert.Equal(2L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = {student.SimsApplicationId}"));
+            Assert.Equal("NF1 2AB", _database.Run($"SELECT postcode FROM rpt_vix_adm_ApplicationAddress WHERE application_id = {student.SimsApplicationId}"));
+
+            // The server now holds the SIMS ids, so the next run finds the application and its
+            // contacts and changes them rather than adding new ones.
+            var again = FromServer("1001", Enums.ImportType.ExistingApplications, s => s.PreferredForename = "Amy");
+            Assert.Equal(student.SimsApplicationId, again.SimsApplicationId);
+            Assert.All(again.Parents, p => Assert.NotNull(p.SimsContactId));
+            Run(new ImportProcess(AllFields(), AllFields(), AllFields()), again, AllFields());
+
+            Assert.True(again.SyncResult.IsSuccess, string.Join("; ", again.SyncResult.Errors.Select(e => e.Message)));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM rpt_vix_adm_Application"));
+            Assert.Equal("Amy", _database.Run($"SELECT preferred_forename FROM rpt_vix_adm_Application WHERE application_id = {student.SimsApplicationId}"));
+            Assert.Equal(2L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = {student.SimsApplicationId}"));
+            Assert.Equal(1L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_ApplicationAddress WHERE application_id = {student.SimsApplicationId}"));
+        }
+    }
+}
