@@ -704,6 +704,17 @@ namespace GalroLin.Helpers
             /// </summary>
             StudentSimsNextYearGroup,
         }
+
+        /// <summary>
+        /// The kinds of run report, named as the report files and the log upload give them
+        /// </summary>
+        public enum ReportType
+        {
+            /// <summary>
+            /// Import Transition Data
+            /// </summary>
+            Import_Transition_Data,
+        }
         #endregion Public Enums
     }
     #endregion Public Classes
