@@ -293,7 +293,7 @@ namespace Common
 
 		public static void Debug(string message, [CallerFilePath] string sourceFilePath = "") { Debug(message, SharedEnums.LogLevel.Information, GetClassName(sourceFilePath)); }
 		public static void Debug(string message, SharedEnums.LogLevel logLevel, [CallerFilePath] string sourceFilePath = "") { Debug(message, logLevel, null, GetClassName(sourceFilePath)); }
-		public static void Debug(string message, Exception ex, SharedEnums.LogLevel logLevel = SharedEnums.LogLevel.Error, [CallerFilePath] string sourceFilePath = "") { Debug(message, logLevel, ex, GetClassName(sourceFilePath)); }
+		public static void Debug(string message, Exception exception, SharedEnums.LogLevel logLevel = SharedEnums.LogLevel.Error, [CallerFilePath] string sourceFilePath = "") { Debug(message, logLevel, exception, GetClassName(sourceFilePath)); }
 		public static void Debug(string message, SharedEnums.LogLevel logLevel, Exception ex, [CallerFilePath] string sourceFilePath = "")
 		{
 			// Without IsSimsApp there is no debug logger, so debug messages go to the single event

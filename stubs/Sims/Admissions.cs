@@ -361,16 +361,19 @@ namespace SIMS.Processes.Admissions
     public List<Application> Applications { get; } = new List<Application>();
 
     /// <summary>
-    /// Finds the applications whose applicant has the forename and surname (LIKE patterns); the
-    /// intake, admission group and status filters are IDs, -1 for any.
+    /// Finds the applications whose applicant has the forename and surname (LIKE patterns, empty
+    /// for any); the intake and admission group filters are IDs, -1 for any; the status filter is
+    /// a status ID, or -1 for any, -2 for the current ones (neither admitted nor withdrawn) and -3
+    /// for any but the admitted.
     /// </summary>
     public void Search( string forename, string surname, int intakeGroupId, int admissionGroupId, int statusId )
     {
       Applications.Clear();
-      foreach( DataRow row in PeopleStore.Table( "SELECT a.application_id, a.person_id FROM sims.application a JOIN sims.person p ON p.person_id = a.person_id WHERE coalesce(p.forename, '') LIKE @forename AND coalesce(p.surname, '') LIKE @surname AND (@intake < 0 OR a.intake_group_id = @intake) AND (@admission < 0 OR a.admission_group_id = @admission) ORDER BY a.application_id",
-        ( "@forename", forename ?? "%" ), ( "@surname", surname ?? "%" ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ) ).Rows )
+      string status = statusId >= 0 ? LookupStore.Get<ApplicationStatus>().ItemByID( statusId )?.Description ?? "" : null;
+      foreach( DataRow row in PeopleStore.Table( "SELECT a.application_id, a.person_id, a.status FROM sims.application a JOIN sims.person p ON p.person_id = a.person_id WHERE coalesce(p.forename, '') LIKE @forename AND coalesce(p.surname, '') LIKE @surname AND (@intake < 0 OR a.intake_group_id = @intake) AND (@admission < 0 OR a.admission_group_id = @admission) AND (@status IS NULL OR a.status = @status) AND (@mode <> -2 OR a.status NOT IN ('Admitted', 'Withdrawn')) AND (@mode <> -3 OR a.status <> 'Admitted') ORDER BY a.application_id",
+        ( "@forename", string.IsNullOrEmpty( forename ) ? "%" : forename ), ( "@surname", string.IsNullOrEmpty( surname ) ? "%" : surname ), ( "@intake", intakeGroupId ), ( "@admission", admissionGroupId ), ( "@status", status ), ( "@mode", statusId ) ).Rows )
       {
-        Application application = new Application { ID = (int)row["application_id"] };
+        Application application = new Application { ID = (int)row["application_id"], Status = LookupStore.Find<ApplicationStatus>( row["status"] as string ) };
         PeopleStore.LoadPerson( (int)row["person_id"], application.Applicant );
         Applications.Add( application );
       }

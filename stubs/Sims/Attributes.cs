@@ -219,9 +219,10 @@ namespace SIMS.Entities
   }
 
   /// <summary>
-  /// A reference to another entity, such as a lookup value.
+  /// A reference to another entity, such as a lookup value; its members (Description, ...) are
+  /// read as those of the entity it holds.
   /// </summary>
-  public partial class EntityAttribute : ValueAttribute<object>
+  public partial class EntityAttribute : ValueAttribute<dynamic>
   {
     public EntityAttribute()
     {

@@ -115,7 +115,7 @@ namespace SIMS.Entities
     public EntityAttribute StudentDisabilityTypeAttribute { get; } = new EntityAttribute();
     public StringAttribute CommentAttribute { get; } = new StringAttribute { Name = "Comment" };
 
-    public object StudentDisabilityType
+    public IIDCodeDescriptionEntity StudentDisabilityType
     {
       get { return StudentDisabilityTypeAttribute.Value; }
     }
@@ -310,7 +310,7 @@ namespace SIMS.Entities
     public EntityAttribute DFESMotherTongueAttribute { get; } = new EntityAttribute();
     public EntityAttribute LanguageSourceAttribute { get; } = new EntityAttribute();
     public EntityAttribute DFESEalAttribute { get; } = new EntityAttribute();
-    public EntityAttribute MealsAttribute { get; } = new EntityAttribute();
+    public EntityAttribute<AbstractCollection> MealsAttribute { get; } = new EntityAttribute<AbstractCollection>();
     public EntityAttribute TravellerStatusAttribute { get; } = new EntityAttribute();
     public EntityAttribute TravellerStatusSourceAttribute { get; } = new EntityAttribute();
 

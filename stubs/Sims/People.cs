@@ -143,9 +143,12 @@ namespace SIMS.Entities
       set { AddresseeAttribute.Value = value; }
     }
 
-    public byte[] Photo
+    /// <summary>
+    /// The picture as stored.
+    /// </summary>
+    public object Photo
     {
-      get { return PhotoAttribute.Value as byte[]; }
+      get { return PhotoAttribute.Value; }
       set { PhotoAttribute.Value = value; }
     }
 

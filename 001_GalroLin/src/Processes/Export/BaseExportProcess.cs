@@ -14,6 +14,7 @@ using SIMS.Processes;
 using static Common.Shared.SharedEnums;
 using Person = GalroLin.Models.App.Person;
 using Student = GalroLin.Models.App.Student;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 
 namespace GalroLin.Processes.Export
 {

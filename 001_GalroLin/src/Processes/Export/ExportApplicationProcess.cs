@@ -19,6 +19,10 @@ using SIMS.Processes;
 using SIMS.Processes.Admissions;
 using Document = SIMS.Entities.Document;
 using Log = Common.Log;
+using Student = GalroLin.Models.App.Student;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
+using MedicalCondition = GalroLin.Models.App.MedicalCondition;
+using MedicalEvent = GalroLin.Models.App.MedicalEvent;
 
 namespace GalroLin.Processes.Export
 {
@@ -601,7 +605,7 @@ namespace GalroLin.Processes.Export
             {
                 // A photo failure adds an error but does not stop the other fields from being
                 // exported.
-                student.SyncResult.Errors.Add(new Error("Application Photo: Cannot get application photo", ex: ex));
+                student.SyncResult.Errors.Add(new Error("Application Photo: Cannot get application photo", exception: ex));
                 Log.Debug("Application Photo: Cannot get application photo", SharedEnums.LogLevel.WARN, ex);
             }
         }
@@ -626,6 +630,17 @@ namespace GalroLin.Processes.Export
                 return;
             }
             student.BoarderStatus = detailedApplication.BoarderStatus?.Description;
+        }
+
+        private void GetTravellerStatus(Student student, DetailedApplication detailedApplication)
+        {
+            if (SyncFields.All(x => x.Code != Field.TravellerStatus))
+            {
+                return;
+            }
+
+            student.TravellerStatus = detailedApplication.TravellerStatusAttribute.Value?.Description;
+            student.TravellerStatusSource = detailedApplication.TravellerStatusSourceAttribute.Value?.Description;
         }
 
         private void GetRoute(Student student, DetailedApplication detailedApplication)
@@ -847,7 +862,7 @@ namespace GalroLin.Processes.Export
         {
             // A missing or MinValue date of birth leaves Birthday untouched instead of sending a
             // placeholder date.
-            if (SyncFields.All(x => x.Code != Field.Birthday) || detailedApplication.Applicant?.DateOfBirth is null or DateTime.MinValue)
+            if (SyncFields.All(x => x.Code != Field.Birthday) || (detailedApplication.Applicant?.DateOfBirth ?? DateTime.MinValue) == DateTime.MinValue)
             {
                 return;
             }

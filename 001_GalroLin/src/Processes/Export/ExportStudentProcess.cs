@@ -20,6 +20,9 @@ using Constants = GalroLin.Helpers.Constants;
 using Person = SIMS.Entities.Person;
 using SimsStudent = SIMS.Entities.Student;
 using Student = GalroLin.Models.App.Student;
+using MedicalEvent = GalroLin.Models.App.MedicalEvent;
+using MedicalCondition = GalroLin.Models.App.MedicalCondition;
+using Document = SIMS.Entities.Document;
 
 namespace GalroLin.Processes.Export
 {
@@ -550,6 +553,13 @@ namespace GalroLin.Processes.Export
         {
             if (!SyncFields.Any(x => x.Code == Field.BoarderStatus)) return;
             student.BoarderStatus = studentDetail.Boarder?.Description;
+        }
+
+        private void GetTravellerStatus(Student student, SimsStudent studentDetail)
+        {
+            if (!SyncFields.Any(x => x.Code == Field.TravellerStatus)) return;
+            student.TravellerStatus = studentDetail.TravellerStatusAttribute.Value?.Description;
+            student.TravellerStatusSource = studentDetail.TravellerStatusSourceAttribute.Value?.Description;
         }
 
         private void GetRoute(Student student, SimsStudent studentDetail)
