@@ -25,6 +25,21 @@ namespace SIMS.Entities
     }
   }
 
+  public partial class StudentSummary
+  {
+    /// <summary>
+    /// A copy of another line of the browse.
+    /// </summary>
+    public StudentSummary( StudentSummary student ) : this( (PersonSummary)student )
+    {
+      AdmissionNumber = student.AdmissionNumber;
+      RegGroup = student.RegGroup;
+      YearGroup = student.YearGroup;
+      YTI = student.YTI;
+      House = student.House;
+    }
+  }
+
   public partial class StudentCulturalDetails
   {
     public Language CurrentMotherTongue { get; set; }

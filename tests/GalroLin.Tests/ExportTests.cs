@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common.Helpers;
+using Common.Extensions;
+using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Processes.Common;
 using GalroLin.Processes.Export;
 using GalroLin.Sims;
+using GalroLin.ViewModels;
 using SIMS.Processes;
 using Xunit;
 using static GalroLin.Helpers.Enums;
@@ -15,15 +18,17 @@ namespace GalroLin.Tests
     /// <summary>
     /// Job 10, export of applications and enrolled students to Admissions+: the record that
     /// ExportApplicationsProcessPage posts for each one chosen, as the export processes read it from
-    /// the MIS stand-in (the seeded applicant Oliver Brown and student Amelia Clarke).
+    /// the MIS stand-in (the seeded applicant Oliver Brown and student Amelia Clarke), and what the
+    /// server stand-in then gives back.
     /// </summary>
-    [Collection("Common")]
+    [Collection("Server")]
     public class ExportTests : IDisposable
     {
         private readonly SimsDatabase _database = new SimsDatabase();
 
-        public ExportTests()
+        public ExportTests(ServerFixture server)
         {
+            Session.SchoolApiUrl = server.Url;
             Assert.True(SimsLoginHelper.Login(_database.Server, SimsDatabase.Name, "jadams", "Admissions1"));
         }
 
@@ -39,8 +44,7 @@ namespace GalroLin.Tests
         private static List<SyncFieldsHelpers.SyncField> Fields(bool isApplication) =>
             SyncFieldsHelpers.GetExportSyncGroups(isApplication).SelectMany(g => g.SyncFields).Where(f => f.IsActive).ToList();
 
-        private static ExportableApplication Application() =>
-            new ExportApplicationProcess().GetSimsApplications(ApplicationBrowserMode.Current).Select(a => new ExportableApplication(a)).Single();
+        private static ExportableApplication Application() => new ExportableApplication(new ExportApplicationProcess().GetSimsApplications().Single());
 
         private static ExportableStudent EnrolledStudent() =>
             new SimsStudentProcess().GetSimsCurrentStudents().Select(s => new ExportableStudent(s)).Single();
@@ -48,9 +52,11 @@ namespace GalroLin.Tests
         [Fact]
         public void ApplicationAndStudentAreExportedWithTheirContactsAsTheContactStepsChose()
         {
-            var application = Application();
+            var viewModel = new ExportApplicationsViewModel();
+            var form = viewModel.ApplicationForms.First();
+            var application = viewModel.ExportableApplications.Single();
             // The contacts steps: the criteria pass read Emma, the applicant's only contact then,
-            // and the e-mail step let her receive parental e-mails.
+            // and the e-mail and login steps let her receive parental e-mails and log in.
             var criteria = new ExportApplicationProcess().GenerateStudentData(application, Fields(true));
             criteria.Parents.Single().ReceiveParentalCommunication = true;
             criteria.Parents.Single().LoginEnabled = true;
@@ -73,13 +79,21 @@ namespace GalroLin.Tests
             Assert.Equal((106, "Father", "", false, "NF1 2AB"), (james.SimsContactId, james.Relationship, james.Email, james.SameAddress, james.Postcode));
             Assert.Null(james.LoginEnabled);
 
-            var student = new ExportStudentProcess().GenerateStudentData(EnrolledStudent(), Fields(false), new ExportApplicationProcess().GetSimsApplications(ApplicationBrowserMode.AnyIncludeAdmitted));
+            var student = new ExportStudentProcess().GenerateStudentData(viewModel.ExportableStudents.Single(), Fields(false), new ExportApplicationProcess().GetSimsApplications(ApplicationBrowserMode.AnyIncludeAdmitted));
 
             Assert.Empty(student.SyncResult.Errors);
             Assert.Equal(("student", 101, null), (student.ExportType, student.SimsStudentId, student.SimsApplicationId));
             Assert.Equal(("Amelia", "Clarke", "002001", "NF1 2AB"), (student.LegalForename, student.LegalSurname, student.SimsAdmissionNumber, student.Postcode));
             Assert.Equal(new[] { ("Sarah", 1, "sarah.clarke@example.org"), ("David", 2, "") }, student.Parents.Select(p => (p.Forename, p.Priority.GetValueOrDefault(), p.Email)));
             Assert.All(student.Parents, p => Assert.True(p.SameAddress));
+
+            // Posted as the process page posts it, the application shows as exported on the page.
+            var reply = Session.SchoolApiUrl.Post<ExportStudentResponse>("import_students", new { data = new List<Student> { applicant } }, new { Application_Form_ID = form.GalroLinId }).Result;
+            Assert.Equal(1, reply.data.Data.Single().SimsApplicationId);
+            viewModel.LoadStudents(form, StudentApiCategory.ExportApplications);
+            viewModel.UpdateApplicantStatus();
+            Assert.True(viewModel.ExportableApplications.Single().IsExported);
+            Assert.False(viewModel.ExportableStudents.Single().IsExported);
         }
 
         [Fact]

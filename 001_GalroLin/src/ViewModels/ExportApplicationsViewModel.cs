@@ -16,6 +16,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using static Common.Helpers.SyncFieldsHelpers;
 using ExportType = GalroLin.Models.App.ExportType;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.ViewModels
 {
@@ -333,7 +334,7 @@ namespace GalroLin.ViewModels
                     ExportableApplications.Add(exportableApplication);
                 }
             }
-            catch (SIMS.Processes.Exception e)
+            catch (Exception e)
             {
                 Log.Event("Cannot get Exportable data", e);
             }

@@ -22,6 +22,8 @@ namespace Common.Helpers
             private string _description;
             private bool _isActive;
             private bool _isRequired;
+            private bool _isHidden;
+            private bool _isFiltering;
 
             public string Code
             {
@@ -45,6 +47,24 @@ namespace Common.Helpers
             {
                 get => _isRequired;
                 set { _isRequired = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>
+            /// True while a filter text is typed that the description does not hold.
+            /// </summary>
+            public bool IsHidden
+            {
+                get => _isHidden;
+                set { _isHidden = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>
+            /// True while the fields are filtered by a text.
+            /// </summary>
+            public bool IsFiltering
+            {
+                get => _isFiltering;
+                set { _isFiltering = value; OnPropertyChanged(); }
             }
         }
 
