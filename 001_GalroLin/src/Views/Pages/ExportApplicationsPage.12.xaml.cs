@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using static GalroLin.Helpers.Enums;
 using GalroLin.Models.App;
+using ExportType = GalroLin.Helpers.Enums.ExportType;
 using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
 using Common;
@@ -228,7 +229,7 @@ namespace GalroLin.Views.Pages
 
             Log.Event("Border CanReceiveParentalEmail is OnPreviewMouseLeftButtonDown");
 
-            UpdateCriteriaContactValues(criteriaContact);
+            OnShowReviewContacts(criteriaContact, true);
         }
 
         /// <summary>
@@ -243,7 +244,7 @@ namespace GalroLin.Views.Pages
 
             // This passes false where the email handler relies on the default, so the same method
             // updates the other criterion.
-            UpdateCriteriaContactValues(criteriaContact, false);
+            OnShowReviewContacts(criteriaContact, false);
         }
 
         #region Context menu student events
