@@ -107,9 +107,9 @@ namespace SIMS.Entities.Admissions
   /// </summary>
   public partial class DetailedApplication
   {
-    public object Photo
+    public System.Drawing.Image Photo
     {
-      get { return PhotoAttribute.Value; }
+      get { return Applicant.Photo; }
     }
 
     public ServiceChildrenEducationIndicator ServiceChildrenEducationIndicator

@@ -2,6 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using SIMS.Processes;
 
@@ -144,12 +147,25 @@ namespace SIMS.Entities
     }
 
     /// <summary>
-    /// The picture as stored.
+    /// The picture, read from the image file's bytes that PhotoAttribute holds; one set is held
+    /// as PNG.
     /// </summary>
-    public object Photo
+    public Image Photo
     {
-      get { return PhotoAttribute.Value; }
-      set { PhotoAttribute.Value = value; }
+      get { return PhotoAttribute.Value is byte[] bytes ? Image.FromStream( new MemoryStream( bytes ) ) : null; }
+      set
+      {
+        if( value == null )
+        {
+          PhotoAttribute.Value = null;
+          return;
+        }
+        using( MemoryStream stream = new MemoryStream() )
+        {
+          value.Save( stream, ImageFormat.Png );
+          PhotoAttribute.Value = stream.ToArray();
+        }
+      }
     }
 
     public bool Valid()
