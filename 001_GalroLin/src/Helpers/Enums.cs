@@ -605,16 +605,6 @@ namespace GalroLin.Helpers
             AddStudentsToGroups,
         }
         /// <summary>
-        /// Kind of run report uploaded to A+
-        /// </summary>
-        public enum ReportType
-        {
-            /// <summary>
-            /// Import Transition Data
-            /// </summary>
-            Import_Transition_Data,
-        }
-        /// <summary>
         /// A+ - SIMS API Update Mode
         /// </summary>
         public enum UpdateMode
@@ -713,6 +703,17 @@ namespace GalroLin.Helpers
             /// StudentSimsNextyearGroup
             /// </summary>
             StudentSimsNextYearGroup,
+        }
+
+        /// <summary>
+        /// The kinds of run report, named as the report files and the log upload give them
+        /// </summary>
+        public enum ReportType
+        {
+            /// <summary>
+            /// Import Transition Data
+            /// </summary>
+            Import_Transition_Data,
         }
         #endregion Public Enums
     }

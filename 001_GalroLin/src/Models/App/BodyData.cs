@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 namespace GalroLin.Models.App
 {
     /// <summary>
-    /// Request body that sends its item under the "data" key.
+    /// A request body that carries one object under "data", as the service reads posted records.
     /// </summary>
     public class BodyData<T>
     {
@@ -12,6 +12,7 @@ namespace GalroLin.Models.App
             Data = data;
         }
 
-        [JsonProperty("data")] public T Data { get; set; }
+        [JsonProperty("data")]
+        public T Data { get; }
     }
 }
