@@ -402,11 +402,12 @@ namespace SIMS.Processes
         contact.Phones.Value.Add( telephone );
       foreach( EMail email in PeopleStore.LoadEmails( contact.ID ) )
         contact.Emails.Value.Add( email );
-      foreach( DataRow row in PeopleStore.Table( "SELECT r.person_id, r.relation_type, p.forename, p.surname, p.gender FROM sims.relation r JOIN sims.person p ON p.person_id = r.person_id WHERE r.contact_id = @id", ( "@id", contact.ID ) ).Rows )
+      foreach( DataRow row in PeopleStore.Table( "SELECT r.person_id, r.relation_type, r.priority, r.legal_order, p.forename, p.surname, p.gender FROM sims.relation r JOIN sims.person p ON p.person_id = r.person_id WHERE r.contact_id = @id", ( "@id", contact.ID ) ).Rows )
       {
         contact.Relationships.Value.Add( new StudentRelationshipExt
         {
           ID = (int)row["person_id"], Forename = row["forename"] as string, Surname = row["surname"] as string, RelationType = LookupStore.Find<RelationType>( row["relation_type"] as string ),
+          Priority = row["priority"] is byte priority ? priority : 0, LegalOrder = (bool)row["legal_order"],
           Student = new PersonSummary { ID = (int)row["person_id"], Forename = row["forename"] as string, Surname = row["surname"] as string, Gender = LookupStore.Get<Gender>().ItemByCode( row["gender"] as string ) }
         } );
       }

@@ -41,7 +41,7 @@ namespace SIMS.Entities
   {
     public string Name { get; set; }
     public string SchoolType { get; set; }
-    public EntityCollection<SchoolSite> SchoolSites { get; } = new EntityCollection<SchoolSite>();
+    public SchoolSiteCollection SchoolSites { get; } = new SchoolSiteCollection();
   }
 
   /// <summary>
