@@ -313,14 +313,14 @@ public partial class ExportApplicationsPage : BasePage
                 // A pupil counts only if some contact has all four flags set and a priority in the
                 // selected list, whatever boxes are ticked. "None" is mapped to -1 so it can be
                 // looked up. Any other text is parsed with Convert.ToInt32.
-                totalStudentsWithValidReceiveParentalEmail = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(d => d.IsEnrolledStudent && d.ParentalResponsibility.ToBoolean() && d.LiveWithStudent.ToBoolean() && d.Correspondence.ToBoolean() && d.InTouchCommunication.ToBoolean() && _receiveParentalEmailPriorities.Contains(d.Priority == "None" ? -1 : Convert.ToInt32(d.Priority))).Select(d => d.SimsStudentId).Distinct().Count();
+                totalStudentsWithValidReceiveParentalEmail = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(d => d.IsEnrolledStudent && d.ParentalResponsibility && d.LiveWithStudent && d.Correspondence && d.InTouchCommunication && _receiveParentalEmailPriorities.Contains(d.Priority == "None" ? -1 : Convert.ToInt32(d.Priority))).Select(d => d.SimsStudentId).Distinct().Count();
             }
             else
             {
                 // For applications, rows are counted per application id. Only rows not marked as
                 // enrolled are included.
                 totalStudents = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(d => d.IsEnrolledStudent == false).Select(d => d.SimsApplicationId).Distinct().Count();
-                totalStudentsWithValidReceiveParentalEmail = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(d => d.IsEnrolledStudent == false && d.ParentalResponsibility.ToBoolean() && d.LiveWithStudent.ToBoolean() && d.Correspondence.ToBoolean() && d.InTouchCommunication.ToBoolean() && _receiveParentalEmailPriorities.Contains(d.Priority == "None" ? -1 : Convert.ToInt32(d.Priority))).Select(d => d.SimsApplicationId).Distinct().Count();
+                totalStudentsWithValidReceiveParentalEmail = this.ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where(d => d.IsEnrolledStudent == false && d.ParentalResponsibility && d.LiveWithStudent && d.Correspondence && d.InTouchCommunication && _receiveParentalEmailPriorities.Contains(d.Priority == "None" ? -1 : Convert.ToInt32(d.Priority))).Select(d => d.SimsApplicationId).Distinct().Count();
             }
 
             this.UpdateTotalContent(this.GrdvReceiveParentalEmails, totalStudents.ToString());
