@@ -46,6 +46,27 @@ namespace Common.Helpers
                 get => _isRequired;
                 set { _isRequired = value; OnPropertyChanged(); }
             }
+
+            private bool _isHidden;
+            private bool _isFiltering;
+
+            /// <summary>
+            /// Set by the view models' FilterSyncFields: the field does not match the filter text.
+            /// </summary>
+            public bool IsHidden
+            {
+                get => _isHidden;
+                set { _isHidden = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>
+            /// Set while a filter text is typed.
+            /// </summary>
+            public bool IsFiltering
+            {
+                get => _isFiltering;
+                set { _isFiltering = value; OnPropertyChanged(); }
+            }
         }
 
         /// <summary>
@@ -94,7 +115,7 @@ namespace Common.Helpers
             public const string Nationality = "Nationality";
             public const string NationalityAndPassport = "NationalityAndPassport";
             public const string StudentNationalityAndPassport = "StudentNationalityAndPassport";
-            public const string StudentNationalityCountryOfIssue = "StudentNationalityCountryOfIssue";
+            public const string StudentNationalityCountryOfIssue = StudentNationalityAndPassport;
             public const string CountryOfBirth = "CountryOfBirth";
             public const string FirstLanguage = "FirstLanguage";
             public const string HomeLanguage = "HomeLanguage";
@@ -111,7 +132,7 @@ namespace Common.Helpers
             public const string TravellerStatus = "TravellerStatus";
             public const string HouseGroup = "HouseGroup";
             public const string Housegroup = "Housegroup";
-            public const string ResidencyHouseName = "ResidencyHouseName";
+            public const string ResidencyHouseName = Address;
             public const string LocalAuthority = "LocalAuthority";
             public const string InCare = "InCare";
             public const string CareRecord = "CareRecord";
@@ -123,7 +144,7 @@ namespace Common.Helpers
             public const string LiterarySetName = "LiterarySetName";
 
             public const string Address = "Address";
-            public const string ApplicantAddress = "ApplicantAddress";
+            public const string ApplicantAddress = Address;
             public const string ApplicantParentAddress = "ApplicantParentAddress";
             public const string Telephone = "Telephone";
             public const string Telephones = "Telephones";
@@ -134,9 +155,9 @@ namespace Common.Helpers
             public const string Parents = "Parents";
             public const string Parent = Parents;
             public const string Contacts = Parents;
-            public const string ParentsFirstName = "ParentsFirstName";
-            public const string StudentGuardian = "StudentGuardian";
-            public const string ContactSyncFields = "ContactSyncFields";
+            public const string ParentsFirstName = Parents;
+            public const string StudentGuardian = ApplicantParentAddress;
+            public const string ContactSyncFields = Parents;
             public const string CriteriaStudent = "CriteriaStudent";
             public const string FamilyLinks = "FamilyLinks";
             public const string FamilyLink = FamilyLinks;
@@ -151,7 +172,7 @@ namespace Common.Helpers
             public const string MedicalNotes = "MedicalNotes";
             public const string MedicalNote = MedicalNotes;
             public const string MedicalEvent = "MedicalEvent";
-            public const string MedicalEvents = "MedicalEvents";
+            public const string MedicalEvents = MedicalEvent;
             public const string StudentMedicalEvent = "StudentMedicalEvent";
             public const string MedicalAgency = "MedicalAgency";
             public const string MedicalPractice = "MedicalPractice";
@@ -174,7 +195,7 @@ namespace Common.Helpers
             public const string Meal = "Meal";
             public const string MealPattern = "MealPattern";
             public const string MealPatterns = "MealPatterns";
-            public const string StudentMealPattern = "StudentMealPattern";
+            public const string StudentMealPattern = MealPatterns;
             public const string FreeMeal = "FreeMeal";
             public const string StudentEligibleForFreeMeal = "StudentEligibleForFreeMeal";
 
@@ -281,6 +302,103 @@ namespace Common.Helpers
                     NewField(Field.FreeMeal, "Free School Meals"),
                     NewField(Field.SchoolHistory, "School History"),
                     NewField(Field.Udfs, "UDFs")
+                })
+            };
+
+            return groups.Select((group, index) => new SyncGroup
+            {
+                Id = index,
+                Name = group.Name,
+                SyncFields = new ObservableCollection<SyncField>(group.Fields.Where(f => f != null))
+            }).ToObservableCollection();
+        }
+
+        /// <summary>
+        /// The groups of fields an import into SIMS offers, all active at first. Each field
+        /// carries the code that the application import (isApplication) or the student import
+        /// reads, as the two name some fields differently. Names, gender and date of birth are
+        /// required.
+        /// </summary>
+        public static ObservableCollection<SyncGroup> GetImportSyncGroups(bool isApplication)
+        {
+            SyncField Pick(string applicationCode, string studentCode, string description) =>
+                NewField(isApplication ? applicationCode : studentCode, description);
+
+            var groups = new List<(string Name, SyncField[] Fields)>
+            {
+                ("Student Details", new[]
+                {
+                    NewField(Field.LegalForename, "Legal Forename", true),
+                    NewField(Field.LegalSurname, "Legal Surname", true),
+                    NewField(Field.MiddleName, "Middle Name"),
+                    NewField(Field.PreferredForename, "Preferred Forename"),
+                    NewField(Field.PreferredSurname, "Preferred Surname"),
+                    NewField(Field.Gender, "Gender", true),
+                    NewField(Field.DateOfBirth, "Date of Birth", true),
+                    NewField(Field.ApplicationStudentPhoto, "Photo"),
+                    NewField(Field.UniquePupilNumber, "UPN"),
+                    NewField(Field.UniqueLearnerNumber, "ULN")
+                }),
+                ("Additional Details", new[]
+                {
+                    NewField(Field.Ethnicity, "Ethnicity"),
+                    Pick(Field.AD1_MAIN_RELIGION, Field.Religion, "Religion"),
+                    Pick(Field.AD1_MAIN_H_NATIONALITY, Field.Nationality, "Nationality"),
+                    Pick(Field.NationalityAndPassport, Field.StudentNationalityAndPassport, "Nationality and Passport"),
+                    NewField(Field.NationalIdentity, "National Identity"),
+                    Pick(Field.AD1_MAIN_COUNTRY_OF_BIRTH, Field.CountryOfBirth, "Country of Birth"),
+                    NewField(Field.FirstLanguage, "First Language"),
+                    Pick(Field.AD1_MAIN_H_LANG_LEVEL, Field.HomeLanguage, "Home Language"),
+                    NewField(Field.EnglishAdditionalLanguage, "English as an Additional Language"),
+                    Pick(Field.ProficiencyInEnglish, Field.StudentProficiencyInEnglish, "Proficiency in English"),
+                    Pick(Field.SpeakWelsh, Field.WelshFields, "Welsh Language"),
+                    Pick(Field.AD1_MAIN_MODE_OF_TRAVEL, Field.ModeOfTravel, "Mode of Travel"),
+                    Pick(Field.AD1_MAIN_ROUTE, Field.Route, "Route"),
+                    NewField(Field.BoarderStatus, "Boarder Status"),
+                    NewField(Field.TravellerStatus, "Traveller Status"),
+                    Pick(Field.Housegroup, Field.HouseGroup, "House"),
+                    Pick(Field.CareRecord, Field.InCare, "In Care"),
+                    Pick(Field.ServiceChildrenEducation, Field.ApplicationOtherSvcChildrenEdu, "Service Children in Education"),
+                    isApplication ? null : NewField(Field.ApplicationPMYoungCarer, "Young Carer"),
+                    NewField(Field.MailingPoint, "Mailing Point")
+                }),
+                ("Contact Details", new[]
+                {
+                    NewField(Field.Address, "Address"),
+                    Pick(Field.Telephones, Field.Phone, "Telephone"),
+                    NewField(Field.Email, "Email")
+                }),
+                ("Contacts", new[]
+                {
+                    NewField(Field.Parents, "Contacts"),
+                    NewField(Field.ApplicantParentAddress, "Contacts' Addresses"),
+                    isApplication ? null : NewField(Field.ApplicationParentDocuments, "Contacts' Documents"),
+                    NewField(Field.Udf, isApplication ? "UDFs" : "Contacts' UDFs")
+                }),
+                ("Medical", new[]
+                {
+                    Pick(Field.NhsNumber, Field.NHS, "NHS Number"),
+                    Pick(Field.AD1_MAIN_MEDICAL_CONDITIONS, Field.MedicalConditions, "Medical Conditions"),
+                    NewField(Field.MedicalNotes, "Medical Notes"),
+                    Pick(Field.MedicalEvent, Field.StudentMedicalEvent, "Medical Events"),
+                    Pick(Field.MedicalAgency, Field.ApplicationParentMedicalAgencies, "Agencies"),
+                    Pick(Field.MedicalPractice, Field.ApplicationParentMedicalAgency, "Medical Practice"),
+                    Pick(Field.AD1_MAIN_DISABILITY, Field.SENDisability, "Disabilities"),
+                    NewField(Field.SenStatus, "SEN"),
+                    NewField(Field.ParamedicalSupport, "Paramedical Support"),
+                    NewField(Field.DietaryNeeds, "Dietary Needs"),
+                    NewField(Field.EmergencyConsent, "Emergency Consent"),
+                    Pick(Field.AD1_MAIN_PARENTAL_CONSENTS, Field.ParentalConsents, "Parental Consents")
+                }),
+                ("Meals and More", new[]
+                {
+                    Pick(Field.Meals, Field.Meal, "Meals"),
+                    Pick(Field.MealPattern, Field.MealPatterns, "Meal Pattern"),
+                    Pick(Field.FreeMeal, Field.StudentEligibleForFreeMeal, "Free School Meals"),
+                    Pick(Field.SchoolHistoryS1, Field.SchoolHistories, "School History"),
+                    Pick(Field.Document, Field.ApplicationDocDocument, "Documents"),
+                    Pick(Field.ExamDocument, Field.ApplicationDocExamDocs, "Exam Documents"),
+                    isApplication ? null : NewField(Field.Udfs, "UDFs")
                 })
             };
 

@@ -1,0 +1,68 @@
+using System;
+using System.Linq;
+using Common.Extensions;
+using GalroLin.Helpers;
+using GalroLin.Sims;
+using GalroLin.ViewModels;
+using Xunit;
+using static GalroLin.Helpers.Enums;
+
+namespace GalroLin.Tests
+{
+    /// <summary>
+    /// Job 8, importing applications, its students matching step: the applicants chosen on the
+    /// forms are looked up in SIMS (a MIS stand-in database made for each test) and sorted.
+    /// </summary>
+    [Collection("Server")]
+    public class ImportMatchingTests : IDisposable
+    {
+        private readonly SimsDatabase _database = new SimsDatabase();
+
+        public ImportMatchingTests(ServerFixture server)
+        {
+            WpfTypes.Install();
+            Session.SchoolApiUrl = server.Url;
+            Assert.True(SimsLoginHelper.Login(_database.Server, SimsDatabase.Name, "jadams", "Admissions1"));
+        }
+
+        public void Dispose()
+        {
+            SimsLoginHelper.Logout();
+            _database.Dispose();
+        }
+
+        /// <summary>
+        /// SIMS holds an applicant like Amelia Hart (same birthday, gender and postcode, no
+        /// reference) and Noah Evans under the id his A+ record carries, born nine days apart.
+        /// </summary>
+        [Fact]
+        public void SeededApplicantsAreSortedIntoMatchedNewAndPotentialMismatch()
+        {
+            _database.Run(@"INSERT INTO person (person_id, external_id, surname, forename, legal_surname, chosen_forename, gender, dob) VALUES
+                (201, 'a-201', 'Hart', 'Amelia', 'Hart', 'Millie', 'F', '2021-03-14'), (8820, 'a-8820', 'Evans', 'Noah', 'Evans', 'Noah', 'M', '2016-06-12');
+              INSERT INTO application (application_id, person_id, status, intake_group_id, admission_group_id) VALUES (2, 201, 'Applied', 1, 1);
+              INSERT INTO person_address (person_id, address_id, address_type, start_date) VALUES (201, 1, 'Home', '2025-01-01');
+              INSERT INTO student (person_id, admission_number, date_of_admission, enrolment_status) VALUES (8820, '002002', '2022-09-01', 'C');");
+            var import = new ImportApplicationsViewModel();
+            var students = import.ApplicationForms.SelectMany(form =>
+            {
+                import.LoadStudents(form, StudentApiCategory.ImportApplications);
+                return import.Students;
+            }).ToObservableCollection();
+
+            Assert.Empty(import.CheckInvalidStudentData(students));
+            Assert.True(import.StudentSearchingMatching(false, null), import.ErrorMessage);
+
+            var matched = Assert.Single(import.AutoMatchingStudents);
+            Assert.Equal(("Amelia", 201), (matched.GalroLinStudent.LegalForename, matched.SimsPersonId));
+            Assert.Empty(import.ManualMatchingStudents);
+            Assert.Equal("Oliver", Assert.Single(import.NewApplications).LegalForename);
+            Assert.Empty(import.ExistingApplications);
+            Assert.Equal(8820, Assert.Single(import.ExistingStudents).SimsStudentId);
+            var mismatch = Assert.Single(import.MismatchingStudents);
+            Assert.True(mismatch.IsBirthdayMismatched);
+            Assert.False(mismatch.IsNameMismatched);
+            Assert.Empty(import.InvalidLinkedStudents);
+        }
+    }
+}
