@@ -161,7 +161,10 @@ namespace SIMS.Entities
 
 namespace SIMS.Processes
 {
-  public enum StudentEditResult { Successful, SAVE_OK, NotFound, Failed, Success = Successful }
+  /// <summary>
+  /// What Load and Save give; Successful, SAVE_OK, Success and OK all mean success.
+  /// </summary>
+  public enum StudentEditResult { Successful, SAVE_OK = Successful, NotFound, Failed, Success = Successful, OK = Successful }
 
   /// <summary>
   /// Base of the student edit processes: the student being edited.
@@ -231,6 +234,8 @@ namespace SIMS.Processes
         student.Communication.Emails.Value.Add( email );
       foreach( ContactRelation relation in ContactStore.LoadRelations( person.ID ) )
         student.Contacts.Value.Add( relation );
+      foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( person.ID ) )
+        student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Add( assessment );
       Student = student;
       return StudentEditResult.Successful;
     }
@@ -267,6 +272,7 @@ namespace SIMS.Processes
           PeopleStore.SaveResidences( student.ID, student.StudAddresses.Cast<PersonAddress>() );
           PeopleStore.SaveTelephones( student.ID, student.Communication.Phones.Value.Cast<Telephone>() );
           PeopleStore.SaveEmails( student.ID, student.Communication.Emails.Value.Cast<EMail>() );
+          PeopleStore.SaveProficiencies( student.ID, student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
           if( student.Changed.Contains( typeof( YearGroup ) ) )
             GroupStore.SetCurrent( student.ID, student.YearGroup );
           if( student.Changed.Contains( typeof( NationalCurriculumYear ) ) )
@@ -275,6 +281,7 @@ namespace SIMS.Processes
             GroupStore.SetCurrent( student.ID, student.RegGroup );
           if( student.Changed.Contains( typeof( House ) ) )
             GroupStore.SetCurrent( student.ID, student.House );
+          student.RegDetails.SaveDated();
           transaction.Commit();
           return StudentEditResult.SAVE_OK;
         }

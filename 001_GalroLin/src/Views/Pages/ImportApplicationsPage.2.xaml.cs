@@ -5,7 +5,6 @@ using Common.Helpers;
 using static Common.Settings.SimsAppSettings;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
-using SIMS.Helper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -26,6 +25,7 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using TextBox = System.Windows.Controls.TextBox;
 using static Common.Shared.SharedEnums;
 using static GalroLin.Helpers.Enums;
+using Student = GalroLin.Models.App.Student;
 
 namespace GalroLin.Views.Pages
 {
@@ -359,7 +359,7 @@ namespace GalroLin.Views.Pages
                     _currentMatchingStudentIndex = 0;
                     Dispatcher.Invoke(() =>
                     {
-                        CheckReloadSteps(unnecessarySteps: true);
+                        CheckReloadSteps(true);
 
                         // Matching steps
                         RbtnSmAutoMatch.IsEnabled = ImportApplicationsViewModel.AutoMatchingStudents.Any();
