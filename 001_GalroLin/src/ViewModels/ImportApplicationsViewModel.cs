@@ -421,8 +421,9 @@ namespace GalroLin.ViewModels
                     ? students
                     : students.Where(s => applicationIds.Contains(s.GalroLinId)).ToObservableCollection();
 
-                // The applicants are copied, so a second run starts again from the form's data.
-                _matchingProcess = new MatchingProcess(selectedStudents.Clone());
+                // The form's applicants themselves are matched, so each carries the import type
+                // that the matching gives it.
+                _matchingProcess = new MatchingProcess(selectedStudents);
                 if (!_matchingProcess.CategorizeData())
                 {
                     ErrorMessage = $"Cannot match the applicants with the SIMS database.{Environment.NewLine}Please try again.";
@@ -630,34 +631,45 @@ namespace GalroLin.ViewModels
         #region SIMS registration data
 
         /// <summary>
-        /// Gives each chosen existing student the year group and year taught in that SIMS holds,
-        /// and each existing application its intake group, admission group and year taught in,
-        /// unless one was assigned already, and lists in InvalidSimsApplicants those whose values
-        /// SIMS does not offer and that nobody has confirmed.
+        /// Gives each chosen existing student the year group and year taught in to import (those
+        /// assigned already, or else those SIMS holds), and each existing application its intake
+        /// group, admission group and year taught in, and lists in InvalidSimsApplicants those
+        /// whose values SIMS does not offer and that nobody has confirmed.
         /// </summary>
         public void CheckSimsInvalidData(List<Student> existingStudents, List<Student> existingApplications)
         {
-            static bool Same(string a, string b) => (a ?? "").ToLowerTrim() == (b ?? "").ToLowerTrim();
+            // SIMS's views give groups by code, the import finds them by description: a value is
+            // valid when SIMS offers a group with it as code or description, and becomes that
+            // group's description.
+            static bool Same(string value, string name) => value.IsNotNullOrWhiteSpace() && value.ToLowerTrim() == (name ?? "").ToLowerTrim();
+            static string Resolve(IEnumerable<(string Code, string Description)> groups, string value) =>
+                groups.FirstOrDefault(g => Same(value, g.Code) || Same(value, g.Description)).Description;
 
+            var yearGroups = YearGroups.Select(y => (y.Code, y.Description)).ToList();
+            var yearTaughtIns = YearTaughtIns.Select(y => (y.Code, y.Description)).ToList();
             foreach (var student in existingStudents)
             {
                 var simsStudent = SimsStudents.FirstOrDefault(s => s.SimsPersonId == student.SimsStudentId);
-                student.AssignedYearGroup ??= simsStudent?.YearGroup;
-                student.AssignedYearTaughtIn ??= simsStudent?.YearTaughtIn;
-                student.IsInvalidYearGroup = YearGroups.All(y => !Same(y.Description, student.AssignedYearGroup));
-                student.IsInvalidYearTaughtIn = YearTaughtIns.All(y => !Same(y.Description, student.AssignedYearTaughtIn));
+                var yearGroup = Resolve(yearGroups, student.AssignedYearGroup ?? simsStudent?.YearGroup);
+                var yearTaughtIn = Resolve(yearTaughtIns, student.AssignedYearTaughtIn ?? simsStudent?.YearTaughtIn);
+                student.AssignedYearGroup = yearGroup ?? student.AssignedYearGroup;
+                student.AssignedYearTaughtIn = yearTaughtIn ?? student.AssignedYearTaughtIn;
+                student.IsInvalidYearGroup = yearGroup == null;
+                student.IsInvalidYearTaughtIn = yearTaughtIn == null;
             }
 
             foreach (var application in existingApplications)
             {
                 var simsApplication = SimsApplications.FirstOrDefault(a => a.SimsApplicationId == application.SimsApplicationId);
-                application.AssignedIntakeGroup ??= simsApplication?.IntakeGroup;
-                application.AssignedAdmissionGroup ??= simsApplication?.AdmissionGroup;
-                application.AssignedYearTaughtIn ??= simsApplication?.YearTaughtIn;
-                var intakeGroup = IntakeGroups.FirstOrDefault(i => Same(i.Name, application.AssignedIntakeGroup));
+                var intakeGroup = IntakeGroups.FirstOrDefault(i => Same(application.AssignedIntakeGroup ?? simsApplication?.IntakeGroup, i.Name));
+                var admissionGroup = intakeGroup?.AdmissionGroups.Cast<AdmissionGroup>().FirstOrDefault(g => Same(application.AssignedAdmissionGroup ?? simsApplication?.AdmissionGroup, g.Name));
+                var yearTaughtIn = Resolve(yearTaughtIns, application.AssignedYearTaughtIn ?? simsApplication?.YearTaughtIn);
+                application.AssignedIntakeGroup = intakeGroup?.Name ?? application.AssignedIntakeGroup ?? simsApplication?.IntakeGroup;
+                application.AssignedAdmissionGroup = admissionGroup?.Name ?? application.AssignedAdmissionGroup ?? simsApplication?.AdmissionGroup;
+                application.AssignedYearTaughtIn = yearTaughtIn ?? application.AssignedYearTaughtIn;
                 application.IsInvalidIntakeGroup = intakeGroup == null;
-                application.IsInvalidAdmissionGroup = intakeGroup == null || intakeGroup.AdmissionGroups.Cast<AdmissionGroup>().All(g => !Same(g.Name, application.AssignedAdmissionGroup));
-                application.IsInvalidYearTaughtIn = YearTaughtIns.All(y => !Same(y.Description, application.AssignedYearTaughtIn));
+                application.IsInvalidAdmissionGroup = admissionGroup == null;
+                application.IsInvalidYearTaughtIn = yearTaughtIn == null;
             }
 
             InvalidSimsApplicants = existingStudents.Concat(existingApplications)
