@@ -22,6 +22,8 @@ namespace Common.Helpers
             private string _description;
             private bool _isActive;
             private bool _isRequired;
+            private bool _isHidden;
+            private bool _isFiltering;
 
             public string Code
             {
@@ -47,11 +49,8 @@ namespace Common.Helpers
                 set { _isRequired = value; OnPropertyChanged(); }
             }
 
-            private bool _isHidden;
-            private bool _isFiltering;
-
             /// <summary>
-            /// Set by the view models' FilterSyncFields: the field does not match the filter text.
+            /// True while a filter text is typed that the description does not hold.
             /// </summary>
             public bool IsHidden
             {
@@ -60,7 +59,7 @@ namespace Common.Helpers
             }
 
             /// <summary>
-            /// Set while a filter text is typed.
+            /// True while the fields are filtered by a text.
             /// </summary>
             public bool IsFiltering
             {
