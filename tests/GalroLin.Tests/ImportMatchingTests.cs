@@ -64,5 +64,27 @@ namespace GalroLin.Tests
             Assert.False(mismatch.IsNameMismatched);
             Assert.Empty(import.InvalidLinkedStudents);
         }
+
+        /// <summary>
+        /// Before the import, existing records take the groups SIMS holds (its views give codes,
+        /// the import finds descriptions); one whose admission group SIMS lacks is listed.
+        /// </summary>
+        [Fact]
+        public void ExistingRecordsTakeTheirSimsGroupsAndOneWithoutAnAdmissionGroupIsListed()
+        {
+            _database.Run("UPDATE application SET admission_group_id = NULL WHERE application_id = 1");
+            var import = new ImportApplicationsViewModel();
+            Assert.True(import.GetRegistrationDetails());
+            Assert.True(import.StudentSearchingMatching(false, null));
+            var student = new Models.App.Student { GalroLinId = "s", SimsStudentId = 101, ImportType = ImportType.ExistingStudents };
+            var application = new Models.App.Student { GalroLinId = "a", SimsApplicationId = 1, ImportType = ImportType.ExistingApplications };
+
+            import.CheckSimsInvalidData([student], [application]);
+
+            Assert.Equal(("Year 8", "Year 8"), (student.AssignedYearGroup, student.AssignedYearTaughtIn));
+            Assert.Equal(("Year 7 Intake 2026/2027", "Year 7"), (application.AssignedIntakeGroup, application.AssignedYearTaughtIn));
+            Assert.Same(application, Assert.Single(import.InvalidSimsApplicants));
+            Assert.True(application.IsInvalidAdmissionGroup);
+        }
     }
 }

@@ -506,13 +506,14 @@ namespace GalroLin.ViewModels
         /// <summary>
         /// Unlinks the potential mismatches marked Unlink, adding their applicants to
         /// unlinkedStudents, and matches those again by name. When more than half of the linked
-        /// applicants disagree with their SIMS record, isExceededLimit is set and nothing is
-        /// unlinked: so many differences mean the links, or the database, need a look first.
+        /// applicants (two at least) have other names than their SIMS record, isExceededLimit is
+        /// set and nothing is unlinked: so many mean the links, or the database, need a look first.
         /// </summary>
         public bool ViewUnlinkedStudents(out bool isExceededLimit, List<Student> unlinkedStudents)
         {
             var linkedCount = ExistingApplications.Count + ExistingStudents.Count;
-            isExceededLimit = MismatchingStudents.Count > 1 && MismatchingStudents.Count * 2 > linkedCount;
+            var nameMismatches = MismatchingStudents.Count(s => s.IsNameMismatched);
+            isExceededLimit = nameMismatches > 1 && nameMismatches * 2 > linkedCount;
             if (isExceededLimit)
             {
                 return true;
