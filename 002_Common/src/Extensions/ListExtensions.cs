@@ -62,6 +62,11 @@ namespace Common.Extensions
 
         public static bool IsNotEmpty(this IEnumerable source) => !source.IsEmpty();
 
+        /// <summary>
+        /// True for a sequence of exactly one item.
+        /// </summary>
+        public static bool HasOneItem<T>(this IEnumerable<T> source) => source != null && source.Take(2).Count() == 1;
+
         public static ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> source) => new ObservableCollection<T>(source ?? Enumerable.Empty<T>());
 
         /// <summary>
