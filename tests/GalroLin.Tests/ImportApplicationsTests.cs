@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Common.Extensions;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Processes.Import.Application;
 using GalroLin.Sims;
 using GalroLin.ViewModels;
+using SIMS.Processes;
 using Xunit;
 using static Common.Helpers.SyncFieldsHelpers;
 
@@ -25,6 +25,7 @@ namespace GalroLin.Tests
 
         public ImportApplicationsTests(ServerFixture server)
         {
+            WpfTypes.Install();
             // Session.Initialize also makes WPF lists, which cannot load here; the import reads these.
             Session.SchoolApiUrl = server.Url;
             Session.ResetStudents = new List<Student>();
@@ -38,11 +39,9 @@ namespace GalroLin.Tests
         }
 
         /// <summary>
-        /// Every field the processes know, as the wizard's selection.
+        /// The wizard's field lists with every field left ticked, as the page hands them on.
         /// </summary>
-        private static List<SyncField> AllFields(params string[] except) => typeof(Field)
-            .GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => (string)f.GetValue(null)).Distinct()
-            .Where(code => !except.Contains(code)).Select(code => new SyncField { Code = code, IsActive = true }).ToList();
+        private static List<SyncField> Fields(bool isApplication) => GetImportSyncGroups(isApplication).SelectMany(g => g.SyncFields).ToList();
 
         /// <summary>
         /// The student as the page has it: the list's student with the wizard's choices, refreshed
@@ -62,23 +61,11 @@ namespace GalroLin.Tests
         }
 
         /// <summary>
-        /// What ImportProcess.Run does for an application: the process its import type picks, then
-        /// the contact ids and the SIMS ids sent back to the server. Run itself takes the matching
-        /// step's List&lt;SimsMatchingPerson&gt;, whose WPF GridLength fields cannot load here, so
-        /// its two later steps are called as Run calls them.
+        /// One run of the process page: a new ImportProcess with the wizard's fields, Run with the
+        /// matching step's SIMS applications.
         /// </summary>
-        private static void Run(ImportProcess importProcess, Student student, List<SyncField> fields)
-        {
-            var process = new ImportApplicationProcess();
-            student.SyncResult = student.ImportType == Enums.ImportType.NewApplications
-                ? process.Create(student, fields)
-                : process.Update(student, fields, student.SimsApplicationId);
-            process.UnSubscribeEvent();
-            foreach (var step in new[] { "GetCreatedContactIds", "SyncSimsDataBackToAdmissionPlus" })
-            {
-                typeof(ImportProcess).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(importProcess, new object[] { student });
-            }
-        }
+        private static void Run(Student student) =>
+            new ImportProcess(Fields(true), Fields(true), Fields(false)).Run(student, new SimsPersonProcess().GetAllSimsApplications());
 
         private long Count(string sql) => (long)_database.Run(sql);
 
@@ -86,7 +73,7 @@ namespace GalroLin.Tests
         public void NewApplicantIsCreatedWithContactsAndAddressAndUpdatedOnTheNextRun()
         {
             var student = FromServer("1001", Enums.ImportType.NewApplications);
-            Run(new ImportProcess(AllFields(), AllFields(), AllFields()), student, AllFields());
+            Run(student);
 
             Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
             Assert.Equal("Hart|Amelia|Millie|Year 7 Intake 2026/2027|Normal Round 2026|2021-03-14", _database.Run("SELECT legal_surname || '|' || legal_forename || '|' || preferred_forename || '|' || " +
@@ -99,7 +86,7 @@ namespace GalroLin.Tests
             var again = FromServer("1001", Enums.ImportType.ExistingApplications, s => s.PreferredForename = "Amy");
             Assert.Equal(student.SimsApplicationId, again.SimsApplicationId);
             Assert.All(again.Parents, p => Assert.NotNull(p.SimsContactId));
-            Run(new ImportProcess(AllFields(), AllFields(), AllFields()), again, AllFields());
+            Run(again);
 
             Assert.True(again.SyncResult.IsSuccess, string.Join("; ", again.SyncResult.Errors.Select(e => e.Message)));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM rpt_vix_adm_Application"));
