@@ -1,12 +1,14 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
 using GalroLin.Processes.Import.Class;
-using SIMS.Entities;
+using Newtonsoft.Json.Linq;
 using SIMS.Processes;
 using Xunit;
 using Student = GalroLin.Models.App.Student;
@@ -14,22 +16,22 @@ using Student = GalroLin.Models.App.Student;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 11, importing class options: ClassProcess places a student in the MIS classes that the
-    /// student's Admissions+ class is matched to, with the students and schemes ImportClassProcess
-    /// loads (ImportClassProcess and StudentProcess hold the MIS's matching people, whose model
-    /// carries WPF values, so the test enters at ClassProcess). The seeded scheme "Year 7" (NC Year)
-    /// has the classes 7A/Ma1 (1) and 7A/En1 (2). A MIS stand-in database is made for each test
-    /// (signed in as jadams).
+    /// Job 11, importing class options: each student runs through ImportClassProcess.Run, then the
+    /// course membership is updated and the class ids go back to the server stand-in, as the process
+    /// page does. The A+ class 501 is matched to MIS classes of the seeded scheme "Year 7" (NC Year),
+    /// 7A/Ma1 (1) and 7A/En1 (2). A MIS stand-in database is made for each test (signed in as jadams).
     /// </summary>
     [Collection("Common")]
-    public class ClassesTests : IDisposable
+    public class ClassesTests : IClassFixture<ServerFixture>, IDisposable
     {
         private readonly SimsDatabase _database = new SimsDatabase();
-        private readonly SortedList<int, CurrStudentSummary> _students = new SortedList<int, CurrStudentSummary>();
-        private readonly SortedList<string, CurrSchemeSummary> _schemes = new SortedList<string, CurrSchemeSummary>();
+        private readonly ServerFixture _server;
 
-        public ClassesTests()
+        public ClassesTests(ServerFixture server)
         {
+            WpfTypes.Install();
+            _server = server;
+            Session.SchoolApiUrl = server.Url;
             var login = new Login(_database.Server, SimsDatabase.Name);
             login.Init(login.GetDatabaseSignature("jadams", "Admissions1", "TPA1", true), "jadams", "Admissions1");
             // A second student on roll beside the seeded Amelia Clarke (101).
@@ -38,20 +40,6 @@ namespace GalroLin.Tests
         }
 
         public void Dispose() => _database.Dispose();
-
-        /// <summary>
-        /// The students on roll and the schemes, keyed as ImportClassProcess loads them.
-        /// </summary>
-        private ClassProcess Process()
-        {
-            CurrCache.Populate();
-            for (var i = 0; i < CurrCache.Curriculum.SchemeCount; i++)
-                _schemes[$"{CurrCache.Curriculum.Scheme(i).SchemeType.ToUpper()}|{CurrCache.Curriculum.Scheme(i).Name}"] = CurrCache.Curriculum.Scheme(i);
-            var browser = new CurrStudentBrowser();
-            foreach (CurrStudentSummary student in (ArrayList)browser.Browse(null, null, browser.BrowseFilterAny, null, null, null, null, null, null, DateTime.Today, false))
-                _students[student.PersonID] = student;
-            return new ClassProcess(_students, _schemes);
-        }
 
         private static StudentClass Class501() => new StudentClass { GalroLinId = "501", Code = "MA1", Name = "Maths 1", Course = "Maths" };
 
@@ -68,37 +56,62 @@ namespace GalroLin.Tests
             SelectedGalroLinClasses = new ObservableCollection<GalroLinClass> { Class501() }
         }).ToList();
 
-        private static Student Pupil(string surname) => new Student { LegalForename = "Pupil", LegalSurname = surname, Classes = new List<StudentClass> { Class501() } };
+        /// <summary>
+        /// The server's student <paramref name="id"/> as the MIS student <paramref name="simsStudentId"/>.
+        /// </summary>
+        private static Student Pupil(string id, string surname, int simsStudentId) => new Student
+            { GalroLinId = id, SimsStudentId = simsStudentId, LegalForename = "Pupil", LegalSurname = surname, Classes = new List<StudentClass> { Class501() } };
+
+        /// <summary>
+        /// The server's state once the condition holds (the class ids are posted without waiting).
+        /// </summary>
+        private JObject StateWhen(Func<JObject, bool> condition)
+        {
+            using var client = new HttpClient();
+            for (var waited = 0; ; waited += 100)
+            {
+                var state = JObject.Parse(client.GetStringAsync(_server.Url + "state").GetAwaiter().GetResult());
+                if (condition(state) || waited > 10_000) return state;
+                Thread.Sleep(100);
+            }
+        }
 
         private string ClassesOf(int personId) =>
             (string)_database.Run($"SELECT group_concat(group_id) FROM (SELECT group_id FROM curr_group_membership WHERE person_id = {personId} ORDER BY group_id)");
 
         [Fact]
-        public void TwoStudentsArePlacedInTheMatchedClass()
+        public void TwoStudentsArePlacedInTheMatchedClassAndTheIdsGoBackToTheServer()
         {
             var simsClasses = Matched((1, "7A/Ma1"));
+            var process = new ImportClassProcess();
+            var students = new[] { Pupil("1001", "Clarke", 101), Pupil("1002", "Green", 110) };
 
-            var first = Process().Import(Pupil("Clarke"), 101, Class501(), simsClasses);
-            var second = Process().Import(Pupil("Green"), 110, Class501(), simsClasses);
+            foreach (var student in students) process.Run(student, simsClasses);
+            process.UpdateCourseMemberShip();
+            Assert.True(process.SyncSimsIdsBackToAdmissionPlus(simsClasses, new ObservableCollection<GalroLinClass> { Class501() }));
 
-            Assert.True(first.IsSuccess, string.Join("; ", first.Errors.Select(e => e.Message)));
-            Assert.True(second.IsSuccess);
+            Assert.All(students, s => Assert.True(s.SyncResult.IsSuccess, string.Join("; ", s.SyncResult.Errors.Select(e => e.Message))));
             Assert.Equal("1", ClassesOf(101));
             Assert.Equal("1", ClassesOf(110));
             Assert.Equal(2L, _database.Run("SELECT COUNT(*) FROM curr_scheme_student WHERE scheme_id = 1"));
+            static IEnumerable<JToken> Synced(JObject state) => state["students"]!.Where(x => (string)x["last_sims_class_synced_at"] != null);
+            var state = StateWhen(s => s["classes"]!.Single(c => (string)c["pelvania_id"] == "501")["sims_class_ids"]!.Any() && Synced(s).Count() == 2);
+            Assert.Equal(new[] { 1 }, state["classes"]!.Single(c => (string)c["pelvania_id"] == "501")["sims_class_ids"]!.Values<int>());
+            Assert.Equal(new[] { "1001:101", "1002:110" }, Synced(state).Select(x => $"{x["pelvania_id"]}:{x["sims_student_id"]}").OrderBy(x => x));
         }
 
         [Fact]
         public void AClassMissingFromTheMisIsReportedAndTheOthersAreSaved()
         {
             var simsClasses = Matched((1, "7A/Ma1"), (2, "7A/En1"));
-            var process = Process();
+            var process = new ImportClassProcess();
             _database.Run("DELETE FROM curr_supervisor WHERE group_id = 2; DELETE FROM curr_group WHERE group_id = 2");
+            var student = Pupil("1002", "Green", 110);
 
-            var result = process.Import(Pupil("Green"), 110, Class501(), simsClasses);
+            process.Run(student, simsClasses);
 
-            Assert.False(result.IsSuccess);
-            Assert.StartsWith("Import Class: Could not import class for student 'Pupil Green'", result.Errors.Single().Message);
+            Assert.False(student.SyncResult.IsSuccess);
+            Assert.StartsWith("Import Class: Could not import class for student 'Pupil Green'", student.Classes.Single().SyncResult.Errors.Single().Message);
             Assert.Equal("1", ClassesOf(110));
         }
     }
