@@ -32,6 +32,23 @@ namespace GalroLin.Tests
         }
 
         /// <summary>
+        /// The applicants of every form, checked and looked up in SIMS.
+        /// </summary>
+        private static ImportApplicationsViewModel Matched()
+        {
+            var import = new ImportApplicationsViewModel();
+            var students = import.ApplicationForms.SelectMany(form =>
+            {
+                import.LoadStudents(form, StudentApiCategory.ImportApplications);
+                return import.Students;
+            }).ToObservableCollection();
+
+            Assert.Empty(import.CheckInvalidStudentData(students));
+            Assert.True(import.StudentSearchingMatching(false, null), import.ErrorMessage);
+            return import;
+        }
+
+        /// <summary>
         /// SIMS holds an applicant like Amelia Hart (same birthday, gender and postcode, no
         /// reference) and Noah Evans under the id his A+ record carries, born nine days apart.
         /// </summary>
@@ -43,15 +60,7 @@ namespace GalroLin.Tests
               INSERT INTO application (application_id, person_id, status, intake_group_id, admission_group_id) VALUES (2, 201, 'Applied', 1, 1);
               INSERT INTO person_address (person_id, address_id, address_type, start_date) VALUES (201, 1, 'Home', '2025-01-01');
               INSERT INTO student (person_id, admission_number, date_of_admission, enrolment_status) VALUES (8820, '002002', '2022-09-01', 'C');");
-            var import = new ImportApplicationsViewModel();
-            var students = import.ApplicationForms.SelectMany(form =>
-            {
-                import.LoadStudents(form, StudentApiCategory.ImportApplications);
-                return import.Students;
-            }).ToObservableCollection();
-
-            Assert.Empty(import.CheckInvalidStudentData(students));
-            Assert.True(import.StudentSearchingMatching(false, null), import.ErrorMessage);
+            var import = Matched();
 
             var matched = Assert.Single(import.AutoMatchingStudents);
             Assert.Equal(("Amelia", 201), (matched.GalroLinStudent.LegalForename, matched.SimsPersonId));
@@ -63,6 +72,24 @@ namespace GalroLin.Tests
             Assert.True(mismatch.IsBirthdayMismatched);
             Assert.False(mismatch.IsNameMismatched);
             Assert.Empty(import.InvalidLinkedStudents);
+        }
+
+        /// <summary>
+        /// Two SIMS applicants have Amelia Hart's name, birthday and gender, the first also her
+        /// postcode: they are two candidates, so she is left to be matched by hand.
+        /// </summary>
+        [Fact]
+        public void TwoSimsApplicantsLikeTheStudentLeaveHerToManualMatching()
+        {
+            _database.Run(@"INSERT INTO person (person_id, external_id, surname, forename, legal_surname, chosen_forename, gender, dob) VALUES
+                (201, 'a-201', 'Hart', 'Amelia', 'Hart', 'Millie', 'F', '2021-03-14'), (202, 'a-202', 'Hart', 'Amelia', 'Hart', 'Amelia', 'F', '2021-03-14');
+              INSERT INTO application (application_id, person_id, status, intake_group_id, admission_group_id) VALUES (2, 201, 'Applied', 1, 1), (3, 202, 'Applied', 1, 1);
+              INSERT INTO person_address (person_id, address_id, address_type, start_date) VALUES (201, 1, 'Home', '2025-01-01');");
+
+            var import = Matched();
+
+            Assert.Empty(import.AutoMatchingStudents);
+            Assert.Equal("Amelia", Assert.Single(import.ManualMatchingStudents).GalroLinStudent.LegalForename);
         }
 
         /// <summary>

@@ -188,6 +188,7 @@ namespace SIMS.Processes
 
                         _simsStudents.Add(new SimsMatchingPerson
                         {
+                            UniqueId = Guid.NewGuid().ToString(),
                             SimsPersonId = student.PersonID,
                             SimsAdmissionNumber = student.AdmissionNumber,
                             StudentStatus = (leaverStudents.Any(ls => ls.PersonID == student.PersonID) ? "Leaver" : string.Empty),
@@ -248,6 +249,7 @@ namespace SIMS.Processes
                 {
                     _simsApplications = simsApplicationDataTable.AsEnumerable().Select(row => new SimsMatchingPerson
                     {
+                        UniqueId = Guid.NewGuid().ToString(),
                         SimsApplicationId = row.Field<int>("application_id"),
                         SimsPersonId = row.Field<int>("person_id"),
                         ApplicationReferenceNumber = row.Field<string>("reference"),
