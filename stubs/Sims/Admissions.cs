@@ -245,6 +245,7 @@ namespace SIMS.Processes.Admissions
         DetailedApplication.Contacts.Value.Add( relation );
       foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( personId ) )
         DetailedApplication.ProficiencyInEnglishDetailsCollection.Add( assessment );
+      PeopleStore.LoadRecords( personId, DetailedApplication );
     }
 
     /// <summary>
@@ -295,6 +296,7 @@ namespace SIMS.Processes.Admissions
           PeopleStore.SaveTelephones( personId, application.Phones.Value.Cast<Telephone>() );
           PeopleStore.SaveEmails( personId, application.Emails.Value.Cast<EMail>() );
           PeopleStore.SaveProficiencies( personId, application.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
+          PeopleStore.SaveRecords( personId, application );
           transaction.Commit();
           return true;
         }

@@ -236,6 +236,7 @@ namespace SIMS.Processes
         student.Contacts.Value.Add( relation );
       foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( person.ID ) )
         student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Add( assessment );
+      PeopleStore.LoadRecords( person.ID, student );
       Student = student;
       return StudentEditResult.Successful;
     }
@@ -273,6 +274,7 @@ namespace SIMS.Processes
           PeopleStore.SaveTelephones( student.ID, student.Communication.Phones.Value.Cast<Telephone>() );
           PeopleStore.SaveEmails( student.ID, student.Communication.Emails.Value.Cast<EMail>() );
           PeopleStore.SaveProficiencies( student.ID, student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
+          PeopleStore.SaveRecords( student.ID, student );
           if( student.Changed.Contains( typeof( YearGroup ) ) )
             GroupStore.SetCurrent( student.ID, student.YearGroup );
           if( student.Changed.Contains( typeof( NationalCurriculumYear ) ) )

@@ -1,0 +1,17 @@
+-- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
+-- A person's records that the student and application edit processes save: nationalities and passports,
+-- medical events and conditions, and the person's ethnicity, religion, languages, boarder and traveller
+-- values. Runs after sims.people.sql. Lookups are kept as their descriptions; statuses as their names.
+
+ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
+ALTER TABLE person ADD COLUMN ethnic_source VARCHAR(100);
+ALTER TABLE person ADD COLUMN religion VARCHAR(100);
+ALTER TABLE person ADD COLUMN home_language VARCHAR(100);
+ALTER TABLE person ADD COLUMN mother_tongue VARCHAR(100);
+ALTER TABLE person ADD COLUMN boarder VARCHAR(100);
+ALTER TABLE person ADD COLUMN traveller VARCHAR(100);
+
+CREATE TABLE nationality (nationality_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, nation VARCHAR(100), status VARCHAR(20), passport_number VARCHAR(50),
+  name_on_passport VARCHAR(100), visa_number VARCHAR(50), issue_date DATETIME, expiry_date DATETIME, visa_expiry_date DATETIME);
+CREATE TABLE medical_event (medical_event_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, event VARCHAR(100), event_type VARCHAR(100), event_date DATETIME, follow_up_date DATETIME);
+CREATE TABLE medical_condition (medical_condition_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, condition VARCHAR(100), status VARCHAR(20), information_received_on DATETIME);
