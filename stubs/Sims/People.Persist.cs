@@ -5,6 +5,7 @@ using System.Data;
 using System.Linq;
 using SIMS.Entities;
 using SIMS.Entities.Admissions;
+using SIMS.Entities.DinnerMoney;
 
 namespace SIMS.Entities
 {
@@ -17,8 +18,27 @@ namespace SIMS.Entities
   }
 }
 
+namespace SIMS.Entities
+{
+  public partial class StudentFreeMeal
+  {
+    /// <summary>
+    /// The period's row in the free_meal table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+}
+
 namespace SIMS.Entities.Admissions
 {
+  public partial class ApplicationFreeSchoolMeal
+  {
+    /// <summary>
+    /// The period's row in the free_meal table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+
   public partial class ApplicationMedicalCondition
   {
     /// <summary>
@@ -31,8 +51,9 @@ namespace SIMS.Entities.Admissions
 namespace SIMS.Processes
 {
   /// <summary>
-  /// A person's nationalities, medical events and conditions, and ethnicity, religion, languages,
-  /// boarder and traveller values (stubs/Sims/sims.records.sql), for students and applicants alike.
+  /// A person's nationalities, medical events and conditions, free meals, meal patterns (an
+  /// applicant's meal types are on the application), and ethnicity, religion, languages, boarder
+  /// and traveller values (stubs/Sims/sims.records.sql), for students and applicants alike.
   /// </summary>
   internal static partial class PeopleStore
   {
@@ -96,6 +117,23 @@ namespace SIMS.Processes
       return Enum.TryParse( value as string, out TEnum status ) ? status : default;
     }
 
+    private static void loadFreeMeal( DataRow row, EntityAttribute<Country> country, StringAttribute notes, DateTimeAttribute start, DateTimeAttribute end )
+    {
+      country.Value = LookupStore.Find<Country>( row["country"] as string );
+      notes.Value = row["notes"] as string;
+      date( start, row["start_date"] );
+      date( end, row["end_date"] );
+    }
+
+    private static (string, object)[] freeMealColumns( int baseGroupId, int baseGroupTypeId, EntityAttribute<Country> country, StringAttribute notes, DateTimeAttribute start, DateTimeAttribute end )
+    {
+      return new (string, object)[]
+      {
+        ( "@base_group_id", baseGroupId ), ( "@base_group_type_id", baseGroupTypeId ), ( "@country", country.Value?.Description ), ( "@notes", notes.Value ),
+        ( "@start_date", start.IsNull ? DateTime.Today : start.Value ), ( "@end_date", nullable( end ) )
+      };
+    }
+
     private static DataRow personRow( int personId )
     {
       return Table( "SELECT ethnicity, ethnic_source, religion, home_language, mother_tongue, boarder, traveller FROM sims.person WHERE person_id = @id", ( "@id", personId ) ).Rows.Cast<DataRow>().FirstOrDefault();
@@ -109,8 +147,8 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Fills the application's nationalities, medical events and conditions and the applicant's
-    /// ethnicity, religion, languages, boarder and traveller values.
+    /// Fills the application's nationalities, medical events and conditions, free meals and meal
+    /// types, and the applicant's ethnicity, religion, languages, boarder and traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, DetailedApplication application )
     {
@@ -135,6 +173,23 @@ namespace SIMS.Processes
         if( row["information_received_on"] is DateTime received )
           condition.InformationReceivedOn = received;
         application.MedicalConditions.Add( condition );
+      }
+      foreach( DataRow row in Rows( "free_meal", personId ) )
+      {
+        ApplicationFreeSchoolMeal meal = new ApplicationFreeSchoolMeal { RecordID = (int)row["free_meal_id"], State = enumEntityState.Unchanged, BaseGroupID = row["base_group_id"] as int? ?? 0, BaseGroupTypeID = row["base_group_type_id"] as int? ?? 0 };
+        loadFreeMeal( row, meal.CountryAttribute, meal.NotesAttribute, meal.StartDateAttribute, meal.EndDateAttribute );
+        application.ApplicantFreeSchoolMeals.Add( meal );
+      }
+      DataRow meals = Table( "SELECT * FROM sims.application WHERE application_id = @id", ( "@id", application.ID ) ).Rows.Cast<DataRow>().FirstOrDefault();
+      if( meals != null )
+      {
+        application.SundayMealType = LookupStore.Find<StudentMealType>( meals["sunday_meal"] as string );
+        application.MondayMealType = LookupStore.Find<StudentMealType>( meals["monday_meal"] as string );
+        application.TuesdayMealType = LookupStore.Find<StudentMealType>( meals["tuesday_meal"] as string );
+        application.WednesdayMealType = LookupStore.Find<StudentMealType>( meals["wednesday_meal"] as string );
+        application.ThursdayMealType = LookupStore.Find<StudentMealType>( meals["thursday_meal"] as string );
+        application.FridayMealType = LookupStore.Find<StudentMealType>( meals["friday_meal"] as string );
+        application.SaturdayMealType = LookupStore.Find<StudentMealType>( meals["saturday_meal"] as string );
       }
       DataRow person = personRow( personId );
       if( person == null )
@@ -166,13 +221,19 @@ namespace SIMS.Processes
       {
         ( "@condition", c.Condition?.Description ), ( "@information_received_on", date( c.InformationReceivedOn ) )
       } );
+      SaveRows( "free_meal", personId, application.ApplicantFreeSchoolMeals.Where( m => m.State != enumEntityState.Deleted ), m => m.RecordID, ( m, id ) => m.RecordID = id,
+        m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
+      Execute( "UPDATE sims.application SET sunday_meal = @sunday, monday_meal = @monday, tuesday_meal = @tuesday, wednesday_meal = @wednesday, thursday_meal = @thursday, friday_meal = @friday, saturday_meal = @saturday WHERE application_id = @id",
+        ( "@sunday", application.SundayMealType?.Description ), ( "@monday", application.MondayMealType?.Description ), ( "@tuesday", application.TuesdayMealType?.Description ),
+        ( "@wednesday", application.WednesdayMealType?.Description ), ( "@thursday", application.ThursdayMealType?.Description ), ( "@friday", application.FridayMealType?.Description ),
+        ( "@saturday", application.SaturdayMealType?.Description ), ( "@id", application.ID ) );
       savePersonValues( personId, application.EthnicityAttribute.Value, application.EthnicDatasourceAttribute.Value, application.ReligionAttribute.Value, application.HomeLanguageAttribute.Value,
         application.DFESMotherTongueAttribute.Value, application.BoarderStatus, application.TravellerStatusAttribute.Value );
     }
 
     /// <summary>
-    /// Fills the student's nationalities, medical events and conditions and ethnicity, religion,
-    /// languages, boarder and traveller values.
+    /// Fills the student's nationalities, medical events and conditions, free meals, meal patterns
+    /// and ethnicity, religion, languages, boarder and traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, Student student )
     {
@@ -196,6 +257,24 @@ namespace SIMS.Processes
         StudentMedicalCondition condition = new StudentMedicalCondition { RecordID = (int)row["medical_condition_id"], PersonId = personId, Status = status<MedicalConditionStatus>( row["status"] ), ConditionDescription = LookupStore.Find<MedicalCondition>( row["condition"] as string ) };
         date( condition.InformationReceivedOnAttribute, row["information_received_on"] );
         student.MedicalConditions.Add( condition );
+      }
+      foreach( DataRow row in Rows( "free_meal", personId ) )
+      {
+        StudentFreeMeal meal = new StudentFreeMeal( new StudentSummary( new PersonSummary { ID = personId } ) ) { RecordID = (int)row["free_meal_id"], BaseGroupID = row["base_group_id"] as int? ?? 0, BaseGroupTypeID = row["base_group_type_id"] as int? ?? 0 };
+        loadFreeMeal( row, meal.CountryAttribute, meal.NotesAttribute, meal.StartDateAttribute, meal.EndDateAttribute );
+        student.AdditionalInformation.FreeMealDetails.Add( meal );
+      }
+      foreach( DataRow row in Rows( "meal_pattern", personId ) )
+      {
+        StudentMealPattern pattern = new StudentMealPattern
+        {
+          DateRangeID = (int)row["meal_pattern_id"], Status = status<StatusEnum>( row["status"] ), MondayMealType = LookupStore.Find<StudentMealType>( row["monday"] as string ),
+          TuesdayMealType = LookupStore.Find<StudentMealType>( row["tuesday"] as string ), WednesdayMealType = LookupStore.Find<StudentMealType>( row["wednesday"] as string ),
+          ThursdayMealType = LookupStore.Find<StudentMealType>( row["thursday"] as string ), FridayMealType = LookupStore.Find<StudentMealType>( row["friday"] as string )
+        };
+        date( pattern.StartDateAttribute, row["start_date"] );
+        date( pattern.EndDateAttribute, row["end_date"] );
+        student.MealPatterns.Add( pattern );
       }
       DataRow person = personRow( personId );
       if( person == null )
@@ -226,6 +305,13 @@ namespace SIMS.Processes
       SaveRows( "medical_condition", personId, student.MedicalConditions.Value.Cast<StudentMedicalCondition>(), c => c.RecordID, ( c, id ) => c.RecordID = id, c => new (string, object)[]
       {
         ( "@condition", c.ConditionDescription?.Description ), ( "@status", c.Status.ToString() ), ( "@information_received_on", nullable( c.InformationReceivedOnAttribute ) )
+      } );
+      SaveRows( "free_meal", personId, student.AdditionalInformation.FreeMealDetails, m => m.RecordID, ( m, id ) => m.RecordID = id,
+        m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
+      SaveRows( "meal_pattern", personId, student.MealPatterns.Value.Cast<StudentMealPattern>(), p => p.DateRangeID, ( p, id ) => p.DateRangeID = id, p => new (string, object)[]
+      {
+        ( "@status", p.Status.ToString() ), ( "@monday", p.MondayMealType?.Description ), ( "@tuesday", p.TuesdayMealType?.Description ), ( "@wednesday", p.WednesdayMealType?.Description ),
+        ( "@thursday", p.ThursdayMealType?.Description ), ( "@friday", p.FridayMealType?.Description ), ( "@start_date", p.StartDateAttribute.IsNull ? DateTime.Today : p.StartDate ), ( "@end_date", nullable( p.EndDateAttribute ) )
       } );
       savePersonValues( personId, student.EthnicityAttribute.Value, student.EthnicDatasourceAttribute.Value, student.ReligionAttribute.Value, student.HomeLanguageAttribute.Value,
         student.DFESMotherTongueAttribute.Value, student.Boarder, student.TravellerStatusAttribute.Value );

@@ -1,7 +1,8 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
 -- A person's records that the student and application edit processes save: nationalities and passports,
 -- medical events and conditions, and the person's ethnicity, religion, languages, boarder and traveller
--- values. Runs after sims.people.sql. Lookups are kept as their descriptions; statuses as their names.
+-- values; free meals and meal patterns. Runs after sims.people.sql. Lookups are kept as their descriptions;
+-- statuses as their names.
 
 ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
 ALTER TABLE person ADD COLUMN ethnic_source VARCHAR(100);
@@ -15,3 +16,14 @@ CREATE TABLE nationality (nationality_id INTEGER PRIMARY KEY, person_id INT NOT 
   name_on_passport VARCHAR(100), visa_number VARCHAR(50), issue_date DATETIME, expiry_date DATETIME, visa_expiry_date DATETIME);
 CREATE TABLE medical_event (medical_event_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, event VARCHAR(100), event_type VARCHAR(100), event_date DATETIME, follow_up_date DATETIME);
 CREATE TABLE medical_condition (medical_condition_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, condition VARCHAR(100), status VARCHAR(20), information_received_on DATETIME);
+-- Periods of free school meal eligibility, and meal patterns (each day's meal type) of students; an applicant's
+-- meal types are on the application.
+CREATE TABLE free_meal (free_meal_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, base_group_id INT, base_group_type_id INT, country VARCHAR(100), notes VARCHAR(255), start_date DATETIME NOT NULL, end_date DATETIME);
+CREATE TABLE meal_pattern (meal_pattern_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, status VARCHAR(20), monday VARCHAR(100), tuesday VARCHAR(100), wednesday VARCHAR(100), thursday VARCHAR(100), friday VARCHAR(100), start_date DATETIME NOT NULL, end_date DATETIME);
+ALTER TABLE application ADD COLUMN sunday_meal VARCHAR(100);
+ALTER TABLE application ADD COLUMN monday_meal VARCHAR(100);
+ALTER TABLE application ADD COLUMN tuesday_meal VARCHAR(100);
+ALTER TABLE application ADD COLUMN wednesday_meal VARCHAR(100);
+ALTER TABLE application ADD COLUMN thursday_meal VARCHAR(100);
+ALTER TABLE application ADD COLUMN friday_meal VARCHAR(100);
+ALTER TABLE application ADD COLUMN saturday_meal VARCHAR(100);
