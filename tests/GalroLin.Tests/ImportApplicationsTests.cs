@@ -94,5 +94,22 @@ namespace GalroLin.Tests
             Assert.Equal(2L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = {student.SimsApplicationId}"));
             Assert.Equal(1L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_ApplicationAddress WHERE application_id = {student.SimsApplicationId}"));
         }
+
+        [Fact]
+        public void ImportedNationalityAndMedicalConditionAreReadBackByAFreshLoad()
+        {
+            var student = FromServer("1002", Enums.ImportType.NewApplications, s =>
+            {
+                s.Nationality = "Ireland";
+                s.MedicalConditions = new List<MedicalCondition> { new MedicalCondition { Name = "Asthma" } };
+            });
+            Run(student);
+
+            Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
+            var application = new SIMS.Processes.Admissions.MaintainApplication();
+            application.RetrieveApplication(student.SimsApplicationId.Value);
+            Assert.Equal("Ireland", Assert.Single(application.DetailedApplication.ApplicationNationalities.Cast<SIMS.Entities.Admissions.ApplicationNationality>()).IssuingNation.NationDesc);
+            Assert.Equal("Asthma", Assert.Single(application.DetailedApplication.MedicalConditions.Cast<SIMS.Entities.Admissions.ApplicationMedicalCondition>()).Condition.Description);
+        }
     }
 }
