@@ -20,6 +20,14 @@ namespace SIMS.Entities
 
 namespace SIMS.Entities
 {
+  public partial class StudentDisability
+  {
+    /// <summary>
+    /// The disability's row in the disability table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+
   public partial class StudentFreeMeal
   {
     /// <summary>
@@ -51,9 +59,10 @@ namespace SIMS.Entities.Admissions
 namespace SIMS.Processes
 {
   /// <summary>
-  /// A person's nationalities, medical events and conditions, free meals, meal patterns (an
-  /// applicant's meal types are on the application), and ethnicity, religion, languages, boarder
-  /// and traveller values (stubs/Sims/sims.records.sql), for students and applicants alike.
+  /// A person's nationalities, medical events and conditions, disabilities, free meals, meal
+  /// patterns (an applicant's meal types are on the application), and ethnicity, religion,
+  /// languages, boarder and traveller values (stubs/Sims/sims.records.sql), for students and
+  /// applicants alike.
   /// </summary>
   internal static partial class PeopleStore
   {
@@ -117,6 +126,25 @@ namespace SIMS.Processes
       return Enum.TryParse( value as string, out TEnum status ) ? status : default;
     }
 
+    private static IEnumerable<StudentDisability> loadDisabilities( int personId )
+    {
+      return Rows( "disability", personId ).Select( row =>
+      {
+        StudentDisability disability = new StudentDisability( personId ) { RecordID = (int)row["disability_id"], Status = status<StatusEnum>( row["status"] ) };
+        disability.StudentDisabilityTypeAttribute.Value = LookupStore.Get<LookUpType>( "StudentDisability" ).FirstOrDefault( d => string.Equals( d.Description, row["disability"] as string, StringComparison.OrdinalIgnoreCase ) );
+        disability.CommentAttribute.Value = row["comment"] as string;
+        return disability;
+      } ).ToList();
+    }
+
+    private static void saveDisabilities( int personId, IEnumerable<StudentDisability> disabilities )
+    {
+      SaveRows( "disability", personId, disabilities, d => d.RecordID, ( d, id ) => d.RecordID = id, d => new (string, object)[]
+      {
+        ( "@disability", describe( d.StudentDisabilityTypeAttribute.Value ) ), ( "@status", d.Status.ToString() ), ( "@comment", d.CommentAttribute.Value )
+      } );
+    }
+
     private static void loadFreeMeal( DataRow row, EntityAttribute<Country> country, StringAttribute notes, DateTimeAttribute start, DateTimeAttribute end )
     {
       country.Value = LookupStore.Find<Country>( row["country"] as string );
@@ -147,8 +175,9 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Fills the application's nationalities, medical events and conditions, free meals and meal
-    /// types, and the applicant's ethnicity, religion, languages, boarder and traveller values.
+    /// Fills the application's nationalities, medical events and conditions, disabilities, free
+    /// meals and meal types, and the applicant's ethnicity, religion, languages, boarder and
+    /// traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, DetailedApplication application )
     {
@@ -180,6 +209,8 @@ namespace SIMS.Processes
         loadFreeMeal( row, meal.CountryAttribute, meal.NotesAttribute, meal.StartDateAttribute, meal.EndDateAttribute );
         application.ApplicantFreeSchoolMeals.Add( meal );
       }
+      foreach( StudentDisability disability in loadDisabilities( personId ) )
+        application.ApplicantDisabilities.Add( disability );
       DataRow meals = Table( "SELECT * FROM sims.application WHERE application_id = @id", ( "@id", application.ID ) ).Rows.Cast<DataRow>().FirstOrDefault();
       if( meals != null )
       {
@@ -223,6 +254,7 @@ namespace SIMS.Processes
       } );
       SaveRows( "free_meal", personId, application.ApplicantFreeSchoolMeals.Where( m => m.State != enumEntityState.Deleted ), m => m.RecordID, ( m, id ) => m.RecordID = id,
         m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
+      saveDisabilities( personId, application.ApplicantDisabilities.Value.Cast<StudentDisability>() );
       Execute( "UPDATE sims.application SET sunday_meal = @sunday, monday_meal = @monday, tuesday_meal = @tuesday, wednesday_meal = @wednesday, thursday_meal = @thursday, friday_meal = @friday, saturday_meal = @saturday WHERE application_id = @id",
         ( "@sunday", application.SundayMealType?.Description ), ( "@monday", application.MondayMealType?.Description ), ( "@tuesday", application.TuesdayMealType?.Description ),
         ( "@wednesday", application.WednesdayMealType?.Description ), ( "@thursday", application.ThursdayMealType?.Description ), ( "@friday", application.FridayMealType?.Description ),
@@ -232,8 +264,8 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Fills the student's nationalities, medical events and conditions, free meals, meal patterns
-    /// and ethnicity, religion, languages, boarder and traveller values.
+    /// Fills the student's nationalities, medical events and conditions, disabilities, free meals,
+    /// meal patterns and ethnicity, religion, languages, boarder and traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, Student student )
     {
@@ -264,6 +296,8 @@ namespace SIMS.Processes
         loadFreeMeal( row, meal.CountryAttribute, meal.NotesAttribute, meal.StartDateAttribute, meal.EndDateAttribute );
         student.AdditionalInformation.FreeMealDetails.Add( meal );
       }
+      foreach( StudentDisability disability in loadDisabilities( personId ) )
+        student.AdditionalInformation.StudentDisabilities.Add( disability );
       foreach( DataRow row in Rows( "meal_pattern", personId ) )
       {
         StudentMealPattern pattern = new StudentMealPattern
@@ -308,6 +342,7 @@ namespace SIMS.Processes
       } );
       SaveRows( "free_meal", personId, student.AdditionalInformation.FreeMealDetails, m => m.RecordID, ( m, id ) => m.RecordID = id,
         m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
+      saveDisabilities( personId, student.AdditionalInformation.StudentDisabilities );
       SaveRows( "meal_pattern", personId, student.MealPatterns.Value.Cast<StudentMealPattern>(), p => p.DateRangeID, ( p, id ) => p.DateRangeID = id, p => new (string, object)[]
       {
         ( "@status", p.Status.ToString() ), ( "@monday", p.MondayMealType?.Description ), ( "@tuesday", p.TuesdayMealType?.Description ), ( "@wednesday", p.WednesdayMealType?.Description ),

@@ -1,8 +1,8 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
 -- A person's records that the student and application edit processes save: nationalities and passports,
--- medical events and conditions, and the person's ethnicity, religion, languages, boarder and traveller
--- values; free meals and meal patterns. Runs after sims.people.sql. Lookups are kept as their descriptions;
--- statuses as their names.
+-- medical events and conditions, disabilities, and the person's ethnicity, religion, languages, boarder and
+-- traveller values; free meals and meal patterns. Runs after sims.people.sql. Lookups are kept as their
+-- descriptions; statuses as their names.
 
 ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
 ALTER TABLE person ADD COLUMN ethnic_source VARCHAR(100);
@@ -27,3 +27,4 @@ ALTER TABLE application ADD COLUMN wednesday_meal VARCHAR(100);
 ALTER TABLE application ADD COLUMN thursday_meal VARCHAR(100);
 ALTER TABLE application ADD COLUMN friday_meal VARCHAR(100);
 ALTER TABLE application ADD COLUMN saturday_meal VARCHAR(100);
+CREATE TABLE disability (disability_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, disability VARCHAR(100), status VARCHAR(20), comment VARCHAR(255));
