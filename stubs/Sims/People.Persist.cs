@@ -20,6 +20,22 @@ namespace SIMS.Entities
 
 namespace SIMS.Entities
 {
+  public partial class StudentSchoolHistory
+  {
+    /// <summary>
+    /// The history's row in the school_history table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+
+  public partial class SchoolHistory
+  {
+    /// <summary>
+    /// The history's row in the school_history table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+
   public partial class StudentDisability
   {
     /// <summary>
@@ -59,10 +75,10 @@ namespace SIMS.Entities.Admissions
 namespace SIMS.Processes
 {
   /// <summary>
-  /// A person's nationalities, medical events and conditions, disabilities, free meals, meal
-  /// patterns (an applicant's meal types are on the application), and ethnicity, religion,
-  /// languages, boarder and traveller values (stubs/Sims/sims.records.sql), for students and
-  /// applicants alike.
+  /// A person's nationalities, medical events and conditions, disabilities, school histories,
+  /// free meals, meal patterns (an applicant's meal types are on the application), and
+  /// ethnicity, religion, languages, boarder and traveller values (stubs/Sims/sims.records.sql),
+  /// for students and applicants alike.
   /// </summary>
   internal static partial class PeopleStore
   {
@@ -145,6 +161,11 @@ namespace SIMS.Processes
       } );
     }
 
+    private static School school( object id )
+    {
+      return Table( "SELECT * FROM sims.home_school WHERE school_id = @id", ( "@id", id ) ).Rows.Cast<DataRow>().Select( r => new School( r ) ).FirstOrDefault();
+    }
+
     private static void loadFreeMeal( DataRow row, EntityAttribute<Country> country, StringAttribute notes, DateTimeAttribute start, DateTimeAttribute end )
     {
       country.Value = LookupStore.Find<Country>( row["country"] as string );
@@ -175,9 +196,9 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Fills the application's nationalities, medical events and conditions, disabilities, free
-    /// meals and meal types, and the applicant's ethnicity, religion, languages, boarder and
-    /// traveller values.
+    /// Fills the application's nationalities, medical events and conditions, disabilities, school
+    /// histories, free meals and meal types, and the applicant's ethnicity, religion, languages,
+    /// boarder and traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, DetailedApplication application )
     {
@@ -211,6 +232,15 @@ namespace SIMS.Processes
       }
       foreach( StudentDisability disability in loadDisabilities( personId ) )
         application.ApplicantDisabilities.Add( disability );
+      foreach( DataRow row in Rows( "school_history", personId ) )
+      {
+        SchoolHistory history = new SchoolHistory { RecordID = (int)row["school_history_id"], School = school( row["school_id"] ), ReasonForLeaving = LookupStore.Find<LeavingReason>( row["leaving_reason"] as string ),
+          EnrollmentMode = LookupStore.Get<DFESEnrolmentStatus>().ItemByCode( row["enrolment_status"] as string ), IsCurrentSchool = (bool)row["is_current"] };
+        date( history.DateOfArrivalAttribute, row["date_of_arrival"] );
+        date( history.DateOfLeavingAttribute, row["date_of_leaving"] );
+        history.Keep();
+        application.SchoolHistory.Add( history );
+      }
       DataRow meals = Table( "SELECT * FROM sims.application WHERE application_id = @id", ( "@id", application.ID ) ).Rows.Cast<DataRow>().FirstOrDefault();
       if( meals != null )
       {
@@ -255,6 +285,11 @@ namespace SIMS.Processes
       SaveRows( "free_meal", personId, application.ApplicantFreeSchoolMeals.Where( m => m.State != enumEntityState.Deleted ), m => m.RecordID, ( m, id ) => m.RecordID = id,
         m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
       saveDisabilities( personId, application.ApplicantDisabilities.Value.Cast<StudentDisability>() );
+      SaveRows( "school_history", personId, application.SchoolHistory.Value.Cast<SchoolHistory>(), h => h.RecordID, ( h, id ) => h.RecordID = id, h => new (string, object)[]
+      {
+        ( "@school_id", h.School?.SchoolId ), ( "@leaving_reason", h.ReasonForLeaving?.Description ), ( "@enrolment_status", h.EnrollmentMode?.Code ), ( "@is_current", h.IsCurrentSchool ),
+        ( "@date_of_arrival", nullable( h.DateOfArrivalAttribute ) ), ( "@date_of_leaving", nullable( h.DateOfLeavingAttribute ) )
+      } );
       Execute( "UPDATE sims.application SET sunday_meal = @sunday, monday_meal = @monday, tuesday_meal = @tuesday, wednesday_meal = @wednesday, thursday_meal = @thursday, friday_meal = @friday, saturday_meal = @saturday WHERE application_id = @id",
         ( "@sunday", application.SundayMealType?.Description ), ( "@monday", application.MondayMealType?.Description ), ( "@tuesday", application.TuesdayMealType?.Description ),
         ( "@wednesday", application.WednesdayMealType?.Description ), ( "@thursday", application.ThursdayMealType?.Description ), ( "@friday", application.FridayMealType?.Description ),
@@ -264,8 +299,9 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Fills the student's nationalities, medical events and conditions, disabilities, free meals,
-    /// meal patterns and ethnicity, religion, languages, boarder and traveller values.
+    /// Fills the student's nationalities, medical events and conditions, disabilities, school
+    /// histories, free meals, meal patterns and ethnicity, religion, languages, boarder and
+    /// traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, Student student )
     {
@@ -298,6 +334,15 @@ namespace SIMS.Processes
       }
       foreach( StudentDisability disability in loadDisabilities( personId ) )
         student.AdditionalInformation.StudentDisabilities.Add( disability );
+      foreach( DataRow row in Rows( "school_history", personId ) )
+      {
+        StudentSchoolHistory history = new StudentSchoolHistory( personId ) { RecordID = (int)row["school_history_id"], School = school( row["school_id"] ), Status = SchoolHistoryStatus.Saved, Current = (bool)row["is_current"] ? "T" : "F" };
+        history.LeavingReasonAttribute.Value = LookupStore.Find<LeavingReason>( row["leaving_reason"] as string );
+        history.RollModeAttribute.Value = LookupStore.Get<DFESEnrolmentStatus>().ItemByCode( row["enrolment_status"] as string );
+        date( history.DOAAttribute, row["date_of_arrival"] );
+        date( history.DOLAttribute, row["date_of_leaving"] );
+        student.SchoolHistories.Add( history );
+      }
       foreach( DataRow row in Rows( "meal_pattern", personId ) )
       {
         StudentMealPattern pattern = new StudentMealPattern
@@ -343,6 +388,11 @@ namespace SIMS.Processes
       SaveRows( "free_meal", personId, student.AdditionalInformation.FreeMealDetails, m => m.RecordID, ( m, id ) => m.RecordID = id,
         m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
       saveDisabilities( personId, student.AdditionalInformation.StudentDisabilities );
+      SaveRows( "school_history", personId, student.SchoolHistories.Value.Cast<StudentSchoolHistory>(), h => h.RecordID, ( h, id ) => h.RecordID = id, h => new (string, object)[]
+      {
+        ( "@school_id", h.School?.SchoolId ), ( "@leaving_reason", h.LeavingReasonAttribute.Value?.Description ), ( "@enrolment_status", h.RollModeAttribute.Value?.Code ), ( "@is_current", h.Current == "T" ),
+        ( "@date_of_arrival", nullable( h.DOAAttribute ) ), ( "@date_of_leaving", nullable( h.DOLAttribute ) )
+      } );
       SaveRows( "meal_pattern", personId, student.MealPatterns.Value.Cast<StudentMealPattern>(), p => p.DateRangeID, ( p, id ) => p.DateRangeID = id, p => new (string, object)[]
       {
         ( "@status", p.Status.ToString() ), ( "@monday", p.MondayMealType?.Description ), ( "@tuesday", p.TuesdayMealType?.Description ), ( "@wednesday", p.WednesdayMealType?.Description ),

@@ -1,8 +1,8 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
 -- A person's records that the student and application edit processes save: nationalities and passports,
--- medical events and conditions, disabilities, and the person's ethnicity, religion, languages, boarder and
--- traveller values; free meals and meal patterns. Runs after sims.people.sql. Lookups are kept as their
--- descriptions; statuses as their names.
+-- medical events and conditions, disabilities, school histories, free meals and meal patterns, and the
+-- person's ethnicity, religion, languages, boarder and traveller values. Runs after sims.people.sql.
+-- Lookups are kept as their descriptions; statuses as their names.
 
 ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
 ALTER TABLE person ADD COLUMN ethnic_source VARCHAR(100);
@@ -28,3 +28,6 @@ ALTER TABLE application ADD COLUMN thursday_meal VARCHAR(100);
 ALTER TABLE application ADD COLUMN friday_meal VARCHAR(100);
 ALTER TABLE application ADD COLUMN saturday_meal VARCHAR(100);
 CREATE TABLE disability (disability_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, disability VARCHAR(100), status VARCHAR(20), comment VARCHAR(255));
+-- Schools a student or applicant attended before (home_school rows).
+CREATE TABLE school_history (school_history_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, school_id INT REFERENCES home_school, leaving_reason VARCHAR(100), enrolment_status VARCHAR(20),
+  is_current BIT NOT NULL DEFAULT 0, date_of_arrival DATETIME, date_of_leaving DATETIME);
