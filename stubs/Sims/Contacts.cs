@@ -174,7 +174,7 @@ namespace SIMS.Entities
     public ListAttribute Emails { get; } = new ListAttribute( new EntityCollection<EMail>() );
     public ListAttribute Relationships { get; } = new ListAttribute( new EntityCollection<StudentRelationshipExt>() );
     public EntityCollection<UDFValue> UDFValues { get; } = new EntityCollection<UDFValue>();
-    public StringAttribute NINumberAttribute { get; } = new StringAttribute { Name = "NI Number", MaxLength = 9 };
+    public StringAttribute NINumberAttribute { get; } = new StringAttribute { Name = "NI Number", MaxLength = 13 };
     public StringAttribute WorkPlaceAttribute { get; } = new StringAttribute { Name = "Place of Work", MaxLength = 60 };
     public StringAttribute JobTitleAttribute { get; } = new StringAttribute { Name = "Job Title", MaxLength = 30 };
 
