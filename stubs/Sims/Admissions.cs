@@ -245,6 +245,8 @@ namespace SIMS.Processes.Admissions
         DetailedApplication.Contacts.Value.Add( relation );
       foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( personId ) )
         DetailedApplication.ProficiencyInEnglishDetailsCollection.Add( assessment );
+      foreach( FamilyLink link in PeopleStore.LoadFamilyLinks( personId ) )
+        DetailedApplication.FamilyLinks.Add( link );
       PeopleStore.LoadRecords( personId, DetailedApplication );
     }
 

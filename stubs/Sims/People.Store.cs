@@ -203,6 +203,32 @@ namespace SIMS.Processes
       } ).ToList();
     }
 
+    /// <summary>
+    /// The person's siblings: the students and applicants who share a contact with parental
+    /// responsibility with them (the rule of the sibling views), with their current year and
+    /// registration groups.
+    /// </summary>
+    internal static List<FamilyLink> LoadFamilyLinks( int personId )
+    {
+      DataTable table = Table( "SELECT DISTINCT p.person_id, p.forename, p.surname, p.gender, p.dob, s.date_of_admission, s.leaving_date, " +
+        "CASE WHEN s.person_id IS NULL THEN 'Applicant' WHEN s.leaving_date <= date('now', 'localtime') THEN 'Leaver' ELSE 'Current' END AS status, " +
+        "(SELECT code FROM sims.current_group c WHERE c.person_id = p.person_id AND c.group_type = 'YearGroup') AS year_group, (SELECT code FROM sims.current_group c WHERE c.person_id = p.person_id AND c.group_type = 'RegGroup') AS reg_group " +
+        "FROM sims.relation r1 JOIN sims.relation r2 ON r2.contact_id = r1.contact_id AND r2.person_id <> r1.person_id AND r2.parental_responsibility JOIN sims.person p ON p.person_id = r2.person_id " +
+        "LEFT JOIN sims.student s ON s.person_id = p.person_id WHERE r1.person_id = @id AND r1.parental_responsibility ORDER BY p.person_id", ( "@id", personId ) );
+      return table.Rows.Cast<DataRow>().Select( r =>
+      {
+        FamilyLink link = new FamilyLink { SiblingName = r["surname"] + ", " + r["forename"], SiblingGender = LookupStore.Get<Gender>().ItemByCode( r["gender"] as string ),
+          SiblingYear = r["year_group"] as string, SiblingReg = r["reg_group"] as string, SiblingStatus = r["status"] as string };
+        link.SiblingIdAttribute.Value = (int)r["person_id"];
+        link.SiblingforenameAttribute.Value = r["forename"] as string;
+        link.SiblingSurnameAttribute.Value = r["surname"] as string;
+        link.SiblingDOB = r["dob"] as DateTime? ?? default;
+        link.SiblingDOA = r["date_of_admission"] as DateTime? ?? default;
+        link.SiblingDOL = r["leaving_date"] as DateTime? ?? default;
+        return link;
+      } ).ToList();
+    }
+
     internal static void SaveProficiencies( int personId, IEnumerable<StudentProficiencyInEnglish> assessments )
     {
       foreach( StudentProficiencyInEnglish assessment in assessments.ToList() )

@@ -236,6 +236,8 @@ namespace SIMS.Processes
         student.Contacts.Value.Add( relation );
       foreach( StudentProficiencyInEnglish assessment in PeopleStore.LoadProficiencies( person.ID ) )
         student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Add( assessment );
+      foreach( FamilyLink link in PeopleStore.LoadFamilyLinks( person.ID ) )
+        student.FamilyLinks.Add( link );
       PeopleStore.LoadRecords( person.ID, student );
       Student = student;
       return StudentEditResult.Successful;
