@@ -204,6 +204,7 @@ namespace SIMS.Processes.Admissions
       DetailedApplication = new DetailedApplication();
       if( person != null && person.ID > 0 )
         loadApplicant( person.ID );
+      loadUdfValues();
     }
 
     /// <summary>
@@ -229,6 +230,16 @@ namespace SIMS.Processes.Admissions
       application.House = HouseGroups.ItemByID( row["house_id"] as int? ?? 0 );
       if( row["date_of_admission"] is DateTime admission )
         application.AdmissionDate = admission;
+      loadUdfValues();
+    }
+
+    /// <summary>
+    /// The values of the fields held on applications and of those held on the applicant.
+    /// </summary>
+    private void loadUdfValues()
+    {
+      PeopleStore.LoadUdfValues( DetailedApplication.UDFValues, "APP", "APL", DetailedApplication.ID );
+      PeopleStore.LoadUdfValues( DetailedApplication.AcademicPersonUDFValues, "PER", "APL", DetailedApplication.Applicant.ID );
     }
 
     private void loadApplicant( int personId )
@@ -299,6 +310,8 @@ namespace SIMS.Processes.Admissions
           PeopleStore.SaveEmails( personId, application.Emails.Value.Cast<EMail>() );
           PeopleStore.SaveProficiencies( personId, application.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
           PeopleStore.SaveRecords( personId, application );
+          PeopleStore.SaveUdfValues( application.UDFValues, application.ID );
+          PeopleStore.SaveUdfValues( application.AcademicPersonUDFValues, personId );
           transaction.Commit();
           return true;
         }

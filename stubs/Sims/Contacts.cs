@@ -261,11 +261,12 @@ namespace SIMS.Processes
     public bool Is_Applicant { get; set; }
 
     /// <summary>
-    /// Starts a new contact.
+    /// Starts a new contact, with an empty value of each contact user defined field.
     /// </summary>
     public void Add()
     {
       Contact = new Contact();
+      PeopleStore.LoadUdfValues( Contact.UDFValues, "PER", "CON", 0 );
     }
 
     /// <summary>
@@ -380,8 +381,8 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Fills a loaded person's contact details, residences, telephones, e-mails and the
-    /// students they are related to.
+    /// Fills a loaded person's contact details, residences, telephones, e-mails, user defined
+    /// field values and the students they are related to.
     /// </summary>
     internal static void LoadContact( Contact contact )
     {
@@ -402,6 +403,7 @@ namespace SIMS.Processes
         contact.Phones.Value.Add( telephone );
       foreach( EMail email in PeopleStore.LoadEmails( contact.ID ) )
         contact.Emails.Value.Add( email );
+      PeopleStore.LoadUdfValues( contact.UDFValues, "PER", "CON", contact.ID );
       foreach( DataRow row in PeopleStore.Table( "SELECT r.person_id, r.relation_type, r.priority, r.legal_order, p.forename, p.surname, p.gender FROM sims.relation r JOIN sims.person p ON p.person_id = r.person_id WHERE r.contact_id = @id", ( "@id", contact.ID ) ).Rows )
       {
         contact.Relationships.Value.Add( new StudentRelationshipExt
@@ -414,8 +416,8 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Saves the person, the contact row, residences, telephones, e-mails and the relation being
-    /// edited (one relation per contact and student or applicant).
+    /// Saves the person, the contact row, residences, telephones, e-mails, user defined field
+    /// values and the relation being edited (one relation per contact and student or applicant).
     /// </summary>
     internal static void SaveContact( Contact contact )
     {
@@ -425,6 +427,7 @@ namespace SIMS.Processes
       PeopleStore.SaveResidences( contact.ID, contact.ContResidencys );
       PeopleStore.SaveTelephones( contact.ID, contact.Phones.Value.Cast<Telephone>() );
       PeopleStore.SaveEmails( contact.ID, contact.Emails.Value.Cast<EMail>() );
+      PeopleStore.SaveUdfValues( contact.UDFValues, contact.ID );
 
       ContactRelation relation = contact.ContactRelation;
       if( relation == null || relation.ContextId <= 0 )

@@ -51,6 +51,30 @@ namespace SIMS.Entities
     /// </summary>
     internal int RecordID { get; set; } = -1;
   }
+
+  public partial class InCareMembership
+  {
+    /// <summary>
+    /// The period's row in the care_record table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+
+  public partial class CareRecord
+  {
+    /// <summary>
+    /// The period's row in the care_record table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
+
+  public partial class StudentYoungCarer
+  {
+    /// <summary>
+    /// The period's row in the young_carer table; -1 until saved.
+    /// </summary>
+    internal int RecordID { get; set; } = -1;
+  }
 }
 
 namespace SIMS.Entities.Admissions
@@ -76,9 +100,10 @@ namespace SIMS.Processes
 {
   /// <summary>
   /// A person's nationalities, medical events and conditions, disabilities, school histories,
-  /// free meals, meal patterns (an applicant's meal types are on the application), and
-  /// ethnicity, religion, languages, boarder and traveller values (stubs/Sims/sims.records.sql),
-  /// for students and applicants alike.
+  /// free meals, meal patterns (an applicant's meal types are on the application), periods in
+  /// care and as a young carer, and ethnicity, religion, languages, boarder and traveller values
+  /// (stubs/Sims/sims.records.sql), for students and applicants alike; and their links to
+  /// medical practices (the agency_link table).
   /// </summary>
   internal static partial class PeopleStore
   {
@@ -197,8 +222,8 @@ namespace SIMS.Processes
 
     /// <summary>
     /// Fills the application's nationalities, medical events and conditions, disabilities, school
-    /// histories, free meals and meal types, and the applicant's ethnicity, religion, languages,
-    /// boarder and traveller values.
+    /// histories, free meals and meal types, care records and medical practices, and the
+    /// applicant's ethnicity, religion, languages, boarder and traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, DetailedApplication application )
     {
@@ -241,6 +266,17 @@ namespace SIMS.Processes
         history.Keep();
         application.SchoolHistory.Add( history );
       }
+      foreach( DataRow row in Rows( "care_record", personId ) )
+      {
+        string code = row["authority_code"] as string;
+        application.CareRecords.Add( new CareRecord
+        {
+          RecordID = (int)row["care_record_id"], EntityState = enumEntityState.Unchanged, StartDate = row["start_date"] as DateTime? ?? default, EndDate = row["end_date"] as DateTime? ?? default,
+          CareAuthority = GroupCache.LEACareAuthoritys.ItemByCode( code ) ?? new LEACareAuthority { Code = code, Description = row["authority"] as string }
+        } );
+      }
+      foreach( AgencyLinkedStudent link in AgencyStore.LoadLinks( "person_id", personId ) )
+        application.MedicalPractices.Add( link );
       DataRow meals = Table( "SELECT * FROM sims.application WHERE application_id = @id", ( "@id", application.ID ) ).Rows.Cast<DataRow>().FirstOrDefault();
       if( meals != null )
       {
@@ -290,6 +326,12 @@ namespace SIMS.Processes
         ( "@school_id", h.School?.SchoolId ), ( "@leaving_reason", h.ReasonForLeaving?.Description ), ( "@enrolment_status", h.EnrollmentMode?.Code ), ( "@is_current", h.IsCurrentSchool ),
         ( "@date_of_arrival", nullable( h.DateOfArrivalAttribute ) ), ( "@date_of_leaving", nullable( h.DateOfLeavingAttribute ) )
       } );
+      SaveRows( "care_record", personId, application.CareRecords.Where( c => c.EntityState != enumEntityState.Deleted ), c => c.RecordID, ( c, id ) => c.RecordID = id, c => new (string, object)[]
+      {
+        ( "@authority_code", c.CareAuthority?.Code ), ( "@authority", c.CareAuthority?.Description ), ( "@start_date", date( c.StartDate ) ), ( "@end_date", date( c.EndDate ) )
+      } );
+      foreach( AgencyLinkedStudent link in application.MedicalPractices.Value.Cast<AgencyLinkedStudent>() )
+        AgencyStore.SaveLink( link, personId );
       Execute( "UPDATE sims.application SET sunday_meal = @sunday, monday_meal = @monday, tuesday_meal = @tuesday, wednesday_meal = @wednesday, thursday_meal = @thursday, friday_meal = @friday, saturday_meal = @saturday WHERE application_id = @id",
         ( "@sunday", application.SundayMealType?.Description ), ( "@monday", application.MondayMealType?.Description ), ( "@tuesday", application.TuesdayMealType?.Description ),
         ( "@wednesday", application.WednesdayMealType?.Description ), ( "@thursday", application.ThursdayMealType?.Description ), ( "@friday", application.FridayMealType?.Description ),
@@ -300,8 +342,8 @@ namespace SIMS.Processes
 
     /// <summary>
     /// Fills the student's nationalities, medical events and conditions, disabilities, school
-    /// histories, free meals, meal patterns and ethnicity, religion, languages, boarder and
-    /// traveller values.
+    /// histories, free meals, meal patterns, in-care and young carer periods, medical practices
+    /// and ethnicity, religion, languages, boarder and traveller values.
     /// </summary>
     internal static void LoadRecords( int personId, Student student )
     {
@@ -355,6 +397,23 @@ namespace SIMS.Processes
         date( pattern.EndDateAttribute, row["end_date"] );
         student.MealPatterns.Add( pattern );
       }
+      foreach( DataRow row in Rows( "care_record", personId ) )
+      {
+        InCareMembership inCare = new InCareMembership { RecordID = (int)row["care_record_id"], BaseGroupID = -1, MemBaseGroup = new BaseGroup { Description = row["authority"] as string },
+          StartDate = row["start_date"] as DateTime? ?? default, EndDate = row["end_date"] as DateTime? ?? default };
+        inCare.MemBaseGroup.GroupCodeAttribute.Value = row["authority_code"] as string;
+        student.AdditionalInformation.InCareDetails.Add( inCare );
+      }
+      foreach( DataRow row in Rows( "young_carer", personId ) )
+      {
+        StudentYoungCarer carer = new StudentYoungCarer( personId, InformationDomainEnum.StudentYoungCarer ) { RecordID = (int)row["young_carer_id"], Status = status<StatusEnum>( row["status"] ) };
+        carer.CommentAttribute.Value = row["comment"] as string;
+        date( carer.StartDateAttribute, row["start_date"] );
+        date( carer.EndDateAttribute, row["end_date"] );
+        student.AdditionalInformation.StudentYoungCarers.Add( carer );
+      }
+      foreach( AgencyLinkedStudent link in AgencyStore.LoadLinks( "person_id", personId ) )
+        student.MedicalPractises.Add( link );
       DataRow person = personRow( personId );
       if( person == null )
         return;
@@ -398,6 +457,16 @@ namespace SIMS.Processes
         ( "@status", p.Status.ToString() ), ( "@monday", p.MondayMealType?.Description ), ( "@tuesday", p.TuesdayMealType?.Description ), ( "@wednesday", p.WednesdayMealType?.Description ),
         ( "@thursday", p.ThursdayMealType?.Description ), ( "@friday", p.FridayMealType?.Description ), ( "@start_date", p.StartDateAttribute.IsNull ? DateTime.Today : p.StartDate ), ( "@end_date", nullable( p.EndDateAttribute ) )
       } );
+      SaveRows( "care_record", personId, student.AdditionalInformation.InCareDetails, c => c.RecordID, ( c, id ) => c.RecordID = id, c => new (string, object)[]
+      {
+        ( "@authority_code", c.MemBaseGroup?.GroupCodeAttribute.Value ), ( "@authority", c.MemBaseGroup?.Description ), ( "@start_date", date( c.StartDate ) ), ( "@end_date", date( c.EndDate ) )
+      } );
+      SaveRows( "young_carer", personId, student.AdditionalInformation.StudentYoungCarers, c => c.RecordID, ( c, id ) => c.RecordID = id, c => new (string, object)[]
+      {
+        ( "@status", c.Status.ToString() ), ( "@comment", c.CommentAttribute.Value ), ( "@start_date", nullable( c.StartDateAttribute ) ), ( "@end_date", nullable( c.EndDateAttribute ) )
+      } );
+      foreach( AgencyLinkedStudent link in student.MedicalPractises.Value.Cast<AgencyLinkedStudent>() )
+        AgencyStore.SaveLink( link, personId );
       savePersonValues( personId, student.EthnicityAttribute.Value, student.EthnicDatasourceAttribute.Value, student.ReligionAttribute.Value, student.HomeLanguageAttribute.Value,
         student.DFESMotherTongueAttribute.Value, student.Boarder, student.TravellerStatusAttribute.Value );
     }

@@ -239,6 +239,7 @@ namespace SIMS.Processes
       foreach( FamilyLink link in PeopleStore.LoadFamilyLinks( person.ID ) )
         student.FamilyLinks.Add( link );
       PeopleStore.LoadRecords( person.ID, student );
+      PeopleStore.LoadUdfValues( student.UDFValues, "PER", "STU", person.ID );
       Student = student;
       return StudentEditResult.Successful;
     }
@@ -277,6 +278,7 @@ namespace SIMS.Processes
           PeopleStore.SaveEmails( student.ID, student.Communication.Emails.Value.Cast<EMail>() );
           PeopleStore.SaveProficiencies( student.ID, student.CulturalDetails.ProficiencyInEnglishDetailsCollection.Value.Cast<StudentProficiencyInEnglish>() );
           PeopleStore.SaveRecords( student.ID, student );
+          PeopleStore.SaveUdfValues( student.UDFValues, student.ID );
           if( student.Changed.Contains( typeof( YearGroup ) ) )
             GroupStore.SetCurrent( student.ID, student.YearGroup );
           if( student.Changed.Contains( typeof( NationalCurriculumYear ) ) )

@@ -1,7 +1,8 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
 -- A person's records that the student and application edit processes save: nationalities and passports,
--- medical events and conditions, disabilities, school histories, free meals and meal patterns, and the
--- person's ethnicity, religion, languages, boarder and traveller values. Runs after sims.people.sql.
+-- medical events and conditions, disabilities, school histories, free meals and meal patterns, periods in
+-- care and as a young carer, values of user defined fields, and the person's ethnicity, religion, languages,
+-- boarder and traveller values. Runs after sims.people.sql and sims.properties.sql (udf_field).
 -- Lookups are kept as their descriptions; statuses as their names.
 
 ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
@@ -31,3 +32,9 @@ CREATE TABLE disability (disability_id INTEGER PRIMARY KEY, person_id INT NOT NU
 -- Schools a student or applicant attended before (home_school rows).
 CREATE TABLE school_history (school_history_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, school_id INT REFERENCES home_school, leaving_reason VARCHAR(100), enrolment_status VARCHAR(20),
   is_current BIT NOT NULL DEFAULT 0, date_of_arrival DATETIME, date_of_leaving DATETIME);
+-- Periods in the care of an authority (a student's in-care details, an applicant's care records).
+CREATE TABLE care_record (care_record_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, authority_code VARCHAR(20), authority VARCHAR(100), start_date DATETIME, end_date DATETIME);
+CREATE TABLE young_carer (young_carer_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, status VARCHAR(20), comment VARCHAR(255), start_date DATETIME, end_date DATETIME);
+-- Values of user defined fields: owner_id is the person's ID for a field held on a person, the application's
+-- for one held on an application. Kept as text (dates as yyyy-MM-dd, lookups as their udf_lookup_value ID).
+CREATE TABLE udf_value (field_id INT NOT NULL REFERENCES udf_field, owner_id INT NOT NULL, value VARCHAR(4000) NOT NULL, PRIMARY KEY (field_id, owner_id));

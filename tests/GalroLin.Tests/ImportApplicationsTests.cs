@@ -4,6 +4,8 @@ using System.Linq;
 using Common.Extensions;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
+using GalroLin.Models.Sims;
+using GalroLin.Processes.Export;
 using GalroLin.Processes.Import.Application;
 using GalroLin.Sims;
 using GalroLin.ViewModels;
@@ -110,6 +112,31 @@ namespace GalroLin.Tests
             application.RetrieveApplication(student.SimsApplicationId.Value);
             Assert.Equal("Ireland", Assert.Single(application.DetailedApplication.ApplicationNationalities.Cast<SIMS.Entities.Admissions.ApplicationNationality>()).IssuingNation.NationDesc);
             Assert.Equal("Asthma", Assert.Single(application.DetailedApplication.MedicalConditions.Cast<SIMS.Entities.Admissions.ApplicationMedicalCondition>()).Condition.Description);
+        }
+
+        [Fact]
+        public void ImportedContactNiNumberMedicalPracticeAndUdfAreReadBackByTheExport()
+        {
+            // Noah Evans's record names MIS ids of another school's database; here he is new.
+            var student = FromServer("1003", Enums.ImportType.NewApplications, s =>
+            {
+                (s.SimsStudentId, s.SimsApplicationId, s.Parents[0].SimsContactId) = (null, null, null);
+                s.AgencyName = "Northfield Medical Centre";
+                s.Parents[0].NiNumber = "AB-12-34-56-C";
+                s.Parents[0].Udfs = new List<SimsUdf> { new SimsUdf { SimsUdfId = "4", Description = "Emergency contact order", Value = "3" } };
+            });
+            Run(student);
+
+            Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
+            var simsApplication = new ExportApplicationProcess().GetSimsApplications().Single(a => a.ID == student.SimsApplicationId);
+            var exportFields = GetExportSyncGroups(true).SelectMany(g => g.SyncFields).ToList();
+            var exported = new ExportApplicationProcess().GenerateStudentData(new ExportableApplication(simsApplication), exportFields);
+
+            Assert.Empty(exported.SyncResult.Errors);
+            Assert.Equal("Northfield Medical Centre", exported.AgencyName);
+            var parent = exported.Parents.Single();
+            Assert.Equal("AB-12-34-56-C", parent.NiNumber);
+            Assert.Equal(("4", "3"), (parent.Udfs.Single().SimsUdfId, parent.Udfs.Single().Value));
         }
     }
 }
