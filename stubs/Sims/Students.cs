@@ -222,6 +222,7 @@ namespace SIMS.Processes
       if( row["date_of_admission"] is DateTime admission )
         student.DateOfAdmission = admission;
       student.DFESEnrolmentStatus = LookupStore.Get<DFESEnrolmentStatus>().ItemByCode( row["enrolment_status"] as string );
+      student.AttendanceMode = LookupStore.Find<AttendanceMode>( row["attendance_mode"] as string );
       student.YearGroup = GroupStore.Current<YearGroup>( person.ID );
       student.NationalCurriculumYear = GroupStore.Current<NationalCurriculumYear>( person.ID );
       student.RegGroup = GroupStore.Current<RegistrationGroup>( person.ID );
@@ -254,14 +255,18 @@ namespace SIMS.Processes
       Student.RegDetails.SetNCYearGroup();
     }
 
+    /// <summary>
+    /// Makes the student's AttendanceMode the one saved.
+    /// </summary>
     public void SetAttModeGroup()
     {
+      Student.Changed.Add( typeof( AttendanceMode ) );
     }
 
 
     /// <summary>
-    /// Saves the person, the student row, residences, telephones, e-mails and the groups set, in
-    /// one transaction.
+    /// Saves the person, the student row, residences, telephones, e-mails and the groups and
+    /// attendance mode set, in one transaction.
     /// </summary>
     public StudentEditResult Save()
     {
@@ -287,6 +292,8 @@ namespace SIMS.Processes
             GroupStore.SetCurrent( student.ID, student.RegGroup );
           if( student.Changed.Contains( typeof( House ) ) )
             GroupStore.SetCurrent( student.ID, student.House );
+          if( student.Changed.Contains( typeof( AttendanceMode ) ) )
+            PeopleStore.Execute( "UPDATE sims.student SET attendance_mode = @mode WHERE person_id = @id", ( "@mode", student.AttendanceMode?.Description ), ( "@id", student.ID ) );
           student.RegDetails.SaveDated();
           transaction.Commit();
           return StudentEditResult.SAVE_OK;

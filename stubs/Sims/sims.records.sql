@@ -1,8 +1,9 @@
 -- Stand-in for the school MIS database (SIMS .net); see README.md, "Stand-ins".
 -- A person's records that the student and application edit processes save: nationalities and passports,
 -- medical events and conditions, disabilities, school histories, free meals and meal patterns, periods in
--- care and as a young carer, values of user defined fields, and the person's ethnicity, religion, languages,
--- boarder and traveller values. Runs after sims.people.sql and sims.properties.sql (udf_field).
+-- care and as a young carer, values of user defined fields, the person's ethnicity, religion, languages,
+-- boarder and traveller values, and a student's attendance mode. Runs after sims.people.sql and
+-- sims.properties.sql (udf_field).
 -- Lookups are kept as their descriptions; statuses as their names.
 
 ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
@@ -12,6 +13,8 @@ ALTER TABLE person ADD COLUMN home_language VARCHAR(100);
 ALTER TABLE person ADD COLUMN mother_tongue VARCHAR(100);
 ALTER TABLE person ADD COLUMN boarder VARCHAR(100);
 ALTER TABLE person ADD COLUMN traveller VARCHAR(100);
+ALTER TABLE student ADD COLUMN attendance_mode VARCHAR(100);
+INSERT INTO lookup (lookup_type, lookup_id, code, description, display_order) VALUES ('AttendanceMode', 1, 'F', 'Full-time', 1), ('AttendanceMode', 2, 'X', 'Not applicable', 2);
 
 CREATE TABLE nationality (nationality_id INTEGER PRIMARY KEY, person_id INT NOT NULL REFERENCES person, nation VARCHAR(100), status VARCHAR(20), passport_number VARCHAR(50),
   name_on_passport VARCHAR(100), visa_number VARCHAR(50), issue_date DATETIME, expiry_date DATETIME, visa_expiry_date DATETIME);
