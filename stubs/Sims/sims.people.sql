@@ -65,6 +65,12 @@ CREATE VIEW stud_via_student_browse AS
     (SELECT description FROM current_group c WHERE c.person_id = p.person_id AND c.group_type = 'House') AS house_name
   FROM student s JOIN person p ON p.person_id = s.person_id;
 
+-- The attendance browse of students: the date of birth (column 6) as dd/mm/yyyy text.
+CREATE VIEW att_pix_student_browse AS
+  SELECT p.person_id, p.surname, p.forename, p.chosen_forename, p.gender,
+    (SELECT code FROM current_group c WHERE c.person_id = p.person_id AND c.group_type = 'RegGroup') AS reg_group, strftime('%d/%m/%Y', p.dob) AS dob
+  FROM student s JOIN person p ON p.person_id = s.person_id;
+
 CREATE VIEW stud_via_relations AS
   SELECT r.person_id AS student_id, r.contact_id, p.forename, p.surname, p.title, p.gender, r.priority,
     CASE WHEN r.parental_responsibility THEN 'T' ELSE 'F' END AS parental_responsibility, CASE WHEN r.legal_order THEN 'T' ELSE 'F' END AS legal_order, r.relation_type AS relation_desc
