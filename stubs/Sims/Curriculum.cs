@@ -257,13 +257,15 @@ namespace SIMS.Processes
     public static Curriculum Curriculum { get; private set; }
 
     /// <summary>
-    /// Reads the schemes, groups and supervisors again.
+    /// Reads again the schemes of the user's academic year (UserOptionsCache), their groups and
+    /// the groups of no scheme, and their supervisors.
     /// </summary>
     public static void Populate()
     {
       Database database = Cache.CurrentDatabase;
       Dictionary<int, CurrSchemeSummary> schemes = new Dictionary<int, CurrSchemeSummary>();
-      foreach( DataRow row in database.Query( "SELECT scheme_id, name, scheme_type, start_date, end_date FROM sims.curr_scheme ORDER BY scheme_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
+      foreach( DataRow row in database.Query( "SELECT s.scheme_id, s.name, s.scheme_type, s.start_date, s.end_date FROM sims.curr_scheme s JOIN sims.curr_academic_year y ON y.event_instance_id = @year WHERE s.start_date <= y.end_date AND s.end_date >= y.start_date ORDER BY s.scheme_id",
+        Array.Empty<IDataParameter>(), ( "@year", UserOptionsCache.UserOptions.AcademicYearEventInstanceID ) ).Tables[0].Rows )
         schemes.Add( (int)row["scheme_id"], CurrSchemeDetail.Summary( row ) );
 
       Dictionary<int, CurrGroup> groups = new Dictionary<int, CurrGroup>();
@@ -271,12 +273,17 @@ namespace SIMS.Processes
       {
         CurrGroup group = CurrSchemeDetail.Group( row );
         if( row["scheme_id"] is int schemeId )
-          group.BelongsToScheme = new CurrSchemeGroup( group, schemes[schemeId] );
+        {
+          if( !schemes.TryGetValue( schemeId, out CurrSchemeSummary scheme ) )
+            continue;
+          group.BelongsToScheme = new CurrSchemeGroup( group, scheme );
+        }
         groups.Add( group.GroupID, group );
       }
 
       foreach( DataRow row in database.Query( "SELECT s.group_id, s.main, p.person_id, coalesce(p.chosen_forename, p.forename) || ' ' || p.surname AS name FROM sims.curr_supervisor s JOIN sims.person p ON p.person_id = s.person_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
-        groups[(int)row["group_id"]].Supervisors.Add( new CurrSupervisor { Main = (bool)row["main"], Employee = new Employee { PersonID = (int)row["person_id"], ChosenFullName = row["name"] as string } } );
+        if( groups.TryGetValue( (int)row["group_id"], out CurrGroup supervised ) )
+          supervised.Supervisors.Add( new CurrSupervisor { Main = (bool)row["main"], Employee = new Employee { PersonID = (int)row["person_id"], ChosenFullName = row["name"] as string } } );
 
       Curriculum = new Curriculum( schemes.Values.ToList(), groups.Values.ToList() );
     }

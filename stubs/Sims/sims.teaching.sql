@@ -28,6 +28,10 @@ INSERT INTO census_star_subject VALUES (1, 'MA', 'Mathematics'), (2, 'EN', 'Engl
 INSERT INTO curr_scheme SELECT 1, 'Year 7', 'NC Year', start_date, end_date FROM curr_academic_year WHERE event_instance_id = 1;
 INSERT INTO curr_group VALUES (1, 1, 'Class', '7A/Ma1', 1), (2, 1, 'Class', '7A/En1', 2), (3, 1, 'Band', '7X', NULL), (4, NULL, 'Class', 'Old/Ma', 1);
 INSERT INTO curr_supervisor VALUES (1, 1, 1), (2, 1, 1);
+-- Next year's scheme of the same name, with its own 7A/Ma1.
+INSERT INTO curr_scheme SELECT 2, 'Year 7', 'NC Year', start_date, end_date FROM curr_academic_year WHERE event_instance_id = 2;
+INSERT INTO curr_group VALUES (5, 2, 'Class', '7A/Ma1', 1);
+INSERT INTO curr_supervisor VALUES (5, 1, 1);
 -- Reception with its registration groups RA and RB (the server's next-year groups); years 7 and 8
 -- with 7A and 8A (sims.people.sql's base groups 1-6).
 INSERT INTO base_group (base_group_id, group_type, code, description, start_date) VALUES

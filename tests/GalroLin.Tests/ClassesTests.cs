@@ -7,6 +7,7 @@ using System.Threading;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
 using GalroLin.Models.Sims;
+using GalroLin.Processes.Common;
 using GalroLin.Processes.Import.Class;
 using Newtonsoft.Json.Linq;
 using SIMS.Processes;
@@ -113,6 +114,25 @@ namespace GalroLin.Tests
             Assert.False(student.SyncResult.IsSuccess);
             Assert.StartsWith("Import Class: Could not import class for student 'Pupil Green'", student.Classes.Single().SyncResult.Errors.Single().Message);
             Assert.Equal("1", ClassesOf(110));
+        }
+
+        [Fact]
+        public void AfterAChangeOfAcademicYearThePupilIsPlacedInThatYearsClass()
+        {
+            var nextYear = new AcademicYearProcess().GetAcademicYears()[1];
+            Assert.True(new AcademicYearProcess().ChangeCurrentAcademicYear(nextYear.SimsId));
+            var process = new ImportClassProcess();
+            // The page lists the classes of the chosen year only: next year's 7A/Ma1 (5).
+            var simsClasses = process.GetClasses();
+            Assert.Equal(new[] { 5 }, simsClasses.Select(c => c.SimsClassId));
+            simsClasses.Single().SelectedGalroLinClasses = new ObservableCollection<GalroLinClass> { Class501() };
+            simsClasses.Single().IsMatched = true;
+            var student = Pupil("1002", "Green", 110);
+
+            process.Run(student, simsClasses);
+
+            Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
+            Assert.Equal("5", ClassesOf(110));
         }
     }
 }
