@@ -230,6 +230,8 @@ namespace SIMS.Processes.Admissions
       application.House = HouseGroups.ItemByID( row["house_id"] as int? ?? 0 );
       if( row["date_of_admission"] is DateTime admission )
         application.AdmissionDate = admission;
+      application.AdmissionNumberAttribute.Value = row["admission_number"] as string;
+      application.FSMReviewDate = row["fsm_review_date"] as DateTime?;
       loadUdfValues();
     }
 
@@ -266,6 +268,7 @@ namespace SIMS.Processes.Admissions
     /// </summary>
     public void LoadMedicalConditionDocuments( ApplicationMedicalCondition condition )
     {
+      DocumentStore.Load( condition );
     }
 
     /// <summary>
@@ -281,13 +284,20 @@ namespace SIMS.Processes.Admissions
 
     /// <summary>
     /// Saves the applicant, the application and its residences, telephones and e-mails in one
-    /// transaction. False, with the messages in errors (a "message" column), when it fails.
+    /// transaction. False, with the messages in errors (a "message" column), when it fails; with
+    /// checkDuplicates, a second application of the applicant in the same intake group fails.
     /// </summary>
     public bool Save( bool checkDuplicates, out DataTable errors )
     {
       errors = new DataTable();
       errors.Columns.Add( "message", typeof( string ) );
       DetailedApplication application = DetailedApplication;
+      if( checkDuplicates && PeopleStore.Table( "SELECT application_id FROM sims.application WHERE person_id = @person AND intake_group_id = @intake AND application_id <> @id",
+        ( "@person", application.Applicant.ID ), ( "@intake", application.AppliedIntakeGroup?.ID ), ( "@id", application.ID ) ).Rows.Count > 0 )
+      {
+        errors.Rows.Add( $"The applicant already has an application in the intake group '{application.AppliedIntakeGroup.Name}'." );
+        return false;
+      }
       using( DatabaseTransaction transaction = new DatabaseTransaction( Cache.CurrentDatabase ) )
       {
         try

@@ -396,6 +396,9 @@ namespace SIMS.Processes
         contact.NINumber = row["ni_number"] as string;
         contact.FirstLanguage = LookupStore.Find<ContactHomeLanguage>( row["first_language"] as string );
         contact.Translator = (bool)row["translator"];
+        contact.Honours = row["honours"] as string;
+        contact.ParentalBallot = (bool)row["parental_ballot"];
+        contact.Nation = LookupStore.Find<Nation>( row["nation"] as string );
       }
       foreach( PersonAddress residence in PeopleStore.LoadResidences<PersonAddress>( contact.ID ) )
         contact.ContResidencys.Add( residence );

@@ -150,8 +150,20 @@ namespace SIMS.Processes
         case Entities.Admissions.DetailedApplication application: return ( application.PersonID, "Person" );
         case Student student: return ( student.ID, "Person" );
         case DocumentFolder folder: return ( folder.PersonID, folder.Owner );
+        case StudentMedicalCondition condition: return conditionKey( condition.RecordID );
+        case Entities.Admissions.ApplicationMedicalCondition condition: return conditionKey( condition.RecordID );
         default: throw new NotSupportedException( entity.GetType().Name );
       }
+    }
+
+    /// <summary>
+    /// A medical condition's documents are stored under the condition's person and its row in the
+    /// medical_condition table.
+    /// </summary>
+    private static (int PersonID, string Owner) conditionKey( int recordId )
+    {
+      object person = PeopleStore.Table( "SELECT person_id FROM sims.medical_condition WHERE medical_condition_id = @id", ( "@id", recordId ) ).Rows.Cast<DataRow>().Select( r => r[0] ).FirstOrDefault();
+      return ( person as int? ?? 0, "MedicalCondition/" + recordId );
     }
 
     internal static void Load( IDocumentLinkedEntity entity )

@@ -177,8 +177,11 @@ namespace SIMS.Entities
       get { return LookupStore.Get<BaseGroupType>(); }
     }
 
-    public static ParentalAddresseeFormatType ParentalAddresseeFormat { get; set; }
-    public static ContactAddresseeFormat ContactAddresseeFormat { get; set; }
+    /// <summary>
+    /// The school's addressee formats (system_configuration), read at sign-in by MaintainCache.
+    /// </summary>
+    public static ParentalAddresseeFormatType ParentalAddresseeFormat { get; internal set; }
+    public static ContactAddresseeFormat ContactAddresseeFormat { get; internal set; }
   }
 
   public partial class ServiceChildrenEducationIndicator : AbstractDataLookup { }

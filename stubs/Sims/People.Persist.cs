@@ -318,6 +318,8 @@ namespace SIMS.Processes
       {
         ( "@condition", c.Condition?.Description ), ( "@information_received_on", date( c.InformationReceivedOn ) )
       } );
+      foreach( ApplicationMedicalCondition condition in application.MedicalConditions.Value.Cast<ApplicationMedicalCondition>() )
+        DocumentStore.Save( condition );
       SaveRows( "free_meal", personId, application.ApplicantFreeSchoolMeals.Where( m => m.State != enumEntityState.Deleted ), m => m.RecordID, ( m, id ) => m.RecordID = id,
         m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
       saveDisabilities( personId, application.ApplicantDisabilities.Value.Cast<StudentDisability>() );
@@ -444,6 +446,8 @@ namespace SIMS.Processes
       {
         ( "@condition", c.ConditionDescription?.Description ), ( "@status", c.Status.ToString() ), ( "@information_received_on", nullable( c.InformationReceivedOnAttribute ) )
       } );
+      foreach( StudentMedicalCondition condition in student.MedicalConditions.Value.Cast<StudentMedicalCondition>() )
+        DocumentStore.Save( condition );
       SaveRows( "free_meal", personId, student.AdditionalInformation.FreeMealDetails, m => m.RecordID, ( m, id ) => m.RecordID = id,
         m => freeMealColumns( m.BaseGroupID, m.BaseGroupTypeID, m.CountryAttribute, m.NotesAttribute, m.StartDateAttribute, m.EndDateAttribute ) );
       saveDisabilities( personId, student.AdditionalInformation.StudentDisabilities );

@@ -46,7 +46,8 @@ namespace SIMS.Processes
   }
 
   /// <summary>
-  /// Loads the cached entities of a signed-in user: the school and the system configuration.
+  /// Loads the cached entities of a signed-in user: the school and the system configuration
+  /// (region and addressee formats).
   /// </summary>
   public partial class MaintainCache
   {
@@ -55,6 +56,8 @@ namespace SIMS.Processes
       DataTable school = database.RetrieveDataTable( database.CreateCommand( "SELECT school_id, school_name, lea_number, lea_name, school_number FROM sims.school" ) );
       Cache.CurrentSchool = new School( school.Rows[0] );
       SystemConfigurationCache.ExtendedRegionCode = (string)database.RetrieveScalar( database.CreateCommand( "SELECT extended_region_code FROM sims.system_configuration" ) );
+      StudentCache.ParentalAddresseeFormat = Enum.Parse<ParentalAddresseeFormatType>( (string)database.RetrieveScalar( database.CreateCommand( "SELECT parental_addressee_format FROM sims.system_configuration" ) ) );
+      StudentCache.ContactAddresseeFormat = Enum.Parse<ContactAddresseeFormat>( (string)database.RetrieveScalar( database.CreateCommand( "SELECT contact_addressee_format FROM sims.system_configuration" ) ) );
     }
   }
 

@@ -196,6 +196,7 @@ namespace SIMS.Processes
     /// </summary>
     public void LoadMedicalConditionDocuments( StudentMedicalCondition condition )
     {
+      DocumentStore.Load( condition );
     }
   }
 
@@ -223,6 +224,12 @@ namespace SIMS.Processes
         student.DateOfAdmission = admission;
       student.DFESEnrolmentStatus = LookupStore.Get<DFESEnrolmentStatus>().ItemByCode( row["enrolment_status"] as string );
       student.AttendanceMode = LookupStore.Find<AttendanceMode>( row["attendance_mode"] as string );
+      student.FormerUPNAttribute.Value = row["former_upn"] as string;
+      student.LocalUPNAttribute.Value = row["local_upn"] as string;
+      student.ExamCandidate.UniqueCandidateIdentifier = row["unique_candidate_identifier"] as string;
+      student.ExamCandidate.ExamNumber = row["exam_number"] as string;
+      if( row["fsm_review_date"] is DateTime review )
+        student.FSMReviewDateAttribute.Value = review;
       student.YearGroup = GroupStore.Current<YearGroup>( person.ID );
       student.NationalCurriculumYear = GroupStore.Current<NationalCurriculumYear>( person.ID );
       student.RegGroup = GroupStore.Current<RegistrationGroup>( person.ID );

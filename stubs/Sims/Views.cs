@@ -37,14 +37,18 @@ namespace SIMS.Entities
       get { return $"{ChosenName ?? Forename} {Surname}".Trim(); }
     }
 
+    /// <summary>
+    /// The contact's roles ("Student", "Applicant", "Contact", "Staff"), as sims.stvw_vix_people
+    /// gives them.
+    /// </summary>
     public string RoleText
     {
-      get { return "Contact"; }
+      get { return PeopleStore.Table( "SELECT role_text FROM sims.stvw_vix_people WHERE person_id = @id", ( "@id", ID ) ).Rows.Cast<DataRow>().Select( r => r[0] as string ).FirstOrDefault(); }
     }
 
-    public string Honours { get; set; }
-    public bool ParentalBallot { get; set; }
-    public Nation Nation { get; set; }
+    public string Honours { get; internal set; }
+    public bool ParentalBallot { get; internal set; }
+    public Nation Nation { get; internal set; }
 
     /// <summary>
     /// The students and applicants the contact is related to.
@@ -82,12 +86,12 @@ namespace SIMS.Entities
   }
 
   /// <summary>
-  /// A student's entry for exams: the stand-in keeps none, so its numbers are blank.
+  /// A student's entry for exams: the numbers kept on the student row.
   /// </summary>
   public partial class ExamCandidate
   {
-    public string UniqueCandidateIdentifier { get; set; }
-    public string ExamNumber { get; set; }
+    public string UniqueCandidateIdentifier { get; internal set; }
+    public string ExamNumber { get; internal set; }
   }
 
   public partial class Student
@@ -203,7 +207,7 @@ namespace SIMS.Entities.Admissions
   public partial class DetailedApplication
   {
     public StringAttribute AdmissionNumberAttribute { get; } = new StringAttribute { Name = "Admission Number", MaxLength = 20 };
-    public DateTime? FSMReviewDate { get; set; }
+    public DateTime? FSMReviewDate { get; internal set; }
 
     public string Age
     {
@@ -237,15 +241,14 @@ namespace SIMS.Processes
   public partial class MaintainHomeSchool
   {
     /// <summary>
-    /// Loads a school: 0 for the database's own school, which has no sites stored; otherwise
-    /// the home_school row and its address as the one site.
+    /// Loads a school: 0 for the database's own school (the school row), otherwise the
+    /// home_school row; its address is the one site.
     /// </summary>
     public void Load( int schoolId, bool loadUdfs, string subEntityCode )
     {
       HomeSchool = new HomeSchool { Name = Cache.CurrentSchool?.SchoolName };
-      if( schoolId == 0 )
-        return;
-      DataTable table = PeopleStore.Table( "SELECT * FROM sims.home_school WHERE school_id = @id", ( "@id", schoolId ) );
+      DataTable table = schoolId == 0 ? PeopleStore.Table( "SELECT school_name, NULL AS school_type, address_id FROM sims.school" )
+        : PeopleStore.Table( "SELECT * FROM sims.home_school WHERE school_id = @id", ( "@id", schoolId ) );
       if( table.Rows.Count == 0 )
         return;
       HomeSchool.Name = table.Rows[0]["school_name"] as string;

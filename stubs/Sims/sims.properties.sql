@@ -2,7 +2,9 @@
 -- The school's properties that the app compares with the server's: more lookup values in
 -- sims.people.sql's lookup table (IDs from 101, clear of the people's; an inactive religion among
 -- them), a medical practice and a social services agency, the user defined fields, and the academic
--- year each user works in. Runs after sims.people.sql, whose tables it fills.
+-- year each user works in; and the school's address and the formats of the addressees the app
+-- builds (ParentalAddresseeFormatType and ContactAddresseeFormat names). Runs after
+-- sims.people.sql, whose tables it fills.
 
 -- A user defined field is held on a root entity type and is for sub entity types (the lookup
 -- table's RootEntityType and SubEntityType); its bounds are text, read as its type takes them.
@@ -21,7 +23,12 @@ INSERT INTO lookup (lookup_type, lookup_id, code, description, active, display_o
   ('RootEntityType', 101, 'APP', 'Application', 1, 2), ('SubEntityType', 101, 'APL', 'Applicant', 1, 3);
 
 INSERT INTO address (address_id, house_number, street, town, post_town, county, postcode, country) VALUES
-  (101, '3', 'Station Road', 'Northfield', 'Northfield', 'Northshire', 'NF3 6EF', 'United Kingdom');
+  (101, '3', 'Station Road', 'Northfield', 'Northfield', 'Northshire', 'NF3 6EF', 'United Kingdom'),
+  (102, NULL, 'School Lane', 'Northfield', 'Northfield', 'Northshire', 'NF1 1AA', 'United Kingdom');
+ALTER TABLE school ADD COLUMN address_id INT REFERENCES address;
+UPDATE school SET address_id = 102;
+ALTER TABLE system_configuration ADD COLUMN parental_addressee_format VARCHAR(20) NOT NULL DEFAULT 'Default';
+ALTER TABLE system_configuration ADD COLUMN contact_addressee_format VARCHAR(30) NOT NULL DEFAULT 'TitleInitialAndSurname';
 INSERT INTO agency (agency_id, name, agency_type, status, address_id) VALUES
   (101, 'Northfield Medical Centre', 'Medical', 'Current', 101), (102, 'Northshire Family Services', 'Social Services', 'Current', NULL);
 INSERT INTO agency_telephone (agency_id, number, location, device, main) VALUES (101, '01632 960100', 'Work', 'Telephone', 1);

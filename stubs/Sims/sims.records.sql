@@ -2,8 +2,10 @@
 -- A person's records that the student and application edit processes save: nationalities and passports,
 -- medical events and conditions, disabilities, school histories, free meals and meal patterns, periods in
 -- care and as a young carer, values of user defined fields, the person's ethnicity, religion, languages,
--- boarder and traveller values, and a student's attendance mode. Runs after sims.people.sql and
--- sims.properties.sql (udf_field).
+-- boarder and traveller values, and a student's attendance mode; and what the detail dialogs show of a
+-- contact (honours, parental ballot, nationality), a student (former and local UPN, exam candidate numbers,
+-- free meal review date) and an application (admission number, free meal review date). Runs after
+-- sims.people.sql and sims.properties.sql (udf_field).
 -- Lookups are kept as their descriptions; statuses as their names.
 
 ALTER TABLE person ADD COLUMN ethnicity VARCHAR(100);
@@ -41,3 +43,16 @@ CREATE TABLE young_carer (young_carer_id INTEGER PRIMARY KEY, person_id INT NOT 
 -- Values of user defined fields: owner_id is the person's ID for a field held on a person, the application's
 -- for one held on an application. Kept as text (dates as yyyy-MM-dd, lookups as their udf_lookup_value ID).
 CREATE TABLE udf_value (field_id INT NOT NULL REFERENCES udf_field, owner_id INT NOT NULL, value VARCHAR(4000) NOT NULL, PRIMARY KEY (field_id, owner_id));
+-- What the detail dialogs show.
+ALTER TABLE contact ADD COLUMN honours VARCHAR(20);
+ALTER TABLE contact ADD COLUMN parental_ballot BIT NOT NULL DEFAULT 0;
+ALTER TABLE contact ADD COLUMN nation VARCHAR(100);
+ALTER TABLE student ADD COLUMN former_upn VARCHAR(13);
+ALTER TABLE student ADD COLUMN local_upn VARCHAR(13);
+ALTER TABLE student ADD COLUMN unique_candidate_identifier VARCHAR(13);
+ALTER TABLE student ADD COLUMN exam_number VARCHAR(4);
+ALTER TABLE student ADD COLUMN fsm_review_date DATETIME;
+ALTER TABLE application ADD COLUMN admission_number VARCHAR(20);
+ALTER TABLE application ADD COLUMN fsm_review_date DATETIME;
+UPDATE contact SET honours = 'BA', parental_ballot = 1, nation = 'United Kingdom' WHERE person_id = 102;
+UPDATE student SET local_upn = 'L00200100', unique_candidate_identifier = '99912340C0001', exam_number = '0001' WHERE person_id = 101;
