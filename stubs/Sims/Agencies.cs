@@ -10,7 +10,7 @@ namespace SIMS.Entities
   public partial class AgencyType : AbstractDataLookup { }
   public partial class AgencyLinkType : AbstractDataLookup { }
 
-  public enum AgencyStatus { Current, Active, Pending, Inactive }
+  public enum AgencyStatus { Current, Active, Pending }
 
   /// <summary>
   /// An agency as the browse lists it.

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace SIMS.Entities
 {
-  public enum InformationDomainEnum { None, StudentYoungCarer, RETRIEVAL_RESPONSE }
+  public enum InformationDomainEnum { StudentYoungCarer, RETRIEVAL_RESPONSE }
 
   /// <summary>
   /// One value of an entity, which can be null; a required one that is null is a validation error.
@@ -112,14 +112,6 @@ namespace SIMS.Entities
 
   public partial class StringAttribute : ValueAttribute<string>
   {
-    public StringAttribute()
-    {
-    }
-
-    public StringAttribute( InformationDomainEnum domain ) : base( domain )
-    {
-    }
-
     /// <summary>
     /// The longest value allowed; 0 for no limit.
     /// </summary>
@@ -135,35 +127,17 @@ namespace SIMS.Entities
 
   public partial class IntegerAttribute : ValueAttribute<int>
   {
-    public IntegerAttribute()
-    {
-    }
-
-    public IntegerAttribute( InformationDomainEnum domain ) : base( domain )
-    {
-    }
   }
 
   public partial class DoubleAttribute : ValueAttribute<double>
   {
-    public DoubleAttribute()
-    {
-    }
-
-    public DoubleAttribute( InformationDomainEnum domain ) : base( domain )
+    internal DoubleAttribute()
     {
     }
   }
 
   public partial class BoolAttribute : ValueAttribute<bool>
   {
-    public BoolAttribute()
-    {
-    }
-
-    public BoolAttribute( InformationDomainEnum domain ) : base( domain )
-    {
-    }
   }
 
   /// <summary>
@@ -195,7 +169,7 @@ namespace SIMS.Entities
 
   public partial class DateAttribute : DateTimeAttribute
   {
-    public DateAttribute()
+    internal DateAttribute()
     {
     }
 
@@ -209,13 +183,6 @@ namespace SIMS.Entities
   /// </summary>
   public partial class ObjectAttribute : ValueAttribute<object>
   {
-    public ObjectAttribute()
-    {
-    }
-
-    public ObjectAttribute( InformationDomainEnum domain ) : base( domain )
-    {
-    }
   }
 
   /// <summary>
@@ -224,13 +191,6 @@ namespace SIMS.Entities
   /// </summary>
   public partial class EntityAttribute : ValueAttribute<dynamic>
   {
-    public EntityAttribute()
-    {
-    }
-
-    public EntityAttribute( InformationDomainEnum domain ) : base( domain )
-    {
-    }
   }
 
   /// <summary>
@@ -250,10 +210,6 @@ namespace SIMS.Entities
   /// </summary>
   public partial class ListAttribute : ValueAttribute<EntityCollection>, IEnumerable
   {
-    public ListAttribute()
-    {
-    }
-
     public ListAttribute( EntityCollection collection )
     {
       Value = collection;
@@ -265,11 +221,6 @@ namespace SIMS.Entities
     public void Add( object item )
     {
       Value.Add( item );
-    }
-
-    public int Count
-    {
-      get { return Value?.Count ?? 0; }
     }
 
     public void Remove( object item )
@@ -344,12 +295,6 @@ namespace SIMS.Entities
       get { return this; }
     }
 
-    [System.Runtime.CompilerServices.IndexerName( "Entry" )]
-    public object this[ int index ]
-    {
-      get { return items[index]; }
-    }
-
     public void Add( object item )
     {
       items.Add( item );
@@ -400,11 +345,6 @@ namespace SIMS.Entities
       }
     }
 
-    public bool Valid()
-    {
-      return ValidationErrors.Count == 0;
-    }
-
     public IEnumerator GetEnumerator()
     {
       return items.GetEnumerator();
@@ -445,12 +385,6 @@ namespace SIMS.Entities
     {
       foreach( T item in items )
         Add( item );
-    }
-
-    [System.Runtime.CompilerServices.IndexerName( "Entry" )]
-    public new T this[ int index ]
-    {
-      get { return (T)items[index]; }
     }
 
     public new T ItemByID( int id )

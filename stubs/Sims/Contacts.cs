@@ -82,13 +82,9 @@ namespace SIMS.Entities
     bool Correspondence { get; set; }
     bool PupilReport { get; set; }
     bool LegalOrder { get; set; }
-    bool CopyBills { get; set; }
     BoolAttribute ElectronicCommunicationAttribute { get; }
-    IntegerAttribute ContextIdAttribute { get; }
-    EntityAttribute ContactPrioritySourceAttribute { get; }
     ContactPrioritySource ContactPrioritySource { get; }
     StudentContactStatus Status { get; set; }
-    int ContextId { get; set; }
   }
 
   /// <summary>

@@ -263,7 +263,7 @@ namespace SIMS.Processes
       if( connection != null )
         return connection;
       if( !File.Exists( filePath ) )
-        throw new SqliteException( $"Cannot open database \"{databaseName}\" requested by the login. The login failed.", 14 );
+        throw new SqliteException( $"The MIS database file of \"{databaseName}\" is missing from its folder.", 14 );
 
       SqliteConnection opened = new SqliteConnection( "Data Source=:memory:;Pooling=False" );
       opened.Open();

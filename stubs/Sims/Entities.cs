@@ -46,10 +46,7 @@ namespace SIMS.Entities
   {
     public DatabaseMode( bool value )
     {
-      Value = value;
     }
-
-    public bool Value { get; }
   }
 
   /// <summary>
@@ -106,18 +103,7 @@ namespace SIMS.Entities
   {
     public Signature( DataRow row )
     {
-      ID = (int)row["signature"];
-      Login = row["login_name"] as string;
-      ModuleCode = row["module_code"] as string;
-      Workstation = row["workstation"] as string;
-      Started = (DateTime)row["started"];
     }
-
-    public int ID { get; }
-    public string Login { get; }
-    public string ModuleCode { get; }
-    public string Workstation { get; }
-    public DateTime Started { get; }
   }
 
   public partial class SignatureCollection : Collection<Signature>
@@ -158,9 +144,6 @@ namespace SIMS.Entities
 
     public ThirdPartyPublicationAttribute( enumType types )
     {
-      Types = types;
     }
-
-    public enumType Types { get; }
   }
 }

@@ -5,7 +5,7 @@ using SIMS.Entities;
 
 namespace SIMS.Entities
 {
-  public enum UserMessageEventEnum { err, warning, info }
+  public enum UserMessageEventEnum { err }
 
   /// <summary>
   /// A message the MIS gives its user, such as the reason a save failed.

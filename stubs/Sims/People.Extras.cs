@@ -89,7 +89,7 @@ namespace SIMS.Processes
 
 namespace SIMS.Entities
 {
-  public enum SENNeedStatus { Current, Ended }
+  public enum SENNeedStatus { Current }
 
   /// <summary>
   /// A status a student held from a date.

@@ -10,11 +10,11 @@ using SIMS.Processes;
 namespace SIMS.Entities
 {
   public enum StatusEnum { Current, Active, Inactive }
-  public enum NationalityStatus { Current, Previous, New }
+  public enum NationalityStatus { Current, New }
   public enum MedicalEventStatus { New, Existing, Current }
   public enum MedicalConditionStatus { Active, Inactive }
   public enum SchoolHistoryStatus { New, Saved }
-  public enum enumEntityState { Unchanged, Added, Modified, Deleted }
+  public enum enumEntityState { Unchanged, Added, Deleted }
 
   /// <summary>
   /// An assessment of a person's proficiency in English (the english_proficiency table).

@@ -7,7 +7,7 @@ using SIMS.Entities;
 
 namespace SIMS.Entities
 {
-  public enum SchoolSiteState { Default, New, Edited }
+  public enum SchoolSiteState { Default, New }
 
   public partial class School : IIDEntity
   {

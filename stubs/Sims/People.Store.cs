@@ -36,11 +36,6 @@ namespace SIMS.Processes
       return attribute.IsNull ? null : (object)attribute.Value;
     }
 
-    private static object nullable( bool isNull, DateTime value )
-    {
-      return isNull ? null : (object)value;
-    }
-
     /// <summary>
     /// Fills a person's names, gender, title, date of birth, salutation, addressee and photo;
     /// false when there is no such person.

@@ -77,7 +77,7 @@ namespace SIMS.Entities
   /// </summary>
   public partial class UDFValue
   {
-    public UDFValue( UDFSimpleField field )
+    internal UDFValue( UDFSimpleField field )
     {
       Field = field;
       switch( field.FieldTypeCode )

@@ -31,7 +31,7 @@ namespace SIMS.Entities
   }
 
   public enum AddressState { Default, Existing, NewLow, Edited, Created, Matched, Deleted, Confirmed, New, Removed }
-  public enum TelephoneState { Default, New, Created, Edited, Deleted, NewLow }
+  public enum TelephoneState { Default, Edited, Deleted, NewLow }
   public enum EMailState { Default, New, Created, Edited, Deleted }
   public enum ResidencyStatus { Current, New, NoLongerResiding, WentTo, HomeResidency, LivesAtHome, Left, Removed, Confirmed }
 
@@ -270,7 +270,6 @@ namespace SIMS.Entities
     string HouseNumber { get; }
     string Street { get; }
     string District { get; }
-    string Town { get; }
     string PostTown { get; }
     string County { get; }
     string Postcode { get; }

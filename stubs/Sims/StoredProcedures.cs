@@ -42,7 +42,7 @@ namespace SIMS.Processes
         MethodInfo method = typeof( StoredProcedures ).GetMethods( BindingFlags.Static | BindingFlags.NonPublic )
           .FirstOrDefault( m => string.Equals( m.GetCustomAttribute<DatabaseCommandAttribute>()?.StoredProcedureName, command.CommandText, StringComparison.OrdinalIgnoreCase ) );
         if( method == null )
-          throw new SqliteException( $"Could not find stored procedure '{command.CommandText}'.", 1 );
+          throw new SqliteException( $"The stand-in answers no procedure named '{command.CommandText}'.", 1 );
         procedure = method.CreateDelegate<Func<Database, IDbCommand, DataSet>>();
       }
       return procedure( database, command );

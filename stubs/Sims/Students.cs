@@ -62,11 +62,6 @@ namespace SIMS.Entities
       student.Changed.Add( typeof( NationalCurriculumYear ) );
     }
 
-    public void SetRegGroup()
-    {
-      student.Changed.Add( typeof( RegistrationGroup ) );
-    }
-
     /// <summary>
     /// Records the boarder status from the start date.
     /// </summary>

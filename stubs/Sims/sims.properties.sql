@@ -3,7 +3,8 @@
 -- sims.people.sql's lookup table (IDs from 101, clear of the people's; an inactive religion among
 -- them), a medical practice and a social services agency, the user defined fields, and the academic
 -- year each user works in; and the school's address and the formats of the addressees the app
--- builds (ParentalAddresseeFormatType and ContactAddresseeFormat names). Runs after
+-- builds (ParentalAddresseeFormatType 'Default' or 'Initials', ContactAddresseeFormat
+-- 'TitleInitialAndSurname' or 'TitleAndSurname'). Runs after
 -- sims.people.sql, whose tables it fills.
 
 -- A user defined field is held on a root entity type and is for sub entity types (the lookup
