@@ -187,9 +187,6 @@ namespace GalroLin.Views.Windows
             Common.Log.Event("Opening Sign in screen");
             Common.Log.Event("Closed");
             Close();
-
-            var signInWindow = new SignInWindow(false, false);
-            signInWindow.Show();
         }
 
         #endregion
