@@ -140,7 +140,7 @@ namespace GalroLin.Views.Dialogs
             try
             {
                 // Failures are only logged; the user sees no message.
-                Process.Start(Session.SchoolApiUrl);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl);
             }
             catch (System.Exception ex)
             {

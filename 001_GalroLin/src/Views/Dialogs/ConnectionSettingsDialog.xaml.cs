@@ -524,7 +524,7 @@ namespace GalroLin.Views.Dialogs
                 // select a file.
                 if (!File.Exists(appPath))
                 {
-                    System.Diagnostics.Process.Start(AppDomain.CurrentDomain.BaseDirectory);
+                    WindowHelpers.OpenWithShell(AppDomain.CurrentDomain.BaseDirectory);
                     return;
                 }
 
@@ -554,7 +554,7 @@ namespace GalroLin.Views.Dialogs
             {
                 if (!File.Exists(appPath))
                 {
-                    System.Diagnostics.Process.Start(AppDomain.CurrentDomain.BaseDirectory);
+                    WindowHelpers.OpenWithShell(AppDomain.CurrentDomain.BaseDirectory);
                     return;
                 }
 

@@ -234,7 +234,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start("https://home.example/en-gb/admissions-sims-app");
+                WindowHelpers.OpenWithShell("https://home.example/en-gb/admissions-sims-app");
             }
             catch (Exception ex)
             {
@@ -271,7 +271,7 @@ namespace GalroLin.Views.Dialogs
             {
                 if (IsExternalLinkUri(e.Uri))
                 {
-                    Process.Start(e.Uri);
+                    WindowHelpers.OpenWithShell(e.Uri);
                 }
 
                 // Marking the request handled stops WebView2 from opening its own popup window,
@@ -294,7 +294,7 @@ namespace GalroLin.Views.Dialogs
                 {
                     if (IsExternalLinkUri(e.Uri))
                     {
-                        Process.Start(e.Uri);
+                        WindowHelpers.OpenWithShell(e.Uri);
                     }
 
                     // Every valid URI navigation inside the message is cancelled, so the view

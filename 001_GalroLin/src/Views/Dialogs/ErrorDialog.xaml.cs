@@ -4,6 +4,7 @@ using System.Windows;
 using Common;
 using Common.Controls;
 using Common.Extensions;
+using Common.Helpers;
 using Common.Shared;
 using Humanizer;
 
@@ -69,7 +70,7 @@ namespace GalroLin.Views.Dialogs
             // failures are logged rather than allowed to crash the dialog.
             try
             {
-                Process.Start(_helpUrl);
+                WindowHelpers.OpenWithShell(_helpUrl);
             }
             catch (Exception exception)
             {

@@ -423,7 +423,7 @@ namespace GalroLin.Views.Dialogs
             {
                 // Opens the URL in the default browser. Failures are logged and not shown to the
                 // user.
-                Process.Start($"{Session.SchoolApiUrl}students/{student.GalroLinId}");
+                WindowHelpers.OpenWithShell($"{Session.SchoolApiUrl}students/{student.GalroLinId}");
             }
             catch (Exception exception)
             {

@@ -201,7 +201,7 @@ namespace GalroLin.Views.Dialogs
             {
                 // The profile page is opened through the shell with the system's default handler
                 // for the URL.
-                Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
             }
             catch (Exception ex)
             {
@@ -654,7 +654,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
             }
             catch (Exception ex)
             {

@@ -177,7 +177,7 @@ public partial class InvalidStudentDataDialog
             {
                 // Opens the applicant in the default browser. The URL is the session base address
                 // followed by the Admissions+ id, so the base address has to end with a slash.
-                Process.Start($"{Session.SchoolApiUrl}students/{student.GalroLinId}");
+                WindowHelpers.OpenWithShell($"{Session.SchoolApiUrl}students/{student.GalroLinId}");
             }
             catch (Exception ex)
             {
@@ -525,7 +525,7 @@ public partial class InvalidStudentDataDialog
 
         try
         {
-            Process.Start($"{Session.SchoolApiUrl}students/{student.GalroLinId}");
+            WindowHelpers.OpenWithShell($"{Session.SchoolApiUrl}students/{student.GalroLinId}");
         }
         catch (Exception ex)
         {

@@ -240,7 +240,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start("https://www.vendor.example/en-gb/admissions-app");
+                WindowHelpers.OpenWithShell("https://www.vendor.example/en-gb/admissions-app");
             }
             catch (Exception ex)
             {
@@ -288,7 +288,7 @@ namespace GalroLin.Views.Dialogs
             try
             {
                 if (IsWebUri(e.Uri))
-                    Process.Start(e.Uri);
+                    WindowHelpers.OpenWithShell(e.Uri);
                 e.Handled = true;
             }
             catch (Exception ex)
@@ -311,7 +311,7 @@ namespace GalroLin.Views.Dialogs
                 if (e.Uri.IsValidUri())
                 {
                     if (IsWebUri(e.Uri))
-                        Process.Start(e.Uri);
+                        WindowHelpers.OpenWithShell(e.Uri);
                     e.Cancel = true;
                 }
             }

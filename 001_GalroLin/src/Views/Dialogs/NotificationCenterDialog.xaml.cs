@@ -215,7 +215,7 @@ namespace GalroLin.Views.Dialogs
 
 			try
 			{
-				System.Diagnostics.Process.Start(e.Uri);
+				WindowHelpers.OpenWithShell(e.Uri);
 				e.Handled = true;
 			}
 			catch (Exception ex)
@@ -232,7 +232,7 @@ namespace GalroLin.Views.Dialogs
 			{
 				if (e.Uri.IsValidUri())
 				{
-					System.Diagnostics.Process.Start(e.Uri);
+					WindowHelpers.OpenWithShell(e.Uri);
 					e.Cancel = true;
 				}
 			}

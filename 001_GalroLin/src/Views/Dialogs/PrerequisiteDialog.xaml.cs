@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Common;
+using Common.Helpers;
 
 namespace GalroLin.Views.Dialogs
 {
@@ -43,7 +44,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                System.Diagnostics.Process.Start("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+                WindowHelpers.OpenWithShell("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
             }
             catch (Exception exception)
             {

@@ -1863,7 +1863,7 @@ namespace GalroLin.Views.Dialogs
             {
                 // The URL is built as the school API base plus "students/" plus the id;
                 // Process.Start hands it to the shell, and any failure is logged.
-                Process.Start(Session.SchoolApiUrl + "students/" + CurrentMatchingContact.GalroLinStudent.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + CurrentMatchingContact.GalroLinStudent.GalroLinId);
             }
             catch (Exception exception)
             {
@@ -1882,7 +1882,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start(Session.SchoolApiUrl + "parents/" + CurrentMatchingContact.GalroLinParent.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "parents/" + CurrentMatchingContact.GalroLinParent.GalroLinId);
             }
             catch (Exception exception)
             {

@@ -330,7 +330,7 @@ namespace GalroLin.Views.Dialogs
             {
                 // Opens the parent's page, built from the session's school API URL, with the
                 // shell. A failure is only logged and does not surface to the user.
-                Process.Start(Session.SchoolApiUrl + $"parents/{mismatchingContact.GalroLinParent?.GalroLinId}");
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + $"parents/{mismatchingContact.GalroLinParent?.GalroLinId}");
             }
             catch (Exception exception)
             {
@@ -354,7 +354,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start(Session.SchoolApiUrl + $"students/{mismatchingContact.GalroLinParent?.GalroLinStudentId}");
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + $"students/{mismatchingContact.GalroLinParent?.GalroLinStudentId}");
             }
             catch (Exception exception)
             {

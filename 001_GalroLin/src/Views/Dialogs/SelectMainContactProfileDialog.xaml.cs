@@ -277,7 +277,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start(Session.SchoolApiUrl + "parents/" + parent.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "parents/" + parent.GalroLinId);
             }
             catch (Exception ex)
             {
@@ -291,7 +291,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
             }
             catch (Exception ex)
             {
@@ -545,7 +545,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                Process.Start(Session.SchoolApiUrl + "parents/" + parent.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "parents/" + parent.GalroLinId);
             }
             catch (Exception ex)
             {

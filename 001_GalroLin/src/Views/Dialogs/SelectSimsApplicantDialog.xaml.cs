@@ -167,7 +167,7 @@ public partial class SelectSimsApplicantDialog
         Log.Event("Viewing A+ student on browser");
         try
         {
-            Process.Start(Session.SchoolApiUrl + "students/" + _linkedStudent.GalroLinId);
+            WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + _linkedStudent.GalroLinId);
         }
         catch (Exception ex)
         {

@@ -195,7 +195,7 @@ namespace GalroLin.Views.Dialogs
                 Log.Event("Button Referral is OnClick");
                 try
                 {
-                    Process.Start($"{Session.SchoolApiUrl}application_forms/{Session.DefaultApplicationFormId}/billings");
+                    WindowHelpers.OpenWithShell($"{Session.SchoolApiUrl}application_forms/{Session.DefaultApplicationFormId}/billings");
                 }
                 catch (Exception ex)
                 {

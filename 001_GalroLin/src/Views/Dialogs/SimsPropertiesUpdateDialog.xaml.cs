@@ -283,7 +283,7 @@ namespace GalroLin.Views.Dialogs
 
             try
             {
-                System.Diagnostics.Process.Start("https://www.loom.com/share/9ec54dced4ed441d8e99e343fe959870");
+                WindowHelpers.OpenWithShell("https://www.loom.com/share/9ec54dced4ed441d8e99e343fe959870");
             }
             catch (Exception exception)
             {

@@ -463,7 +463,7 @@ namespace GalroLin.Views.Dialogs
             {
                 // Opens the pupil's page in the default browser; if the start fails, it is logged
                 // instead of crashing the dialog.
-                Process.Start(Session.SchoolApiUrl + "students/" + _currentStudent.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + _currentStudent.GalroLinId);
             }
             catch (Exception ex)
             {

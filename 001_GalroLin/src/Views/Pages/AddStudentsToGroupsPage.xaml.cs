@@ -715,7 +715,7 @@ public partial class AddStudentsToGroupsPage : BasePage
         {
             try
             {
-                Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
             }
             catch (Exception exception)
             {
@@ -1868,7 +1868,7 @@ public partial class AddStudentsToGroupsPage : BasePage
 
         try
         {
-            Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+            WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
         }
         catch (Exception exception)
         {
@@ -2076,7 +2076,7 @@ public partial class AddStudentsToGroupsPage : BasePage
 
         try
         {
-            Process.Start("https://www.loom.com/share/c9910df41c004da9a22145eb608490dc");
+            WindowHelpers.OpenWithShell("https://www.loom.com/share/c9910df41c004da9a22145eb608490dc");
         }
         catch (Exception exception)
         {

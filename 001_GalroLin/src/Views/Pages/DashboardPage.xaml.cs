@@ -443,7 +443,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                System.Diagnostics.Process.Start(
+                WindowHelpers.OpenWithShell(
                     "https://www.loom.com/share/c9910df41c004da9a22145eb608490dc");
             }
             catch (Exception ex)

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Common;
 using Common.Extensions;
+using Common.Helpers;
 using static Common.Log;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
@@ -143,7 +144,7 @@ namespace GalroLin.Views.Pages
             {
                 // Process.Start with a URL opens it in the default browser; failures are logged
                 // rather than shown.
-                System.Diagnostics.Process.Start(SchoolApiUrl + "students/" + galroLinStudent.GalroLinId);
+                WindowHelpers.OpenWithShell(SchoolApiUrl + "students/" + galroLinStudent.GalroLinId);
             }
             catch (Exception ex)
             {
@@ -236,7 +237,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                System.Diagnostics.Process.Start("https://www.loom.com/share/6ef4d7d4f65049cb85052ea474c0fbea");
+                WindowHelpers.OpenWithShell("https://www.loom.com/share/6ef4d7d4f65049cb85052ea474c0fbea");
             }
             catch (Exception ex)
             {
@@ -254,7 +255,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                System.Diagnostics.Process.Start(SchoolApiUrl + exportableForm?.DuplicateStudentsUrl);
+                WindowHelpers.OpenWithShell(SchoolApiUrl + exportableForm?.DuplicateStudentsUrl);
             }
             catch (Exception ex)
             {

@@ -721,7 +721,7 @@ namespace GalroLin.Views.Pages
             // on.
             try
             {
-                Process.Start("https://www.loom.com/share/c9910df41c004da9a22145eb608490dc");
+                WindowHelpers.OpenWithShell("https://www.loom.com/share/c9910df41c004da9a22145eb608490dc");
             }
             catch (Exception ex)
             {

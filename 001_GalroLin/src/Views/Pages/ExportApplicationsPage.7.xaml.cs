@@ -567,7 +567,7 @@ namespace GalroLin.Views.Pages
 
                     // The browser is opened through the shell, using the school API base followed
                     // by the exported record id.
-                    Process.Start(Session.SchoolApiUrl + "students/" + exportedStudent.GalroLinId);
+                    WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + exportedStudent.GalroLinId);
                 }
                 catch (Exception e)
                 {
@@ -594,7 +594,7 @@ namespace GalroLin.Views.Pages
                         return true;
                     }
 
-                    Process.Start(Session.SchoolApiUrl + "students/" + exportedApplication.GalroLinId);
+                    WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + exportedApplication.GalroLinId);
                 }
                 catch (Exception e)
                 {

@@ -464,7 +464,7 @@ namespace GalroLin.Views.Pages
                 var viewOnGalroLinUrl = $"{Session.SchoolApiUrl}students/{student.GalroLinId}";
                 // Process.Start with a URL opens it in the default browser on .NET Framework. Any
                 // failure is only logged.
-                Process.Start(viewOnGalroLinUrl);
+                WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
             {
@@ -504,7 +504,7 @@ namespace GalroLin.Views.Pages
             try
             {
                 var viewOnGalroLinUrl = $"{Session.SchoolApiUrl}parents/{parent.GalroLinId}";
-                Process.Start(viewOnGalroLinUrl);
+                WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
             {
@@ -518,7 +518,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start("https://help.example/videos/no-application-form");
+                WindowHelpers.OpenWithShell("https://help.example/videos/no-application-form");
             }
             catch (Exception exception)
             {
@@ -541,7 +541,7 @@ namespace GalroLin.Views.Pages
             try
             {
                 var viewOnGalroLinUrl = $@"{Session.SchoolApiUrl}students/{matchingStudent.GalroLinStudent.GalroLinId}";
-                Process.Start(viewOnGalroLinUrl);
+                WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
             {
@@ -561,7 +561,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start("https://help.example/videos/addresses-guideline");
+                WindowHelpers.OpenWithShell("https://help.example/videos/addresses-guideline");
             }
             catch (Exception exception)
             {
@@ -579,7 +579,7 @@ namespace GalroLin.Views.Pages
             try
             {
                 // If the form is not found, the null-conditional leaves only the base school URL.
-                Process.Start($@"{Session.SchoolApiUrl}{selectedForm?.DuplicateStudentsUrl}");
+                WindowHelpers.OpenWithShell($@"{Session.SchoolApiUrl}{selectedForm?.DuplicateStudentsUrl}");
             }
             catch (Exception exception)
             {

@@ -434,7 +434,7 @@ namespace GalroLin.Views.Pages
             {
                 try
                 {
-                    Process.Start(Helpers.Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                    WindowHelpers.OpenWithShell(Helpers.Session.SchoolApiUrl + "students/" + student.GalroLinId);
                 }
                 catch (Exception exception)
                 {
@@ -451,7 +451,7 @@ namespace GalroLin.Views.Pages
                 {
                     try
                     {
-                        Process.Start(Helpers.Session.SchoolApiUrl + "parents/" + simsMatchingPerson.GalroLinParent.GalroLinId);
+                        WindowHelpers.OpenWithShell(Helpers.Session.SchoolApiUrl + "parents/" + simsMatchingPerson.GalroLinParent.GalroLinId);
                     }
                     catch (Exception exception)
                     {
@@ -465,7 +465,7 @@ namespace GalroLin.Views.Pages
                 {
                     try
                     {
-                        Process.Start(Helpers.Session.SchoolApiUrl + "students/" + simsMatchingPerson.GalroLinStudent.GalroLinId);
+                        WindowHelpers.OpenWithShell(Helpers.Session.SchoolApiUrl + "students/" + simsMatchingPerson.GalroLinStudent.GalroLinId);
                     }
                     catch (Exception exception)
                     {

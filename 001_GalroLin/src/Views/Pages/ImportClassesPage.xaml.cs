@@ -685,7 +685,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start($"{Session.SchoolApiUrl}students/{s.GalroLinId}");
+                WindowHelpers.OpenWithShell($"{Session.SchoolApiUrl}students/{s.GalroLinId}");
             }
             catch (Exception ex)
             {
@@ -1578,7 +1578,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start($"{Session.SchoolApiUrl}students/{s.GalroLinId}");
+                WindowHelpers.OpenWithShell($"{Session.SchoolApiUrl}students/{s.GalroLinId}");
             }
             catch (Exception ex)
             {
@@ -1693,7 +1693,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start("https://help.example/activate-application-form");
+                WindowHelpers.OpenWithShell("https://help.example/activate-application-form");
             }
             catch (Exception ex)
             {

@@ -903,7 +903,7 @@ namespace GalroLin.Views.Pages
             {
                 // The link is built from Session.SchoolApiUrl plus "students/" and the applicant's
                 // GalroLinId. A failure to open it is logged and not shown.
-                System.Diagnostics.Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
             }
             catch (Exception exception)
             {
@@ -979,7 +979,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                System.Diagnostics.Process.Start("https://help.example/activate-application-form");
+                WindowHelpers.OpenWithShell("https://help.example/activate-application-form");
             }
             catch (Exception exception)
             {
@@ -1686,7 +1686,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                System.Diagnostics.Process.Start(Session.SchoolApiUrl + "students/" + student.GalroLinId);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + student.GalroLinId);
             }
             catch (Exception exception)
             {

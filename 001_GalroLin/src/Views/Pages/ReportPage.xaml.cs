@@ -413,7 +413,7 @@ namespace GalroLin.Views.Pages
             {
                 // This opens the saved copy with the shell's default program for .html files. A
                 // failure is only logged.
-                Process.Start(Path.Combine(_downloadPath, _fileName));
+                WindowHelpers.OpenWithShell(Path.Combine(_downloadPath, _fileName));
             }
             catch (Exception e)
             {
@@ -1128,7 +1128,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start(HELP_VIDEO_URL);
+                WindowHelpers.OpenWithShell(HELP_VIDEO_URL);
             }
             catch (Exception ex)
             {

@@ -175,7 +175,7 @@ namespace GalroLin.Views.Pages
             {
                 // The path is handed to the shell, so the file opens in whatever program is
                 // registered for .csv.
-                Process.Start(_exportFilePath);
+                WindowHelpers.OpenWithShell(_exportFilePath);
             }
             catch (Exception ex)
             {

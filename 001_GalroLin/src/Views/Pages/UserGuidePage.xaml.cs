@@ -166,7 +166,7 @@ namespace GalroLin.Views.Pages
 			{
 				// Process.Start hands the URL to the shell, which opens it in the default browser;
 				// any failure is caught below and shown in the snackbar.
-				Process.Start(userGuide.Url);
+				WindowHelpers.OpenWithShell(userGuide.Url);
 			}
 			catch (Exception exception)
 			{

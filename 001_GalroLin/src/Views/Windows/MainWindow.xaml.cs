@@ -1002,7 +1002,7 @@ namespace GalroLin.Views.Windows
             try
             {
                 Log.Event("Opened Admissions+ SIMS App knowledge base url.");
-                Process.Start("https://api.vendor.example/api/sims_apis_v2/sims_app_knowledge_base_url");
+                WindowHelpers.OpenWithShell("https://api.vendor.example/api/sims_apis_v2/sims_app_knowledge_base_url");
             }
             catch (Exception ex)
             {
@@ -1417,7 +1417,7 @@ namespace GalroLin.Views.Windows
             try
             {
                 Log.Event("Opened Admissions+ website.");
-                Process.Start(Session.SchoolApiUrl);
+                WindowHelpers.OpenWithShell(Session.SchoolApiUrl);
             }
             catch (Exception ex)
             {
@@ -1674,7 +1674,7 @@ namespace GalroLin.Views.Windows
 
             try
             {
-                Process.Start("https://home.vendor.example/en-gb/admissions-sims-app");
+                WindowHelpers.OpenWithShell("https://home.vendor.example/en-gb/admissions-sims-app");
             }
             catch (Exception ex)
             {

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Common;
 using Common.Controls;
 using Common.Extensions;
+using Common.Helpers;
 using Common.Settings;
 using Common.Shared;
 using GalroLin.Helpers;
@@ -115,7 +116,7 @@ namespace GalroLin.Views.Windows
 
             try
             {
-                Process.Start("https://home.admissions-help.example/en-gb/admissions-sims-app");
+                WindowHelpers.OpenWithShell("https://home.admissions-help.example/en-gb/admissions-sims-app");
             }
             catch (Exception ex)
             {

@@ -1081,7 +1081,7 @@ namespace GalroLin.Views.Pages.Processes
 
             try
             {
-                Process.Start(_fileName);
+                WindowHelpers.OpenWithShell(_fileName);
             }
             catch (Exception ex)
             {
@@ -1095,7 +1095,7 @@ namespace GalroLin.Views.Pages.Processes
 
             try
             {
-                Process.Start(_exportLogUrl);
+                WindowHelpers.OpenWithShell(_exportLogUrl);
             }
             catch (Exception exception)
             {
@@ -1128,7 +1128,7 @@ namespace GalroLin.Views.Pages.Processes
                 if (e.Uri.StartsWith(Session.SchoolApiUrl))
                 {
                     _isOpeningUrl = true;
-                    Process.Start(e.Uri);
+                    WindowHelpers.OpenWithShell(e.Uri);
                     e.Cancel = true;
                 }
             }
@@ -1208,7 +1208,7 @@ namespace GalroLin.Views.Pages.Processes
 
             try
             {
-                Process.Start(_htmlReportUrl);
+                WindowHelpers.OpenWithShell(_htmlReportUrl);
             }
             catch (Exception exception)
             {

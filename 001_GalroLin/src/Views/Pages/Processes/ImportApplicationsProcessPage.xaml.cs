@@ -20,6 +20,7 @@ using GalroLin.ViewModels;
 using GalroLin.Views.Dialogs;
 using Common;
 using Common.Extensions;
+using Common.Helpers;
 using Common.Models;
 using Common.Shared;
 using Humanizer;
@@ -556,7 +557,7 @@ namespace GalroLin.Views.Pages.Processes
 
             try
             {
-                Process.Start(_fileName);
+                WindowHelpers.OpenWithShell(_fileName);
             }
             catch (Exception exception)
             {
@@ -740,7 +741,7 @@ namespace GalroLin.Views.Pages.Processes
                 // stops that failure from showing the error panel.
                 _isOpeningUrl = true;
 
-                Process.Start(e.Uri);
+                WindowHelpers.OpenWithShell(e.Uri);
                 // Cancelling keeps the report page loaded in the WebView while the link opens in
                 // the browser.
                 e.Cancel = true;
@@ -833,7 +834,7 @@ namespace GalroLin.Views.Pages.Processes
             {
                 // Uses the URL returned by the upload. If the upload gave none, this call fails
                 // and is logged.
-                Process.Start(_htmlReportUrl);
+                WindowHelpers.OpenWithShell(_htmlReportUrl);
             }
             catch (Exception exception)
             {

@@ -200,7 +200,7 @@ namespace GalroLin.Views.Pages.Processes
                     // Tells the navigation-completed handler that the cancelled navigation is
                     // expected and should not bring up the error panel.
                     _isOpeningUrl = true;
-                    Process.Start(e.Uri);
+                    WindowHelpers.OpenWithShell(e.Uri);
 
                     e.Cancel = true;
                 }
@@ -280,7 +280,7 @@ namespace GalroLin.Views.Pages.Processes
 
             try
             {
-                Process.Start(_htmlReportUrl);
+                WindowHelpers.OpenWithShell(_htmlReportUrl);
             }
             catch (Exception exception)
             {
@@ -665,7 +665,7 @@ namespace GalroLin.Views.Pages.Processes
 
             try
             {
-                Process.Start(_fileName);
+                WindowHelpers.OpenWithShell(_fileName);
             }
             catch (Exception exception)
             {

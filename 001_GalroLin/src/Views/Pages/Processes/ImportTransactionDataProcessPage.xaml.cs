@@ -231,7 +231,7 @@ namespace GalroLin.Views.Pages.Processes
 				if ( e.Uri.StartsWith( Session.SchoolApiUrl ) )
 				{
 					_isOpeningUrl = true;
-					Process.Start( e.Uri );
+					WindowHelpers.OpenWithShell( e.Uri );
 					e.Cancel = true;
 				}
 			}
@@ -319,7 +319,7 @@ namespace GalroLin.Views.Pages.Processes
 			
 			try
 			{
-				Process.Start( _htmlReportUrl );
+				WindowHelpers.OpenWithShell( _htmlReportUrl );
 			}
 			catch ( Exception exception )
 			{
@@ -835,7 +835,7 @@ namespace GalroLin.Views.Pages.Processes
 
 			try
 			{
-				Process.Start( _fileName );
+				WindowHelpers.OpenWithShell( _fileName );
 			}
 			catch ( Exception exception )
 			{

@@ -72,7 +72,7 @@ namespace GalroLin.Views.Pages.Processes
             Log.Event($"Open the downloaded file with Path: '{Path.Combine(_downloadPath, _fileName)}'");
             try
             {
-                Process.Start(Path.Combine(_downloadPath, _fileName));
+                WindowHelpers.OpenWithShell(Path.Combine(_downloadPath, _fileName));
             }
             catch (Exception e)
             {
@@ -270,7 +270,7 @@ namespace GalroLin.Views.Pages.Processes
                 // If the export URL is null, the school API URL is opened instead.
                 var logUrl = _exportApplicationReportFile?.Data?.ExportUrl ?? Session.SchoolApiUrl;
                 Log.Event($"Button ViewLog Clicked with url: '{logUrl}'");
-                Process.Start(logUrl);
+                WindowHelpers.OpenWithShell(logUrl);
             }
             catch (Exception exception)
             {
@@ -314,7 +314,7 @@ namespace GalroLin.Views.Pages.Processes
                 if (e.Uri.StartsWith(Session.SchoolApiUrl))
                 {
                     _isOpeningUrl = true;
-                    Process.Start(e.Uri);
+                    WindowHelpers.OpenWithShell(e.Uri);
                     e.Cancel = true;
                 }
             }
@@ -492,7 +492,7 @@ namespace GalroLin.Views.Pages.Processes
             Log.Event("TextBlock HelpUrl is OnPreviewMouseLeftButtonDown");
             try
             {
-                Process.Start(_reportFile.Url);
+                WindowHelpers.OpenWithShell(_reportFile.Url);
             }
             catch (Exception exception)
             {
