@@ -100,6 +100,11 @@ namespace SIMS.Entities
     /// </summary>
     public CurrSchemeGroup BelongsToScheme { get; set; }
 
+    /// <summary>
+    /// The year group the group is taught to, or null.
+    /// </summary>
+    public YearGroup YearGroup { get; set; }
+
     public List<CurrSupervisor> Supervisors { get; } = new List<CurrSupervisor>();
   }
 
@@ -267,11 +272,13 @@ namespace SIMS.Processes
         schemes.Add( (int)row["scheme_id"], CurrSchemeDetail.Summary( row ) );
 
       Dictionary<int, CurrGroup> groups = new Dictionary<int, CurrGroup>();
-      foreach( DataRow row in database.Query( "SELECT group_id, scheme_id, group_type, name, subject_id FROM sims.curr_group ORDER BY group_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
+      EntityCollection<YearGroup> yearGroups = SIMS.Entities.GroupCache.YearGroups;
+      foreach( DataRow row in database.Query( "SELECT group_id, scheme_id, group_type, name, subject_id, year_group_id FROM sims.curr_group ORDER BY group_id", Array.Empty<IDataParameter>() ).Tables[0].Rows )
       {
         CurrGroup group = CurrSchemeDetail.Group( row );
         if( row["scheme_id"] is int schemeId )
           group.BelongsToScheme = new CurrSchemeGroup( group, schemes[schemeId] );
+        group.YearGroup = yearGroups.ItemByID( row["year_group_id"] as int? ?? 0 );
         groups.Add( group.GroupID, group );
       }
 

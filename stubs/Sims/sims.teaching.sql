@@ -10,7 +10,8 @@ CREATE TABLE curr_academic_year (event_instance_id INTEGER PRIMARY KEY, descript
 CREATE TABLE census_star_subject (subject_id INTEGER PRIMARY KEY, code VARCHAR(10) NOT NULL, description VARCHAR(100) NOT NULL);
 CREATE TABLE curr_scheme (scheme_id INTEGER PRIMARY KEY, name VARCHAR(100) NOT NULL, scheme_type VARCHAR(50) NOT NULL, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
 -- group_type is 'Class', 'Group' or 'Band'; a group that belongs to no scheme has no scheme_id. Its name is both its short name and its description.
-CREATE TABLE curr_group (group_id INTEGER PRIMARY KEY, scheme_id INT REFERENCES curr_scheme, group_type VARCHAR(10) NOT NULL, name VARCHAR(50) NOT NULL, subject_id INT REFERENCES census_star_subject);
+-- year_group_id is the year group the group is taught to, if any.
+CREATE TABLE curr_group (group_id INTEGER PRIMARY KEY, scheme_id INT REFERENCES curr_scheme, group_type VARCHAR(10) NOT NULL, name VARCHAR(50) NOT NULL, subject_id INT REFERENCES census_star_subject, year_group_id INT REFERENCES base_group);
 CREATE TABLE curr_supervisor (group_id INT NOT NULL REFERENCES curr_group, person_id INT NOT NULL REFERENCES person, main BIT NOT NULL DEFAULT 0);
 CREATE TABLE curr_scheme_student (scheme_id INT NOT NULL REFERENCES curr_scheme, person_id INT NOT NULL REFERENCES person, PRIMARY KEY (scheme_id, person_id));
 CREATE TABLE curr_group_membership (membership_id INTEGER PRIMARY KEY, group_id INT NOT NULL REFERENCES curr_group, person_id INT NOT NULL REFERENCES person, start_date DATETIME NOT NULL, end_date DATETIME NOT NULL);
@@ -26,7 +27,7 @@ INSERT INTO curr_academic_year (event_instance_id, description, start_date, end_
   UNION ALL SELECT 2, (first + 1) || '/' || (first + 2), (first + 1) || '-09-01', (first + 2) || '-08-31' FROM y;
 INSERT INTO census_star_subject VALUES (1, 'MA', 'Mathematics'), (2, 'EN', 'English'), (3, 'SC', 'Science');
 INSERT INTO curr_scheme SELECT 1, 'Year 7', 'NC Year', start_date, end_date FROM curr_academic_year WHERE event_instance_id = 1;
-INSERT INTO curr_group VALUES (1, 1, 'Class', '7A/Ma1', 1), (2, 1, 'Class', '7A/En1', 2), (3, 1, 'Band', '7X', NULL), (4, NULL, 'Class', 'Old/Ma', 1);
+INSERT INTO curr_group VALUES (1, 1, 'Class', '7A/Ma1', 1, 1), (2, 1, 'Class', '7A/En1', 2, 1), (3, 1, 'Band', '7X', NULL, NULL), (4, NULL, 'Class', 'Old/Ma', 1, NULL);
 INSERT INTO curr_supervisor VALUES (1, 1, 1), (2, 1, 1);
 -- Reception with its registration groups RA and RB (the server's next-year groups); years 7 and 8
 -- with 7A and 8A (sims.people.sql's base groups 1-6).

@@ -114,5 +114,13 @@ namespace GalroLin.Tests
             Assert.StartsWith("Import Class: Could not import class for student 'Pupil Green'", student.Classes.Single().SyncResult.Errors.Single().Message);
             Assert.Equal("1", ClassesOf(110));
         }
+
+        [Fact]
+        public void TheMisClassesCarryTheirYearGroup()
+        {
+            var classes = new ImportClassProcess().GetClasses();
+
+            Assert.Equal(new[] { "7A/Ma1:Year 7", "7A/En1:Year 7", "7X:Unassigned" }, classes.Select(c => $"{c.ClassName}:{c.YearGroup}"));
+        }
     }
 }

@@ -151,6 +151,8 @@ namespace GalroLin.Processes.Import.Class
                     Supervisor = x.BelongsToScheme.Group.Supervisors.Cast<CurrSupervisor>().ToList().Where(s => s.Main).Select(y => y.Employee.ChosenFullName).FirstOrDefault(),
                     SchemaName = x.BelongsToScheme.Scheme.Name,
                     SchemaType = x.BelongsToScheme.Scheme.SchemeType,
+                    // A class taught to no year group goes under the year groups' "Unassigned" entry.
+                    YearGroup = x.YearGroup?.Description ?? "Unassigned",
                     StartDate = x.BelongsToScheme.DateSet[0].Start,
                     EndDate = x.BelongsToScheme.DateSet[0].End,
                     Subject = subjects.FirstOrDefault(s => s.ID == x.SubjectID)?.Description
