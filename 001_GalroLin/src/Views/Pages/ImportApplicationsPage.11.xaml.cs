@@ -343,8 +343,9 @@ namespace GalroLin.Views.Pages
 
             // Deselecting a field turns it off unless it is required and already active. Selecting
             // a field turns it on unless it is required and currently inactive. This means a
-            // required field keeps its current state whether it is selected or not.
-            foreach (var syncField in syncGroup.SyncFields)
+            // required field keeps its current state whether it is selected or not. Only the fields
+            // whose selection changed are touched, as each item's selection follows its IsActive.
+            foreach (var syncField in syncGroup.SyncFields.Where(f => e.AddedItems.Contains(f) || e.RemovedItems.Contains(f)))
             {
                 if (syncFields.FirstOrDefault(f => f.Code == syncField.Code) == null)
                 {
