@@ -463,8 +463,7 @@ namespace GalroLin.Views.Pages
             {
                 _isHyperlinkClicking = true;
                 var viewOnGalroLinUrl = $"{Session.SchoolApiUrl}students/{student.GalroLinId}";
-                // Process.Start with a URL opens it in the default browser on .NET Framework. Any
-                // failure is only logged.
+                // The URL opens in the default browser through the shell. Any failure is only logged.
                 WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
