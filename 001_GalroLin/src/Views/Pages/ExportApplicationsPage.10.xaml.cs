@@ -373,7 +373,8 @@ namespace GalroLin.Views.Pages
                 if (item is SyncField syncField)
                     selectedSyncFields.Add(syncField);
 
-            foreach (SyncField syncField in syncGroup.SyncFields)
+            // Only the fields whose selection changed are touched, as each item's selection follows its IsActive.
+            foreach (SyncField syncField in syncGroup.SyncFields.Where(f => e.AddedItems.Contains(f) || e.RemovedItems.Contains(f)))
                 // Find specific sync field matching
                 syncField.IsActive = selectedSyncFields.FirstOrDefault(f => f.Code == syncField.Code) is null
                     ? syncField.IsRequired && syncField.IsActive
