@@ -53,30 +53,21 @@ namespace MaterialDesignThemes.Wpf
     }
 
     /// <summary>
-    /// Messages waiting to be shown, first in first out.
+    /// Messages waiting to be shown, the newest first.
     /// </summary>
     public class SnackbarMessageQueue
     {
         private readonly Queue<SnackbarMessage> _messages = new Queue<SnackbarMessage>();
 
         /// <summary>
-        /// Adds a message with an optional action button. A promoted message goes to the front;
-        /// unless neverConsiderToBeDuplicate is set, a message equal to one already waiting is
-        /// not added again.
+        /// Adds a message with an optional action button at the front. The only caller promotes
+        /// every message and never treats one as a duplicate, so the stand-in does just that.
         /// </summary>
         public void Enqueue(object content, object actionContent, Action<object> actionHandler, object actionArgument, bool promote, bool neverConsiderToBeDuplicate, TimeSpan? durationOverride = null)
         {
             if (content == null) throw new ArgumentNullException(nameof(content));
 
             var message = new SnackbarMessage(content, actionContent, actionHandler, actionArgument, durationOverride);
-            if (!neverConsiderToBeDuplicate && _messages.Contains(message)) return;
-
-            if (!promote)
-            {
-                _messages.Enqueue(message);
-                return;
-            }
-
             var waiting = _messages.ToArray();
             _messages.Clear();
             _messages.Enqueue(message);

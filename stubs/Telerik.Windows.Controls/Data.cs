@@ -99,8 +99,6 @@ namespace Telerik.Windows.Controls.GridView
     {
         private readonly List<object> _distinctValues = new List<object>();
 
-        public IList DistinctValues => _distinctValues.AsReadOnly();
-
         public void AddDistinctValue(object value)
         {
             if (!_distinctValues.Contains(value)) _distinctValues.Add(value);
