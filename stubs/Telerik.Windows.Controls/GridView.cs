@@ -1,7 +1,8 @@
 // Stand-in for Telerik UI for WPF (not served by the package registry here): the data grid, its
-// columns, rows and cells, and the arguments of its events. The grid is a plain Control that holds
-// its items, selection, columns and filter and sort descriptors as data; it draws no rows, so it
-// never raises its filtering, searching or selection events itself.
+// columns, rows and cells, and the arguments of its events. The grid shows its rows and columns
+// through WPF's DataGrid and keeps the user's selection in step with SelectedItem and SelectedItems,
+// raising its selection events; its filter and sort descriptors are held as data, so it never
+// raises its filtering or searching events itself.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -22,15 +24,17 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// Base of the data controls: the items shown, taken from <see cref="ItemsSource"/>, and the
-    /// selection.
+    /// selection. A change of the selection, by the user or by code through SelectedItem or
+    /// SelectedItems, is first offered to SelectionChanging, which may cancel it, and then reported
+    /// by SelectionChanged.
     /// </summary>
-    public class DataControl : Control
+    public class DataControl : ContentControl
     {
         public static readonly DependencyProperty ItemsSourceProperty =
             DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(DataControl), new PropertyMetadata(null, OnItemsSourceChanged));
 
         public static readonly DependencyProperty SelectedItemProperty =
-            DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DataControl), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(DataControl), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnSelectedItemChanged));
 
         public static readonly DependencyProperty SelectionModeProperty =
             DependencyProperty.Register(nameof(SelectionMode), typeof(SelectionMode), typeof(DataControl), new PropertyMetadata(SelectionMode.Single));
@@ -39,6 +43,14 @@ namespace Telerik.Windows.Controls
         {
             get => (IEnumerable)GetValue(ItemsSourceProperty);
             set => SetValue(ItemsSourceProperty, value);
+        }
+
+        /// <summary>True while the control itself writes the selection, so its own writes are not offered again.</summary>
+        private bool _isChangingSelection;
+
+        public DataControl()
+        {
+            SelectedItems = new SelectedItemCollection(this);
         }
 
         /// <summary>The items, as given by ItemsSource.</summary>
@@ -50,7 +62,7 @@ namespace Telerik.Windows.Controls
             set => SetValue(SelectedItemProperty, value);
         }
 
-        public ObservableCollection<object> SelectedItems { get; } = new ObservableCollection<object>();
+        public ObservableCollection<object> SelectedItems { get; }
 
         public SelectionMode SelectionMode
         {
@@ -65,14 +77,98 @@ namespace Telerik.Windows.Controls
 
         public event EventHandler<SelectionChangeEventArgs> SelectionChanged;
 
-        /// <summary>Brings the item into view; the stand-in shows no rows, so there is nothing to scroll.</summary>
-        public void ScrollIntoView(object dataItem)
+        /// <summary>Brings the item into view; the base control shows no rows, so there is nothing to scroll.</summary>
+        public virtual void ScrollIntoView(object dataItem)
+        {
+        }
+
+        /// <summary>
+        /// Offers a change of the selection to SelectionChanging. Unless a handler cancels it, the
+        /// change is made in SelectedItems, SelectedItem follows (it stays while still selected, else
+        /// becomes the first selected item) and SelectionChanged is raised. Either way the rows
+        /// shown as selected are set to the selection, so a cancelled pick is undone on screen.
+        /// </summary>
+        protected void ChangeSelection(IEnumerable removed, IEnumerable added)
+        {
+            if (_isChangingSelection) return;
+
+            var removedItems = removed.Cast<object>().Where(SelectedItems.Contains).Distinct().ToList();
+            var addedItems = added.Cast<object>().Where(item => item != null && !SelectedItems.Contains(item)).Distinct().ToList();
+            var isMade = removedItems.Count > 0 || addedItems.Count > 0;
+            if (isMade)
+            {
+                var changing = new SelectionChangingEventArgs(removedItems, addedItems);
+                SelectionChanging?.Invoke(this, changing);
+                isMade = !changing.Cancel;
+            }
+
+            _isChangingSelection = true;
+            try
+            {
+                if (isMade)
+                {
+                    foreach (var item in removedItems) SelectedItems.Remove(item);
+                    foreach (var item in addedItems.Where(item => !SelectedItems.Contains(item))) SelectedItems.Add(item);
+                }
+
+                if (!SelectedItems.Contains(SelectedItem)) SetCurrentValue(SelectedItemProperty, SelectedItems.FirstOrDefault());
+                ShowSelection();
+            }
+            finally
+            {
+                _isChangingSelection = false;
+            }
+
+            if (isMade) SelectionChanged?.Invoke(this, new SelectionChangeEventArgs(removedItems, addedItems));
+        }
+
+        /// <summary>Shows the selection in the control's rows; the base control shows none.</summary>
+        protected virtual void ShowSelection()
         {
         }
 
         private static void OnItemsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ((DataControl)d).Items.SetSource(e.NewValue as IEnumerable);
+        }
+
+        /// <summary>Setting SelectedItem selects that item alone; null selects nothing.</summary>
+        private static void OnSelectedItemChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var control = (DataControl)d;
+            control.ChangeSelection(control.SelectedItems.Where(item => !Equals(item, e.NewValue)).ToList(), new[] { e.NewValue });
+        }
+
+        /// <summary>
+        /// The selected items. Adding, removing or clearing by code goes through
+        /// <see cref="ChangeSelection"/> like a pick by the user.
+        /// </summary>
+        private sealed class SelectedItemCollection : RadObservableCollection<object>
+        {
+            private readonly DataControl _owner;
+
+            public SelectedItemCollection(DataControl owner)
+            {
+                _owner = owner;
+            }
+
+            protected override void InsertItem(int index, object item)
+            {
+                if (_owner._isChangingSelection) base.InsertItem(index, item);
+                else _owner.ChangeSelection(Array.Empty<object>(), new[] { item });
+            }
+
+            protected override void RemoveItem(int index)
+            {
+                if (_owner._isChangingSelection) base.RemoveItem(index);
+                else _owner.ChangeSelection(new[] { this[index] }, Array.Empty<object>());
+            }
+
+            protected override void ClearItems()
+            {
+                if (_owner._isChangingSelection) base.ClearItems();
+                else _owner.ChangeSelection(this.ToList(), Array.Empty<object>());
+            }
         }
     }
 
@@ -117,8 +213,10 @@ namespace Telerik.Windows.Controls
     #region RadGridView
 
     /// <summary>
-    /// The data grid. Its columns, filter and sort descriptors and settings are held for the code
-    /// that reads them.
+    /// The data grid. It shows its items through WPF's DataGrid, its content: the columns with
+    /// their headers and cell templates, read-only, selection mode and row indicator passed on.
+    /// The user's pick there goes through the grid's own selection. Its filter and sort
+    /// descriptors and other settings are held for the code that reads them.
     /// </summary>
     public class RadGridView : DataControl
     {
@@ -137,9 +235,18 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty RowIndicatorVisibilityProperty =
             DependencyProperty.Register(nameof(RowIndicatorVisibility), typeof(Visibility), typeof(RadGridView), new PropertyMetadata(Visibility.Visible));
 
+        /// <summary>The WPF grid that shows the rows.</summary>
+        private readonly DataGrid _grid = new DataGrid { SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false, CanUserDeleteRows = false };
+
         public RadGridView()
         {
             Columns = new GridViewColumnCollection(this);
+            Columns.CollectionChanged += Columns_OnCollectionChanged;
+            _grid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ItemsSource)) { Source = this });
+            _grid.SetBinding(DataGrid.IsReadOnlyProperty, new Binding(nameof(IsReadOnly)) { Source = this });
+            _grid.SetBinding(DataGrid.AutoGenerateColumnsProperty, new Binding(nameof(AutoGenerateColumns)) { Source = this });
+            _grid.SelectionChanged += Grid_OnSelectionChanged;
+            Content = _grid;
         }
 
         public bool IsReadOnly
@@ -196,16 +303,21 @@ namespace Telerik.Windows.Controls
 
         public event EventHandler<GroupRowCancelEventArgs> GroupRowIsExpandedChanging;
 
-        /// <summary>Selects every item.</summary>
+        /// <summary>Selects every item, as one change of the selection.</summary>
         public void SelectAll()
         {
-            SelectedItems.Clear();
-            foreach (var item in Items) SelectedItems.Add(item);
+            ChangeSelection(SelectedItems.Except(Items.Cast<object>()).ToList(), Items);
         }
 
-        /// <summary>Brings the row at the index into view; the stand-in shows no rows.</summary>
+        public override void ScrollIntoView(object dataItem)
+        {
+            _grid.ScrollIntoView(dataItem);
+        }
+
+        /// <summary>Brings the row at the index into view; an index out of range does nothing.</summary>
         public void ScrollIndexIntoView(int index)
         {
+            if (index >= 0 && index < _grid.Items.Count) _grid.ScrollIntoView(_grid.Items[index]);
         }
 
         /// <summary>
@@ -218,6 +330,49 @@ namespace Telerik.Windows.Controls
             if (string.IsNullOrEmpty(path)) return Enumerable.Empty<object>();
 
             return Items.Cast<object>().Select(item => GridViewBoundColumnBase.GetPathValue(item, path)).Distinct().ToList();
+        }
+
+        /// <summary>Selects the selected items' rows in the shown grid, and only those.</summary>
+        protected override void ShowSelection()
+        {
+            if (_grid.SelectionMode == DataGridSelectionMode.Single)
+            {
+                _grid.SelectedItem = SelectedItem;
+                return;
+            }
+
+            foreach (var item in _grid.SelectedItems.Cast<object>().Except(SelectedItems).ToList()) _grid.SelectedItems.Remove(item);
+            foreach (var item in SelectedItems.Except(_grid.SelectedItems.Cast<object>()).Where(_grid.Items.Contains).ToList()) _grid.SelectedItems.Add(item);
+        }
+
+        /// <summary>Passes the selection mode and row indicator on to the shown grid.</summary>
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+
+            if (e.Property == SelectionModeProperty)
+                _grid.SelectionMode = SelectionMode == SelectionMode.Single ? DataGridSelectionMode.Single : DataGridSelectionMode.Extended;
+            else if (e.Property == RowIndicatorVisibilityProperty)
+                _grid.HeadersVisibility = RowIndicatorVisibility == Visibility.Visible ? DataGridHeadersVisibility.All : DataGridHeadersVisibility.Column;
+        }
+
+        /// <summary>The shown grid holds the grid's columns, in their order.</summary>
+        private void Columns_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            _grid.Columns.Clear();
+            foreach (var column in Columns) _grid.Columns.Add(column);
+        }
+
+        /// <summary>
+        /// Takes the user's pick in the shown grid into the selection. The shown grid's own event
+        /// stops here; those of selectors inside the cells pass on.
+        /// </summary>
+        private void Grid_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource != _grid) return;
+
+            e.Handled = true;
+            ChangeSelection(e.RemovedItems, e.AddedItems);
         }
     }
 
@@ -266,7 +421,7 @@ namespace Telerik.Windows.Controls
             DependencyProperty.Register(nameof(IsSortable), typeof(bool), typeof(GridViewColumn), new PropertyMetadata(true));
 
         public static readonly DependencyProperty IsVisibleProperty =
-            DependencyProperty.Register(nameof(IsVisible), typeof(bool), typeof(GridViewColumn), new PropertyMetadata(true));
+            DependencyProperty.Register(nameof(IsVisible), typeof(bool), typeof(GridViewColumn), new PropertyMetadata(true, OnIsVisibleChanged));
 
         private IColumnFilterDescriptor _columnFilterDescriptor;
 
@@ -329,6 +484,12 @@ namespace Telerik.Windows.Controls
         {
             return CellTemplate?.LoadContent() as FrameworkElement;
         }
+
+        /// <summary>A hidden column is collapsed in the shown grid.</summary>
+        private static void OnIsVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((GridViewColumn)d).Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed;
+        }
     }
 
     /// <summary>
@@ -350,6 +511,25 @@ namespace Telerik.Windows.Controls
 
         /// <summary>Type of the bound member's values.</summary>
         public Type DataType { get; set; }
+
+        /// <summary>
+        /// A cell without a CellTemplate shows the bound member's value as text, formatted by
+        /// DataFormatString.
+        /// </summary>
+        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        {
+            if (CellTemplate != null || DataMemberBinding == null) return base.GenerateElement(cell, dataItem);
+
+            var textBlock = new TextBlock();
+            textBlock.SetBinding(TextBlock.TextProperty, new Binding { Path = DataMemberBinding.Path, StringFormat = DataFormatString, Mode = BindingMode.OneWay });
+            return textBlock;
+        }
+
+        /// <summary>A cell being edited without a CellEditTemplate shows what it shows otherwise.</summary>
+        protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem)
+        {
+            return CellEditingTemplate == null ? GenerateElement(cell, dataItem) : base.GenerateEditingElement(cell, dataItem);
+        }
 
         /// <summary>Reads a dotted property path from an item; null where a step is missing.</summary>
         internal static object GetPathValue(object item, string path)
@@ -376,6 +556,16 @@ namespace Telerik.Windows.Controls
     /// <summary>The column of check boxes that select rows.</summary>
     public class GridViewSelectColumn : GridViewColumn
     {
+        /// <summary>
+        /// A check box ticked while its row is selected. It shows the selection; the row itself
+        /// takes the click, as the shown grid selects rows.
+        /// </summary>
+        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        {
+            var checkBox = new CheckBox { IsHitTestVisible = false, Focusable = false };
+            checkBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(DataGridRow.IsSelected)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(DataGridRow), 1), Mode = BindingMode.OneWay });
+            return checkBox;
+        }
     }
 
     #endregion
@@ -460,11 +650,6 @@ namespace Telerik.Windows.Controls.GridView
     /// <summary>A group of rows, as a group header shows it.</summary>
     public class GroupViewModel
     {
-        public GroupViewModel(IGroup group)
-        {
-            Group = group;
-        }
-
         public IGroup Group { get; }
     }
 
@@ -472,12 +657,6 @@ namespace Telerik.Windows.Controls.GridView
 
     public class FilterOperatorsLoadingEventArgs : EventArgs
     {
-        public FilterOperatorsLoadingEventArgs(GridViewColumn column, IEnumerable<FilterOperator> availableOperators)
-        {
-            Column = column;
-            AvailableOperators = new List<FilterOperator>(availableOperators);
-        }
-
         public GridViewColumn Column { get; }
 
         public ICollection<FilterOperator> AvailableOperators { get; }
@@ -489,12 +668,6 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewDistinctValuesLoadingEventArgs : EventArgs
     {
-        public GridViewDistinctValuesLoadingEventArgs(GridViewColumn column, IEnumerable itemsSource)
-        {
-            Column = column;
-            ItemsSource = itemsSource;
-        }
-
         public GridViewColumn Column { get; }
 
         /// <summary>The values offered in the column's filter list; a handler may replace them.</summary>
@@ -504,12 +677,6 @@ namespace Telerik.Windows.Controls.GridView
     /// <summary>The filters a change adds and removes.</summary>
     public class GridViewFilteringEventArgs : EventArgs
     {
-        public GridViewFilteringEventArgs(IEnumerable<IFilterDescriptor> added, IEnumerable<IFilterDescriptor> removed)
-        {
-            Added = added;
-            Removed = removed;
-        }
-
         public IEnumerable<IFilterDescriptor> Added { get; }
 
         public IEnumerable<IFilterDescriptor> Removed { get; }
@@ -529,11 +696,6 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewCurrentCellChangedEventArgs : EventArgs
     {
-        public GridViewCurrentCellChangedEventArgs(GridViewCell newCell)
-        {
-            NewCell = newCell;
-        }
-
         public GridViewCell NewCell { get; }
     }
 
