@@ -2,17 +2,19 @@
 // navigation controls this project uses. Each is its nearest WPF control with the properties and
 // events the project sets or handles. None adds behaviour of its own, beyond raising the base
 // control's own events in the form the project handles (a menu item's Click, a context menu's
-// Opening); the desktop alert manager shows each alert in a plain window.
+// Opening, a date picker's SelectionChanged); the multi-column combo box shows its items in a grid
+// in a drop-down, and the desktop alert manager shows each alert in a plain window.
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using Telerik.Windows.Controls.Calendar;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Data;
 
 namespace Telerik.Windows.Controls
 {
@@ -68,17 +70,12 @@ namespace Telerik.Windows.Controls
     /// <summary>Result of parsing the text typed into a picker.</summary>
     public class ParseDateTimeEventArgs : EventArgs
     {
-        public ParseDateTimeEventArgs(bool isParsingSuccessful)
-        {
-            IsParsingSuccessful = isParsingSuccessful;
-        }
-
         public bool IsParsingSuccessful { get; set; }
     }
 
     /// <summary>
     /// A date and time picker. The stand-in is WPF's DatePicker with the picker's own settings held
-    /// as properties.
+    /// as properties; a picked date becomes SelectedValue and raises SelectionChanged.
     /// </summary>
     public class RadDateTimePicker : DatePicker
     {
@@ -198,6 +195,13 @@ namespace Telerik.Windows.Controls
 
         /// <summary>Raised when the selected value changes.</summary>
         public event SelectionChangedEventHandler SelectionChanged;
+
+        protected override void OnSelectedDateChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectedDateChanged(e);
+            SetCurrentValue(SelectedValueProperty, SelectedDate);
+            SelectionChanged?.Invoke(this, e);
+        }
     }
 
     #endregion
@@ -488,12 +492,10 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty HighlightBrushProperty =
             DependencyProperty.Register(nameof(HighlightBrush), typeof(Brush), typeof(HighlightTextBlock), new PropertyMetadata(null));
 
+        /// <summary>The stand-in marks no matches, so it keeps nothing of the grid's search state.</summary>
         public HighlightTextBlock(SearchStateManager searchStateManager)
         {
-            SearchStateManager = searchStateManager;
         }
-
-        public SearchStateManager SearchStateManager { get; }
 
         public string HighlightText
         {
@@ -517,15 +519,17 @@ namespace Telerik.Windows.Controls
     #region RadMultiColumnComboBox
 
     /// <summary>
-    /// A combo box whose drop-down is a grid fed by <see cref="ItemsSourceProvider"/>.
+    /// A combo box whose drop-down is a grid fed by <see cref="ItemsSourceProvider"/>. Like WPF's
+    /// ComboBox it shows its selection in a box that opens the drop-down, a <see cref="RadGridView"/>
+    /// in a popup; the items picked there are its selection and their changes its SelectionChanged.
     /// </summary>
-    public class RadMultiColumnComboBox : Control
+    public class RadMultiColumnComboBox : ContentControl
     {
         public static readonly DependencyProperty ItemsSourceProviderProperty =
-            DependencyProperty.Register(nameof(ItemsSourceProvider), typeof(GridViewItemsSourceProvider), typeof(RadMultiColumnComboBox), new PropertyMetadata(null));
+            DependencyProperty.Register(nameof(ItemsSourceProvider), typeof(GridViewItemsSourceProvider), typeof(RadMultiColumnComboBox), new PropertyMetadata(null, OnItemsSourceProviderChanged));
 
         public static readonly DependencyProperty DisplayMemberPathProperty =
-            DependencyProperty.Register(nameof(DisplayMemberPath), typeof(string), typeof(RadMultiColumnComboBox), new PropertyMetadata(null));
+            DependencyProperty.Register(nameof(DisplayMemberPath), typeof(string), typeof(RadMultiColumnComboBox), new PropertyMetadata(null, OnSelectionBoxChanged));
 
         public static readonly DependencyProperty SelectionModeProperty =
             DependencyProperty.Register(nameof(SelectionMode), typeof(SelectionMode), typeof(RadMultiColumnComboBox), new PropertyMetadata(SelectionMode.Single));
@@ -534,7 +538,29 @@ namespace Telerik.Windows.Controls
             DependencyProperty.Register(nameof(AutoGenerateColumns), typeof(bool), typeof(RadMultiColumnComboBox), new PropertyMetadata(true));
 
         public static readonly DependencyProperty SelectionBoxTemplateProperty =
-            DependencyProperty.Register(nameof(SelectionBoxTemplate), typeof(DataTemplate), typeof(RadMultiColumnComboBox), new PropertyMetadata(null));
+            DependencyProperty.Register(nameof(SelectionBoxTemplate), typeof(DataTemplate), typeof(RadMultiColumnComboBox), new PropertyMetadata(null, OnSelectionBoxChanged));
+
+        /// <summary>The drop-down grid, which holds the items and the selection.</summary>
+        private readonly RadGridView _dropDown = new RadGridView { IsReadOnly = true, RowIndicatorVisibility = Visibility.Collapsed };
+
+        /// <summary>The box that shows the selected items and opens the drop-down.</summary>
+        private readonly ToggleButton _selectionBox = new ToggleButton { HorizontalContentAlignment = HorizontalAlignment.Left };
+
+        /// <summary>The selected items, as the selection box shows them.</summary>
+        private readonly ItemsControl _selectedItemsView = new ItemsControl { ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))) };
+
+        public RadMultiColumnComboBox()
+        {
+            var popup = new Popup { Child = _dropDown, PlacementTarget = _selectionBox, StaysOpen = false, MaxHeight = 300 };
+            popup.SetBinding(Popup.IsOpenProperty, new Binding(nameof(ToggleButton.IsChecked)) { Source = _selectionBox, Mode = BindingMode.TwoWay });
+            _dropDown.SetBinding(DataControl.SelectionModeProperty, new Binding(nameof(SelectionMode)) { Source = this });
+            _dropDown.SelectionChanged += (_, e) => SelectionChanged?.Invoke(this, e);
+            _selectedItemsView.ItemsSource = SelectedItems;
+            _selectedItemsView.ItemContainerStyle = new Style(typeof(ContentPresenter)) { Setters = { new Setter(MarginProperty, new Thickness(0, 0, 6, 0)) } };
+            _selectionBox.Content = _selectedItemsView;
+            DropDownContentManager = new DropDownContentManager { DropDownElement = _dropDown };
+            Content = new Grid { Children = { _selectionBox, popup } };
+        }
 
         public GridViewItemsSourceProvider ItemsSourceProvider
         {
@@ -566,17 +592,39 @@ namespace Telerik.Windows.Controls
             set => SetValue(SelectionBoxTemplateProperty, value);
         }
 
-        /// <summary>The selected items.</summary>
-        public ObservableCollection<object> SelectedItems { get; } = new RadObservableCollection<object>();
+        /// <summary>The selected items: those of the drop-down grid.</summary>
+        public ObservableCollection<object> SelectedItems => _dropDown.SelectedItems;
 
-        /// <summary>Shows the drop-down part; the stand-in has none, so it is null.</summary>
-        public DropDownContentManager DropDownContentManager => null;
+        /// <summary>Shows the drop-down part, the grid.</summary>
+        public DropDownContentManager DropDownContentManager { get; }
 
         public event EventHandler<SelectionChangeEventArgs> SelectionChanged;
 
-        /// <summary>Opens the drop-down; the stand-in has none.</summary>
+        /// <summary>Opens the drop-down.</summary>
         public void OpenDropDown()
         {
+            _selectionBox.IsChecked = true;
+        }
+
+        /// <summary>The drop-down grid takes the provider's items, columns and column generation.</summary>
+        private static void OnItemsSourceProviderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.NewValue is not GridViewItemsSourceProvider provider) return;
+
+            var dropDown = ((RadMultiColumnComboBox)d)._dropDown;
+            dropDown.SetBinding(DataControl.ItemsSourceProperty, new Binding(nameof(provider.ItemsSource)) { Source = provider });
+            dropDown.AutoGenerateColumns = provider.AutoGenerateColumns;
+            dropDown.Columns.Clear();
+            foreach (var column in provider.Columns) dropDown.Columns.Add(column);
+        }
+
+        /// <summary>The selection box shows each selected item by SelectionBoxTemplate, or else by its DisplayMemberPath member.</summary>
+        private static void OnSelectionBoxChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var comboBox = (RadMultiColumnComboBox)d;
+            comboBox._selectedItemsView.DisplayMemberPath = null;
+            comboBox._selectedItemsView.ItemTemplate = comboBox.SelectionBoxTemplate;
+            if (comboBox.SelectionBoxTemplate == null) comboBox._selectedItemsView.DisplayMemberPath = comboBox.DisplayMemberPath;
         }
     }
 
@@ -588,8 +636,9 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// Supplies the items and columns of a <see cref="RadMultiColumnComboBox"/>'s drop-down grid.
+    /// A Freezable, so that bindings on it find the combo box's ancestors.
     /// </summary>
-    public class GridViewItemsSourceProvider : DependencyObject
+    public class GridViewItemsSourceProvider : Freezable
     {
         public static readonly DependencyProperty ItemsSourceProperty =
             DependencyProperty.Register(nameof(ItemsSource), typeof(System.Collections.IEnumerable), typeof(GridViewItemsSourceProvider), new PropertyMetadata(null));
@@ -610,6 +659,8 @@ namespace Telerik.Windows.Controls
         }
 
         public GridViewColumnCollection Columns { get; } = new GridViewColumnCollection();
+
+        protected override Freezable CreateInstanceCore() => new GridViewItemsSourceProvider();
     }
 
     #endregion
