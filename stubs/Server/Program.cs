@@ -99,6 +99,10 @@ namespace Server
                     ? Results.Bytes(bytes, new FileExtensionContentTypeProvider().TryGetContentType(name, out var type) ? type : "application/octet-stream")
                     : Results.NotFound());
 
+            // The storage host's test file, which the sign-in's connection test asks for (the
+            // settings' host addresses point that host here); the test reads only the status.
+            app.MapGet("/uploads/global/sims_application/file/TestFile.jpg", () => Results.Bytes(Array.Empty<byte>(), "image/jpeg"));
+
             var api = app.MapGroup("/api/sims_apis/v2/sims_app");
             MapSession(api);
             MapStudents(api);

@@ -31,21 +31,26 @@ namespace Common.Extensions
     {
         /// <summary>
         /// This replaces Flurl's global configuration, so it affects every request made afterwards.
-        /// Call it before any request and again whenever the proxy setting changes.
+        /// Call it before any request and again whenever the proxy setting changes. Both client
+        /// factories send the hosts in the settings' host addresses to their address.
         /// </summary>
         public static void ConfigureProxy(this WebProxy proxy,bool isIgnoreNulValue=true)
         {
             // SystemDefault lets the operating system choose the TLS version rather than pinning
             // one in the process.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
+            var hostAddresses = SimsAppSettings.Instance.HostAddresses;
+            // Flurl keeps one client per host, made by the factory in force at its first call;
+            // dropping them makes the hosts already called use the new factory as well.
+            FlurlHttp.GlobalSettings.FlurlClientFactory.Dispose();
             if (proxy == null)
             {
-                // With no proxy, the default client factory connects directly. The serializer
+                // With no proxy, Flurl's default handler connects directly. The serializer
                 // settings are the same in both branches, so outgoing JSON looks the same with or
                 // without a proxy.
                 FlurlHttp.Configure(settings =>
                 {
-                    settings.HttpClientFactory = new DefaultHttpClientFactory();
+                    settings.HttpClientFactory = new HostAddressHttpClientFactory(hostAddresses);
                     // These settings cover outgoing bodies only. Dates are written as
                     // day/month/year, while responses are read with the yyyy-MM-dd converter in
                     // each request method. When isIgnoreNulValue is true, null properties are left
@@ -63,7 +68,7 @@ namespace Common.Extensions
 
             FlurlHttp.Configure(settings =>
             {
-                settings.HttpClientFactory = new ProxyHttpClientFactory(proxy);
+                settings.HttpClientFactory = new ProxyHttpClientFactory(proxy, hostAddresses);
                 settings.JsonSerializer = new NewtonsoftJsonSerializer(new JsonSerializerSettings
                 {
                     NullValueHandling = isIgnoreNulValue ? NullValueHandling.Ignore : NullValueHandling.Include,
@@ -687,12 +692,13 @@ namespace Common.Extensions
             {
                 SharedObjects.StatusCode = string.Empty;
                 HttpClient handler;
-                // This bypasses Flurl's global configuration, so the proxy has to be passed in
-                // explicitly to be used.
+                var hostAddresses = SimsAppSettings.Instance.HostAddresses;
+                // This bypasses Flurl's global configuration, so the proxy and the host addresses
+                // have to be passed in explicitly to be used.
                 if (proxy != null)
-                    handler = new HttpClient(new HttpClientHandler() { Proxy = proxy }) { Timeout = 30.Seconds() };
+                    handler = new HttpClient(new HostAddressHandler(hostAddresses, new HttpClientHandler() { Proxy = proxy })) { Timeout = 30.Seconds() };
                 else
-                    handler = new HttpClient { Timeout = 30.Seconds() };
+                    handler = new HttpClient(new HostAddressHandler(hostAddresses, new HttpClientHandler())) { Timeout = 30.Seconds() };
 
                 var response = await handler.GetAsync(url);
                 // The numeric status is recorded before the success check, so a failed check still

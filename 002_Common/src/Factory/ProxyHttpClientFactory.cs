@@ -1,4 +1,4 @@
-using Flurl.Http.Configuration;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 
@@ -6,12 +6,13 @@ namespace Common.Factory
 {
     /// <summary>
     /// Flurl client factory that routes requests through the given proxy. A null proxy gives a
-    /// default handler, which uses the system proxy settings.
+    /// default handler, which uses the system proxy settings. The hosts in the given host
+    /// addresses reach their address, as with HostAddressHttpClientFactory.
     /// </summary>
-    public class ProxyHttpClientFactory : DefaultHttpClientFactory
+    public class ProxyHttpClientFactory : HostAddressHttpClientFactory
     {
         private readonly WebProxy _proxy;
-        public ProxyHttpClientFactory(WebProxy proxy)
+        public ProxyHttpClientFactory(WebProxy proxy, Dictionary<string, string> hostAddresses = null) : base(hostAddresses)
         {
             _proxy = proxy;
         }

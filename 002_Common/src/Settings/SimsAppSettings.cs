@@ -4,6 +4,7 @@ using Common.Models;
 using Common.Shared;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 
@@ -24,6 +25,7 @@ namespace Common.Settings
         [JsonProperty("sims_directory")] private string _simsDirectory;
         [JsonProperty("school_settings")] private ObservableCollection<SchoolSetting> _schoolSettings;
         [JsonProperty("proxy")] private ProxySetting _proxy;
+        [JsonProperty("host_addresses")] private Dictionary<string, string> _hostAddresses;
         private static string _errorMessage = null;
         private static SimsAppSettings _instance = null;
 
@@ -75,6 +77,18 @@ namespace Common.Settings
         {
             get => _proxy;
             set { _proxy = value; OnPropertyChanged(nameof(Proxy)); }
+        }
+
+        /// <summary>
+        /// Host names of the fixed outside hosts (the API host, the storage host) and the address
+        /// on this machine that their requests go to instead, for example "files.example" to
+        /// "http://127.0.0.1:5080/". A host left out, or no map, is called as it is.
+        /// </summary>
+        [JsonIgnore]
+        public Dictionary<string, string> HostAddresses
+        {
+            get => _hostAddresses;
+            set { _hostAddresses = value; OnPropertyChanged(nameof(HostAddresses)); }
         }
 
         /// <summary>
@@ -285,6 +299,7 @@ namespace Common.Settings
             DisableAutoUpdate = settings.DisableAutoUpdate;
             SimsDirectory = settings.SimsDirectory;
             Proxy = settings.Proxy;
+            HostAddresses = settings.HostAddresses;
             IsStaging = settings.IsStaging;
             // A new collection is assigned, so bindings on SchoolSettings get a property change
             // rather than collection change events.
