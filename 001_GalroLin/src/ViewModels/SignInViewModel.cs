@@ -116,6 +116,22 @@ namespace GalroLin.ViewModels
         }
 
         /// <summary>
+        /// Signs in to the SIMS database that the school's connection reaches and fills the
+        /// school's name, numbers and local authority from its school, without saving. False, with
+        /// ErrorMessage, when the database cannot be reached.
+        /// </summary>
+        public bool FillSchoolFromSims(SchoolSetting schoolSetting)
+        {
+            if (!LoginToSimsDatabase(schoolSetting))
+            {
+                return false;
+            }
+
+            UpdateSchoolSettings(schoolSetting, false);
+            return true;
+        }
+
+        /// <summary>
         /// Marks the three addresses as not tested.
         /// </summary>
         public void InitConnectionStatus(SchoolSetting schoolSetting)

@@ -1,11 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using GalroLin.Helpers;
 using GalroLin.ViewModels;
 using Common;
 using Common.Controls;
 using Common.Extensions;
+using Common.Shared;
 using static Common.Settings.SimsAppSettings;
 
 namespace GalroLin.Views.Dialogs
@@ -77,7 +79,7 @@ namespace GalroLin.Views.Dialogs
             return TxtPassword.Validate(SnbSchoolSettings, "Please enter the SIMS password");
         }
 
-        private void BtnSave_OnClick(object sender, RoutedEventArgs e)
+        private async void BtnSave_OnClick(object sender, RoutedEventArgs e)
         {
             Log.Event("Button Save is OnClick");
 
@@ -102,6 +104,14 @@ namespace GalroLin.Views.Dialogs
             };
             // A changed connection has to be tested again before sign-in.
             _schoolSetting.CanConnectToServers = null;
+
+            // The school's name, DfE numbers and local authority come from the SIMS school, so
+            // the A+ sign-in sends the school's own DfE number.
+            if (!await Task.Run(() => _signInViewModel.FillSchoolFromSims(_schoolSetting)))
+            {
+                SnbSchoolSettings.ShowMessage($"Cannot connect to the SIMS database: {_signInViewModel.ErrorMessage}", SharedEnums.MessageType.Warning);
+                return;
+            }
 
             if (!IsSaved)
             {
