@@ -100,7 +100,7 @@ namespace GalroLin.Tests
         /// Answers one request on a free port of 127.0.0.1 with a fixed status and body, and keeps
         /// what was asked.
         /// </summary>
-        private sealed class LocalServer : IDisposable
+        internal sealed class LocalServer : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
             private readonly Task _serving;

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Common.Extensions;
+using Common.Settings;
 using GalroLin.Helpers;
 using GalroLin.Sims;
 using GalroLin.ViewModels;
@@ -83,6 +86,53 @@ namespace GalroLin.Tests
             Assert.False(await signIn.SignIn(_school.Url, Email, Password, "9995678"));
             Assert.False(signIn.IsDfeMatched);
             Assert.Equal(string.Empty, Session.UserToken);
+        }
+
+        /// <summary>
+        /// The fixed API and storage hosts reach the stand-in through the settings' host
+        /// addresses; a host left out is called as it is, fails and is named.
+        /// </summary>
+        [Fact]
+        public async Task ConnectionTestReachesTheFixedHostsThroughTheHostAddresses()
+        {
+            Session.ApiUrlPrefix = "https://";
+            Session.ApiUrlSuffix = ".api.example/";
+            var signIn = new SignInViewModel();
+            SimsAppSettings.Instance.HostAddresses = new Dictionary<string, string> { [new Uri("api".ToApiUrl()).Host] = _server.Url, ["files.example"] = _server.Url };
+
+            try
+            {
+                Assert.True(await signIn.TestServerConnections(_school, null, null));
+                Assert.Equal(3, signIn.ConnectionStatuses.Count(s => s.Value == true));
+
+                SimsAppSettings.Instance.HostAddresses.Remove("files.example");
+                Assert.False(await signIn.TestServerConnections(_school, null, null));
+                Assert.Equal("Cannot connect to https://files.example/uploads/global/sims_application/file/TestFile.jpg. Please verify the Proxy settings", signIn.ErrorMessage);
+            }
+            finally
+            {
+                SimsAppSettings.Instance.HostAddresses = null;
+            }
+        }
+
+        /// <summary>
+        /// Saving a school in the school settings dialog fills its DfE numbers from the MIS school,
+        /// and A+ checks them at sign-in.
+        /// </summary>
+        [Fact]
+        public async Task SavedSchoolCarriesTheMisSchoolsNumbersThatSignInChecks()
+        {
+            var school = new SchoolSetting { Url = _server.Url, SimsConnection = _school.SimsConnection };
+            var signIn = new SignInViewModel();
+
+            Assert.True(signIn.FillSchoolFromSims(school));
+            Assert.Equal(("Northfield Primary School", "999", "1234", "Northshire"), (school.Name, school.LeaNumber, school.EstablishmentNumber, school.LocalAuthority));
+            Assert.True(await signIn.SignIn(school.Url, Email, Password, school.LeaNumber + school.EstablishmentNumber));
+
+            _database.Run("UPDATE school SET lea_number = '888', school_number = '5678'");
+            Assert.True(signIn.FillSchoolFromSims(school));
+            Assert.False(await signIn.SignIn(school.Url, Email, Password, school.LeaNumber + school.EstablishmentNumber));
+            Assert.False(signIn.IsDfeMatched);
         }
 
         [Fact]
