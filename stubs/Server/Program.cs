@@ -69,6 +69,18 @@ namespace Server
         };
 
         /// <summary>
+        /// The lists of the app's student model, which the student reply always sends (empty when
+        /// the student has none).
+        /// </summary>
+        private static readonly string[] StudentLists =
+        {
+            "emails", "telephones", "agencies", "parental_consents", "specific_dietary_needs", "proficiency_in_english", "visas",
+            "paramedical_supports", "new_medical_conditions", "new_disabilities", "medical_events", "sen_need_types", "school_histories",
+            "multiple_documents", "education_documents", "documents", "udfs", "free_meals", "meal_patterns", "young_carers", "parents",
+            "clazzs", "groups", "taken_email_errors", "imported_email_warnings", "transition_tool_infos"
+        };
+
+        /// <summary>
         /// The upload categories that are run reports, listed by the reports endpoint.
         /// </summary>
         private static readonly string[] ReportCategories =
@@ -120,7 +132,7 @@ namespace Server
 
                 if (user == null || Str(user["password"]) != Str(body?["password"]))
                 {
-                    return Json(new JsonObject { ["status"] = "failed", ["message"] = "Invalid email or password" }, 401);
+                    return Json(new JsonObject { ["status"] = "failed", ["message"] = "Invalid email or password" });
                 }
 
                 var school = _store.State["school"].AsObject();
@@ -263,7 +275,18 @@ namespace Server
                     : _store.Objects("students").FirstOrDefault(s =>
                         (person != null && Str(s["sims_student_id"]) == person) || (application != null && Str(s["sims_application_id"]) == application));
 
-                return Json(student?.DeepClone() ?? new JsonObject { ["error"] = "Student not found" });
+                if (student == null)
+                {
+                    return Json(new JsonObject { ["error"] = "Student not found" });
+                }
+
+                var reply = student.DeepClone().AsObject();
+                foreach (var list in StudentLists)
+                {
+                    reply[list] ??= new JsonArray();
+                }
+
+                return Json(reply);
             });
 
             api.MapGet("transition_tool_student", (HttpContext c) =>
@@ -408,7 +431,9 @@ namespace Server
             }
 
             reply["completed_and_enrolled"] = statuses.Count(s => s is "completed" or "enrolled");
-            reply["external_completed_with_sims_id"] = students.Count(s => Str(s["sims_application_id"]) != null);
+            var externalCompleted = students.Where(s => Str(s["admissions_status"])?.ToLowerInvariant() == "completed" && Str(s["type"])?.ToLowerInvariant() != "student").ToList();
+            reply["external_completed"] = externalCompleted.Count;
+            reply["external_completed_with_sims_id"] = externalCompleted.Count(s => Str(s["sims_application_id"]) != null);
             reply["duplicate_students_count"] = students
                 .GroupBy(s => $"{Str(s["legal_forename"])}|{Str(s["legal_surname"])}|{Str(s["birthday"])}".ToLowerInvariant())
                 .Where(g => g.Count() > 1).Sum(g => g.Count());
@@ -502,8 +527,8 @@ namespace Server
 
         private static void MapUploads(RouteGroupBuilder api)
         {
-            // The callers name the same fields differently (outside.md A.5): each list holds the
-            // names for one meaning.
+            // The callers name the same fields differently: each list holds the names for one
+            // meaning.
             api.MapPost("upload_sims_log", async (HttpContext c) =>
             {
                 var form = await c.Request.ReadFormAsync();
@@ -543,7 +568,7 @@ namespace Server
                 {
                     ["id"] = _store.NextId(),
                     ["category"] = "Export_Log",
-                    ["staff_name"] = Str(log["teacher"]),
+                    ["staff_name"] = StaffName(Str(log["teacher"])),
                     ["application_form_id"] = Q(c, "Application_Form_ID") ?? Str(log["application_form_id"]),
                     ["created_at"] = Now(),
                     ["files"] = new JsonArray(file)

@@ -179,11 +179,13 @@ namespace Server
         }
 
         /// <summary>
-        /// A whole number sent as text becomes a number, as the app's models read ids as ints.
+        /// A whole number sent as text becomes a number, as the app's models read ids as ints;
+        /// blank text is no id.
         /// </summary>
         public static JsonNode Number(JsonNode node) => node switch
         {
             JsonArray a => new JsonArray(a.Select(Number).ToArray()),
+            JsonValue when Str(node) == null => null,
             JsonValue when long.TryParse(Str(node), out var n) => n,
             _ => node?.DeepClone()
         };
