@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Common.Extensions;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
@@ -49,7 +51,7 @@ namespace GalroLin.Tests
         /// </summary>
         private static Student FromServer(string id, Enums.ImportType importType, Action<Student> change = null)
         {
-            var listed = Session.SchoolApiUrl.Get<Student>("student", new { id }).GetAwaiter().GetResult().data;
+            var listed = Listed(id);
             listed.ImportType = importType;
             listed.AssignedIntakeGroup = "Year 7 Intake 2026/2027";
             listed.AssignedAdmissionGroup = "Normal Round 2026";
@@ -66,6 +68,11 @@ namespace GalroLin.Tests
         /// </summary>
         private static void Run(Student student) =>
             new ImportProcess(Fields(true), Fields(true), Fields(false)).Run(student, new SimsPersonProcess().GetAllSimsApplications());
+
+        /// <summary>
+        /// The student as the server lists it now.
+        /// </summary>
+        private static Student Listed(string id) => Session.SchoolApiUrl.Get<Student>("student", new { id }).GetAwaiter().GetResult().data;
 
         private long Count(string sql) => (long)_database.Run(sql);
 
@@ -110,6 +117,52 @@ namespace GalroLin.Tests
             application.RetrieveApplication(student.SimsApplicationId.Value);
             Assert.Equal("Ireland", Assert.Single(application.DetailedApplication.ApplicationNationalities.Cast<SIMS.Entities.Admissions.ApplicationNationality>()).IssuingNation.NationDesc);
             Assert.Equal("Asthma", Assert.Single(application.DetailedApplication.MedicalConditions.Cast<SIMS.Entities.Admissions.ApplicationMedicalCondition>()).Condition.Description);
+        }
+
+        /// <summary>
+        /// "Fix applications not found in SIMS": an application deleted in SIMS after its import
+        /// fails the next run and is kept for the reset, which clears on the server the SIMS ids
+        /// of the application and of its contacts.
+        /// </summary>
+        [Fact]
+        public void ApplicationDeletedInSimsIsListedAndTheResetClearsItsIds()
+        {
+            Run(FromServer("1001", Enums.ImportType.NewApplications));
+            var imported = FromServer("1001", Enums.ImportType.ExistingApplications);
+            Assert.All(imported.Parents, p => Assert.NotNull(p.SimsContactId));
+            _database.Run($"DELETE FROM application WHERE application_id = {imported.SimsApplicationId}");
+            Run(imported);
+
+            Assert.False(imported.SyncResult.IsSuccess);
+            Assert.Same(imported, Assert.Single(Session.ResetStudents));
+            Assert.True(new SimsApplicationProcess().ResetSimsId(Session.ResetStudents));
+
+            // The ids are posted without waiting.
+            var reset = Listed("1001");
+            for (var clock = Stopwatch.StartNew(); reset.SimsApplicationId != null && clock.ElapsedMilliseconds < 10_000; reset = Listed("1001"))
+            {
+                Thread.Sleep(50);
+            }
+
+            Assert.Null(reset.SimsApplicationId);
+            Assert.All(reset.Parents, p => Assert.Null(p.SimsContactId));
+        }
+
+        /// <summary>
+        /// The addresses step: Amelia Hart's application is SIMS's application 1, whose applicant
+        /// lives with Emma Brown, so the family at that address is offered her new address.
+        /// </summary>
+        [Fact]
+        public void ApplicantAtASimsFamilysAddressIsOfferedThatFamily()
+        {
+            var student = FromServer("1001", Enums.ImportType.ExistingApplications, s => s.SimsApplicationId = 1);
+            var import = new ImportApplicationsViewModel();
+
+            import.GetMatchingAddresses([student], Fields(true), Fields(true), Fields(false));
+
+            var family = Assert.Single(import.MatchingAddresses);
+            Assert.Equal("Emma Brown", Assert.Single(family.SimsAddresses).Fullname);
+            Assert.Equal("Amelia Hart", Assert.Single(family.GalroLinAddresses).Fullname);
         }
     }
 }

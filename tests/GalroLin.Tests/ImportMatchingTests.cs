@@ -113,5 +113,26 @@ namespace GalroLin.Tests
             Assert.Same(application, Assert.Single(import.InvalidSimsApplicants));
             Assert.True(application.IsInvalidAdmissionGroup);
         }
+
+        /// <summary>
+        /// The contacts step: SIMS holds a contact (of its student) with Laura Hart's name and
+        /// telephone, who is offered as the best match, scored in full, for her A+ record.
+        /// </summary>
+        [Fact]
+        public void ContactWithTheNameAndTelephoneOfAServerContactIsItsBestMatch()
+        {
+            _database.Run(@"INSERT INTO person (person_id, external_id, title, surname, forename, legal_surname, gender) VALUES (301, 'c-301', 'Mrs', 'Hart', 'Laura', 'Hart', 'F');
+              INSERT INTO contact (person_id) VALUES (301);
+              INSERT INTO relation (person_id, contact_id, relation_type, priority) VALUES (101, 301, 'Aunt', 3);
+              INSERT INTO telephone (person_id, location, device, number, main, is_primary) VALUES (301, 'Home', 'Telephone', '01234 567890', 1, 1);");
+            var import = Matched();
+
+            import.GetAllSimsPersonData();
+            import.CategorizeContacts(import.NewApplications.ToList());
+
+            var laura = Assert.Single(import.MatchingContacts, c => c.GalroLinParent.GalroLinId == "2001");
+            var best = laura.MatchingContacts.First();
+            Assert.Equal((301, ContactsMatchingOptions.BestMatch, 1d), (best.SimsPersonId, best.ContactsMatchingOption, best.MatchingPercentage));
+        }
     }
 }

@@ -9,10 +9,11 @@ namespace GalroLin.Tests
 {
     /// <summary>
     /// The tests' host has no WPF. The matching rows (SimsMatchingPerson) hold a GridLength and a
-    /// brush, and the processes colour their loading messages with frozen brushes, so when the
-    /// host asks for PresentationFramework, PresentationCore or WindowsBase this gives it small
-    /// assemblies made here with just those types (GridLength, GridUnitType, SolidColorBrush,
-    /// Color, ColorConverter.ConvertFromString, Freezable.Freeze), doing nothing. No test reads them.
+    /// brush, the summary charts a Brush, and the processes colour their loading messages with
+    /// frozen brushes, so when the host asks for PresentationFramework, PresentationCore or
+    /// WindowsBase this gives it small assemblies made here with just those types (GridLength and
+    /// its constructor, GridUnitType, Brush, SolidColorBrush, Color, ColorConverter.ConvertFromString,
+    /// Freezable.Freeze), doing nothing. No test reads them.
     /// </summary>
     public static class WpfTypes
     {
@@ -73,10 +74,13 @@ namespace GalroLin.Tests
                     convert.Emit(OpCodes.Ret);
                     converter.CreateType();
                     var freezableType = Resolve(context, new AssemblyName("WindowsBase") { Version = name.Version }).GetType("System.Windows.Freezable");
-                    var brush = module.DefineType("System.Windows.Media.SolidColorBrush", TypeAttributes.Public, freezableType);
+                    var baseBrush = module.DefineType("System.Windows.Media.Brush", TypeAttributes.Public | TypeAttributes.Abstract, freezableType);
+                    var baseConstructor = baseBrush.DefineDefaultConstructor(MethodAttributes.Family);
+                    baseBrush.CreateType();
+                    var brush = module.DefineType("System.Windows.Media.SolidColorBrush", TypeAttributes.Public, baseBrush);
                     var constructor = brush.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new[] { colorType }).GetILGenerator();
                     constructor.Emit(OpCodes.Ldarg_0);
-                    constructor.Emit(OpCodes.Call, freezableType.GetConstructor(Type.EmptyTypes));
+                    constructor.Emit(OpCodes.Call, baseConstructor);
                     constructor.Emit(OpCodes.Ret);
                     brush.CreateType();
                     break;
@@ -85,6 +89,7 @@ namespace GalroLin.Tests
                     var gridLength = module.DefineType("System.Windows.GridLength", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, typeof(ValueType));
                     gridLength.DefineField("_value", typeof(double), FieldAttributes.Private);
                     gridLength.DefineField("_unitType", unit, FieldAttributes.Private);
+                    gridLength.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new[] { typeof(double), unit }).GetILGenerator().Emit(OpCodes.Ret);
                     gridLength.CreateType();
                     break;
                 default:
