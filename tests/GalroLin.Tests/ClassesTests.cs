@@ -134,5 +134,13 @@ namespace GalroLin.Tests
             Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
             Assert.Equal("5", ClassesOf(110));
         }
+
+        [Fact]
+        public void TheMisClassesCarryTheirYearGroup()
+        {
+            var classes = new ImportClassProcess().GetClasses();
+
+            Assert.Equal(new[] { "7A/Ma1:Year 7", "7A/En1:Year 7", "7X:Unassigned" }, classes.Select(c => $"{c.ClassName}:{c.YearGroup}"));
+        }
     }
 }

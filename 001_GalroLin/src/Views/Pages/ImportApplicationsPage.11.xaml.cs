@@ -343,8 +343,9 @@ namespace GalroLin.Views.Pages
 
             // Deselecting a field turns it off unless it is required and already active. Selecting
             // a field turns it on unless it is required and currently inactive. This means a
-            // required field keeps its current state whether it is selected or not.
-            foreach (var syncField in syncGroup.SyncFields)
+            // required field keeps its current state whether it is selected or not. Only the fields
+            // whose selection changed are touched, as each item's selection follows its IsActive.
+            foreach (var syncField in syncGroup.SyncFields.Where(f => e.AddedItems.Contains(f) || e.RemovedItems.Contains(f)))
             {
                 if (syncFields.FirstOrDefault(f => f.Code == syncField.Code) == null)
                 {
@@ -462,9 +463,8 @@ namespace GalroLin.Views.Pages
             {
                 _isHyperlinkClicking = true;
                 var viewOnGalroLinUrl = $"{Session.SchoolApiUrl}students/{student.GalroLinId}";
-                // Process.Start with a URL opens it in the default browser on .NET Framework. Any
-                // failure is only logged.
-                Process.Start(viewOnGalroLinUrl);
+                // The URL opens in the default browser through the shell. Any failure is only logged.
+                WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
             {
@@ -504,7 +504,7 @@ namespace GalroLin.Views.Pages
             try
             {
                 var viewOnGalroLinUrl = $"{Session.SchoolApiUrl}parents/{parent.GalroLinId}";
-                Process.Start(viewOnGalroLinUrl);
+                WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
             {
@@ -518,7 +518,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start("https://help.example/videos/no-application-form");
+                WindowHelpers.OpenWithShell("https://help.example/videos/no-application-form");
             }
             catch (Exception exception)
             {
@@ -541,7 +541,7 @@ namespace GalroLin.Views.Pages
             try
             {
                 var viewOnGalroLinUrl = $@"{Session.SchoolApiUrl}students/{matchingStudent.GalroLinStudent.GalroLinId}";
-                Process.Start(viewOnGalroLinUrl);
+                WindowHelpers.OpenWithShell(viewOnGalroLinUrl);
             }
             catch (Exception exception)
             {
@@ -561,7 +561,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                Process.Start("https://help.example/videos/addresses-guideline");
+                WindowHelpers.OpenWithShell("https://help.example/videos/addresses-guideline");
             }
             catch (Exception exception)
             {
@@ -579,7 +579,7 @@ namespace GalroLin.Views.Pages
             try
             {
                 // If the form is not found, the null-conditional leaves only the base school URL.
-                Process.Start($@"{Session.SchoolApiUrl}{selectedForm?.DuplicateStudentsUrl}");
+                WindowHelpers.OpenWithShell($@"{Session.SchoolApiUrl}{selectedForm?.DuplicateStudentsUrl}");
             }
             catch (Exception exception)
             {
