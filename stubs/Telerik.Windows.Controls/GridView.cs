@@ -1,8 +1,8 @@
 // Stand-in for Telerik UI for WPF (not served by the package registry here): the data grid, its
 // columns, rows and cells, and the arguments of its events. The grid shows its rows and columns
-// through WPF's DataGrid and keeps the user's selection in step with SelectedItem and SelectedItems,
-// raising its selection events; its filter and sort descriptors are held as data, so it never
-// raises its filtering or searching events itself.
+// through WPF's DataGrid, as GridViewRows holding a GridViewCell a column, and keeps the user's
+// selection in step with SelectedItem and SelectedItems, raising its selection events; its filter
+// and sort descriptors are held as data, so it never raises its filtering or searching events itself.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -236,7 +236,7 @@ namespace Telerik.Windows.Controls
             DependencyProperty.Register(nameof(RowIndicatorVisibility), typeof(Visibility), typeof(RadGridView), new PropertyMetadata(Visibility.Visible));
 
         /// <summary>The WPF grid that shows the rows.</summary>
-        private readonly DataGrid _grid = new DataGrid { SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false, CanUserDeleteRows = false };
+        private readonly DataGrid _grid = new GridViewRowsGrid { SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false, CanUserDeleteRows = false };
 
         public RadGridView()
         {
@@ -374,6 +374,12 @@ namespace Telerik.Windows.Controls
             e.Handled = true;
             ChangeSelection(e.RemovedItems, e.AddedItems);
         }
+
+        /// <summary>WPF's DataGrid, whose rows are GridViewRows.</summary>
+        private sealed class GridViewRowsGrid : DataGrid
+        {
+            protected override DependencyObject GetContainerForItemOverride() => new GridViewRow();
+        }
     }
 
     #endregion
@@ -407,7 +413,8 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A grid column; WPF's template column with the settings the grid's filtering uses.
+    /// A grid column; WPF's template column with the settings the grid's filtering uses. Each of
+    /// its cells shows its element in a GridViewCell of the column.
     /// </summary>
     public class GridViewColumn : DataGridTemplateColumn
     {
@@ -485,6 +492,45 @@ namespace Telerik.Windows.Controls
             return CellTemplate?.LoadContent() as FrameworkElement;
         }
 
+        /// <summary>A cell shows its element in its GridViewCell, out of edit mode.</summary>
+        protected sealed override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        {
+            return ShowInCell(cell, GenerateCellElement(cell, dataItem), false);
+        }
+
+        /// <summary>A cell being edited shows its editing element in the same GridViewCell, in edit mode.</summary>
+        protected sealed override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem)
+        {
+            return ShowInCell(cell, GenerateCellEditingElement(cell, dataItem), true);
+        }
+
+        /// <summary>The element a cell shows: WPF's, from CellTemplate.</summary>
+        protected virtual FrameworkElement GenerateCellElement(DataGridCell cell, object dataItem)
+        {
+            return base.GenerateElement(cell, dataItem);
+        }
+
+        /// <summary>The element a cell being edited shows: WPF's, from CellEditTemplate.</summary>
+        protected virtual FrameworkElement GenerateCellEditingElement(DataGridCell cell, object dataItem)
+        {
+            return base.GenerateEditingElement(cell, dataItem);
+        }
+
+        /// <summary>
+        /// Puts the element in the cell's GridViewCell of this column, the same one as the cell
+        /// enters and leaves edit mode. The GridViewCell takes the row's item from the cell as its
+        /// DataContext, and stretches the element over the cell as the cell itself does.
+        /// </summary>
+        private GridViewCell ShowInCell(DataGridCell cell, FrameworkElement element, bool isEditing)
+        {
+            var gridViewCell = cell?.Content is GridViewCell shown && shown.Column == this
+                ? shown
+                : new GridViewCell { Column = this, Focusable = false, HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
+            gridViewCell.IsInEditMode = isEditing;
+            gridViewCell.Content = element;
+            return gridViewCell;
+        }
+
         /// <summary>A hidden column is collapsed in the shown grid.</summary>
         private static void OnIsVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -516,9 +562,9 @@ namespace Telerik.Windows.Controls
         /// A cell without a CellTemplate shows the bound member's value as text, formatted by
         /// DataFormatString.
         /// </summary>
-        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateCellElement(DataGridCell cell, object dataItem)
         {
-            if (CellTemplate != null || DataMemberBinding == null) return base.GenerateElement(cell, dataItem);
+            if (CellTemplate != null || DataMemberBinding == null) return base.GenerateCellElement(cell, dataItem);
 
             var textBlock = new TextBlock();
             textBlock.SetBinding(TextBlock.TextProperty, new Binding { Path = DataMemberBinding.Path, StringFormat = DataFormatString, Mode = BindingMode.OneWay });
@@ -526,9 +572,9 @@ namespace Telerik.Windows.Controls
         }
 
         /// <summary>A cell being edited without a CellEditTemplate shows what it shows otherwise.</summary>
-        protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateCellEditingElement(DataGridCell cell, object dataItem)
         {
-            return CellEditingTemplate == null ? GenerateElement(cell, dataItem) : base.GenerateEditingElement(cell, dataItem);
+            return CellEditingTemplate == null ? GenerateCellElement(cell, dataItem) : base.GenerateCellEditingElement(cell, dataItem);
         }
 
         /// <summary>Reads a dotted property path from an item; null where a step is missing.</summary>
@@ -560,7 +606,7 @@ namespace Telerik.Windows.Controls
         /// A check box ticked while its row is selected. It shows the selection; the row itself
         /// takes the click, as the shown grid selects rows.
         /// </summary>
-        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateCellElement(DataGridCell cell, object dataItem)
         {
             var checkBox = new CheckBox { IsHitTestVisible = false, Focusable = false };
             checkBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(DataGridRow.IsSelected)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(DataGridRow), 1), Mode = BindingMode.OneWay });
@@ -578,7 +624,8 @@ namespace Telerik.Windows.Controls.GridView
     {
     }
 
-    public class GridViewRow : Control
+    /// <summary>A row of the grid: the row that WPF's DataGrid shows, with its item as DataContext.</summary>
+    public class GridViewRow : DataGridRow
     {
         public static readonly DependencyProperty SelectedBackgroundProperty =
             DependencyProperty.Register(nameof(SelectedBackground), typeof(Brush), typeof(GridViewRow), new PropertyMetadata(null));
@@ -589,8 +636,8 @@ namespace Telerik.Windows.Controls.GridView
             set => SetValue(SelectedBackgroundProperty, value);
         }
 
-        /// <summary>The row's cells, one a column.</summary>
-        public IList<GridViewCell> Cells { get; } = new List<GridViewCell>();
+        /// <summary>The row's shown cells, one a column (not those of a grid inside a cell).</summary>
+        public IList<GridViewCell> Cells => this.ChildrenOfType<GridViewCell>().Where(cell => cell.ParentOfType<GridViewRow>() == this).ToList();
     }
 
     /// <summary>The header row of a group of rows.</summary>
@@ -599,6 +646,10 @@ namespace Telerik.Windows.Controls.GridView
         public IGroup Group { get; set; }
     }
 
+    /// <summary>
+    /// A cell of the grid: it holds the element that the column shows in the shown grid's cell, and
+    /// takes the row's item as DataContext.
+    /// </summary>
     public class GridViewCell : ContentControl
     {
         public static readonly DependencyProperty IsHighlightedProperty =
@@ -621,10 +672,20 @@ namespace Telerik.Windows.Controls.GridView
 
         public GridViewColumn Column { get; set; }
 
-        /// <summary>Puts the cell in edit mode; true when it is.</summary>
+        /// <summary>
+        /// Puts the cell in edit mode: the shown grid makes its cell the current one and edits it,
+        /// so this cell shows the column's edit template, laid out at once. True when it is in edit
+        /// mode; a read-only grid or column leaves it as it is.
+        /// </summary>
         public bool BeginEdit()
         {
-            IsInEditMode = true;
+            if (this.ParentOfType<DataGridCell>() is { } cell && cell.ParentOfType<DataGrid>() is { } grid)
+            {
+                grid.CurrentCell = new DataGridCellInfo(cell);
+                grid.BeginEdit();
+                UpdateLayout();
+            }
+
             return IsInEditMode;
         }
 
