@@ -108,6 +108,15 @@ namespace Telerik.Windows.Controls.GridView
         {
             _distinctValues.Clear();
         }
+
+        /// <summary>True when a value is ticked.</summary>
+        internal bool IsActive => _distinctValues.Count > 0;
+
+        /// <summary>True when the value is ticked, or none is.</summary>
+        internal bool Allows(object value)
+        {
+            return _distinctValues.Count == 0 || _distinctValues.Contains(value);
+        }
     }
 
     /// <summary>The filter of one grid column.</summary>
@@ -121,7 +130,8 @@ namespace Telerik.Windows.Controls.GridView
     }
 
     /// <summary>
-    /// The filter of a column bound to a member of the items.
+    /// The filter of a column bound to a member of the items: its grid shows only the items whose
+    /// member value is ticked in the distinct-values filter, once notifications resume.
     /// </summary>
     public class MemberColumnFilterDescriptor : IColumnFilterDescriptor
     {
@@ -137,13 +147,21 @@ namespace Telerik.Windows.Controls.GridView
 
         public DistinctValuesFilterDescriptor DistinctFilter { get; } = new DistinctValuesFilterDescriptor();
 
-        /// <summary>The stand-in raises no filter notifications, so there is nothing to hold back.</summary>
+        /// <summary>Ticked values take effect when notifications resume, so there is nothing to hold back.</summary>
         public void SuspendNotifications()
         {
         }
 
+        /// <summary>The column's grid filters its items by the ticked values.</summary>
         public void ResumeNotifications()
         {
+            (_column.DataControl as RadGridView)?.ApplyFilters();
+        }
+
+        /// <summary>True when the item's member value is ticked, or none is.</summary>
+        internal bool Allows(object item)
+        {
+            return DistinctFilter.Allows(GridViewBoundColumnBase.GetPathValue(item, Member));
         }
     }
 }

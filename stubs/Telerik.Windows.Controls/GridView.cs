@@ -1,8 +1,10 @@
 // Stand-in for Telerik UI for WPF (not served by the package registry here): the data grid, its
 // columns, rows and cells, and the arguments of its events. The grid shows its rows and columns
-// through WPF's DataGrid, as GridViewRows holding a GridViewCell a column, and keeps the user's
-// selection in step with SelectedItem and SelectedItems, raising its selection events; its filter
-// and sort descriptors are held as data, so it never raises its filtering or searching events itself.
+// through WPF's DataGrid, as GridViewRows holding a GridViewCell a column, raises DataLoaded when
+// the rows load, and keeps the user's selection in step with SelectedItem and SelectedItems,
+// raising its selection events. A column's distinct-values filter hides the rows it turns down;
+// the filter and sort descriptors are held as data, so it never raises its filtering or
+// searching events itself.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -53,7 +55,7 @@ namespace Telerik.Windows.Controls
             SelectedItems = new SelectedItemCollection(this);
         }
 
-        /// <summary>The items, as given by ItemsSource.</summary>
+        /// <summary>The items shown: those of ItemsSource that the control's filters let through.</summary>
         public DataItemCollection Items { get; } = new DataItemCollection();
 
         public object SelectedItem
@@ -173,22 +175,42 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A live view of a data control's ItemsSource: it counts and enumerates the source, and passes
-    /// on the source's changes; a new source is announced as a Reset.
+    /// A live view of a data control's ItemsSource: it counts and enumerates the source's items
+    /// that its filter lets through, and passes on the source's changes; a new source or filter is
+    /// announced as a Reset.
     /// </summary>
     public class DataItemCollection : IEnumerable, INotifyCollectionChanged
     {
         private IEnumerable _source;
 
+        private Predicate<object> _filter;
+
         public event NotifyCollectionChangedEventHandler CollectionChanged;
 
-        public int Count => _source?.Cast<object>().Count() ?? 0;
+        public int Count => GetEnumerable().Count();
 
         public bool IsEmpty => Count == 0;
 
+        /// <summary>The test an item passes to be in the view; null lets every item through.</summary>
+        internal Predicate<object> Filter
+        {
+            get => _filter;
+            set
+            {
+                _filter = value;
+                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            }
+        }
+
         public IEnumerator GetEnumerator()
         {
-            return (_source ?? Enumerable.Empty<object>()).GetEnumerator();
+            return GetEnumerable().GetEnumerator();
+        }
+
+        /// <summary>True when the item is in the source but turned down by the filter.</summary>
+        internal bool IsFilteredOut(object item)
+        {
+            return _filter != null && !_filter(item) && _source?.Cast<object>().Contains(item) == true;
         }
 
         internal void SetSource(IEnumerable source)
@@ -206,6 +228,13 @@ namespace Telerik.Windows.Controls
         {
             CollectionChanged?.Invoke(this, e);
         }
+
+        private IEnumerable<object> GetEnumerable()
+        {
+            var items = (_source ?? Enumerable.Empty<object>()).Cast<object>();
+
+            return _filter == null ? items : items.Where(item => _filter(item));
+        }
     }
 
     #endregion
@@ -215,8 +244,9 @@ namespace Telerik.Windows.Controls
     /// <summary>
     /// The data grid. It shows its items through WPF's DataGrid, its content: the columns with
     /// their headers and cell templates, read-only, selection mode and row indicator passed on.
-    /// The user's pick there goes through the grid's own selection. Its filter and sort
-    /// descriptors and other settings are held for the code that reads them.
+    /// The user's pick there goes through the grid's own selection. The columns' distinct-values
+    /// filters decide which items it shows; its filter and sort descriptors and other settings are
+    /// held for the code that reads them.
     /// </summary>
     public class RadGridView : DataControl
     {
@@ -242,7 +272,7 @@ namespace Telerik.Windows.Controls
         {
             Columns = new GridViewColumnCollection(this);
             Columns.CollectionChanged += Columns_OnCollectionChanged;
-            _grid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ItemsSource)) { Source = this });
+            Items.CollectionChanged += Items_OnCollectionChanged;
             _grid.SetBinding(DataGrid.IsReadOnlyProperty, new Binding(nameof(IsReadOnly)) { Source = this });
             _grid.SetBinding(DataGrid.AutoGenerateColumnsProperty, new Binding(nameof(AutoGenerateColumns)) { Source = this });
             _grid.SelectionChanged += Grid_OnSelectionChanged;
@@ -321,15 +351,28 @@ namespace Telerik.Windows.Controls
         }
 
         /// <summary>
-        /// The distinct values of a bound column over the items, in the order first met. An
-        /// unbound column has none. The stand-in filters no items, so filter changes nothing.
+        /// The distinct values of a bound column over the items shown, or with filter false over
+        /// every item, in the order first met. An unbound column has none.
         /// </summary>
         public IEnumerable GetDistinctValues(GridViewColumn column, bool filter = true)
         {
             var path = (column as GridViewBoundColumnBase)?.DataMemberBinding?.Path?.Path;
             if (string.IsNullOrEmpty(path)) return Enumerable.Empty<object>();
 
-            return Items.Cast<object>().Select(item => GridViewBoundColumnBase.GetPathValue(item, path)).Distinct().ToList();
+            var items = filter ? Items : ItemsSource ?? Enumerable.Empty<object>();
+            return items.Cast<object>().Select(item => GridViewBoundColumnBase.GetPathValue(item, path)).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// Shows only the items that every column's distinct-values filter lets through; with no
+        /// value ticked in any column, every item.
+        /// </summary>
+        internal void ApplyFilters()
+        {
+            var filters = Columns.Select(column => (MemberColumnFilterDescriptor)column.ColumnFilterDescriptor).Where(filter => filter.DistinctFilter.IsActive).ToList();
+            if (filters.Count == 0 && Items.Filter == null) return;
+
+            Items.Filter = filters.Count == 0 ? null : item => filters.All(filter => filter.Allows(item));
         }
 
         /// <summary>Selects the selected items' rows in the shown grid, and only those.</summary>
@@ -364,7 +407,29 @@ namespace Telerik.Windows.Controls
         }
 
         /// <summary>
-        /// Takes the user's pick in the shown grid into the selection. The shown grid's own event
+        /// On a new source, a reset of it or a new filter, the shown grid takes the source's items
+        /// and the filter (committing a cell's edit first, as its view can't filter while editing),
+        /// shows the selection among them, and DataLoaded is raised. The source's other changes
+        /// reach the shown grid through its own view of the source.
+        /// </summary>
+        private void Items_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.Action != NotifyCollectionChangedAction.Reset) return;
+
+            _grid.ItemsSource = ItemsSource;
+            if (_grid.Items.Filter != Items.Filter)
+            {
+                _grid.CommitEdit(DataGridEditingUnit.Row, true);
+                _grid.Items.Filter = Items.Filter;
+            }
+
+            ShowSelection();
+            DataLoaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Takes the user's pick in the shown grid into the selection. Rows that a filter hides
+        /// leave the shown grid's selection only, and stay selected. The shown grid's own event
         /// stops here; those of selectors inside the cells pass on.
         /// </summary>
         private void Grid_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -372,7 +437,7 @@ namespace Telerik.Windows.Controls
             if (e.OriginalSource != _grid) return;
 
             e.Handled = true;
-            ChangeSelection(e.RemovedItems, e.AddedItems);
+            ChangeSelection(e.RemovedItems.Cast<object>().Where(item => !Items.IsFilteredOut(item)).ToList(), e.AddedItems);
         }
 
         /// <summary>WPF's DataGrid, whose rows are GridViewRows.</summary>
@@ -469,10 +534,13 @@ namespace Telerik.Windows.Controls
         /// <summary>The column's own filter: the values chosen in its distinct-values list.</summary>
         public IColumnFilterDescriptor ColumnFilterDescriptor => _columnFilterDescriptor ??= new MemberColumnFilterDescriptor(this);
 
-        /// <summary>Removes the column's filter.</summary>
+        /// <summary>Removes the column's filter, showing the rows it hid.</summary>
         public void ClearFilters()
         {
-            _columnFilterDescriptor?.DistinctFilter.Clear();
+            if (_columnFilterDescriptor == null) return;
+
+            _columnFilterDescriptor.DistinctFilter.Clear();
+            (DataControl as RadGridView)?.ApplyFilters();
         }
 
         public virtual bool CanFilter() => IsFilterable;
