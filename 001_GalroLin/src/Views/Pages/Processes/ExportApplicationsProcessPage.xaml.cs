@@ -750,6 +750,7 @@ namespace GalroLin.Views.Pages.Processes
                 {
                     TxblSequence.Text = $"{studentIndex + 1} / {totalItems}";
                     TxblPercentage.Text = $"{percentage:F2}%";
+                    PgbPercentage.Value = percentage;
                     Log.Event("Sequence: " + TxblSequence.Text + " - Percentage: " + TxblPercentage.Text);
                 });
 

@@ -360,6 +360,7 @@ namespace GalroLin.Views.Pages.Processes
                         {
                             TxblSequence.Text = $"{index + 1} / {_syncStudents.Count}";
                             TxblPercentage.Text = $"{percentage:F2}%";
+                            PgbPercentage.Value = percentage;
                             Log.Event("Sequence: " + TxblSequence.Text + " - Percentage: " + TxblPercentage.Text);
                         });
 
