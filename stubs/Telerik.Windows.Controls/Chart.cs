@@ -100,6 +100,39 @@ namespace Telerik.Windows.Controls.ChartView
 
     public class FunnelSeries : ChartSeries
     {
+        public static readonly DependencyProperty ValueBindingProperty =
+            DependencyProperty.Register(nameof(ValueBinding), typeof(string), typeof(FunnelSeries), new PropertyMetadata(null));
+
+        /// <summary>Name of the items' member that gives each segment's value.</summary>
+        public string ValueBinding
+        {
+            get => (string)GetValue(ValueBindingProperty);
+            set => SetValue(ValueBindingProperty, value);
+        }
+    }
+
+    /// <summary>A series of bars of a cartesian chart, one for each category.</summary>
+    public class BarSeries : ChartSeries
+    {
+        public static readonly DependencyProperty ValueBindingProperty =
+            DependencyProperty.Register(nameof(ValueBinding), typeof(string), typeof(BarSeries), new PropertyMetadata(null));
+
+        public static readonly DependencyProperty CategoryBindingProperty =
+            DependencyProperty.Register(nameof(CategoryBinding), typeof(string), typeof(BarSeries), new PropertyMetadata(null));
+
+        /// <summary>Name of the items' member that gives each bar's value.</summary>
+        public string ValueBinding
+        {
+            get => (string)GetValue(ValueBindingProperty);
+            set => SetValue(ValueBindingProperty, value);
+        }
+
+        /// <summary>Name of the items' member that gives each bar's category on the horizontal axis.</summary>
+        public string CategoryBinding
+        {
+            get => (string)GetValue(CategoryBindingProperty);
+            set => SetValue(CategoryBindingProperty, value);
+        }
     }
 
     /// <summary>An axis of a cartesian chart.</summary>
