@@ -193,6 +193,10 @@ namespace SIMS.Processes.Admissions
   /// </summary>
   public partial class MaintainApplication
   {
+    /// <summary>
+    /// An empty application (whose lookups, such as AllSubjects, the app reads) until one is created
+    /// or retrieved; none after a retrieve of an application the MIS does not hold.
+    /// </summary>
     public DetailedApplication DetailedApplication { get; private set; } = new DetailedApplication();
 
     /// <summary>
@@ -212,6 +216,7 @@ namespace SIMS.Processes.Admissions
     /// </summary>
     public void RetrieveApplication( int applicationId )
     {
+      DetailedApplication = null;
       DataTable table = PeopleStore.Table( "SELECT * FROM sims.application WHERE application_id = @id", ( "@id", applicationId ) );
       if( table.Rows.Count == 0 )
         throw new InvalidOperationException( $"Application {applicationId} does not exist." );

@@ -274,7 +274,7 @@ namespace SIMS.Processes
     }
 
     /// <summary>
-    /// Loads the contact with the given person ID; the contact's ID is -1 when there is none.
+    /// Loads the contact with the given person ID; the contact is null when there is none.
     /// </summary>
     public void Populate( PersonID personId )
     {
@@ -291,7 +291,7 @@ namespace SIMS.Processes
       Contact = new Contact();
       if( !PeopleStore.LoadPerson( personId, Contact ) )
       {
-        Contact.ID = -1;
+        Contact = null;
         return;
       }
       ContactStore.LoadContact( Contact );

@@ -116,9 +116,12 @@ namespace GalroLin.Tests
             // Both left the MIS after the page listed them.
             _database.Run("DELETE FROM application WHERE application_id = 1; DELETE FROM student WHERE person_id = 101;");
 
-            var applicant = new ExportApplicationProcess().GenerateStudentData(application, Fields(true));
+            var applicationProcess = new ExportApplicationProcess();
+            var applicant = applicationProcess.GenerateStudentData(application, Fields(true));
             var student = new ExportStudentProcess().GenerateStudentData(enrolled, Fields(false), new ExportApplicationProcess().GetSimsApplications());
 
+            // The SIMS details dialog (job 9) shows its error panel when no application was loaded.
+            Assert.Null(applicationProcess.GetMaintainApplication().DetailedApplication);
             // The page posts a record only when it has no errors or has succeeded.
             Assert.All(new[] { applicant, student }, s => Assert.False(s.SyncResult.IsSuccess));
             Assert.Equal("Export Application: Application id '1' not found, this application does not exist or has been deleted in SIMS", applicant.SyncResult.Errors.Single().Message);
