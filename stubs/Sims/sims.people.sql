@@ -143,7 +143,7 @@ CREATE VIEW rpt_vix_adm_Siblings AS
     JOIN relation r2 ON r2.contact_id = r1.contact_id AND r2.person_id <> r1.person_id AND r2.parental_responsibility JOIN person p ON p.person_id = r2.person_id;
 
 -- Seed: lookups, groups, intake; an applicant (Oliver Brown) and an enrolled student (Amelia Clarke)
--- with two contacts and an address.
+-- with two contacts and an address; a leaver (Jacob Turner, left in July 2023).
 INSERT INTO lookup (lookup_type, lookup_id, code, description, display_order) VALUES
   ('Gender', 1, 'M', 'Male', 1), ('Gender', 2, 'F', 'Female', 2), ('Gender', 3, 'U', 'Unknown', 3),
   ('Title', 1, 'Mr', 'Mr', 1), ('Title', 2, 'Mrs', 'Mrs', 2), ('Title', 3, 'Ms', 'Ms', 3), ('Title', 4, 'Miss', 'Miss', 4), ('Title', 5, 'Dr', 'Dr', 5),
@@ -183,9 +183,10 @@ INSERT INTO person (person_id, external_id, title, surname, forename, legal_surn
   (102, '4b0c1b52-8f0e-4d3a-9b5e-2f6b3a7c9d02', 'Mrs', 'Clarke', 'Sarah', 'Clarke', 'Sarah', 'F', NULL),
   (103, '4b0c1b52-8f0e-4d3a-9b5e-2f6b3a7c9d03', 'Mr', 'Clarke', 'David', 'Clarke', 'David', 'M', NULL),
   (104, '4b0c1b52-8f0e-4d3a-9b5e-2f6b3a7c9d04', NULL, 'Brown', 'Oliver', 'Brown', 'Oliver', 'M', '2015-06-02'),
-  (105, '4b0c1b52-8f0e-4d3a-9b5e-2f6b3a7c9d05', 'Ms', 'Brown', 'Emma', 'Brown', 'Emma', 'F', NULL);
+  (105, '4b0c1b52-8f0e-4d3a-9b5e-2f6b3a7c9d05', 'Ms', 'Brown', 'Emma', 'Brown', 'Emma', 'F', NULL),
+  (107, '4b0c1b52-8f0e-4d3a-9b5e-2f6b3a7c9d07', NULL, 'Turner', 'Jacob', 'Turner', 'Jacob', 'M', '2007-10-05');
 UPDATE person SET salutation = coalesce(title || ' ', '') || surname, addressee = coalesce(title || ' ', '') || substr(forename, 1, 1) || ' ' || surname WHERE person_id > 100;
-INSERT INTO student VALUES (101, '002001', 'A123456789012', NULL, '2024-09-02', NULL, 'C', NULL);
+INSERT INTO student VALUES (101, '002001', 'A123456789012', NULL, '2024-09-02', NULL, 'C', NULL), (107, '001001', 'A123456789013', NULL, '2018-09-03', '2023-07-21', 'C', NULL);
 INSERT INTO group_membership (person_id, base_group_id, start_date) VALUES (101, 2, '2025-09-01'), (101, 4, '2025-09-01'), (101, 6, '2025-09-01'), (101, 7, '2024-09-02');
 INSERT INTO contact (person_id, occupation) VALUES (102, 'Teacher'), (103, NULL), (105, NULL);
 INSERT INTO relation (person_id, contact_id, relation_type, priority, parental_responsibility, correspondence) VALUES

@@ -33,11 +33,10 @@ namespace GalroLin.Tests
             Session.SchoolApiUrl = server.Url;
             var login = new Login(_database.Server, SimsDatabase.Name);
             login.Init(login.GetDatabaseSignature("jadams", "Admissions1", "TPA1", true), "jadams", "Admissions1");
-            // Isla Green, admitted at the start of this academic year; a leaver; and the seeded
-            // application of Oliver Brown (1) for admission then.
-            _database.Run("INSERT INTO person (person_id, surname, forename, legal_surname) VALUES (120, 'Green', 'Isla', 'Green'), (121, 'Lee', 'Sam', 'Lee');" +
+            // Isla Green, admitted at the start of this academic year, and the seeded application of
+            // Oliver Brown (1) for admission then; the job loads only with a leaver, the seeded one.
+            _database.Run("INSERT INTO person (person_id, surname, forename, legal_surname) VALUES (120, 'Green', 'Isla', 'Green');" +
                           "INSERT INTO student (person_id, admission_number, date_of_admission, leaving_date) SELECT 120, '003001', start_date, NULL FROM curr_academic_year WHERE event_instance_id = 1;" +
-                          "INSERT INTO student (person_id, admission_number, date_of_admission, leaving_date) VALUES (121, '001001', '2019-09-02', '2024-07-19');" +
                           "UPDATE application SET date_of_admission = (SELECT start_date FROM curr_academic_year WHERE event_instance_id = 1) WHERE application_id = 1;");
 
             _process = new AddStudentsToGroupsProcess();
