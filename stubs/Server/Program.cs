@@ -106,14 +106,11 @@ namespace Server
 
             app.MapGet("/", () => Results.Text("Admissions+ stand-in server"));
             app.MapGet("/state", () => Json(_store.State));
-            app.MapGet("/uploads/{id}/{name}", (string id, string name) =>
-                _store.Files.TryGetValue($"uploads/{id}/{Uri.EscapeDataString(name)}", out var bytes)
-                    ? Results.Bytes(bytes, new FileExtensionContentTypeProvider().TryGetContentType(name, out var type) ? type : "application/octet-stream")
-                    : Results.NotFound());
+            app.MapGet("/uploads/{id}/{name}", (string id, string name) => StoredFile($"uploads/{id}", name));
 
-            // The storage host's test file, which the sign-in's connection test asks for (the
-            // settings' host addresses point that host here); the test reads only the status.
-            app.MapGet("/uploads/global/sims_application/file/TestFile.jpg", () => Results.Bytes(Array.Empty<byte>(), "image/jpeg"));
+            // The storage host's test file, seeded in seed.json's "files", which the sign-in's
+            // connection test asks for (the settings' host addresses point that host here).
+            app.MapGet("/uploads/global/sims_application/file/{name}", (string name) => StoredFile("uploads/global/sims_application/file", name));
 
             var api = app.MapGroup("/api/sims_apis/v2/sims_app");
             MapSession(api);
@@ -796,6 +793,14 @@ namespace Server
 
         private static string F(IFormCollection form, params string[] keys) =>
             keys.Select(k => form[k].ToString()).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
+
+        /// <summary>
+        /// The stored file of that name in the folder, typed by its name's extension; 404 when none.
+        /// </summary>
+        private static IResult StoredFile(string folder, string name) =>
+            _store.Files.TryGetValue($"{folder}/{Uri.EscapeDataString(name)}", out var bytes)
+                ? Results.Bytes(bytes, new FileExtensionContentTypeProvider().TryGetContentType(name, out var type) ? type : "application/octet-stream")
+                : Results.NotFound();
 
         private static string BaseUrl(HttpContext c) => $"{c.Request.Scheme}://{c.Request.Host}/";
 

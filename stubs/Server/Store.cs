@@ -32,8 +32,9 @@ namespace Server
         #endregion
 
         /// <summary>
-        /// Reads the seed. Seeded uploads carry their text inline as "content"; it moves to Files so
-        /// that the state only holds the path it is served from.
+        /// Reads the seed. Seeded uploads carry their text inline as "content", and files kept at a
+        /// fixed path ("files") their bytes as base64 "content"; it moves to Files so that the state
+        /// only holds the path it is served from.
         /// </summary>
         public Store(string seedPath)
         {
@@ -49,6 +50,12 @@ namespace Server
                 }
 
                 upload["files"] = files;
+            }
+
+            foreach (var file in Objects("files"))
+            {
+                Files[Str(file["path"])] = Convert.FromBase64String(Str(file["content"]) ?? "");
+                file.Remove("content");
             }
         }
 
