@@ -157,7 +157,7 @@ namespace GalroLin.Tests
             Run(FromServer("1001", Enums.ImportType.NewApplications));
             var imported = FromServer("1001", Enums.ImportType.ExistingApplications);
             Assert.All(imported.Parents, p => Assert.NotNull(p.SimsContactId));
-            _database.Run($"DELETE FROM application WHERE application_id = {imported.SimsApplicationId}");
+            _database.Run("DELETE FROM application WHERE application_id = @id", ("@id", imported.SimsApplicationId));
             Run(imported);
 
             Assert.False(imported.SyncResult.IsSuccess);

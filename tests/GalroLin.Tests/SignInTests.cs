@@ -95,6 +95,7 @@ namespace GalroLin.Tests
         [Fact]
         public async Task ConnectionTestReachesTheFixedHostsThroughTheHostAddresses()
         {
+            var (prefix, suffix) = (Session.ApiUrlPrefix, Session.ApiUrlSuffix);
             Session.ApiUrlPrefix = "https://";
             Session.ApiUrlSuffix = ".api.example/";
             var signIn = new SignInViewModel();
@@ -112,6 +113,7 @@ namespace GalroLin.Tests
             finally
             {
                 SimsAppSettings.Instance.HostAddresses = null;
+                (Session.ApiUrlPrefix, Session.ApiUrlSuffix) = (prefix, suffix);
             }
         }
 

@@ -24,12 +24,13 @@ namespace GalroLin.Tests
 
         public void Dispose() => Directory.Delete(Server, true);
 
-        public object Run(string sql)
+        public object Run(string sql, params (string Name, object Value)[] values)
         {
             using var connection = new SqliteConnection($"Data Source={Path.Combine(Server, Name + ".db")};Pooling=False");
             connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = sql;
+            foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);
             return command.ExecuteScalar();
         }
     }
