@@ -26,9 +26,9 @@ namespace SIMS.Processes
       ["sims.db_pic_signature_kill"] = dropOldSignatures,
       ["sims.db_pic_signature_tidy"] = dropOldSignatures,
       ["sims.sta_pix_Logon_RetrieveUserInfo"] = ( db, c ) => db.Query( "SELECT u.person_id, p.external_id, u.short_name, u.login_name FROM sims.db_signature s JOIN sims.db_user u ON u.login_name = s.login_name LEFT JOIN sims.person p ON p.person_id = u.person_id WHERE s.signature = @Signature", c.Parameters ),
-      // "Training" for a training data set.
       // Students with their dates of birth, from the view of the same name.
       ["sims.att_pix_student_browse"] = ( db, c ) => db.Query( "SELECT * FROM sims.att_pix_student_browse ORDER BY person_id", c.Parameters ),
+      // "Training" for a training data set.
       ["sims.db_pix_trainingdatacheck"] = ( db, c ) => db.Query( "SELECT dataset_type FROM sims.system_configuration", c.Parameters ),
       // The user's system groups whose membership overlaps the dates asked for.
       ["sims.tp_pix_person_system_group_membership"] = ( db, c ) => db.Query( "SELECT g.code, g.description, m.start_date, m.end_date FROM sims.system_group_membership m JOIN sims.system_group g ON g.group_id = m.group_id JOIN sims.person p ON p.person_id = m.person_id WHERE p.external_id = @person_external_id AND m.start_date <= @end_Date AND (m.end_date IS NULL OR m.end_date >= @start_date) ORDER BY g.code", c.Parameters ),

@@ -66,7 +66,7 @@ namespace GalroLin.Views.Dialogs
         private void TxblHelpUrl_OnPreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             Log.Event("TextBlock HelpUrl is OnPreviewMouseLeftButtonDown");
-            // Process.Start passes the URL to the shell. A missing browser or a bad URL throws, so
+            // OpenWithShell passes the URL to the shell. A missing browser or a bad URL throws, so
             // failures are logged rather than allowed to crash the dialog.
             try
             {

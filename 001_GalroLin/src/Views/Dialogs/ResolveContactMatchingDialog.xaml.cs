@@ -1862,7 +1862,7 @@ namespace GalroLin.Views.Dialogs
             try
             {
                 // The URL is built as the school API base plus "students/" plus the id;
-                // Process.Start hands it to the shell, and any failure is logged.
+                // OpenWithShell hands it to the shell, and any failure is logged.
                 WindowHelpers.OpenWithShell(Session.SchoolApiUrl + "students/" + CurrentMatchingContact.GalroLinStudent.GalroLinId);
             }
             catch (Exception exception)

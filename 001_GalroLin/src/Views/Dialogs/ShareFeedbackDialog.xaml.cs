@@ -188,7 +188,7 @@ namespace GalroLin.Views.Dialogs
         {
             // The referral check comes first because a referral dialog never sends feedback; the
             // browser is opened on the billing page and the dialog closes whether or not
-            // Process.Start throws.
+            // opening it throws.
             if (_isReferral)
             {
                 // Raise referral ticket

@@ -142,7 +142,7 @@ namespace GalroLin.Views.Pages
 
             try
             {
-                // Process.Start with a URL opens it in the default browser; failures are logged
+                // The URL opens in the default browser through the shell; failures are logged
                 // rather than shown.
                 WindowHelpers.OpenWithShell(SchoolApiUrl + "students/" + galroLinStudent.GalroLinId);
             }

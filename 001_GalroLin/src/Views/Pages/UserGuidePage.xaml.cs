@@ -164,7 +164,7 @@ namespace GalroLin.Views.Pages
 
 			try
 			{
-				// Process.Start hands the URL to the shell, which opens it in the default browser;
+				// OpenWithShell hands the URL to the shell, which opens it in the default browser;
 				// any failure is caught below and shown in the snackbar.
 				WindowHelpers.OpenWithShell(userGuide.Url);
 			}
