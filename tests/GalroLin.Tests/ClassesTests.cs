@@ -78,7 +78,7 @@ namespace GalroLin.Tests
         }
 
         private string ClassesOf(int personId) =>
-            (string)_database.Run($"SELECT group_concat(group_id) FROM (SELECT group_id FROM curr_group_membership WHERE person_id = {personId} ORDER BY group_id)");
+            (string)_database.Run("SELECT group_concat(group_id) FROM (SELECT group_id FROM curr_group_membership WHERE person_id = @person ORDER BY group_id)", ("@person", personId));
 
         [Fact]
         public void TwoStudentsArePlacedInTheMatchedClassAndTheIdsGoBackToTheServer()

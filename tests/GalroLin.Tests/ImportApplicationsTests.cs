@@ -76,7 +76,7 @@ namespace GalroLin.Tests
         /// </summary>
         private static Student Listed(string id) => Session.SchoolApiUrl.Get<Student>("student", new { id }).GetAwaiter().GetResult().data;
 
-        private long Count(string sql) => (long)_database.Run(sql);
+        private long Count(string sql, params (string Name, object Value)[] values) => (long)_database.Run(sql, values);
 
         [Fact]
         public void NewApplicantIsCreatedWithContactsAndAddressAndUpdatedOnTheNextRun()
@@ -86,9 +86,9 @@ namespace GalroLin.Tests
 
             Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
             Assert.Equal("Hart|Amelia|Millie|Year 7 Intake 2026/2027|Normal Round 2026|2021-03-14", _database.Run("SELECT legal_surname || '|' || legal_forename || '|' || preferred_forename || '|' || " +
-                $"intake_group_description || '|' || admission_group_description || '|' || substr(date_of_birth, 1, 10) FROM rpt_vix_adm_Application WHERE application_id = {student.SimsApplicationId}"));
-            Assert.Equal(2L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = {student.SimsApplicationId}"));
-            Assert.Equal("NF1 2AB", _database.Run($"SELECT postcode FROM rpt_vix_adm_ApplicationAddress WHERE application_id = {student.SimsApplicationId}"));
+                "intake_group_description || '|' || admission_group_description || '|' || substr(date_of_birth, 1, 10) FROM rpt_vix_adm_Application WHERE application_id = @id", ("@id", student.SimsApplicationId)));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = @id", ("@id", student.SimsApplicationId)));
+            Assert.Equal("NF1 2AB", _database.Run("SELECT postcode FROM rpt_vix_adm_ApplicationAddress WHERE application_id = @id", ("@id", student.SimsApplicationId)));
 
             // The server now holds the SIMS ids, so the next run finds the application and its
             // contacts and changes them rather than adding new ones.
@@ -99,9 +99,9 @@ namespace GalroLin.Tests
 
             Assert.True(again.SyncResult.IsSuccess, string.Join("; ", again.SyncResult.Errors.Select(e => e.Message)));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM rpt_vix_adm_Application"));
-            Assert.Equal("Amy", _database.Run($"SELECT preferred_forename FROM rpt_vix_adm_Application WHERE application_id = {student.SimsApplicationId}"));
-            Assert.Equal(2L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = {student.SimsApplicationId}"));
-            Assert.Equal(1L, Count($"SELECT COUNT(*) FROM rpt_vix_adm_ApplicationAddress WHERE application_id = {student.SimsApplicationId}"));
+            Assert.Equal("Amy", _database.Run("SELECT preferred_forename FROM rpt_vix_adm_Application WHERE application_id = @id", ("@id", student.SimsApplicationId)));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM rpt_vix_adm_Contact WHERE application_id = @id", ("@id", student.SimsApplicationId)));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM rpt_vix_adm_ApplicationAddress WHERE application_id = @id", ("@id", student.SimsApplicationId)));
         }
 
         [Fact]
