@@ -109,6 +109,11 @@ namespace Telerik.Windows.Controls.GridView
             _distinctValues.Clear();
         }
 
+        internal void RemoveDistinctValue(object value)
+        {
+            _distinctValues.Remove(value);
+        }
+
         /// <summary>True when a value is ticked.</summary>
         internal bool IsActive => _distinctValues.Count > 0;
 

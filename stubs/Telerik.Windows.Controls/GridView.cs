@@ -2,9 +2,9 @@
 // columns, rows and cells, and the arguments of its events. The grid shows its rows and columns
 // through WPF's DataGrid, as GridViewRows holding a GridViewCell a column, raises DataLoaded when
 // the rows load, and keeps the user's selection in step with SelectedItem and SelectedItems,
-// raising its selection events. A column's distinct-values filter hides the rows it turns down;
-// the filter and sort descriptors are held as data, so it never raises its filtering or
-// searching events itself.
+// raising its selection events. Its search panel and its columns' distinct-values filters hide the
+// rows they turn down, raising the searching and filtering events; the filter and sort descriptors
+// are held as data.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,6 +17,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
 
@@ -53,10 +54,11 @@ namespace Telerik.Windows.Controls
         public DataControl()
         {
             SelectedItems = new SelectedItemCollection(this);
+            Items = new DataItemCollection(Dispatcher);
         }
 
         /// <summary>The items shown: those of ItemsSource that the control's filters let through.</summary>
-        public DataItemCollection Items { get; } = new DataItemCollection();
+        public DataItemCollection Items { get; }
 
         public object SelectedItem
         {
@@ -176,14 +178,21 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// A live view of a data control's ItemsSource: it counts and enumerates the source's items
-    /// that its filter lets through, and passes on the source's changes; a new source or filter is
-    /// announced as a Reset.
+    /// that its filter lets through, and passes on the source's changes, on the control's thread
+    /// however the source raised them; a new source or filter is announced as a Reset.
     /// </summary>
     public class DataItemCollection : IEnumerable, INotifyCollectionChanged
     {
+        private readonly Dispatcher _dispatcher;
+
         private IEnumerable _source;
 
         private Predicate<object> _filter;
+
+        internal DataItemCollection(Dispatcher dispatcher)
+        {
+            _dispatcher = dispatcher;
+        }
 
         public event NotifyCollectionChangedEventHandler CollectionChanged;
 
@@ -224,8 +233,15 @@ namespace Telerik.Windows.Controls
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
+        /// <summary>A change made on another thread is passed on later, on the control's thread.</summary>
         private void Source_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (!_dispatcher.CheckAccess())
+            {
+                _dispatcher.BeginInvoke(new Action(() => Source_OnCollectionChanged(sender, e)));
+                return;
+            }
+
             CollectionChanged?.Invoke(this, e);
         }
 
@@ -265,6 +281,15 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty RowIndicatorVisibilityProperty =
             DependencyProperty.Register(nameof(RowIndicatorVisibility), typeof(Visibility), typeof(RadGridView), new PropertyMetadata(Visibility.Visible));
 
+        /// <summary>The cell that is current, which leaves edit mode when another becomes current.</summary>
+        private GridViewCell _currentCell;
+
+        /// <summary>The search panel above the rows, shown while ShowSearchPanel is true; its look is the app's.</summary>
+        private readonly GridViewSearchPanel _searchPanel = new GridViewSearchPanel { Visibility = Visibility.Collapsed };
+
+        /// <summary>The search panel's text, which the shown rows hold.</summary>
+        private string _searchText;
+
         /// <summary>The WPF grid that shows the rows.</summary>
         private readonly DataGrid _grid = new GridViewRowsGrid { SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false, CanUserDeleteRows = false };
 
@@ -276,7 +301,11 @@ namespace Telerik.Windows.Controls
             _grid.SetBinding(DataGrid.IsReadOnlyProperty, new Binding(nameof(IsReadOnly)) { Source = this });
             _grid.SetBinding(DataGrid.AutoGenerateColumnsProperty, new Binding(nameof(AutoGenerateColumns)) { Source = this });
             _grid.SelectionChanged += Grid_OnSelectionChanged;
-            Content = _grid;
+            _grid.PreviewMouseLeftButtonDown += Grid_OnPreviewMouseLeftButtonDown;
+            _grid.CurrentCellChanged += Grid_OnCurrentCellChanged;
+            _grid.ColumnHeaderStyle = new Style(typeof(DataGridColumnHeader)) { Setters = { new Setter(ContentTemplateProperty, CreateColumnHeaderTemplate()) } };
+            DockPanel.SetDock(_searchPanel, Dock.Top);
+            Content = new DockPanel { Children = { _searchPanel, _grid } };
         }
 
         public bool IsReadOnly
@@ -364,15 +393,33 @@ namespace Telerik.Windows.Controls
         }
 
         /// <summary>
-        /// Shows only the items that every column's distinct-values filter lets through; with no
-        /// value ticked in any column, every item.
+        /// Shows only the items that every column's distinct-values filter lets through and the
+        /// search finds; with no value ticked in any column and no search, every item.
         /// </summary>
         internal void ApplyFilters()
         {
             var filters = Columns.Select(column => (MemberColumnFilterDescriptor)column.ColumnFilterDescriptor).Where(filter => filter.DistinctFilter.IsActive).ToList();
-            if (filters.Count == 0 && Items.Filter == null) return;
+            var isSearched = !string.IsNullOrEmpty(_searchText);
+            if (filters.Count == 0 && !isSearched && Items.Filter == null) return;
 
-            Items.Filter = filters.Count == 0 ? null : item => filters.All(filter => filter.Allows(item));
+            Items.Filter = filters.Count == 0 && !isSearched ? null : item => filters.All(filter => filter.Allows(item)) && IsFound(item);
+        }
+
+        /// <summary>Shows only the rows that hold the search panel's text, raising Searching before and Searched after.</summary>
+        internal void Search(string text)
+        {
+            Searching?.Invoke(this, new GridViewSearchingEventArgs());
+            _searchText = text;
+            ApplyFilters();
+            Searched?.Invoke(this, new GridViewSearchedEventArgs());
+        }
+
+        /// <summary>True when there is no search, or a shown bound cell of the item holds its text, in any case.</summary>
+        private bool IsFound(object item)
+        {
+            return string.IsNullOrEmpty(_searchText) || Columns.OfType<GridViewBoundColumnBase>()
+                .Where(column => column.IsVisible && column.DataMemberBinding?.Path != null)
+                .Any(column => Convert.ToString(GridViewBoundColumnBase.GetPathValue(item, column.DataMemberBinding.Path.Path))?.Contains(_searchText, StringComparison.CurrentCultureIgnoreCase) == true);
         }
 
         /// <summary>Selects the selected items' rows in the shown grid, and only those.</summary>
@@ -388,7 +435,7 @@ namespace Telerik.Windows.Controls
             foreach (var item in SelectedItems.Except(_grid.SelectedItems.Cast<object>()).Where(_grid.Items.Contains).ToList()) _grid.SelectedItems.Add(item);
         }
 
-        /// <summary>Passes the selection mode and row indicator on to the shown grid.</summary>
+        /// <summary>Passes the selection mode and row indicator on to the shown grid, and shows or hides the search panel.</summary>
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
@@ -397,6 +444,8 @@ namespace Telerik.Windows.Controls
                 _grid.SelectionMode = SelectionMode == SelectionMode.Single ? DataGridSelectionMode.Single : DataGridSelectionMode.Extended;
             else if (e.Property == RowIndicatorVisibilityProperty)
                 _grid.HeadersVisibility = RowIndicatorVisibility == Visibility.Visible ? DataGridHeadersVisibility.All : DataGridHeadersVisibility.Column;
+            else if (e.Property == ShowSearchPanelProperty)
+                _searchPanel.Visibility = ShowSearchPanel ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>The shown grid holds the grid's columns, in their order.</summary>
@@ -410,12 +459,14 @@ namespace Telerik.Windows.Controls
         /// On a new source, a reset of it or a new filter, the shown grid takes the source's items
         /// and the filter (committing a cell's edit first, as its view can't filter while editing),
         /// shows the selection among them, and DataLoaded is raised. The source's other changes
-        /// reach the shown grid through its own view of the source.
+        /// reach the shown grid through its own view of the source, which takes those made on
+        /// another thread too and shows them on the grid's thread.
         /// </summary>
         private void Items_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (e.Action != NotifyCollectionChangedAction.Reset) return;
 
+            if (ItemsSource != null) BindingOperations.EnableCollectionSynchronization(ItemsSource, ItemsSource);
             _grid.ItemsSource = ItemsSource;
             if (_grid.Items.Filter != Items.Filter)
             {
@@ -437,7 +488,125 @@ namespace Telerik.Windows.Controls
             if (e.OriginalSource != _grid) return;
 
             e.Handled = true;
+            // In Multiple mode a click has already toggled its row: the shown grid's own pick by
+            // mouse is undone.
+            if (SelectionMode == SelectionMode.Multiple && Mouse.LeftButton == MouseButtonState.Pressed)
+            {
+                ChangeSelection(Array.Empty<object>(), Array.Empty<object>());
+                return;
+            }
+
             ChangeSelection(e.RemovedItems.Cast<object>().Where(item => !Items.IsFilteredOut(item)).ToList(), e.AddedItems);
+        }
+
+        /// <summary>
+        /// In Multiple mode a click on a row of the grid (its check box included) selects that row,
+        /// or deselects it when it is selected, and leaves the other rows as they are.
+        /// </summary>
+        private void Grid_OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (SelectionMode != SelectionMode.Multiple) return;
+            if ((e.OriginalSource as DependencyObject)?.ParentOfType<GridViewRow>() is not { } row || ItemsControl.ItemsControlFromItemContainer(row) != _grid) return;
+
+            var item = row.Item;
+            var isSelected = SelectedItems.Contains(item);
+            ChangeSelection(isSelected ? new[] { item } : Array.Empty<object>(), isSelected ? Array.Empty<object>() : new[] { item });
+        }
+
+        /// <summary>
+        /// Raises CurrentCellChanged with the GridViewCell of the shown grid's new current cell;
+        /// the cell that was current leaves edit mode.
+        /// </summary>
+        private void Grid_OnCurrentCellChanged(object sender, EventArgs e)
+        {
+            if (_currentCell is { IsInEditMode: true }) _currentCell.IsInEditMode = false;
+
+            var current = _grid.CurrentCell;
+            _currentCell = current.IsValid ? current.Column.GetCellContent(current.Item) as GridViewCell : null;
+            CurrentCellChanged?.Invoke(this, new GridViewCurrentCellChangedEventArgs(_currentCell));
+        }
+
+        /// <summary>
+        /// The content of the column headers: the header, and beside it a button that opens the
+        /// column's filter list.
+        /// </summary>
+        private DataTemplate CreateColumnHeaderTemplate()
+        {
+            var filterButton = new FrameworkElementFactory(typeof(Button));
+            filterButton.SetValue(DockPanel.DockProperty, Dock.Right);
+            filterButton.SetValue(MarginProperty, new Thickness(4, 0, 0, 0));
+            filterButton.SetValue(ContentProperty, "\u25BE");
+            filterButton.AddHandler(LoadedEvent, new RoutedEventHandler(FilterButton_OnLoaded));
+            filterButton.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(FilterButton_OnClick));
+            var header = new FrameworkElementFactory(typeof(ContentPresenter));
+            header.SetBinding(ContentPresenter.ContentProperty, new Binding());
+            var panel = new FrameworkElementFactory(typeof(DockPanel));
+            panel.AppendChild(filterButton);
+            panel.AppendChild(header);
+
+            return new DataTemplate { VisualTree = panel };
+        }
+
+        /// <summary>The filterable bound column whose header holds the element, or null.</summary>
+        private static GridViewBoundColumnBase GetFilterableColumn(DependencyObject element)
+        {
+            return element.ParentOfType<DataGridColumnHeader>()?.Column is GridViewBoundColumnBase { DataMemberBinding: not null } column && column.CanFilter() ? column : null;
+        }
+
+        /// <summary>Only a filterable column's header shows the filter button.</summary>
+        private static void FilterButton_OnLoaded(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            button.Visibility = GetFilterableColumn(button) == null ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        /// <summary>
+        /// Offers the column's distinct values to tick, those ticked in its filter ticked: first
+        /// DistinctValuesLoading, which may replace them, and FilterOperatorsLoading with the
+        /// operators that fit them. Each tick or untick filters the rows at once.
+        /// </summary>
+        private void FilterButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            if (GetFilterableColumn((Button)sender) is not { } column) return;
+
+            var distinctValues = new GridViewDistinctValuesLoadingEventArgs(column, GetDistinctValues(column, false));
+            DistinctValuesLoading?.Invoke(this, distinctValues);
+            var values = (distinctValues.ItemsSource ?? Enumerable.Empty<object>()).Cast<object>().ToList();
+            var operators = values.All(value => value is null or string)
+                ? new List<FilterOperator> { FilterOperator.IsEqualTo, FilterOperator.Contains }
+                : new List<FilterOperator> { FilterOperator.IsEqualTo, FilterOperator.IsGreaterThanOrEqualTo, FilterOperator.IsLessThanOrEqualTo };
+            FilterOperatorsLoading?.Invoke(this, new FilterOperatorsLoadingEventArgs(column, operators));
+
+            var distinctFilter = column.ColumnFilterDescriptor.DistinctFilter;
+            var filterList = new ContextMenu { PlacementTarget = (Button)sender };
+            foreach (var value in values)
+            {
+                var valueItem = new MenuItem { Header = new TextBlock { Text = Convert.ToString(value) }, IsCheckable = true, StaysOpenOnClick = true, IsChecked = distinctFilter.IsActive && distinctFilter.Allows(value) };
+                valueItem.Checked += (_, _) => FilterByDistinctValue(column, value, true);
+                valueItem.Unchecked += (_, _) => FilterByDistinctValue(column, value, false);
+                filterList.Items.Add(valueItem);
+            }
+
+            filterList.IsOpen = true;
+        }
+
+        /// <summary>
+        /// Ticks or unticks a value in the column's distinct-values filter: Filtering is told the
+        /// descriptor that the change adds or removes, the rows that the filters let through are
+        /// shown, then Filtered is raised.
+        /// </summary>
+        private void FilterByDistinctValue(GridViewBoundColumnBase column, object value, bool isTicked)
+        {
+            IFilterDescriptor[] changed = { new FilterDescriptor(column.DataMemberBinding.Path?.Path, FilterOperator.IsEqualTo, value) };
+            var none = Array.Empty<IFilterDescriptor>();
+            Filtering?.Invoke(this, new GridViewFilteringEventArgs(isTicked ? changed : none, isTicked ? none : changed));
+
+            if (isTicked) column.ColumnFilterDescriptor.DistinctFilter.AddDistinctValue(value);
+            else column.ColumnFilterDescriptor.DistinctFilter.RemoveDistinctValue(value);
+            ApplyFilters();
+
+            Filtered?.Invoke(this, new GridViewFilteredEventArgs());
         }
 
         /// <summary>WPF's DataGrid, whose rows are GridViewRows.</summary>
@@ -594,9 +763,14 @@ namespace Telerik.Windows.Controls
             var gridViewCell = cell?.Content is GridViewCell shown && shown.Column == this
                 ? shown
                 : new GridViewCell { Column = this, Focusable = false, HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
-            gridViewCell.IsInEditMode = isEditing;
-            gridViewCell.Content = element;
+            gridViewCell.Show(element, isEditing);
             return gridViewCell;
+        }
+
+        /// <summary>The element a cell of the column shows for the item, in edit mode or out of it.</summary>
+        internal FrameworkElement CreateShownElement(DataGridCell cell, object dataItem, bool isEditing)
+        {
+            return isEditing ? GenerateCellEditingElement(cell, dataItem) : GenerateCellElement(cell, dataItem);
         }
 
         /// <summary>A hidden column is collapsed in the shown grid.</summary>
@@ -672,7 +846,7 @@ namespace Telerik.Windows.Controls
     {
         /// <summary>
         /// A check box ticked while its row is selected. It shows the selection; the row itself
-        /// takes the click, as the shown grid selects rows.
+        /// takes the click, which in Multiple mode toggles that row alone.
         /// </summary>
         protected override FrameworkElement GenerateCellElement(DataGridCell cell, object dataItem)
         {
@@ -724,7 +898,10 @@ namespace Telerik.Windows.Controls.GridView
             DependencyProperty.Register(nameof(IsHighlighted), typeof(bool), typeof(GridViewCell), new PropertyMetadata(false));
 
         public static readonly DependencyProperty IsInEditModeProperty =
-            DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(GridViewCell), new PropertyMetadata(false));
+            DependencyProperty.Register(nameof(IsInEditMode), typeof(bool), typeof(GridViewCell), new PropertyMetadata(false, OnIsInEditModeChanged));
+
+        /// <summary>True while the column puts its element in the cell, with the edit mode it is made for.</summary>
+        private bool _isShowing;
 
         public bool IsHighlighted
         {
@@ -739,6 +916,27 @@ namespace Telerik.Windows.Controls.GridView
         }
 
         public GridViewColumn Column { get; set; }
+
+        /// <summary>Shows the element that the column made for the cell, in edit mode or out of it.</summary>
+        internal void Show(FrameworkElement element, bool isEditing)
+        {
+            Content = element;
+            _isShowing = true;
+            IsInEditMode = isEditing;
+            _isShowing = false;
+        }
+
+        /// <summary>
+        /// Putting the cell in edit mode shows the column's CellEditTemplate in it; taking it out,
+        /// the column's CellTemplate again.
+        /// </summary>
+        private static void OnIsInEditModeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var cell = (GridViewCell)d;
+            if (cell._isShowing || cell.Column == null || cell.ParentOfType<DataGridCell>() is not { } dataGridCell) return;
+
+            cell.Content = cell.Column.CreateShownElement(dataGridCell, cell.DataContext, (bool)e.NewValue);
+        }
 
         /// <summary>
         /// Puts the cell in edit mode: the shown grid makes its cell the current one and edits it,
@@ -766,8 +964,32 @@ namespace Telerik.Windows.Controls.GridView
         public GridViewColumn Column { get; set; }
     }
 
+    /// <summary>
+    /// The search panel above a grid's rows; its template is the app's. Typing in the template's
+    /// text box shows only the grid's rows that hold the text; ClearSearchValue empties the box.
+    /// </summary>
     public class GridViewSearchPanel : Control
     {
+        private TextBox _searchBox;
+
+        public GridViewSearchPanel()
+        {
+            CommandBindings.Add(new CommandBinding(GridViewSearchPanelCommands.ClearSearchValue, (_, _) => _searchBox?.Clear()));
+        }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+
+            if (_searchBox != null) _searchBox.TextChanged -= SearchBox_OnTextChanged;
+            _searchBox = this.FindChildByType<TextBox>();
+            if (_searchBox != null) _searchBox.TextChanged += SearchBox_OnTextChanged;
+        }
+
+        private void SearchBox_OnTextChanged(object sender, TextChangedEventArgs e)
+        {
+            this.ParentOfType<RadGridView>()?.Search(_searchBox.Text);
+        }
     }
 
     /// <summary>Commands of the grid's search panel.</summary>
@@ -786,6 +1008,12 @@ namespace Telerik.Windows.Controls.GridView
 
     public class FilterOperatorsLoadingEventArgs : EventArgs
     {
+        public FilterOperatorsLoadingEventArgs(GridViewColumn column, ICollection<FilterOperator> availableOperators)
+        {
+            Column = column;
+            AvailableOperators = availableOperators;
+        }
+
         public GridViewColumn Column { get; }
 
         public ICollection<FilterOperator> AvailableOperators { get; }
@@ -797,6 +1025,12 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewDistinctValuesLoadingEventArgs : EventArgs
     {
+        public GridViewDistinctValuesLoadingEventArgs(GridViewColumn column, IEnumerable itemsSource)
+        {
+            Column = column;
+            ItemsSource = itemsSource;
+        }
+
         public GridViewColumn Column { get; }
 
         /// <summary>The values offered in the column's filter list; a handler may replace them.</summary>
@@ -806,6 +1040,12 @@ namespace Telerik.Windows.Controls.GridView
     /// <summary>The filters a change adds and removes.</summary>
     public class GridViewFilteringEventArgs : EventArgs
     {
+        public GridViewFilteringEventArgs(IEnumerable<IFilterDescriptor> added, IEnumerable<IFilterDescriptor> removed)
+        {
+            Added = added;
+            Removed = removed;
+        }
+
         public IEnumerable<IFilterDescriptor> Added { get; }
 
         public IEnumerable<IFilterDescriptor> Removed { get; }
@@ -825,6 +1065,11 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewCurrentCellChangedEventArgs : EventArgs
     {
+        public GridViewCurrentCellChangedEventArgs(GridViewCell newCell)
+        {
+            NewCell = newCell;
+        }
+
         public GridViewCell NewCell { get; }
     }
 
