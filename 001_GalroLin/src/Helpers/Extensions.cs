@@ -1249,10 +1249,10 @@ namespace GalroLin.Helpers
 
         public static bool IsValidGenderFormat(this string gender, bool isNullable = false)
         {
-            // Even with isNullable set, a blank gender still fails, because it must still equal
-            // male or female.
-            return (isNullable || gender.IsNotNullOrWhiteSpace())
-                && (gender.ToLowerTrim() == "male".ToLowerTrim() || gender.ToLowerTrim() == "female".ToLowerTrim());
+            // A blank gender is valid only when isNullable is set. Otherwise it must equal male
+            // or female.
+            return gender.IsNullOrWhiteSpace() ? isNullable
+                : (gender.ToLowerTrim() == "male".ToLowerTrim() || gender.ToLowerTrim() == "female".ToLowerTrim());
         }
 
         public static System.Windows.Controls.TextBlock CreateWaterMarkContent(this string waterMarkText)
