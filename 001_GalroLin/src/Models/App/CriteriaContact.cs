@@ -50,8 +50,8 @@ namespace GalroLin.Models.App
         public string ContactTitle { get; set; }
 
         /// <summary>
-        /// Gives "Title. Name", e.g. "Mrs. Jane Smith". It returns an empty string, not the bare
-        /// name, when the title is blank.
+        /// Gives "Title. Name", e.g. "Mrs. Jane Smith". It returns the bare name when the title
+        /// is blank.
         /// </summary>
         public string ContactFullNameWithTitle
         {
@@ -62,7 +62,7 @@ namespace GalroLin.Models.App
                     return ContactTitle + ". " + ContactFullName;
                 }
 
-                return String.Empty;
+                return ContactFullName;
             }
         }
         
