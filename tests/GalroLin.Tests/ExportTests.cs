@@ -127,8 +127,8 @@ namespace GalroLin.Tests
             Assert.Equal("Export Application: Application id '1' not found, this application does not exist or has been deleted in SIMS", applicant.SyncResult.Errors.Single().Message);
             Assert.Equal("Export Student: Cannot get Student detail '101' from SIMS", student.SyncResult.Errors.Single().Message);
             var html = new ReportProcess(new List<Student> { applicant, student }, "13/12/2026 10:00", SyncType.ExportApplications, new ApplicationForm { Name = "Sixth Form 2027" }).ToHtmlContent();
-            Assert.Contains("Application id '1' not found", html);
-            Assert.Contains("Cannot get Student detail '101'", html);
+            Assert.Contains(@"Application id \u00271\u0027 not found", html);
+            Assert.Contains(@"Cannot get Student detail \u0027101\u0027", html);
         }
     }
 }

@@ -649,7 +649,7 @@ namespace GalroLin.Processes.Common
             reportObj.SyncResults = syncResults;
             reportObj.TransitionSyncResults = transitionSyncResults;
 
-            _reportData = JsonConvert.SerializeObject(reportObj);
+            _reportData = JsonConvert.SerializeObject(reportObj, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml });
             // The serialized object's outer braces are stripped so the template can splice the
             // properties into its own object literal at the placeholder; "{"A":1}" becomes
             // "\"A\":1".
