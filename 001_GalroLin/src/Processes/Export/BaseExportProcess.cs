@@ -108,8 +108,8 @@ namespace GalroLin.Processes.Export
             if (editAgencyProcess.Agency == null || editAgencyProcess.Agency?.AgencyID == -1) return;
             newAgency.SimsAgencyId = editAgencyProcess.Agency.AgencyID;
             newAgency.Telephones = new List<SimsTelephone>();
-            // Telephones may be null here, and LoadAgencyTelephone enumerates them directly.
-            var telephones = editAgencyProcess.Agency.Telephones?.Value?.Cast<AgencyTelephone>().ToList();
+            // Telephones may be null here, so an empty list is passed to LoadAgencyTelephone instead.
+            var telephones = editAgencyProcess.Agency.Telephones?.Value?.Cast<AgencyTelephone>().ToList() ?? new List<AgencyTelephone>();
             LoadAgencyTelephone(telephones, newAgency);
 
             if (editAgencyProcess.Agency?.AgencyAddress != null)
@@ -258,7 +258,7 @@ namespace GalroLin.Processes.Export
                 }
                 else
                 {
-                    currentParent = sameStudent.Parents.FirstOrDefault(p => p.SimsContactId == parentDetail.ContactPerson.ID);
+                    currentParent = sameStudent.Parents.FirstOrDefault(p => parentDetail.ContactPerson != null && p.SimsContactId == parentDetail.ContactPerson.ID);
                     if (currentParent == null)
                     {
                         var parent = LoadParent(parentDetail);
@@ -411,9 +411,9 @@ namespace GalroLin.Processes.Export
                 var email = new SimsEmail()
                 {
                     Address = simsEmail.Address,
-                    Location = simsEmail.Location.Description,
-                    Main = simsEmail.Main.Code == "T",
-                    Primary = simsEmail.Primary.Code == "T",
+                    Location = simsEmail.Location?.Description,
+                    Main = simsEmail.Main?.Code == "T",
+                    Primary = simsEmail.Primary?.Code == "T",
                     Notes = simsEmail.Notes,
                 };
                 parent.Emails.Add(email);
