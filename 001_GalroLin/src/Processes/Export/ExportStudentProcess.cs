@@ -750,7 +750,7 @@ namespace GalroLin.Processes.Export
                     string.IsNullOrWhiteSpace(mealPattern.ThursdayMealType?.Description) ||
                     string.IsNullOrWhiteSpace(mealPattern.FridayMealType?.Description))
                 {
-                    return;
+                    continue;
                 }
 
                 newMealPattern.MondayMealType = mealPattern.MondayMealType.Description;
