@@ -720,7 +720,7 @@ namespace GalroLin.Processes.Import.Application
                     (address.Street ?? "").ToLowerTrim() == street.ToLowerTrim() &&
                     ((address.HouseNumber + address.HouseName).ToLowerTrim() == houseName.ToLowerTrim() ||
                     (address.HouseNumber + " " + address.HouseName).ToLowerTrim() == houseName.ToLowerTrim()) &&
-                    (address.Country ?? "").ToLowerTrim() == country.ToLowerTrim())
+                    (string.IsNullOrWhiteSpace(address.Country) ? "United Kingdom" : address.Country).ToLowerTrim() == country.ToLowerTrim())
                 {
                     newAddressFound = true;
                     break;
