@@ -154,6 +154,8 @@ namespace GalroLin.Processes.Import.Application
 				{
 					if (applicationNationality == null)
 					{
+						application.Nationality ??= applicationTemplate.Nationality;
+
 						new Object()
 						{
 							Models = { application.Nationality }
@@ -447,6 +449,8 @@ namespace GalroLin.Processes.Import.Application
 							OrallyAssessment = attributeValues.Any(av =>
 								av is Tri state && state.Filter == true) ? Tri.On : Tri.Off
 						});
+
+						AppStatic.LookUpSchoolDBContext.SaveChanges();
 					}
 				}
 				else
@@ -464,6 +468,7 @@ namespace GalroLin.Processes.Import.Application
 						// match. A null Date matches only a stored null date.
 						var seed = AppStatic.LookUpSchoolDBContext.Query<StudentProficiencyInEnglish>().FirstOrDefault(
 							x =>
+								x.Student.Id == student.Id &&
 								((EnglishProficiency)proficiencyInEnglishOptions.ToList().First(o =>
 									o is EnglishProficiency es &&
 									es.Description != null &&
