@@ -143,7 +143,7 @@ namespace GalroLin.Processes.Import.Application
                     Apartment = newApartment,
                     HouseName = houseName,
                     HouseNumber = houseNumber,
-                    AddressState = AddressState.Existing
+                    AddressState = AddressState.New
                 };
             }
             else
