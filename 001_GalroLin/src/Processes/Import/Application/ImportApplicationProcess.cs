@@ -483,7 +483,8 @@ namespace GalroLin.Processes.Import.Application
                 else studentNationAndPassport.VisaExpiryDateAttribute.IsNull = true;
 
                 // 9) Save to collection
-                mainApplication.DetailedApplication.ApplicationNationalities.Add(studentNationAndPassport);
+                if (!existedNationalityAndPassports.Contains(studentNationAndPassport))
+                    mainApplication.DetailedApplication.ApplicationNationalities.Add(studentNationAndPassport);
             }
         }
 
