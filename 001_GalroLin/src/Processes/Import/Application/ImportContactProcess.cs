@@ -68,8 +68,8 @@ namespace GalroLin.Processes.Import.Application
                 // parent is the main profile.
                 SyncContactFields(contact, editContact, applicantPersonId, true);
 
-                // If Valid() passes but Save() returns false, nothing is logged, the ids are not
-                // written back, and the method still reports Success.
+                // If Valid() passes but Save() returns false, the failure is logged and Fail is
+                // returned.
                 if (editContact.Valid())
                 {
                     if (editContact.Save())
@@ -81,6 +81,13 @@ namespace GalroLin.Processes.Import.Application
                         // can find this person. The home address id is written back as well.
                         UpdateSimsId(contact.GalroLinId, personId, UpdateSimsIdType.Parent);
                         UpdateContactAddressSimsId(contact, editContact);
+                    }
+                    else
+                    {
+                        Errors.Add(new Common.Error($"Create Contact: Could not save data for Contact '{contact.FullName}'",
+                            AnalyticCategories.CreateContact, AnalyticTypes.SimsError));
+                        AddErrorMessages(editContact);
+                        return Fail();
                     }
                 }
                 else
@@ -190,6 +197,13 @@ namespace GalroLin.Processes.Import.Application
                         UpdateSimsId(contact.GalroLinId, personId, UpdateSimsIdType.Parent);
                         UpdateContactAddressSimsId(contact, editContact);
                     }
+                    else
+                    {
+                        Errors.Add(new Common.Error($"Update Contact: Could not save data for Contact '{contact.FullName}'",
+                            AnalyticCategories.UpdateContact, AnalyticTypes.SimsError));
+                        AddErrorMessages(editContact);
+                        return Fail();
+                    }
                 }
                 else
                 {
@@ -229,13 +243,13 @@ namespace GalroLin.Processes.Import.Application
         }
 
         /// <summary>
-        /// Writes back the id of the first home ("H") address on the contact. SyncAddress marks a
-        /// replaced home address ended or deleted but does not remove it, so after a change this
-        /// may still be the old address.
+        /// Writes back the id of the last home ("H") address on the contact. SyncAddress marks a
+        /// replaced home address ended or deleted but does not remove it, and appends the new one
+        /// after it.
         /// </summary>
         private void UpdateContactAddressSimsId(Parent contact, AbstractContactProcess editContact)
         {
-            var address = editContact.Contact.ContResidencys.Cast<PersonAddress>().ToList().FirstOrDefault(x => x.AddressType?.Code == "H");
+            var address = editContact.Contact.ContResidencys.Cast<PersonAddress>().ToList().LastOrDefault(x => x.AddressType?.Code == "H");
             if (address != null) 
             {
                 UpdateSimsId(contact.GalroLinId, address.ID, UpdateSimsIdType.ParentAddress);
