@@ -152,9 +152,9 @@ namespace GalroLin.Processes.Import.Application
                 else
                     studentNationality.VisaExpiryDateAttribute.IsNull = true;
 
-                // Runs for both new and existing records, so an updated record is passed to Add as
-                // well as a new one.
-                studentDetail.Student.StudentNationalitys.Add(studentNationality);
+                // Existing records are changed in place; only a new record is passed to Add.
+                if (item.SimsId == null)
+                    studentDetail.Student.StudentNationalitys.Add(studentNationality);
 
             }
         }
