@@ -91,12 +91,12 @@ namespace GalroLin.Processes.Import.Application
                         }
 
                         // An existing condition with no received date gets today's date and is set
-                        // to Inactive. A condition that already has a date keeps both its date and
+                        // to Active. A condition that already has a date keeps both its date and
                         // its status.
                         if (existingSimsMedicalCondition.InformationReceivedOn == DateTime.MinValue)
                         {
                             existingSimsMedicalCondition.InformationReceivedOnAttribute.Value = DateTime.Today;
-                            existingSimsMedicalCondition.Status = MedicalConditionStatus.Inactive;
+                            existingSimsMedicalCondition.Status = MedicalConditionStatus.Active;
                         }
                     }
 
