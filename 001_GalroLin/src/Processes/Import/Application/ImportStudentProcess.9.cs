@@ -36,9 +36,9 @@ public partial class ImportStudentProcess : BaseImportProcess
         // the pupil.
         foreach (var studentUdf in student.Udfs.Where(u => u.Value is not null))
         {
-            // The numeric field id is compared as text with the applicant's stored id. Every
-            // value's field is cast to UDFSimpleField, so any other field type throws here.
-            var existing = currentUdfs.FirstOrDefault(u => ((UDFSimpleField)u.Field).FieldID.ToString() == studentUdf.SimsUdfId);
+            // The numeric field id is compared as text with the applicant's stored id. Values whose
+            // field is not a UDFSimpleField never match.
+            var existing = currentUdfs.FirstOrDefault(u => u.Field is UDFSimpleField simpleField && simpleField.FieldID.ToString() == studentUdf.SimsUdfId);
             // If the pupil has no entry for a field the records system still lists, it is skipped
             // without a warning. Only fields missing from both are reported.
             if (existing is null && UdfProcess.SimsUdfs.Any(u => u.Id == studentUdf.SimsUdfId)) continue;
