@@ -280,7 +280,7 @@ namespace GalroLin.Processes.Import.Application
                     var needFindAlternativeForUnlinkedApplication = false;
                     if (student.SimsStudentId is not null || student.SimsAdmissionNumber.IsNotNullOrWhiteSpace())
                     {
-                        var matchingStudentUsingSimsAdmissionNumber = this._simsStudents.FirstOrDefault(s => s.SimsPersonId == student.SimsStudentId|| s.SimsAdmissionNumber == student.SimsAdmissionNumber);
+                        var matchingStudentUsingSimsAdmissionNumber = this._simsStudents.FirstOrDefault(s => s.SimsPersonId == student.SimsStudentId|| (student.SimsAdmissionNumber.IsNotNullOrWhiteSpace() && s.SimsAdmissionNumber == student.SimsAdmissionNumber));
                         if (matchingStudentUsingSimsAdmissionNumber is not null)
                         {
                             if (this._simsLeaverStudents.Contains(matchingStudentUsingSimsAdmissionNumber))
