@@ -125,10 +125,11 @@ namespace SIMS.Processes
 
                     #region Leaver Students
                     var leaverSummaries = process.GetSimsLeaverStudents();
-                    // An empty leaver list stops loading but, unlike the current-student case,
-                    // leaves NeedRestartApp false. The caller sees only ErrorMessage.
-                    if (leaverSummaries.IsEmpty())
+                    // As with current students, an empty leaver list only aborts when the SIMS
+                    // process also asks for a restart; a school with no leavers carries on.
+                    if (leaverSummaries.IsEmpty() && process.NeedRestartApp)
                     {
+                        NeedRestartApp = true;
                         ErrorMessage = "We cannot load SIMS student data in your SIMS database, please try again.";
                         return;
                     }
