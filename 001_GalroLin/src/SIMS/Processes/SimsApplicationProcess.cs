@@ -15,8 +15,7 @@ public sealed class SimsApplicationProcess : ProcessBase
     #region Private Members
 
     /// <summary>
-    /// Records accumulate across calls and are never cleared here, so a second ResetSimsId on the
-    /// same instance resends every earlier record as well.
+    /// Records queued for the current ResetSimsId call; the list is cleared at the start of each call.
     /// </summary>
     private readonly List<GalroLin.Models.Sims.SimsIds.Record> _simsIds = new();
 
@@ -28,6 +27,8 @@ public sealed class SimsApplicationProcess : ProcessBase
     {
         try
         {
+            _simsIds.Clear();
+
             foreach (var student in students)
             {
                 if (student.GalroLinId != null)
@@ -130,8 +131,7 @@ public sealed class SimsApplicationProcess : ProcessBase
         catch (Exception ex)
         {
             Log.Debug("Could not reset SIMS ID for application/student", ex);
-            // Records queued before the failure stay in _simsIds and go out on the next successful
-            // call.
+            // Records queued before the failure stay in _simsIds until the next call clears them.
             return false;
         }
 
@@ -160,11 +160,11 @@ public sealed class SimsApplicationProcess : ProcessBase
         // returns true.
         if (_simsIds.Count <= 0) return;
 
-        // The list itself is handed over, not a copy, so anything added to _simsIds while the
-        // background post is serialising the body can change what is sent.
+        // A copy of the list is handed over, so later changes to _simsIds do not change what the
+        // background post sends.
         var bodyData = new GalroLin.Models.Sims.SimsIds()
         {
-            Records = _simsIds
+            Records = new List<GalroLin.Models.Sims.SimsIds.Record>(_simsIds)
         };
 
         Log.Debug("Sync SimsIds back to Admissions+: " + Newtonsoft.Json.JsonConvert.SerializeObject(bodyData));
