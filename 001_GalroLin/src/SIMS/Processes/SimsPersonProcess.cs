@@ -838,13 +838,13 @@ namespace SIMS.Processes
         }
 
         /// <summary>
-        /// OrderBy on a bool puts false before true. So an address whose type is not "Home" is
-        /// returned ahead of a home address, and the home address is returned only when no other
-        /// type exists. Null when the person has no address.
+        /// OrderByDescending on a bool puts true before false. So a home address is returned
+        /// ahead of any other type, and another type is returned only when no home address
+        /// exists. Null when the person has no address.
         /// </summary>
         private SimsAddress GetPersonAddress(int personId)
         {
-            return _simsPersonAddresses.Where(a => a.PersonId == personId).OrderBy(a => a.Type.ToLowerTrim() == "Home".ToLowerTrim()).FirstOrDefault();
+            return _simsPersonAddresses.Where(a => a.PersonId == personId).OrderByDescending(a => a.Type.ToLowerTrim() == "Home".ToLowerTrim()).FirstOrDefault();
         }
 
         private SimsAddress GetApplicationAddress(int applicationId)
