@@ -157,6 +157,7 @@ namespace GalroLin.Sims
         public static List<PermissionGroup> GetCurrentPermissionGroups()
         {
             var result = new List<PermissionGroup>();
+            var previousSecurityChecking = SIMSE.Cache.EnhancedSecurityChecking;
             try
             {
                 var loginProcess = SimsLoginHelper.GetLoginProcess();
@@ -164,7 +165,7 @@ namespace GalroLin.Sims
                 {
                     return result;
                 }
-                // Turned off before the direct stored-procedure call, and never restored
+                // Turned off before the direct stored-procedure call, and restored
                 // afterwards.
                 SIMSE.Cache.EnhancedSecurityChecking = false;
                 var attribute = new SIMSPC.DatabaseCommandAttribute("sims.tp_pix_person_system_group_membership");
@@ -189,6 +190,10 @@ namespace GalroLin.Sims
             catch (Exception ex)
             {
                 Log.All("Cannot get permission groups of the current user", ex);
+            }
+            finally
+            {
+                SIMSE.Cache.EnhancedSecurityChecking = previousSecurityChecking;
             }
             return result;
         }
