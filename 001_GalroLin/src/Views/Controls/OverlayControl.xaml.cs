@@ -436,8 +436,8 @@ namespace GalroLin.Views.Controls
 
         private void UpdateProgressBar(bool isIndeterminate = true)
         {
-            PgbDetailPercentage.IsIndeterminate = PgbProgressPercentage.IsIndeterminate = true;
-            PgbDetailPercentage.Value = PgbProgressPercentage.Value = 40;
+            PgbDetailPercentage.IsIndeterminate = PgbProgressPercentage.IsIndeterminate = isIndeterminate;
+            PgbDetailPercentage.Value = PgbProgressPercentage.Value = isIndeterminate ? 40 : SharedObjects.LoadingPercentage;
         }
         #endregion
 
@@ -491,6 +491,10 @@ namespace GalroLin.Views.Controls
 
         private void OverlayControl_OnUnloaded(object sender, RoutedEventArgs e)
         {
+            _loadingTimer?.Stop();
+            _modeTimer?.Stop();
+            _defaultLoadingTimer?.Stop();
+
             var window = Window.GetWindow(this);
             if (window == null)
             {
