@@ -1118,6 +1118,10 @@ namespace GalroLin.Views.Dialogs
                 // data instead of saving.
                 if (GrdErrorOverlay.IsVisible)
                 {
+                    OvcLoading.ShowLoading();
+
+                    await Task.Run(() => ContactMatchingViewModel = new ContactMatchingViewModel(CurrentMatchingContact));
+
                     LoadMatchingData();
                     return;
                 }
