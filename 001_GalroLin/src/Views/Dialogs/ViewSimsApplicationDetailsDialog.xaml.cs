@@ -43,20 +43,28 @@ namespace GalroLin.Views.Dialogs
             MaintainApplication maintainApplication = null;
             // The SIMS fetch runs off the UI thread; _student and maintainApplication are set
             // there and read only after the await, back on the dispatcher.
-            await Task.Run(() =>
+            try
             {
-                ExportApplicationProcess exportApplicationProcess = new ExportApplicationProcess();
-                // Every export sync field is requested, plus family links, which the export groups
-                // do not include, so the generated student carries all sections shown here.
-                List<Common.Helpers.SyncFieldsHelpers.SyncField> exportSyncFields = Common.Helpers.SyncFieldsHelpers.GetExportSyncGroups(true).SelectMany(g => g.SyncFields).ToList();
-                exportSyncFields.Add(new Common.Helpers.SyncFieldsHelpers.SyncField { Code = Common.Helpers.SyncFieldsHelpers.Field.RelativeFamily, Description = "Family Links" });
-                // Only the ID is set on an empty application; GenerateStudentData loads the rest
-                // from SIMS by that ID.
-                ExportableApplication application = new ExportableApplication(new SIMS.Entities.Admissions.Application()) { ID = _simsApplicationId };
-                _student = exportApplicationProcess.GenerateStudentData(application, exportSyncFields, null);
-                _student.MatchedToSimsBy = _matchedToSimsByValue;
-                maintainApplication = exportApplicationProcess.GetMaintainApplication();
-            });
+                await Task.Run(() =>
+                {
+                    ExportApplicationProcess exportApplicationProcess = new ExportApplicationProcess();
+                    // Every export sync field is requested, plus family links, which the export groups
+                    // do not include, so the generated student carries all sections shown here.
+                    List<Common.Helpers.SyncFieldsHelpers.SyncField> exportSyncFields = Common.Helpers.SyncFieldsHelpers.GetExportSyncGroups(true).SelectMany(g => g.SyncFields).ToList();
+                    exportSyncFields.Add(new Common.Helpers.SyncFieldsHelpers.SyncField { Code = Common.Helpers.SyncFieldsHelpers.Field.RelativeFamily, Description = "Family Links" });
+                    // Only the ID is set on an empty application; GenerateStudentData loads the rest
+                    // from SIMS by that ID.
+                    ExportableApplication application = new ExportableApplication(new SIMS.Entities.Admissions.Application()) { ID = _simsApplicationId };
+                    _student = exportApplicationProcess.GenerateStudentData(application, exportSyncFields, null);
+                    _student.MatchedToSimsBy = _matchedToSimsByValue;
+                    maintainApplication = exportApplicationProcess.GetMaintainApplication();
+                });
+            }
+            catch (Exception ex)
+            {
+                Log.Event($"Cannot load SIMS Application from ID: {_simsApplicationId}", ex, SharedEnums.LogLevel.Error);
+                maintainApplication = null;
+            }
 
             DetailedApplication processedApplication = maintainApplication?.DetailedApplication;
             // A missing detailed application shows the error panel instead of the form;
