@@ -183,7 +183,7 @@ namespace GalroLin.Views.Dialogs
                 .Select(e => new Models.Sims.SimsEmail
                 {
                     Address = e.Address,
-                    Location = e.Location.Description,
+                    Location = e.Location?.Description,
                     Main = e.Main?.Code.ToLowerTrim() == "T".ToLowerTrim(),
                     Primary = e.Primary?.Code.ToLowerTrim() == "T".ToLowerTrim(),
                     Notes = e.Notes
