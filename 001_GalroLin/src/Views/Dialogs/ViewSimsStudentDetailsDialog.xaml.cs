@@ -180,7 +180,7 @@ namespace GalroLin.Views.Dialogs
             LsbFamilyLinks.ItemsSource = _student.FamilyLinks;
             LsbMealPatterns.ItemsSource = _student.MealPatterns;
             LsbFreeMeals.ItemsSource = _student.FreeMeals;
-            TxtFreeMealsReviewDate.Text = student.FSMReviewDateAttribute.Value.ToSimsFormattedDate();
+            TxtFreeMealsReviewDate.Text = student.FSMReviewDateAttribute?.Value.ToSimsFormattedDate() ?? " ";
 
             // The success path ends the same way as the error path. The data-loaded flag is set
             // only after the controls have been filled.
