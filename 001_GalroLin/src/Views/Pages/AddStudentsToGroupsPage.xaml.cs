@@ -1540,6 +1540,7 @@ public partial class AddStudentsToGroupsPage : BasePage
         {
             Log.Event("Cannot do auto matching groups", exception, SharedEnums.LogLevel.Error);
             SnbAddStudentsToGroups.ShowMessage("Cannot automatically match groups!", SharedEnums.MessageType.Error);
+            App.MainWindow.OvcLoading.HideLoading();
         }
         finally
         {
