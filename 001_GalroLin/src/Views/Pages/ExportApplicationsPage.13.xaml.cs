@@ -79,7 +79,7 @@ namespace GalroLin.Views.Pages
 				{
 					// The ticked case passes true, and that value is written to
 					// ReceiveParentalCommunicationChangedSim as "T".
-					UpdateCanReceiveParentalEmailFalse(selectedCriteriaContact, criteriasValidReceiveParentalEmail.OfType<CriteriaContact>().ToList(), isCanReceiveParentalEmail);
+					UpdateCanReceiveParentalEmailTrue(selectedCriteriaContact, criteriasValidReceiveParentalEmail.OfType<CriteriaContact>().ToList(), isCanReceiveParentalEmail);
 				});
 				RadWindowPleaseSelectOnlyOneRow.ShowDialog();
 			}
@@ -333,7 +333,7 @@ namespace GalroLin.Views.Pages
         }
 
         /// <summary>
-        /// Commits valid rows that currently have a login, for the selected pair, and marks them
+        /// Commits valid rows that no longer have a login, for the selected pair, and marks them
         /// not valid.
         /// </summary>
         private async void UpdateHasParentalLoginFalse(CriteriaContact selectedCriteriaContact, List<CriteriaContact> criteriasValidHasParentalLogin, bool isHasParentalLogin)
@@ -345,9 +345,9 @@ namespace GalroLin.Views.Pages
 
             RdgrOriginalData.AsLoadingSimsDataStart(ApiUrlSims, Token, studentIdHasSaved);
 
-            // HasParentalLogin must still be true here; rows already without a login are left
+            // HasParentalLogin must be false here; rows that still have a login are left
             // untouched.
-            foreach (var criteria in criteriasValidHasParentalLogin.Where(c => c.HasParentalLogin && c.IsValidHasParentalLogin && c.SimsStudentId == selectedCriteriaContact.SimsStudentId && c.SimsContactId == selectedCriteriaContact.SimsContactId).ToList())
+            foreach (var criteria in criteriasValidHasParentalLogin.Where(c => !c.HasParentalLogin && c.IsValidHasParentalLogin && c.SimsStudentId == selectedCriteriaContact.SimsStudentId && c.SimsContactId == selectedCriteriaContact.SimsContactId).ToList())
             {
                 criteria.IsValidHasParentalLogin = false;
                 criteria.IsSaved = true;
