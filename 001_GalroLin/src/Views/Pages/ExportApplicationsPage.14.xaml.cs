@@ -62,11 +62,13 @@ public partial class ExportApplicationsPage : BasePage
 			if (item != null)
 				item.CanReceiveParentalEmail = selectedCriteriaContact.CanReceiveParentalEmail;
 
-			var criteriaReceiveParentalEmails = ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where( c => c.SimsApplicationId == selectedCriteriaContact.SimsApplicationId ).ToList();
+			var criteriaReceiveParentalEmails = _exportType == ExportType.Application
+				? ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where( c => c.SimsApplicationId == selectedCriteriaContact.SimsApplicationId ).ToList()
+				: ExportApplicationsViewModel.CriteriaReceiveParentalEmails.Where( c => c.SimsStudentId == selectedCriteriaContact.SimsStudentId ).ToList();
 
 			foreach (var criteriaReceiveParentalEmail in criteriaReceiveParentalEmails)
 			{
-				// Every contact of the application gets the same flag: valid if any one of them is
+				// Every contact of the application or student gets the same flag: valid if any one of them is
 				// ticked. For example, with three contacts and one ticked, all three are valid;
 				// unticking that one makes all three invalid.
 				criteriaReceiveParentalEmail.IsValidReceiveParentalEmail = criteriaReceiveParentalEmails.Any( c => c.CanReceiveParentalEmail );
@@ -121,11 +123,13 @@ public partial class ExportApplicationsPage : BasePage
 			if (item != null)
 				item.HasParentalLogin = selectedCriteriaContact.HasParentalLogin;
 
-			var criteriaHasParentalLogins = ExportApplicationsViewModel.CriteriaHasParentalLogins.Where( c => c.SimsApplicationId == selectedCriteriaContact.SimsApplicationId ).ToList();
+			var criteriaHasParentalLogins = _exportType == ExportType.Application
+				? ExportApplicationsViewModel.CriteriaHasParentalLogins.Where( c => c.SimsApplicationId == selectedCriteriaContact.SimsApplicationId ).ToList()
+				: ExportApplicationsViewModel.CriteriaHasParentalLogins.Where( c => c.SimsStudentId == selectedCriteriaContact.SimsStudentId ).ToList();
 
 			foreach (var criteriaReceiveParentalEmail in criteriaHasParentalLogins)
 			{
-				// Same rule as for email: each contact of the application is valid if any of them
+				// Same rule as for email: each contact of the application or student is valid if any of them
 				// has a parental login.
 				criteriaReceiveParentalEmail.IsValidHasParentalLogin = criteriaHasParentalLogins.Any( c => c.HasParentalLogin );
 			}
