@@ -301,11 +301,11 @@ namespace GalroLin.Views.Pages
                     }
                 }
 
-                // The view model receives a clone, while _selectedCriteriaHasParentalLogins holds
+                // The view model receives these rows, while _selectedCriteriaHasParentalLogins holds
                 // a separate clone. The user's ticks on the grid therefore stay apart from the
                 // remembered selection until it is copied over elsewhere.
                 ExportApplicationsViewModel.CriteriaHasParentalLogins =
-                    criteriaParentalLogins.ToObservableCollection().Clone();
+                    criteriaParentalLogins.ToObservableCollection();
 
                 // Init when export first time
                 if (_selectedCriteriaHasParentalLogins.IsEmpty())
