@@ -320,13 +320,12 @@ namespace GalroLin.Views.Pages
             // The view model is rebuilt off the UI thread, and every control change is sent back
             // through Dispatcher.Invoke because WPF controls may only be touched from their own
             // thread.
-            await Task.Run(() =>
+            var isValid = await Task.Run(() =>
             {
                 ExportApplicationsViewModel = new ExportApplicationsViewModel();
-                // The async lambda is passed as a plain delegate, so Invoke returns at its first
-                // await; the code after Task.Run can therefore run before validation and the form
-                // list reset have finished.
-                Dispatcher.Invoke(async () =>
+                // Invoke hands back the task of the async lambda, and it is awaited, so the code
+                // after Task.Run waits for validation and the form list reset to finish.
+                return Dispatcher.Invoke(async () =>
                 {
                     DataContext = ExportApplicationsViewModel;
                     StpStudentsApplications.Content = "Select Applications / Students";
@@ -334,7 +333,7 @@ namespace GalroLin.Views.Pages
                     // On failure validation may already have restarted LoadData, so no further UI
                     // state is set here.
                     if (!await ValidateApplicationForms())
-                        return;
+                        return false;
 
                     // Clearing the selection forces the user to pick a form again after refresh
                     // instead of keeping a form from the old data.
@@ -346,8 +345,12 @@ namespace GalroLin.Views.Pages
                     BdrDuplicateStudentsWarning.Hide();
                     SpnInstructions.Show();
                     BdrFormOverlay.Show();
+                    return true;
                 });
             });
+
+            if (!isValid)
+                return false;
 
             // The export lists are emptied so nothing chosen before the refresh is exported
             // against the new data.
