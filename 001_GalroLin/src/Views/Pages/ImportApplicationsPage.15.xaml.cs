@@ -159,11 +159,11 @@ namespace GalroLin.Views.Pages {
                         galroLinParent.ContactsMatchingOption = stundentParent.ContactsMatchingOption = matchingContact.ContactsMatchingOption;
 
                         switch (matchingContact.ContactsMatchingOption) {
-                            // Unlike the other match cases, BestMatch sets IsMainProfile on the
-                            // source parent only and leaves the import copy unchanged.
+                            // Like the other match cases, BestMatch sets IsMainProfile on both the
+                            // source parent and the import copy.
                             case ContactsMatchingOptions.BestMatch:
                                 galroLinParent.SimsContactId = stundentParent.SimsContactId = matchingContact.BestMatchSimsPerson.SimsPersonId;
-                                galroLinParent.IsMainProfile = matchingContact.GalroLinParent.IsMainProfile;
+                                galroLinParent.IsMainProfile = stundentParent.IsMainProfile = matchingContact.GalroLinParent.IsMainProfile;
                                 galroLinParent.SyncType = stundentParent.SyncType = ContactSyncType.UpdateExistingContact;
                                 break;
                             case ContactsMatchingOptions.SecondPotentialMatch:
