@@ -49,13 +49,12 @@ namespace GalroLin.Views.Pages
             BdrMainOverlay.Show();
             await ThreadHelpers.Sleep(1.Seconds());
             // The reset and validation run through Dispatcher.Invoke because they touch controls;
-            // the async lambda is not awaited by Invoke, so the wait that follows only covers its
-            // synchronous part up to the first await.
-            await Task.Run(() =>
+            // the task returned by the async lambda is awaited, so the wait covers all of it.
+            var isRefreshed = await Task.Run(() =>
             {
                 // The loaded flag is checked first so the very first call only starts the initial
                 // load and reports false; the refresh path below assumes data is already present.
-                Dispatcher.Invoke(async () =>
+                return Dispatcher.Invoke<Task<bool>>(async () =>
                 {
                     ResetPageStatus();
                     ImportApplicationsViewModel.ReloadApplicationForms();
@@ -64,12 +63,12 @@ namespace GalroLin.Views.Pages
                     // selection, grids and cached student lists as they were before the refresh.
                     if (!await ValidateSimsDatabaseTimeout())
                     {
-                        return;
+                        return false;
                     }
 
                     if (!await ValidateApplicationForms())
                     {
-                        return;
+                        return false;
                     }
 
                     // Clearing the form selection before scrolling keeps a reload from
@@ -92,8 +91,15 @@ namespace GalroLin.Views.Pages
                     _selectedStudents = new ObservableCollection<Student>();
                     _selectedStudentsWithContactData = new List<Student>();
                     _importStudents = new List<Student>();
+                    return true;
                 });
             });
+
+            if (!isRefreshed)
+            {
+                _isRefreshing = false;
+                return false;
+            }
 
             await ThreadHelpers.Sleep(1.Seconds());
 
