@@ -75,9 +75,9 @@ namespace GalroLin.Views.Pages
 
                     break;
                 case 1:
-                    if (RbtnSmAutoMatch.IsEnabled)
+                    if (RbtnSmAutoMatch.IsChecked == true)
                     {
-                        // With automatic matching enabled, no manual confirmation is needed, so
+                        // With automatic matching selected, no manual confirmation is needed, so
                         // the step passes immediately.
                         return true;
                     }
