@@ -117,7 +117,7 @@ public partial class ImportApplicationsPage : BasePage
                     !ImportApplicationsViewModel.ExistingApplications.Any();
                 _skipStepStatus[GetStepIndex(StpExistingStudents)] =
                     !ImportApplicationsViewModel.ExistingStudents.Any();
-                _skipStepStatus[GetStepIndex(StpContactsMatching)] =
+                _skipStepStatus[GetStepIndex(StpContactsMatching)] = _isContactsCategorized && !_needReloadContacts &&
                     !ImportApplicationsViewModel.MatchingContacts.Any();
             });
             await ThreadHelpers.Sleep();
