@@ -1290,6 +1290,7 @@ namespace GalroLin.Views.Pages
         private void InitTimers()
         {
             Log.Event("Initializing timers");
+            _loadingTimer?.Stop();
             // Background priority lets the page finish rendering before the tick fires. The 1
             // second delay comes before the first data load.
             _loadingTimer = new DispatcherTimer(DispatcherPriority.Background)
