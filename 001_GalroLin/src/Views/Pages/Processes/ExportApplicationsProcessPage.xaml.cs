@@ -602,8 +602,8 @@ namespace GalroLin.Views.Pages.Processes
         /// <summary>
         /// Sends one record to the service, then uploads its photo and its contacts' photos, then
         /// updates progress and the remaining-time text. Every path that reaches the service adds
-        /// the record to _syncStudents exactly once. An exception after the service call is only
-        /// logged, and the record is then left out of the results.
+        /// the record to _syncStudents exactly once. An exception after the service call is logged,
+        /// and the record is added as failed if it is not already in the results.
         /// </summary>
         async Task Export(Student student, int studentIndex, int totalItems)
         {
@@ -788,6 +788,13 @@ namespace GalroLin.Views.Pages.Processes
             catch (Exception e)
             {
                 Log.Event("Cannot export student data to A+", e, LogLevel.Error);
+
+                if (!_syncStudents.Contains(student))
+                {
+                    student.SyncResult.IsSuccess = false;
+                    student.SyncResult.Errors.Add(new Error("Cannot export student data to A+"));
+                    _syncStudents.Add(student);
+                }
             }
         }
 
