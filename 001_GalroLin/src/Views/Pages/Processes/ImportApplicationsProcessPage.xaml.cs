@@ -199,6 +199,7 @@ namespace GalroLin.Views.Pages.Processes
                     // student, and the student stays failed in the report.
                     if (student.SyncResult.Errors.Any())
                     {
+                        _syncStudents[i] = student;
                         continue;
                     }
 
@@ -279,6 +280,7 @@ namespace GalroLin.Views.Pages.Processes
 
                     Log.Debug("--- IMPORT APPLICATION PROCESS COMPLETED ---");
                     Log.Event("Import completed with error");
+                    return;
                 }
 
                 #region UPLOAD REPORT
@@ -364,6 +366,11 @@ namespace GalroLin.Views.Pages.Processes
                     }
                 }));
             });
+
+            if (_htmlContent.IsNullOrWhiteSpace())
+            {
+                return;
+            }
 
             TxblEstimatedTime.Text = "COMPLETED";
             TxblEstimatedTime.Foreground = SharedConstants.COLOR_GREEN;
