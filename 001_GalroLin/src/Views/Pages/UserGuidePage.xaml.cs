@@ -66,6 +66,7 @@ namespace GalroLin.Views.Pages
 			Log.Event("Initializing timers");
 
 			// Init loading timer
+			_loadingTimer?.Stop();
 			_loadingTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = 1.Seconds() };
 			_loadingTimer.Tick += LoadingTimer_OnTick;
 			_loadingTimer.Start();
