@@ -127,7 +127,7 @@ namespace GalroLin.Views.Pages
         /// </summary>
         private void WelcomePage_OnLoaded(object sender, RoutedEventArgs e)
         {
-            if (_isDataLoaded)
+            if (_isDataLoaded || _loadingTimer != null)
                 return;
 
             Log.Event("Loaded");
