@@ -698,6 +698,7 @@ namespace GalroLin.Views.Windows
 
                 if (!confirmDialog.GetResult().ToBoolean())
                 {
+                    _needRelaunchApp = false;
                     e.Cancel = true;
                     return;
                 }
@@ -1140,6 +1141,7 @@ namespace GalroLin.Views.Windows
 
                     if (!confirmDialog.GetResult().ToBoolean())
                     {
+                        e.Handled = true;
                         return;
                     }
 
