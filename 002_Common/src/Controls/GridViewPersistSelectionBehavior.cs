@@ -128,7 +128,7 @@ public class GridViewPersistSelectionBehavior
 	/// <summary>
 	/// The search panel is only in the visual tree while ShowSearchPanel is true. It is shown
 	/// briefly and polled every 100 ms, giving up after about ten tries (about one second). The
-	/// grid's own setting is put back after each try and at the end.
+	/// grid's own setting is put back when polling gives up and at the end.
 	/// </summary>
 	private async void GridView_OnLoaded(object sender, RoutedEventArgs e)
 	{
@@ -148,7 +148,10 @@ public class GridViewPersistSelectionBehavior
 			searchPanel = _gridView.FindChildByType<GridViewSearchPanel>();
 			timeout += 0.1f;
 			await ThreadHelpers.Sleep(100.Milliseconds());
-			_gridView.ShowSearchPanel = _isShowSearchPanel;
+			if (searchPanel == null && timeout >= 1)
+			{
+				_gridView.ShowSearchPanel = _isShowSearchPanel;
+			}
 		}
 
 		if (searchPanel == null)
@@ -208,6 +211,7 @@ public class GridViewPersistSelectionBehavior
 
 	private void GridView_OnDataLoaded(object? sender, EventArgs e)
 	{
+		var wasPersistSelection = _isPersistSelection;
 		try
 		{
 			// Tracking is turned off first, so the SelectionChanged raised by each Add below
@@ -221,6 +225,10 @@ public class GridViewPersistSelectionBehavior
 		catch (Exception exception)
 		{
 			Log.Event("Unexpected error when DataLoaded", exception, SharedEnums.LogLevel.Error);
+		}
+		finally
+		{
+			_isPersistSelection = wasPersistSelection;
 		}
 	}
 
