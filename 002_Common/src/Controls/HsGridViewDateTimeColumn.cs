@@ -59,7 +59,7 @@ namespace Common.Controls
                 dateTimePicker.FontWeight = Medium;
                 // Only the date part is chosen in the picker, matching the day selection mode set
                 // above.
-                dateTimePicker.InputMode = InputMode.TimePicker;
+                dateTimePicker.InputMode = InputMode.DatePicker;
                 dateTimePicker.OpenDropDownOnFocus = true;
                 dateTimePicker.TodayButtonContent = "Today";
                 dateTimePicker.TodayButtonVisibility = Visible;
