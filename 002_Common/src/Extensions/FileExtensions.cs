@@ -73,6 +73,8 @@ namespace Common.Extensions
         {
             // Directories are created before files are copied so each target folder exists when
             // its files arrive.
+            Directory.CreateDirectory(targetPath);
+
             foreach (var dirPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
             {
                 Directory.CreateDirectory(dirPath.Replace(sourcePath, targetPath));
