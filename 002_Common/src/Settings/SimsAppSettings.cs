@@ -174,12 +174,13 @@ namespace Common.Settings
                                     SimsDirectory = oldSettingsObject.SimsDirectory
                                 };
 
-                                // The migrated school gets a new Guid and is marked active. Note
-                                // that Name is never set here, so UpdateSettings skips this school
-                                // because Name is blank.
+                                // The migrated school gets a new Guid and is marked active. Its
+                                // Name is taken from the old database name, so UpdateSettings does
+                                // not skip it for a blank Name.
                                 SchoolSetting school = new SchoolSetting
                                 {
                                     Id = Guid.NewGuid().ToString(),
+                                    Name = oldSettingsObject.SimsConnection?.Database,
                                     IsActive = true,
                                     HideImportClassesInstructionDialog = oldSettingsObject.HideClassConfirmation,
                                     HideReceiveParentalEmailsConfirmationDialog = oldSettingsObject.HideReceiveParentalEmailConfirmation,
