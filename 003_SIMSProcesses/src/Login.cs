@@ -454,9 +454,8 @@ namespace SIMS.Processes
     [global::DatabaseCommandCreator.DatabaseCommand( "sims.db_pic_signature_drop" )]
     public void DropDatabaseSignature(int signature)
     {
-      // Uses the shared current database rather than dbLogin, so it drops the signature wherever
-      // the cache points.
-      Database db = Cache.CurrentDatabase;
+      // Uses this login's own database, so the signature is dropped on the session it belongs to.
+      Database db = dbLogin;
       using( DatabaseTransaction trans = new DatabaseTransaction(db) )
       { 
         // This calls createDatabaseCommandFromAttribute to easily create the IDbCommand object
