@@ -1115,9 +1115,9 @@ namespace GalroLin.Processes.Export
             }
 
             // The list is reset first so only the application's phones are sent; LoadTelephone
-            // gets null when there are no phones.
+            // gets an empty list when there are no phones.
             student.Telephones = new List<SimsTelephone>();
-            var detailedTelephones = detailedApplication.Phones?.Value?.Cast<Telephone>().ToList();
+            var detailedTelephones = detailedApplication.Phones?.Value?.Cast<Telephone>().ToList() ?? new List<Telephone>();
 
             LoadTelephone(detailedTelephones, student);
         }
@@ -1189,9 +1189,9 @@ namespace GalroLin.Processes.Export
                 var simsEmail = new SimsEmail
                 {
                     Address = email.Address,
-                    Location = email.Location.Description,
-                    Main = email.Main.Code == "T",
-                    Primary = email.Primary.Code == "T",
+                    Location = email.Location?.Description,
+                    Main = email.Main?.Code == "T",
+                    Primary = email.Primary?.Code == "T",
                     Notes = email.Notes
                 };
                 student.Emails.Add(simsEmail);

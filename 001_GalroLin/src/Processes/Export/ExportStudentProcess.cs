@@ -979,9 +979,9 @@ namespace GalroLin.Processes.Export
                 var studentAddress = new SimsEmail
                 {
                     Address = email.Address,
-                    Location = email.Location.Description,
-                    Main = email.Main.Code == "T",
-                    Primary = email.Primary.Code == "T",
+                    Location = email.Location?.Description,
+                    Main = email.Main?.Code == "T",
+                    Primary = email.Primary?.Code == "T",
                     Notes = email.Notes,
                 };
                 student.Emails.Add(studentAddress);
