@@ -170,7 +170,7 @@ namespace GalroLin.Processes.Import.Application
                 // contactRelations falls through to building a new relation.
                 var currentContactRelation = contactRelations?.Value
                                                               .Cast<IContactRelation>()
-                                                              .LastOrDefault(x => x.ContactPerson.PersonID == contactId);
+                                                              .LastOrDefault(x => x.ContactPerson?.PersonID == contactId);
 
                 if (currentContactRelation != null)
                 {
