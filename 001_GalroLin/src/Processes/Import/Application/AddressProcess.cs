@@ -305,7 +305,7 @@ namespace GalroLin.Processes.Import.Application
                     (equalAddress.Street ?? "").ToLowerTrim() == (contactPerson.Street ?? "").ToLowerTrim() &&
                     ((equalAddress.HouseNumber + equalAddress.HouseName).ToLowerTrim() == (contactPerson.HouseName ?? "").ToLowerTrim() ||
                     (equalAddress.HouseNumber + " " + equalAddress.HouseName).ToLowerTrim() == (contactPerson.HouseName ?? "").ToLowerTrim()) &&
-                    (equalAddress.Country ?? "").ToLowerTrim() == (contactPerson.Country ?? "United Kingdom").ToLowerTrim())
+                    (string.IsNullOrWhiteSpace(equalAddress.Country) ? "United Kingdom" : equalAddress.Country).ToLowerTrim() == (string.IsNullOrWhiteSpace(contactPerson.Country) ? "United Kingdom" : contactPerson.Country).ToLowerTrim())
                 {
                     return;
                 }
