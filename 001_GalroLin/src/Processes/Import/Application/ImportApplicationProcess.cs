@@ -341,7 +341,7 @@ namespace GalroLin.Processes.Import.Application
         private void UpdateAddressSimsId(Student student, MaintainApplication mainApplication)
         {
             // Update residential address
-            var residential = mainApplication.DetailedApplication.AddressCollection.Cast<ApplicationResidency>().ToList().FirstOrDefault(x => x.AddressType?.Code == "H");
+            var residential = mainApplication.DetailedApplication.AddressCollection.Cast<ApplicationResidency>().ToList().LastOrDefault(x => x.AddressType?.Code == "H");
             if (residential != null) UpdateSimsId(student.GalroLinId, residential.ID, UpdateSimsIdType.ApplicationAddress);
         }
 
