@@ -849,7 +849,7 @@ namespace SIMS.Processes
 
         private SimsAddress GetApplicationAddress(int applicationId)
         {
-            return _simsApplicantAddresses.Where(a => a.ApplicationId == applicationId).OrderBy(a => a.Type.ToLowerTrim() == "Home".ToLowerTrim()).FirstOrDefault();
+            return _simsApplicantAddresses.Where(a => a.ApplicationId == applicationId).OrderByDescending(a => a.Type.ToLowerTrim() == "Home".ToLowerTrim()).FirstOrDefault();
         }
 
         /// <summary>
