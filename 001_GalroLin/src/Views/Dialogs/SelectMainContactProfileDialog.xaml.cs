@@ -379,8 +379,8 @@ namespace GalroLin.Views.Dialogs
 
             _matchingContact.IsMainProfileSelected = true;
             _matchingContact.LinkedSimsContactFullName = linkedContact.FullName;
-            // Left empty when the profile has no title, rather than starting with ". ".
-            _matchingContact.LinkedSimsContactFullNameWithTitle = linkedContact.Title.IsNullOrWhiteSpace() ? string.Empty : linkedContact.Title + ". " + linkedContact.FullName;
+            // The bare name when the profile has no title, rather than starting with ". ".
+            _matchingContact.LinkedSimsContactFullNameWithTitle = linkedContact.Title.IsNullOrWhiteSpace() ? linkedContact.FullName : linkedContact.Title + ". " + linkedContact.FullName;
 
             // Must be set before Close so the Closing handler keeps the new selection.
             _dialogResult = true;
