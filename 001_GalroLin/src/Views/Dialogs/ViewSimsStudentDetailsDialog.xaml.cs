@@ -56,37 +56,45 @@ namespace GalroLin.Views.Dialogs
             // The fetch runs off the UI thread. _student and studentInformation are assigned
             // there, and all control updates below run after the await, back on the dispatcher
             // thread.
-            await Task.Run(() =>
+            try
             {
-                var exportStudentProcess = new ExportStudentProcess();
-
-                var studentSummary = new StudentSummary
+                await Task.Run(() =>
                 {
-                    ID = _simsStudentId
-                };
+                    var exportStudentProcess = new ExportStudentProcess();
 
-                var syncFields = SyncFieldsHelpers.GetExportSyncGroups(true)
-                    .SelectMany(g => g.SyncFields).ToList();
+                    var studentSummary = new StudentSummary
+                    {
+                        ID = _simsStudentId
+                    };
 
-                // This is not included on the dashboard or export fields enum list
-                // But it is needed in this process
-                syncFields.Add(new SyncFieldsHelpers.SyncField
-                {
-                    Code = SyncFieldsHelpers.Field.FAMILYLINK,
-                    Description = "Family Links"
+                    var syncFields = SyncFieldsHelpers.GetExportSyncGroups(true)
+                        .SelectMany(g => g.SyncFields).ToList();
+
+                    // This is not included on the dashboard or export fields enum list
+                    // But it is needed in this process
+                    syncFields.Add(new SyncFieldsHelpers.SyncField
+                    {
+                        Code = SyncFieldsHelpers.Field.FAMILYLINK,
+                        Description = "Family Links"
+                    });
+
+                    // This receives an empty application collection, so the generated data comes from
+                    // the SIMS student alone.
+                    _student = exportStudentProcess.GenerateStudentData(studentSummary,
+                        syncFields,
+                        new ObservableCollection<SIMS.Entities.Admissions.Application>(), null)!;
+
+                    // Add the MatchedToSimsBy info
+                    _student.MatchedToSimsBy = _matchedToSimsByValue;
+
+                    studentInformation = exportStudentProcess.GetStudentInformation()!;
                 });
-
-                // This receives an empty application collection, so the generated data comes from
-                // the SIMS student alone.
-                _student = exportStudentProcess.GenerateStudentData(studentSummary,
-                    syncFields,
-                    new ObservableCollection<SIMS.Entities.Admissions.Application>(), null)!;
-
-                // Add the MatchedToSimsBy info
-                _student.MatchedToSimsBy = _matchedToSimsByValue;
-
-                studentInformation = exportStudentProcess.GetStudentInformation()!;
-            });
+            }
+            catch (Exception ex)
+            {
+                Log.Event($"Cannot load SIMS Student details from ID: {_simsStudentId}", ex, Shared.SharedEnums.LogLevel.Error);
+                studentInformation = null;
+            }
 
             // A missing SIMS student is reported through the error panel. In that case nothing
             // below runs and _student is not read.
@@ -116,7 +124,7 @@ namespace GalroLin.Views.Dialogs
                     parent.Telephone = parent.SimsContact?.Phones?.GetMainPhone()?.Number;
                     parent.TelephoneLocation = parent.SimsContact?.Phones?.GetMainPhone()?.Location?.Code;
                     parent.Email = parent.SimsContact?.Emails?.GetPrimaryEMail()?.Address;
-                    parent.EmailLocation = parent.SimsContact?.Emails?.GetPrimaryEMail()?.Location.Code;
+                    parent.EmailLocation = parent.SimsContact?.Emails?.GetPrimaryEMail()?.Location?.Code;
                 }
             }
             catch (Exception ex)
