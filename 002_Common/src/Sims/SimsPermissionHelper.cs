@@ -185,6 +185,7 @@ namespace Common.Sims
         public static List<PermissionGroup> GetCurrentPermissionGroups()
         {
             var result = new List<PermissionGroup>();
+            var previousSecurityChecking = SIMS.Entities.Cache.EnhancedSecurityChecking;
             try
             {
                 var loginProcess = SimsLoginHelper.GetLoginProcess();
@@ -226,6 +227,10 @@ namespace Common.Sims
             catch (Exception ex)
             {
                 Log.All("Cannot get permission groups of the current user", ex, Shared.SharedEnums.LogLevel.Error);
+            }
+            finally
+            {
+                SIMS.Entities.Cache.EnhancedSecurityChecking = previousSecurityChecking;
             }
             return result;
         }
