@@ -117,7 +117,7 @@ namespace GalroLin.Views.Pages
 				{
 					// The unticked case passes false, which is written as "F" for the matching
 					// rows.
-					UpdateCanReceiveParentalEmailTrue(selectedCriteriaContact, criteriasValidReceiveParentalEmail.OfType<CriteriaContact>().ToList(), isCanReceiveParentalEmail);
+					UpdateCanReceiveParentalEmailFalse(selectedCriteriaContact, criteriasValidReceiveParentalEmail.OfType<CriteriaContact>().ToList(), isCanReceiveParentalEmail);
 				});
 				RadWindowPleaseSelectOnlyOneRow.ShowDialog();
 			}
