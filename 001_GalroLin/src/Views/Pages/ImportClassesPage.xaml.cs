@@ -215,10 +215,9 @@ namespace GalroLin.Views.Pages
             App.MainWindow.OvcLoading.UpdateMessage("Refreshing data", SharedEnums.MessageType.Info);
             await ThreadHelpers.Sleep(1.Seconds());
 
-            // Dispatcher.Invoke with an async lambda returns at the lambda's first await, so the
-            // outer await does not wait for the validations or the student reset; the one-second
-            // sleep after it is what gives that work time to finish before the notification.
-            await Task.Run(() => Dispatcher.Invoke(async () =>
+            // The task of the async lambda is awaited, so the validations and the student reset
+            // end before the notification.
+            var isValid = await Task.Run(() => Dispatcher.Invoke(async () =>
             {
                 ImportClassViewModel.ImportClassProcess = new ImportClassProcess();
 
@@ -226,14 +225,13 @@ namespace GalroLin.Views.Pages
 
                 ImportClassViewModel.LoadSimsAcademicYears(true);
 
-                // A failed validation exits only this lambda; Refresh still goes on to hide the
-                // loader, clear _isRefreshing and report success.
-                if (!await ValidateSimsAcademicYears()) return;
+                // A failed validation ends Refresh with false, after clearing _isRefreshing.
+                if (!await ValidateSimsAcademicYears()) return false;
 
                 // 4. Application Forms
                 ImportClassViewModel.ReloadApplicationForms();
 
-                if (!await ValidateApplicationForms()) return;
+                if (!await ValidateApplicationForms()) return false;
 
                 // 5. Students
                 LsbForms.SelectedIndex = -1;
@@ -249,7 +247,14 @@ namespace GalroLin.Views.Pages
                 GrdvStudents.SelectedItem = null;
                 GridViewPersistSelectionBehavior.ClearSelectedItems(GrdvStudents);
                 _selectedStudents = new List<Student>();
+                return true;
             }));
+
+            if (!isValid)
+            {
+                _isRefreshing = false;
+                return false;
+            }
 
             await ThreadHelpers.Sleep(1.Seconds());
 
@@ -267,6 +272,7 @@ namespace GalroLin.Views.Pages
             Log.Event("Initializing timers");
 
             // OVCL
+            _loadingTimer?.Stop();
             _loadingTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = 1.Seconds() };
             _loadingTimer.Tick += LoadingTimer_OnTick;
             _loadingTimer.Start();
@@ -1307,6 +1313,7 @@ namespace GalroLin.Views.Pages
             {
                 Log.Event("Cannot do auto matching class options", ex, SharedEnums.LogLevel.Error);
                 SnbImportClasses.ShowMessage("Cannot automatically match classes!", SharedEnums.MessageType.Error);
+                App.MainWindow.OvcLoading.HideLoading();
             }
         }
 
