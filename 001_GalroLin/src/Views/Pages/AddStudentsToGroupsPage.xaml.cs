@@ -236,11 +236,11 @@ public partial class AddStudentsToGroupsPage : BasePage
         BdrMainOverlay.Show();
 
         await ThreadHelpers.Sleep(1.Seconds());
-        await Task.Run(() =>
+        var isValid = await Task.Run(() =>
         {
-            // The lambda passed to Invoke is async, so Invoke returns at its first await. The form
-            // list reset below can still be running when the second sleep starts.
-            Dispatcher.Invoke(async () =>
+            // The task of the async lambda is awaited, so the form list reset below has ended
+            // when the second sleep starts.
+            return Dispatcher.Invoke(async () =>
             {
                 ResetPageStatus();
                 AddStudentsToGroupsViewModel.ReloadApplicationForms();
@@ -248,7 +248,7 @@ public partial class AddStudentsToGroupsPage : BasePage
                 if (!await ValidateApplicationForms())
                 {
                     BdrMainOverlay.Hide();
-                    return;
+                    return false;
                 }
 
                 // Rebinding and setting the index to -1 drops the previous form. That in turn runs
@@ -258,8 +258,15 @@ public partial class AddStudentsToGroupsPage : BasePage
                 GrdvStudents.ClearSelectedItems();
                 _selectedStudents = new List<Student>();
                 _selectingSimsRegistrationGroup = null;
+                return true;
             });
         });
+
+        if (!isValid)
+        {
+            _isRefreshing = false;
+            return false;
+        }
 
         await ThreadHelpers.Sleep(1.Seconds());
         _isRefreshing = false;
@@ -278,6 +285,7 @@ public partial class AddStudentsToGroupsPage : BasePage
     {
         Log.Event("Initializing timers");
 
+        _loadingTimer?.Stop();
         _loadingTimer = new(DispatcherPriority.Background)
         {
             Interval = 1.Seconds()

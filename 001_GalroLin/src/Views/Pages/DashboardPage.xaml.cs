@@ -146,16 +146,16 @@ namespace GalroLin.Views.Pages
             App.MainWindow.OvcLoading.UpdateMessage("Refreshing data");
             await ThreadHelpers.Sleep();
 
-            await Task.Run(() =>
+            var isValid = await Task.Run(() =>
             {
-                // The lambda is async, so Invoke returns once the lambda reaches its first await.
-                // The one-second pause below therefore runs alongside the rest of the validation.
-                Dispatcher.Invoke(async () =>
+                // The task of the async lambda is awaited, so the validation ends before the
+                // one-second pause below.
+                return Dispatcher.Invoke(async () =>
                 {
                     DashboardViewModel.LoadAcademicYears(true);
                     DashboardViewModel.ReloadApplicationForms();
 
-                    if (!await ValidateApplicationForms()) return;
+                    if (!await ValidateApplicationForms()) return false;
 
                     // Setting -1 raises SelectionChanged with a negative index, which hides the
                     // form overlays and returns early. The user then picks a form again.
@@ -165,8 +165,15 @@ namespace GalroLin.Views.Pages
                     {
                         LsbForms.ScrollIntoView(DashboardViewModel.ApplicationForms.First());
                     }
+                    return true;
                 });
             });
+
+            if (!isValid)
+            {
+                _isRefreshing = false;
+                return false;
+            }
 
             await ThreadHelpers.Sleep(1.Seconds());
 
@@ -182,6 +189,7 @@ namespace GalroLin.Views.Pages
         private void InitTimers()
         {
             Log.Event("Initializing timers");
+            _loadingTimer?.Stop();
             // This is a one-shot delay at Background priority. It lets the page render before the
             // heavy load starts, and the tick handler stops it.
             _loadingTimer = new DispatcherTimer(DispatcherPriority.Background)

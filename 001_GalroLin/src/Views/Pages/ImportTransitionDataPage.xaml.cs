@@ -1225,12 +1225,11 @@ namespace GalroLin.Views.Pages
             // Hold for user feels like they are refreshing...
             await ThreadHelpers.Sleep(1.Seconds());
 
-            // Dispatcher.Invoke with an async lambda returns when the lambda reaches its first
-            // await. The rest of this body can therefore still be running when this Task completes
-            // and the code below continues.
-            await Task.Run(() =>
+            // The task of the async lambda is awaited, so its body has ended when the code below
+            // continues.
+            var isValid = await Task.Run(() =>
                 {
-                    Dispatcher.Invoke(
+                    return Dispatcher.Invoke(
                         async () =>
                         {
                             ResetPageStatus();
@@ -1239,12 +1238,12 @@ namespace GalroLin.Views.Pages
 
                             if (!await ValidateAssessmentPermissions())
                             {
-                                return;
+                                return false;
                             }
 
                             if (!await ValidateApplicationForms())
                             {
-                                return;
+                                return false;
                             }
 
                             if (ImportTransitionDataViewModel.ApplicationForms.Any())
@@ -1262,10 +1261,17 @@ namespace GalroLin.Views.Pages
                             GrdvStudents.SelectedItem = null;
                             GridViewPersistSelectionBehavior.ClearSelectedItems(GrdvStudents);
                             _selectedStudents = new ObservableCollection<Student>();
+                            return true;
                         }
                     );
                 }
             );
+
+            if (!isValid)
+            {
+                _isRefreshing = false;
+                return false;
+            }
 
             await ThreadHelpers.Sleep(1.Seconds());
 

@@ -190,9 +190,9 @@ namespace GalroLin.Views.Pages
             BdrMainOverlay.Show();
 
             await 1.Seconds().Sleep();
-            await Task.Run(() =>
+            var isValid = await Task.Run(() =>
             {
-                Dispatcher.Invoke(async () =>
+                return Dispatcher.Invoke(async () =>
                 {
                     #region Start refreshing process
 
@@ -205,7 +205,7 @@ namespace GalroLin.Views.Pages
 
                     if (!await ValidateApplicationForms())
                     {
-                        return;
+                        return false;
                     }
 
                     // Clearing the selection first makes the later SelectedIndex assignment raise
@@ -253,8 +253,14 @@ namespace GalroLin.Views.Pages
                     }
 
                     #endregion
+                    return true;
                 });
             });
+
+            if (!isValid)
+            {
+                return false;
+            }
 
             await 1.Seconds().Sleep();
 
@@ -272,6 +278,7 @@ namespace GalroLin.Views.Pages
         {
             Log.Event("Initializing timers");
 
+            _loadingTimer?.Stop();
             // Background priority lets the tick run only after pending layout and render work has
             // finished, so the loading UI can appear before LoadData starts.
             _loadingTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = 1.Seconds() };
