@@ -205,6 +205,7 @@ namespace GalroLin.Views.Pages
         private void InitTimers()
         {
             Log.Event("Initializing timers");
+            _loadingTimer?.Stop();
             _loadingTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
             {
                 Interval = 1.Seconds(),
@@ -392,7 +393,7 @@ namespace GalroLin.Views.Pages
                     _skipStepStatus[GetStepIndex(StpNewApplications)] = !ImportApplicationsViewModel.NewApplications.Any();
                     _skipStepStatus[GetStepIndex(StpExistingApplications)] = !ImportApplicationsViewModel.ExistingApplications.Any();
                     _skipStepStatus[GetStepIndex(StpExistingStudents)] = !ImportApplicationsViewModel.ExistingStudents.Any();
-                    _skipStepStatus[GetStepIndex(StpContactsMatching)] = !ImportApplicationsViewModel.MatchingContacts.Any();
+                    _skipStepStatus[GetStepIndex(StpContactsMatching)] = _isContactsCategorized && !_needReloadContacts && !ImportApplicationsViewModel.MatchingContacts.Any();
                 });
 
                 App.MainWindow.OvcLoading.HideLoading();
