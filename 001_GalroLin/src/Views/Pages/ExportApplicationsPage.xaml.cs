@@ -373,6 +373,7 @@ namespace GalroLin.Views.Pages
         {
             Log.Event("Initializing timers");
 
+            _loadingTimer?.Stop();
             // Background priority lets the one-second tick run only after higher-priority UI work
             // such as rendering and input.
             _loadingTimer = new DispatcherTimer(DispatcherPriority.Background) {Interval = 1.Seconds()};

@@ -120,6 +120,7 @@ namespace GalroLin.Views.Pages
             Log.Event("Initializing timers");
 
             // timer for loading data
+            _loadingTimer?.Stop();
             _loadingTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
                 Interval = 1.Seconds()
