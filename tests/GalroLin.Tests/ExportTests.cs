@@ -109,6 +109,17 @@ namespace GalroLin.Tests
         }
 
         [Fact]
+        public void AContactsEmailWithNoLocationIsExported()
+        {
+            _database.Run("INSERT INTO email (person_id, location, email_address, main, is_primary) VALUES (103, NULL, 'd.clarke@work.example', 0, 0);");
+
+            var student = new ExportStudentProcess().GenerateStudentData(EnrolledStudent(), Fields(false), new ExportApplicationProcess().GetSimsApplications());
+
+            Assert.Empty(student.SyncResult.Errors.Select(e => e.Message));
+            Assert.Null(Assert.Single(student.Parents.Single(p => p.Forename == "David").Emails).Location);
+        }
+
+        [Fact]
         public void ARecordThatCannotBeReadIsReportedAndNotPosted()
         {
             var application = Application();

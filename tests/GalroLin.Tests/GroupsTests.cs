@@ -34,7 +34,7 @@ namespace GalroLin.Tests
             var login = new Login(_database.Server, SimsDatabase.Name);
             login.Init(login.GetDatabaseSignature("jadams", "Admissions1", "TPA1", true), "jadams", "Admissions1");
             // Isla Green, admitted at the start of this academic year, and the seeded application of
-            // Oliver Brown (1) for admission then; the job loads only with a leaver, the seeded one.
+            // Oliver Brown (1) for admission then.
             _database.Run("INSERT INTO person (person_id, surname, forename, legal_surname) VALUES (120, 'Green', 'Isla', 'Green');" +
                           "INSERT INTO student (person_id, admission_number, date_of_admission, leaving_date) SELECT 120, '003001', start_date, NULL FROM curr_academic_year WHERE event_instance_id = 1;" +
                           "UPDATE application SET date_of_admission = (SELECT start_date FROM curr_academic_year WHERE event_instance_id = 1) WHERE application_id = 1;");
@@ -108,6 +108,17 @@ namespace GalroLin.Tests
 
             Assert.Equal(3L, _database.Run("SELECT COUNT(*) FROM group_membership WHERE person_id = 120"));
             Assert.Equal(1L, _database.Run("SELECT COUNT(*) FROM group_membership WHERE person_id = 120 AND base_group_id = 13"));
+        }
+
+        [Fact]
+        public void ASchoolWithNoLeaversLoadsItsAcademicYears()
+        {
+            _database.Run("UPDATE student SET leaving_date = NULL");
+
+            var process = new AddStudentsToGroupsProcess();
+
+            Assert.True(string.IsNullOrEmpty(process.ErrorMessage), process.ErrorMessage);
+            Assert.Equal(_process.CurrentAcademicYear.SimsId, process.CurrentAcademicYear.SimsId);
         }
     }
 }

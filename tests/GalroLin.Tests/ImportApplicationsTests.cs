@@ -122,6 +122,37 @@ namespace GalroLin.Tests
         }
 
         [Fact]
+        public void AMedicalConditionThatSimsHoldsUndatedIsDatedAndKeptActive()
+        {
+            _database.Run("INSERT INTO medical_condition (person_id, condition, status) VALUES (101, 'Asthma', 'Active')");
+            var student = FromServer("1001", Enums.ImportType.ExistingStudents, s =>
+            {
+                s.SimsStudentId = 101;
+                s.MedicalConditions = new List<MedicalCondition> { new MedicalCondition { Name = "Asthma" } };
+            });
+            Run(student);
+
+            Assert.True(student.SyncResult.IsSuccess, string.Join("; ", student.SyncResult.Errors.Select(e => e.Message)));
+            Assert.Equal("Active", _database.Run("SELECT status FROM medical_condition WHERE person_id = 101"));
+            Assert.NotNull(_database.Run("SELECT information_received_on FROM medical_condition WHERE person_id = 101"));
+        }
+
+        [Fact]
+        public void AContactThatSimsDoesNotSaveIsReportedAsFailed()
+        {
+            // Another test may have given the server SIMS ids for this applicant; here it is new.
+            var student = FromServer("1001", Enums.ImportType.NewApplications, s =>
+            {
+                (s.SimsStudentId, s.SimsApplicationId) = (null, null);
+                s.Parents.ForEach(p => p.SimsContactId = null);
+            });
+            _database.Run("CREATE TRIGGER refuse_contact BEFORE INSERT ON contact BEGIN SELECT RAISE(ABORT, 'refused'); END;");
+            Run(student);
+
+            Assert.All(student.Parents, p => Assert.False(p.SyncResult.IsSuccess));
+        }
+
+        [Fact]
         public void ImportedContactNiNumberMedicalPracticeAndUdfAreReadBackByTheExport()
         {
             // Noah Evans's record names MIS ids of another school's database; here he is new.

@@ -134,5 +134,19 @@ namespace GalroLin.Tests
             var best = laura.MatchingContacts.First();
             Assert.Equal((301, ContactsMatchingOptions.BestMatch, 1d), (best.SimsPersonId, best.ContactsMatchingOption, best.MatchingPercentage));
         }
+
+        /// <summary>
+        /// Noah Evans's A+ record carries a SIMS student id that SIMS does not hold and no admission
+        /// number: a SIMS pupil who has no admission number either is not taken for him.
+        /// </summary>
+        [Fact]
+        public void AStudentWithoutAnAdmissionNumberIsNotLinkedToAPupilWithoutOne()
+        {
+            _database.Run("UPDATE student SET admission_number = NULL WHERE person_id = 101");
+
+            var import = Matched();
+
+            Assert.DoesNotContain(import.ExistingStudents.Concat(import.NewApplications), s => s.SimsStudentId == 101);
+        }
     }
 }

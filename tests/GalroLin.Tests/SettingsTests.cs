@@ -53,5 +53,19 @@ namespace GalroLin.Tests
             Assert.Equal("proxy secret of the north school", credential.Password);
             Assert.Equal(3128, proxy.Address!.Port);
         }
+
+        [Fact]
+        public void AnOldSingleConnectionFileKeepsItsConnection()
+        {
+            File.WriteAllText(WindowHelpers.GetAppDataRoamingPath("Data", "appsettings.json"), @"{
+  ""sims_connection"": { ""server"": ""srv"", ""database"": ""db"", ""username"": ""sa"", ""password"": ""p"" },
+  ""ap_connection"": { ""api_url"": ""http://127.0.0.1:5000/"", ""username"": ""u"", ""password"": ""q"" }
+}");
+
+            typeof(SimsAppSettings).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+
+            var school = Assert.Single(SimsAppSettings.Instance.SchoolSettings);
+            Assert.Equal("srv", school.SimsConnection.Server);
+        }
     }
 }
