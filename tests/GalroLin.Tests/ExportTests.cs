@@ -109,6 +109,17 @@ namespace GalroLin.Tests
         }
 
         [Fact]
+        public void AContactsEmailWithNoLocationIsExported()
+        {
+            _database.Run("INSERT INTO email (person_id, location, email_address, main, is_primary) VALUES (103, NULL, 'd.clarke@work.example', 0, 0);");
+
+            var student = new ExportStudentProcess().GenerateStudentData(EnrolledStudent(), Fields(false), new ExportApplicationProcess().GetSimsApplications());
+
+            Assert.Empty(student.SyncResult.Errors.Select(e => e.Message));
+            Assert.Null(Assert.Single(student.Parents.Single(p => p.Forename == "David").Emails).Location);
+        }
+
+        [Fact]
         public void ARecordThatCannotBeReadIsReportedAndNotPosted()
         {
             var application = Application();
@@ -127,8 +138,8 @@ namespace GalroLin.Tests
             Assert.Equal("Export Application: Application id '1' not found, this application does not exist or has been deleted in SIMS", applicant.SyncResult.Errors.Single().Message);
             Assert.Equal("Export Student: Cannot get Student detail '101' from SIMS", student.SyncResult.Errors.Single().Message);
             var html = new ReportProcess(new List<Student> { applicant, student }, "13/12/2026 10:00", SyncType.ExportApplications, new ApplicationForm { Name = "Sixth Form 2027" }).ToHtmlContent();
-            Assert.Contains("Application id '1' not found", html);
-            Assert.Contains("Cannot get Student detail '101'", html);
+            Assert.Contains(@"Application id \u00271\u0027 not found", html);
+            Assert.Contains(@"Cannot get Student detail \u0027101\u0027", html);
         }
     }
 }
