@@ -17,7 +17,7 @@ using Student = GalroLin.Models.App.Student;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 11, importing class options: each student runs through ImportClassProcess.Run, then the
+    /// Importing class options: each student runs through ImportClassProcess.Run, then the
     /// course membership is updated and the class ids go back to the server stand-in, as the process
     /// page does. The A+ class 501 is matched to MIS classes of the seeded scheme "Year 7" (NC Year),
     /// 7A/Ma1 (1) and 7A/En1 (2). A MIS stand-in database is made for each test (signed in as jadams).

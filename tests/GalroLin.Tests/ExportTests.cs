@@ -16,7 +16,7 @@ using static GalroLin.Helpers.Enums;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 10, export of applications and enrolled students to Admissions+: the record that
+    /// Export of applications and enrolled students to Admissions+: the record that
     /// ExportApplicationsProcessPage posts for each one chosen, as the export processes read it from
     /// the MIS stand-in (the seeded applicant Oliver Brown and student Amelia Clarke), and what the
     /// server stand-in then gives back.
@@ -131,7 +131,7 @@ namespace GalroLin.Tests
             var applicant = applicationProcess.GenerateStudentData(application, Fields(true));
             var student = new ExportStudentProcess().GenerateStudentData(enrolled, Fields(false), new ExportApplicationProcess().GetSimsApplications());
 
-            // The SIMS details dialog (job 9) shows its error panel when no application was loaded.
+            // The SIMS details dialog shows its error panel when no application was loaded.
             Assert.Null(applicationProcess.GetMaintainApplication().DetailedApplication);
             // The page posts a record only when it has no errors or has succeeded.
             Assert.All(new[] { applicant, student }, s => Assert.False(s.SyncResult.IsSuccess));

@@ -13,7 +13,7 @@ using Xunit;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 14, adding students to groups: each pupil run through AddStudentsToGroupsProcessViewModel
+    /// Adding students to groups: each pupil run through AddStudentsToGroupsProcessViewModel
     /// on the AddStudentsToGroupsProcess that the page's view model loads (that view model reports
     /// its progress through WPF brushes, so the test builds the process itself). The server form's
     /// group RA (151) was matched to the MIS registration group RA (13) by an earlier run. A MIS

@@ -18,7 +18,7 @@ using static Common.Helpers.SyncFieldsHelpers;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 8, importing applications into the MIS: students from the server stand-in run through
+    /// Importing applications into the MIS: students from the server stand-in run through
     /// ImportProcess.Run as the process page runs them, on a MIS database made from the stand-in's
     /// scripts.
     /// </summary>

@@ -10,7 +10,7 @@ using static GalroLin.Helpers.Enums;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 8, importing applications, its students matching step: the applicants chosen on the
+    /// Importing applications, its students matching step: the applicants chosen on the
     /// forms are looked up in SIMS (a MIS stand-in database made for each test) and sorted.
     /// </summary>
     [Collection("Server")]

@@ -13,8 +13,8 @@ using Xunit;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Jobs 16 and 17: the MIS lookups, UDFs and medical practices read from the stand-in's seed,
-    /// exported as CSV and compared with (and pushed to) the server stand-in; job 7: the user's
+    /// The MIS lookups, UDFs and medical practices read from the stand-in's seed,
+    /// exported as CSV and compared with (and pushed to) the server stand-in; and the user's
     /// academic year.
     /// </summary>
     [Collection("Common")]

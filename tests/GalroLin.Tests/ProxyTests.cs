@@ -13,7 +13,7 @@ using Xunit;
 
 namespace GalroLin.Tests
 {
-    /// <summary>Job 2: the proxy the connection settings save is the one every server call goes through.</summary>
+    /// <summary>The proxy the connection settings save is the one every server call goes through.</summary>
     [Collection("Common")]
     public class ProxyTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 15, the reports: ReportPage picks a form and lists its stored run reports, whose file
+    /// The reports: ReportPage picks a form and lists its stored run reports, whose file
     /// the viewer then opens.
     /// </summary>
     [Collection("Server")]

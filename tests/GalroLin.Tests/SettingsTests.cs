@@ -12,7 +12,7 @@ using Xunit;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 2, the connection settings: appsettings.json is loaded, its incomplete schools dropped,
+    /// The connection settings: appsettings.json is loaded, its incomplete schools dropped,
     /// and what the dialog changes is saved back, the proxy password encrypted, so the next start
     /// connects through the same proxy.
     /// </summary>

@@ -15,7 +15,7 @@ using static Common.Settings.SimsAppSettings;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 4, signing in: SignInViewModel's steps in the order SignInWindow.SignIn runs them,
+    /// Signing in: SignInViewModel's steps in the order SignInWindow.SignIn runs them,
     /// against a MIS stand-in database made for each test and the server stand-in's seed.
     /// </summary>
     [Collection("Server")]

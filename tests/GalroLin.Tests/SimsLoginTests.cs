@@ -8,7 +8,7 @@ using Xunit;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 1, signing in to the MIS: Login as SimsLoginHelper runs it, on a database that each test
+    /// Signing in to the MIS: Login as SimsLoginHelper runs it, on a database that each test
     /// makes from the stand-in's scripts in a temporary folder.
     /// </summary>
     [Collection("Sims")]

@@ -6,7 +6,7 @@ using Field = Common.Helpers.SyncFieldsHelpers.Field;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Job 4, export to Admissions+: the export page offers the groups of GetExportSyncGroups, and
+    /// Export to Admissions+: the export page offers the groups of GetExportSyncGroups, and
     /// each export process copies a section only when its field code is among those chosen. The
     /// SIMS student details dialog hands the application groups to the student process.
     /// </summary>

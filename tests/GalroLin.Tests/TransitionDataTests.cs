@@ -15,7 +15,7 @@ using Xunit;
 namespace GalroLin.Tests
 {
     /// <summary>
-    /// Jobs 12 and 13, importing transition data: ImportTransactionDataProcessViewModel's steps in the
+    /// Importing transition data: ImportTransactionDataProcessViewModel's steps in the
     /// order ImportTransactionDataProcessPage runs them, on a MIS stand-in database in which pupils 1001
     /// and 1002 of the server's form 101 are the students 101 and 901, and a server stand-in of the
     /// test's own (what the run posts changes it).
