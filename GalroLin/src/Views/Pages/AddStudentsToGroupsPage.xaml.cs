@@ -86,7 +86,7 @@ public partial class AddStudentsToGroupsPage : BasePage
         BdrMainOverlay.Show();
 
         // The memory check only warns; loading carries on whatever the user answers in the dialog.
-        if (App.AvailableRam() < 512)
+        if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
         {
             new LowComputerMemoryWarningDialog().ShowModal();
         }

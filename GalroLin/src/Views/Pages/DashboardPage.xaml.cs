@@ -58,7 +58,7 @@ namespace GalroLin.Views.Pages
 
             await ThreadHelpers.Sleep();
 
-            if (App.AvailableRam() < 512ul)
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
             {
                 new LowComputerMemoryWarningDialog().ShowModal();
             }

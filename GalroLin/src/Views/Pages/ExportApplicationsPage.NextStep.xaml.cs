@@ -213,7 +213,7 @@ namespace GalroLin.Views.Pages
                             {
                                 // Below 512 the user only sees a warning; loading still goes
                                 // ahead.
-                                if (App.AvailableRam() < 512)
+                                if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                                 {
                                     // Kindly recommend user to close other apps in this computer
                                     var confirmDialog = new LowComputerMemoryWarningDialog();
@@ -251,7 +251,7 @@ namespace GalroLin.Views.Pages
                             // unlike the application path; otherwise it is the same.
                             if (!_isCriteriaDataLoaded)
                             {
-                                if (App.AvailableRam() < 512)
+                                if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                                 {
                                     // Kindly recommend user to close other apps in this computer
                                     var confirmDialog = new LowComputerMemoryWarningDialog();
@@ -431,7 +431,7 @@ namespace GalroLin.Views.Pages
                         {
                             if (!_isCriteriaDataLoaded)
                             {
-                                if (App.AvailableRam() < 512)
+                                if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                                 {
                                     // Kindly recommend user to close other apps in this computer
                                     var confirmDialog = new LowComputerMemoryWarningDialog();
@@ -459,7 +459,7 @@ namespace GalroLin.Views.Pages
                         {
                             if (!_isCriteriaDataLoaded)
                             {
-                                if (App.AvailableRam() < 512)
+                                if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                                 {
                                     // Kindly recommend user to close other apps in this computer
                                     var confirmDialog = new LowComputerMemoryWarningDialog();

@@ -195,7 +195,7 @@ namespace GalroLin.Views.Pages
 
             // 512 is compared against the value returned by App.AvailableRam; the warning is
             // modal, so loading waits until it is dismissed.
-            if (App.AvailableRam() < 512)
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                 new LowComputerMemoryWarningDialog().ShowModal();
 
             SpnNoApplicationFormData.Hide();
@@ -314,7 +314,7 @@ namespace GalroLin.Views.Pages
             ResetPageStatus();
             await ThreadHelpers.Sleep(1.Seconds());
 
-            if (App.AvailableRam() < 512)
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                 new LowComputerMemoryWarningDialog().ShowModal();
 
             // The view model is rebuilt off the UI thread, and every control change is sent back

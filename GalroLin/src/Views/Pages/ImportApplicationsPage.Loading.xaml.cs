@@ -251,7 +251,7 @@ namespace GalroLin.Views.Pages
 
                 // Below 512 of available memory the user is warned, but the reload still goes
                 // ahead.
-                if (App.AvailableRam() < 512)
+                if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                 {
                     new LowComputerMemoryWarningDialog().ShowModal();
                 }

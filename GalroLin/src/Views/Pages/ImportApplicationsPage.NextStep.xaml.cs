@@ -146,7 +146,7 @@ public partial class ImportApplicationsPage : BasePage
             }
             // The threshold is compared with the value App.AvailableRam returns; the warning is
             // informational and the import continues after it is closed.
-            if (App.AvailableRam() < 512)
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
             {
                 new LowComputerMemoryWarningDialog().ShowModal();
             }
@@ -394,7 +394,7 @@ public partial class ImportApplicationsPage : BasePage
                         }
                         _selectedStudentsWithContactData.AddRange(selectedExistingStudentItems);
                     }
-                    if (App.AvailableRam() < 512)
+                    if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                     {
                         new LowComputerMemoryWarningDialog().ShowModal();
                     }
@@ -414,7 +414,7 @@ public partial class ImportApplicationsPage : BasePage
                         App.MainWindow.OvcLoading.SwitchMode(LoadingMode.Indeterminate);
                         return false;
                     }
-                    if (App.AvailableRam() < 512)
+                    if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                     {
                         new LowComputerMemoryWarningDialog().ShowModal();
                     }
@@ -448,7 +448,7 @@ public partial class ImportApplicationsPage : BasePage
                             BtnNext.Enable();
                             return false;
                         }
-                        if (App.AvailableRam() < 512)
+                        if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                         {
                             new LowComputerMemoryWarningDialog().ShowModal();
                         }
@@ -545,7 +545,7 @@ public partial class ImportApplicationsPage : BasePage
                 App.MainWindow.OvcLoading.SwitchMode(LoadingMode.Percentage);
                 App.MainWindow.OvcLoading.ShowLoading("Loading Addresses data");
                 await ThreadHelpers.Sleep(300.Milliseconds());
-                if (App.AvailableRam() < 512)
+                if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                 {
                     new LowComputerMemoryWarningDialog().ShowModal();
                 }

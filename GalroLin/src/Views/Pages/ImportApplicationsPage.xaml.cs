@@ -106,7 +106,7 @@ namespace GalroLin.Views.Pages {
 
             // Only a warning: loading carries on after the dialog closes. AvailableRam is compared
             // with 512, so a result of 511 shows the dialog and 512 does not.
-            if (App.AvailableRam() < 512) {
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM) {
                 LowComputerMemoryWarningDialog d = new();
                 d.ShowModal();
             }

@@ -78,7 +78,7 @@ namespace GalroLin.Views.Pages
             GrdSteppers.Disable();
             BdrMainOverlay.Show();
 
-            if (App.AvailableRam() < 512)
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
                 new LowComputerMemoryWarningDialog().ShowModal();
 
             // The view model is built on a worker thread so its construction does not block the

@@ -141,7 +141,7 @@ namespace GalroLin.Views.Windows
 
             // The threshold is 512, in whatever unit App.AvailableRam returns. The warning is only
             // advisory, and loading continues after it is closed.
-            if (App.AvailableRam() < 512)
+            if (App.AvailableRam() < Constants.APP_MINIMUM_AVAILABLE_RAM)
             {
                 new LowComputerMemoryWarningDialog().ShowModal();
             }
