@@ -75,7 +75,7 @@ namespace Common.Controls
                 // An empty element, not null, is returned when the column has no cell template.
                 if (cell.Column.CellTemplate == null) return new FrameworkElement();
 
-                var frameworkElement = cell.Column.CellTemplate.LoadContent() as DependencyObject;
+                var frameworkElement = cell.Column.CellTemplate.LoadContent();
 
                 // Only a TextBlock root is replaced by a highlighting block; any other template
                 // content is returned as loaded.
@@ -96,7 +96,7 @@ namespace Common.Controls
                     TextWrapping = textBlock.TextWrapping,
                     TextTrimming = textBlock.TextTrimming,
                     VerticalAlignment = textBlock.VerticalAlignment,
-                    HighlightBrush = (Brush)COLOR_SECONDARY,
+                    HighlightBrush = COLOR_SECONDARY,
                     DataType = DataType
                 };
 

@@ -121,7 +121,7 @@ namespace GalroLin.Converters
                     case "IsStudentCanCreateParentAccounts":
                         // Visibility follows the inverse of IsValidHasParentalLogin. Null is
                         // passed on when there is no first item.
-                        bool? isVisible = firstItem == null ? (bool?)null : !firstItem.IsValidHasParentalLogin;
+                        bool? isVisible = firstItem == null ? null : !firstItem.IsValidHasParentalLogin;
                         return isVisible.ToVisibility();
                     default:
                         // An unknown or missing parameter falls back to the student's full name.

@@ -289,7 +289,7 @@ namespace GalroLin.Models.App
         /// read, so changes to Street, Postcode and the other address parts show at once.
         /// </summary>
         [JsonIgnore]
-        public string Address => Extensions.ToAddress((Person)this);
+        public string Address => Extensions.ToAddress(this);
 
         /// <summary>
         /// The linked Sims contact

@@ -89,7 +89,7 @@ namespace GalroLin.Processes.Common
                     SimsAgencies.Add(new AgencyData.Agency
                     {
                         SimsAgencyId = agency.AgencyID.ToString(),
-                        SimsAddressId = agency.AddressID > 0 ? agency.AddressID : (int?)null,
+                        SimsAddressId = agency.AddressID > 0 ? agency.AddressID : null,
                         Name = summary.AgencyName,
                         Type = agency.AgencyType.Description,
                         Telephones = agency.Telephones.Value.Cast<AgencyTelephone>()

@@ -235,7 +235,7 @@ namespace GalroLin.Views.Pages
 			// choice. Contacts under a court order are never edited here.
 			if (e.NewCell?.Column is not GridViewBoundColumnBase column) return;
 			if (column.UniqueName != "CanReceiveParentalEmail") return;
-			if (((FrameworkElement) e.NewCell).DataContext is not Models.App.CriteriaContact criteriaContact) return;
+			if (e.NewCell.DataContext is not Models.App.CriteriaContact criteriaContact) return;
 			if (criteriaContact.CourtOrder) return;
 
 			e.NewCell.IsInEditMode = true;
@@ -248,7 +248,7 @@ namespace GalroLin.Views.Pages
 			// OnShowReviewContacts this is the login criteria.
 			if (e.NewCell?.Column is not GridViewBoundColumnBase column) return;
 			if (column.UniqueName != "HasParentalLogin") return;
-			if (((FrameworkElement) e.NewCell).DataContext is not Models.App.CriteriaContact criteriaContact) return;
+			if (e.NewCell.DataContext is not Models.App.CriteriaContact criteriaContact) return;
 			if (criteriaContact.CourtOrder) return;
 
 			e.NewCell.IsInEditMode = true;

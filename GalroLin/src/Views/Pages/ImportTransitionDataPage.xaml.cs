@@ -1333,7 +1333,7 @@ namespace GalroLin.Views.Pages
                 DoubleAnimation scaleAnimation = new DoubleAnimation
                 {
                     From = 1 / (double)totalScale * _currentStepIndex,
-                    To = 1 / (double)totalScale * (double)currentIndex,
+                    To = 1 / (double)totalScale * currentIndex,
                     Duration = 250.Milliseconds()
                 };
 

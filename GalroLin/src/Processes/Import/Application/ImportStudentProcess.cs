@@ -263,7 +263,7 @@ namespace GalroLin.Processes.Import.Application
             {
                 // Messages are grouped, so duplicates collapse, and lower-cased to match the
                 // comparison text below.
-                var messages = studentDetail.Student.ValidationErrors.Cast<ValidationError>().GroupBy(x => ((ValidationError)x).Message).Select(x => x.FirstOrDefault()?.Message).Select(x => x.ToLowerTrim()).ToList();
+                var messages = studentDetail.Student.ValidationErrors.Cast<ValidationError>().GroupBy(x => x.Message).Select(x => x.FirstOrDefault()?.Message).Select(x => x.ToLowerTrim()).ToList();
 
                 if (!messages.Contains("attendanceMode is not a valid item.".ToLowerTrim()))
                 {
