@@ -57,10 +57,10 @@ namespace SIMS.Processes
                     // can hold fewer entries than the result set has rows.
                     if (row.ItemArray[6] != null && row.ItemArray[6] != DBNull.Value)
                     {
-                        var temp = (string) row.ItemArray[6];
+                        var dateOfBirthText = (string) row.ItemArray[6];
                         // Invariant culture pins the separator to "/", so "05/09/2010" reads as 5
                         // September 2010 whatever the machine culture is.
-                        if (DateTime.TryParseExact(temp, "dd/MM/yyyy", CultureInfo.InvariantCulture,
+                        if (DateTime.TryParseExact(dateOfBirthText, "dd/MM/yyyy", CultureInfo.InvariantCulture,
                                 DateTimeStyles.None,
                                 out var parsedDate))
                         {

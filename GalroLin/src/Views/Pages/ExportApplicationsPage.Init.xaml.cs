@@ -289,8 +289,8 @@ namespace GalroLin.Views.Pages
 
 			clickTimer.Start();
 
-			// From step 1, the previous page is the sync-fields step only while it is visible.
-			// Otherwise the user goes straight back to the students/applications choice.
+			// On step 1, Back leaves the sync-fields view for the students/applications view, and
+			// from that view goes to the previous step.
 			if (_currentStepIndex == 1)
 			{
 				if (!_isSyncFieldsVisible) prevStepper.Check();
