@@ -251,9 +251,9 @@ namespace GalroLin.Views.Dialogs
             }
             var message = TxtMessage.Text.Trim();
             _referralMessage = string.Empty;
-            // For a score of 7 to 10 this runs before sending so that _referralMessage holds the randomly chosen referral
-            // title, which is then sent along with the score and message. It also relabels the
-            // button and reveals the referral text behind the response overlay.
+            // For a score of 7 to 10 this runs before sending so that _referralMessage holds the
+            // randomly chosen referral title, which is then sent along with the score and message.
+            // It also relabels the button and reveals the referral text behind the response overlay.
             if (score >= 7)
             {
                 UpdateReferralContent();

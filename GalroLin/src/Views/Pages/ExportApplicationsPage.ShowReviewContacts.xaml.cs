@@ -68,8 +68,8 @@ public partial class ExportApplicationsPage : BasePage
 
 			foreach (var criteriaReceiveParentalEmail in criteriaReceiveParentalEmails)
 			{
-				// Every contact of the application or student gets the same flag: valid if any one of them is
-				// ticked. For example, with three contacts and one ticked, all three are valid;
+				// Every contact of the application or student gets the same flag: valid if any one of
+				// them is ticked. For example, with three contacts and one ticked, all three are valid;
 				// unticking that one makes all three invalid.
 				criteriaReceiveParentalEmail.IsValidReceiveParentalEmail = criteriaReceiveParentalEmails.Any( c => c.CanReceiveParentalEmail );
 			}
@@ -129,8 +129,8 @@ public partial class ExportApplicationsPage : BasePage
 
 			foreach (var criteriaReceiveParentalEmail in criteriaHasParentalLogins)
 			{
-				// Same rule as for email: each contact of the application or student is valid if any of them
-				// has a parental login.
+				// Same rule as for email: each contact of the application or student is valid if any of
+				// them has a parental login.
 				criteriaReceiveParentalEmail.IsValidHasParentalLogin = criteriaHasParentalLogins.Any( c => c.HasParentalLogin );
 			}
 

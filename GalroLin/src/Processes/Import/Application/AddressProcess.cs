@@ -305,7 +305,7 @@ namespace GalroLin.Processes.Import.Application
                     (equalAddress.Street ?? "").ToLowerTrim() == (contactPerson.Street ?? "").ToLowerTrim() &&
                     ((equalAddress.HouseNumber + equalAddress.HouseName).ToLowerTrim() == (contactPerson.HouseName ?? "").ToLowerTrim() ||
                     (equalAddress.HouseNumber + " " + equalAddress.HouseName).ToLowerTrim() == (contactPerson.HouseName ?? "").ToLowerTrim()) &&
-                    (string.IsNullOrWhiteSpace(equalAddress.Country) ? "United Kingdom" : equalAddress.Country).ToLowerTrim() == (string.IsNullOrWhiteSpace(contactPerson.Country) ? "United Kingdom" : contactPerson.Country).ToLowerTrim())
+                    (equalAddress.Country.IsNullOrWhiteSpace() ? "United Kingdom" : equalAddress.Country).ToLowerTrim() == (contactPerson.Country.IsNullOrWhiteSpace() ? "United Kingdom" : contactPerson.Country).ToLowerTrim())
                 {
                     return;
                 }
@@ -720,7 +720,7 @@ namespace GalroLin.Processes.Import.Application
                     (address.Street ?? "").ToLowerTrim() == street.ToLowerTrim() &&
                     ((address.HouseNumber + address.HouseName).ToLowerTrim() == houseName.ToLowerTrim() ||
                     (address.HouseNumber + " " + address.HouseName).ToLowerTrim() == houseName.ToLowerTrim()) &&
-                    (string.IsNullOrWhiteSpace(address.Country) ? "United Kingdom" : address.Country).ToLowerTrim() == country.ToLowerTrim())
+                    (address.Country.IsNullOrWhiteSpace() ? "United Kingdom" : address.Country).ToLowerTrim() == country.ToLowerTrim())
                 {
                     newAddressFound = true;
                     break;
