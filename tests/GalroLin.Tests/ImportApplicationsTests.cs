@@ -138,6 +138,25 @@ namespace GalroLin.Tests
         }
 
         [Fact]
+        public void ALookupUdfValueThatSimsDoesNotListLeavesTheStoredValue()
+        {
+            static List<SimsUdf> SiblingAtSchool(string value) => new List<SimsUdf> { new SimsUdf { SimsUdfId = "3", Description = "Sibling at school", Value = value } };
+            var student = FromServer("1002", Enums.ImportType.NewApplications, s =>
+            {
+                (s.SimsStudentId, s.SimsApplicationId) = (null, null);
+                s.Parents.ForEach(p => p.SimsContactId = null);
+                s.Udfs = SiblingAtSchool("Yes");
+            });
+            Run(student);
+            var stored = _database.Run("SELECT value FROM udf_value WHERE field_id = 3");
+            Assert.NotNull(stored);
+
+            Run(FromServer("1002", Enums.ImportType.ExistingApplications, s => s.Udfs = SiblingAtSchool("Maybe")));
+
+            Assert.Equal(stored, _database.Run("SELECT value FROM udf_value WHERE field_id = 3"));
+        }
+
+        [Fact]
         public void AContactThatSimsDoesNotSaveIsReportedAsFailed()
         {
             // Another test may have given the server SIMS ids for this applicant; here it is new.

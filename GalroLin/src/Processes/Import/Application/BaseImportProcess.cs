@@ -1277,12 +1277,12 @@ namespace GalroLin.Processes.Import.Application
                 var lookupValue =
                     ((UDFSimpleField)matchingUDF.Field).LookupType.LookupValues.Cast<LookupValue>().FirstOrDefault(l =>
                            l.Description.ToLowerTrim() == udf.Value.ToLowerTrim());
-                // Unlike the other branches, an unknown lookup value does not return, so execution
-                // continues to the assignment below with a null value.
+                // As in the other branches, an unknown lookup value leaves the stored value as it is.
                 if (lookupValue == null)
                 {
                     Warnings.Add(new SyncMessage(
                         $"UDF: Cannot sync UDF(Lookup) '{udf.SimsUdfId}' with Description '{udf.Description}' because its value does not exist", AnalyticCategories.Udfs, AnalyticTypes.ValidationError));
+                    return;
                 }
 
                 ((EntityAttribute)matchingUDF.TypedValueAttribute).Value = lookupValue;
