@@ -445,7 +445,7 @@ namespace GalroLin.Processes.Import.Application
                 return;
             }
 
-            var photo = GetPhoto(student.GalroLinId, student.ImageUrl);
+            using var photo = GetPhoto(student.GalroLinId, student.ImageUrl);
             if (photo == null)
             {
                 return;
@@ -466,7 +466,7 @@ namespace GalroLin.Processes.Import.Application
                 return;
             }
 
-            var contactPhoto = GetPhoto(contact.GalroLinId, contact.ImageUrl);
+            using var contactPhoto = GetPhoto(contact.GalroLinId, contact.ImageUrl);
             if (contactPhoto == null)
             {
                 return;
