@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using Common.Extensions;
 using GalroLin.Helpers;
 using GalroLin.Models.App;
@@ -214,15 +212,18 @@ namespace GalroLin.Tests
             Assert.Same(imported, Assert.Single(Session.ResetStudents));
             Assert.True(new SimsApplicationProcess().ResetSimsId(Session.ResetStudents));
 
-            // The ids are posted without waiting.
             var reset = Listed("1001");
-            for (var clock = Stopwatch.StartNew(); reset.SimsApplicationId != null && clock.ElapsedMilliseconds < 10_000; reset = Listed("1001"))
-            {
-                Thread.Sleep(50);
-            }
-
             Assert.Null(reset.SimsApplicationId);
             Assert.All(reset.Parents, p => Assert.Null(p.SimsContactId));
+        }
+
+        [Fact]
+        public void AResetThatTheServerRefusesIsReportedAsFailed()
+        {
+            var student = Listed("1001");
+            Session.SchoolApiUrl += "retired/";
+
+            Assert.False(new SimsApplicationProcess().ResetSimsId([student]));
         }
 
         /// <summary>

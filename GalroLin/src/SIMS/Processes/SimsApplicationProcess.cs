@@ -161,17 +161,20 @@ public sealed class SimsApplicationProcess : ProcessBase
         if (_simsIds.Count <= 0) return;
 
         // A copy of the list is handed over, so later changes to _simsIds do not change what the
-        // background post sends.
+        // post sends.
         var bodyData = new GalroLin.Models.Sims.SimsIds()
         {
             Records = new List<GalroLin.Models.Sims.SimsIds.Record>(_simsIds)
         };
 
         Log.Debug("Sync SimsIds back to Admissions+: " + Newtonsoft.Json.JsonConvert.SerializeObject(bodyData));
-        // The post is fire-and-forget: the discarded task means its failure never reaches the
-        // catch in ResetSimsId, so a true result only means the records were queued and sent, not
-        // that the service accepted them.
-        _ = Task.Run(() => ApiExtensions.Post<GalroLin.Models.Sims.SimsIds.Response>(Session.SchoolApiUrl, "update_sims_id", bodyData));
+        // The post is waited for, and a failure is thrown to the catch in ResetSimsId, so a true
+        // result means that the service accepted the records.
+        var (_, status, message, exception) = Task.Run(() => ApiExtensions.Post<GalroLin.Models.Sims.SimsIds.Response>(Session.SchoolApiUrl, "update_sims_id", bodyData)).GetAwaiter().GetResult();
+        if (status != SharedEnums.ApiStatus.Success)
+        {
+            throw new Exception($"Cannot sync SimsIds back to Admissions+: {message}", exception);
+        }
 
         #endregion SIMS Private Methods
     }
