@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -146,6 +147,30 @@ namespace GalroLin.Tests
             Assert.False(signIn.LoginToSimsDatabase(_school));
             Assert.Equal("Login failed for user 'jadams'. Please try again.", signIn.ErrorMessage);
             Assert.Null(Session.SimsShortName);
+        }
+
+        /// <summary>
+        /// Before sign-in the splash loads the MIS from the settings' folder when SIMS.INI is
+        /// missing; that install's version is still checked.
+        /// </summary>
+        [Fact]
+        public void AnInstallFolderGivenWithoutSimsIniHasItsVersionChecked()
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            try
+            {
+                File.WriteAllBytes(Path.Combine(folder, "Pulsar.exe"), []);
+
+                SimsDllHelper.LoadSimsDlls(folder);
+
+                Assert.True(SimsDllHelper.IsSimsDllLoaded);
+                Assert.True(SimsDllHelper.IsOldSimsVersion);
+            }
+            finally
+            {
+                SimsDllHelper.UnloadSimsDlls();
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

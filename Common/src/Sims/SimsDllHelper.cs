@@ -52,6 +52,10 @@ namespace Common.Sims
             {
                 GetSimsDbConnection();
             }
+            if (SimsDotNetDirectory.IsNullOrWhiteSpace())
+            {
+                SimsDotNetDirectory = simsDirectory;
+            }
             try
             {
                 // Any failure here, including an empty directory, is logged and does not stop the
@@ -68,10 +72,6 @@ namespace Common.Sims
             catch (Exception ex)
             {
                 Log.All("Cannot get SIMS.net version", ex, Shared.SharedEnums.LogLevel.Error);
-            }
-            if (SimsDotNetDirectory.IsNullOrWhiteSpace())
-            {
-                SimsDotNetDirectory = simsDirectory;
             }
             if (SimsDotNetDirectory.IsNullOrWhiteSpace())
             {

@@ -84,9 +84,14 @@ namespace GalroLin.Sims
             {
                 GetSimsDbConnection();
             }
+            if (SimsDotNetDirectory.IsNullOrWhiteSpace())
+            {
+                // Fall back to the given directory in case it cannot be read from the Windows directory.
+                SimsDotNetDirectory = simsDirectory;
+            }
             try
             {
-                // Runs before the fallback folder is applied. When SIMS.INI gave nothing,
+                // Runs after the fallback folder is applied. With no folder from either source,
                 // Path.Combine gets an empty or null folder, the catch logs it, and the version
                 // stays unset.
                 var sims = FileVersionInfo.GetVersionInfo(Path.Combine(SimsDotNetDirectory, "Pulsar.exe"));
@@ -101,11 +106,6 @@ namespace GalroLin.Sims
             catch (Exception ex)
             {
                 Log.All("Cannot get SIMS.net version", ex);
-            }
-            if (SimsDotNetDirectory.IsNullOrWhiteSpace())
-            {
-                // Fall back to the given directory in case it cannot be read from the Windows directory.
-                SimsDotNetDirectory = simsDirectory;
             }
             // With no folder from either source, the resolver is never attached and
             // IsSimsDllLoaded stays false, so a later call retries.
