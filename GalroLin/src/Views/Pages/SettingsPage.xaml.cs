@@ -42,7 +42,7 @@ namespace GalroLin.Views.Pages
 
         #region Load data methods
 
-        private async void LoadData()
+        private async Task LoadData()
         {
             Log.Event("Loading data");
             App.MainWindow.OvcLoading.UpdateMessage(MESSAGE_LOADING);
@@ -139,10 +139,8 @@ namespace GalroLin.Views.Pages
 
             BdrMainOverlay.Show();
 
-            // LoadData is async void and is not awaited, so it is still running when the next
-            // lines execute; on a first call SettingsViewModel may still be null here. The fixed
-            // two-second sleep gives the reload time to finish before the overlay is hidden.
-            LoadData();
+            // LoadData is awaited, so SettingsViewModel is built before the lines below read it.
+            await LoadData();
 
             RbtnGeneralSettings.Check();
 
@@ -368,7 +366,7 @@ namespace GalroLin.Views.Pages
 
         #endregion
 
-        private void LoadingTimer_OnTick(object sender, EventArgs e)
+        private async void LoadingTimer_OnTick(object sender, EventArgs e)
         {
             try
             {
@@ -385,7 +383,7 @@ namespace GalroLin.Views.Pages
                 InitTimers();
             }
 
-            LoadData();
+            await LoadData();
         }
 
         #region RadioButtons events
