@@ -366,7 +366,7 @@ namespace GalroLin.Views.Pages
                 client.DownloadFileCompleted += DownloadClient_OnDownloadFileCompleted;
                 // The download runs asynchronously. DownloadClient_OnDownloadFileCompleted hides
                 // the loading overlay on every path. The catch here covers failures raised before
-                // the download starts, such as a malformed URL.
+                // the download starts, such as a malformed URL, and hides the overlay itself.
                 client.DownloadFileAsync(new Uri(_reportFile.Url), _downloadPath);
             }
             catch (Exception e)
@@ -374,6 +374,8 @@ namespace GalroLin.Views.Pages
                 const string exceptionMessage = "Cannot download HTML report from Admissions+";
 
                 Log.Event(exceptionMessage, e, LogLevel.Error);
+
+                App.MainWindow.OvcLoading.HideLoading();
 
                 SnbReport.ShowMessage(exceptionMessage, MessageType.Error, duration: 2.Seconds());
             }
